@@ -1,0 +1,14 @@
+using Cydato.Tools;
+
+namespace Armada2526
+{
+    /// <summary>
+    /// Holds no state.
+    /// </summary>
+    class Config
+    {
+    	public Config()
+    	{
+    	}
+    }
+}

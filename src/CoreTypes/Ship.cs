@@ -1,0 +1,6 @@
+using Microsoft.Win32;
+using Microsoft.Win32.SafeHandles;
+
+namespace Armada2526.CoreTypes
+{
+}

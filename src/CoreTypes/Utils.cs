@@ -1,0 +1,6 @@
+using System.Windows.Forms;
+using System.Drawing.Imaging;
+using SlimDX;
+namespace Armada2526.CoreTypes
+{
+}

@@ -1,0 +1,5 @@
+using System.IO.Compression;
+
+namespace Cydato.Network
+{
+}

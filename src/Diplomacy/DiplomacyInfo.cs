@@ -1,0 +1,3 @@
+namespace Armada2526.Diplomacy
+{
+}

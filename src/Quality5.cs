@@ -1,0 +1,18 @@
+using Armada2526.Util;
+using Armada2526.CoreTypes;
+
+namespace Armada2526
+{
+    /// <summary>
+    /// Ordered from lowest to highest, so values compare numerically.
+    /// </summary>
+    public enum Quality5
+    {
+        Lowest,
+        Low,
+        Medium,
+        High,
+        Highest
+    }
+
+}
