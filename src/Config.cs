@@ -1,4 +1,3 @@
-using Cydato.Tools;
 
 namespace Armada2526
 {

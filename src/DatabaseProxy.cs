@@ -4,10 +4,9 @@ using System.Text;
 using System.Runtime.Serialization;
 
 using Armada2526.CoreTypes;
-using Armada2526.Campaign.Trade;
+using static Armada2526.Campaign.Trade;
 using Armada2526.CoreGame;
 using Armada2526.CampaignAI;
-using Armada2526.CombatAI;
 using Armada2526.HelpAndAdvice;
 
 namespace Armada2526

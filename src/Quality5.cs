@@ -1,4 +1,3 @@
-using Armada2526.Util;
 using Armada2526.CoreTypes;
 
 namespace Armada2526

@@ -1,9 +1,4 @@
 using Armada2526.CoreGame;
-using Armada2526.Gin3D;
-using Armada2526.Graph;
-using Armada2526.Util;
-using Armada2526.FileSys;
-using Armada2526.State;
 
 namespace Armada2526
 {

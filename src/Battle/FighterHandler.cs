@@ -1,7 +1,6 @@
 using System;
 using Armada2526.D3DGraphics;
 using SlimDX;
-using Armada2526.LoadSave;
 
 namespace Armada2526.Battle
 {

@@ -6,25 +6,12 @@ using System.Collections.Generic;
 using SlimDX;
 
 using Armada2526;
-using Armada2526.Display;
-using Armada2526.GameInterface;
 using Armada2526.SlimDX;
-using Armada2526.Fleets;
-using Armada2526.Util;
 using Armada2526.D3DGraphics;
-using Armada2526.Stars;
-using Armada2526.Versioning;
-using Armada2526.Models;
-using Armada2526.Collision;
-using Armada2526.GameLogic;
-using Armada2526.Menus;
-using Armada2526.Settings;
-using Armada2526.Outposts;
 
 using Armada2526.Battle.AI;
 using Armada2526.Battle.UI;
 using Armada2526.Battle.Graphix;
-using Armada2526.Players;
 
 using Cydato;
 

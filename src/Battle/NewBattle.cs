@@ -7,8 +7,7 @@ using Cydato;
 
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
-using Armada2526.GalaxyMap;
-using Armada2526.Campaign.NewGame;
+using static Armada2526.Campaign.NewGame;
 
 namespace Armada2526.Battle
 {

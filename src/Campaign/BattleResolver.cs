@@ -12,7 +12,6 @@ using Armada2526.CoreGame  ;
 using Armada2526.CampaignUI ;
 
 using Armada2526.PBEM ;
-using Armada2526.WebServices ;
 using Armada2526.HelpAndAdvice ;
 using Cydato ;
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Armada2526;
 using Armada2526.Campaign;
-using Armada2526.Configuration.Game.Text;
-using Armada2526.Configuration.Portraits;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
 using Cydato;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Cydato.Serialization;
 
 namespace Armada2526.Campaign
 {

@@ -5,7 +5,6 @@ using Cydato;
 using Armada2526.CoreTypes;
 using Armada2526.CoreGame;
 using Armada2526.CampaignUI;
-using Armada2526.GameRendering;
 using SlimDX.Direct3D9;
 using System.Drawing;
 using System.Collections.Generic;

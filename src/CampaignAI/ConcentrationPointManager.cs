@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Armada2526.CoreGame;
 using Armada2526.Campaign;
 using Cydato;
-using Armada2526.Campaign.MovePath;
+using static Armada2526.Campaign.MovePath;
 using Armada2526.CoreTypes;
 using Armada2526.DebugAndTest;
 using System.Runtime.Serialization;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
 using Armada2526.Campaign;
-using Armada2526.Campaign.Trade;
+using static Armada2526.Campaign.Trade;
 using Cydato;
 
 namespace Armada2526.CampaignAI

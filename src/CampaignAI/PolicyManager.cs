@@ -4,7 +4,7 @@ using Cydato;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
 using Armada2526.Campaign;
-using Armada2526.CoreTypes.MilitaryProductionItem;
+using static Armada2526.CoreTypes.MilitaryProductionItem;
 
 namespace Armada2526.CampaignAI {
     internal class PolicyManager {

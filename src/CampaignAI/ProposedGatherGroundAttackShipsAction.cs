@@ -2,12 +2,8 @@ using System;
 using Cydato;
 using Armada2526;
 using Armada2526.CoreTypes;
-using Armada2526.CoreMath;
-using Armada2526.CoreCombat;
 using Armada2526.CoreGame;
 using Armada2526.Campaign;
-using CoreUtils;
-using AppCommon;
 
 namespace Armada2526.CampaignAI
 {

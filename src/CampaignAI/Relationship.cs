@@ -4,7 +4,6 @@ using Cydato;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
 using Armada2526.Diplomacy;
-using Armada2526.GameStatistics;
 
 namespace Armada2526.CampaignAI
 {

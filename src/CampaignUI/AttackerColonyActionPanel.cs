@@ -9,7 +9,6 @@ using Cydato.Forms;
 
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
-using Armada2526.GameResources;
 using Armada2526.SharedUI;
 
 

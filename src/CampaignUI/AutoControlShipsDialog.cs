@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using Armada2526.CoreGame;
 using Armada2526.Campaign;
-using Armada2526.Ships;
 using Armada2526.SharedUI;
 using System.Media;
 using Armada2526.HelpAndAdvice;

@@ -10,7 +10,7 @@ using Cydato.Forms;
 using Armada2526.HelpAndAdvice;
 using Armada2526.CoreGame;
 using Armada2526.Campaign;
-using Armada2526.Campaign.BattleResolver;
+using static Armada2526.Campaign.BattleResolver;
 using Armada2526.PBEM;
 using Armada2526.SharedUI;
 using Armada2526.CoreTypes;

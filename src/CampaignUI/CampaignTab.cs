@@ -1,14 +1,11 @@
 using System;
-using Armada2526.AIs;
 using Armada2526.Campaign;
 using Armada2526.CampaignUI;
-using Armada2526.Combat;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
 using Armada2526.HelpAndAdvice;
 using Armada2526.SharedUI;
 using Cydato;
-using Armada2526.SinglePlayer;
 using Armada2526.Sound;
 
 namespace Armada2526.CampaignUI;

@@ -2,12 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Armada2526.SharedUI;
-using Armada2526.SharedUI.CommonUI;
+using static Armada2526.SharedUI.CommonUI;
 using Cydato;
 using Cydato.Forms;
 using System.Drawing;
 using Armada2526.CoreGame;
-using Armada2526.Resources.Data;
 
 namespace Armada2526.CampaignUI {
     /// <summary>

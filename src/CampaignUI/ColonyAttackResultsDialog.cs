@@ -4,11 +4,10 @@ using System.Drawing;
 
 using Cydato;
 using Armada2526.SharedUI;
-using Armada2526.SharedUI.CommonUI;
+using static Armada2526.SharedUI.CommonUI;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
 using Armada2526.Campaign;
-using Armada2526.EmpireUI;
 using Video = Armada2526.EmpireUI.Video;
 
 namespace Armada2526.CampaignUI

@@ -4,7 +4,6 @@ using DrawingPoint = System.Drawing.Point;
 using DrawingRectangle = System.Drawing.Rectangle;
 
 using Armada2526.Campaign;
-using Armada2526.UI;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
 using Armada2526.SharedUI;

@@ -5,8 +5,6 @@ using Cydato.Forms;
 using Armada2526.Campaign;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
-using Armada2526.Ships;
-using Armada2526.AI;
 
 namespace Armada2526.CampaignUI
 {

@@ -9,7 +9,7 @@ using Armada2526.CoreTypes;
 using Armada2526.CoreGame;
 using Cydato.Forms;
 using Armada2526;
-using Armada2526.SharedUI.CommonUI;
+using static Armada2526.SharedUI.CommonUI;
 using Armada2526.Sound;
 using Armada2526.CampaignAI;
 

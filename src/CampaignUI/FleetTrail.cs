@@ -3,7 +3,7 @@ using Cydato;
 using Armada2526.D3DGraphics;
 using SlimDX;
 using SlimDX.Direct3D9;
-using Armada2526.SlimDX.CustomVertex;
+using static Armada2526.SlimDX.CustomVertex;
 
 namespace Armada2526.CampaignUI
 {

@@ -8,13 +8,11 @@ using Armada2526.CoreTypes;
 using Armada2526.CoreGame;
 using Armada2526.SharedUI;
 using Armada2526.Campaign;
-using Armada2526.Diplomacy.Policies;
 using Armada2526.Sound;
 using Armada2526.HelpAndAdvice;
 using Armada2526.Diplomacy.UI;
 using Armada2526.Properties;
 using Armada2526.CampaignUI.Reports;
-using Armada2526.Scripting;
 
 namespace Armada2526.CampaignUI
 {

@@ -3,7 +3,7 @@ using Cydato;
 using System.Drawing;
 using System.Windows.Forms;
 using Armada2526.CoreGame;
-using Armada2526.SharedUI.CommonUI;
+using static Armada2526.SharedUI.CommonUI;
 using Armada2526.SharedUI;
 
 namespace Armada2526.CampaignUI

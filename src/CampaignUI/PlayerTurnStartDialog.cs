@@ -7,8 +7,7 @@ using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
 using Armada2526.Campaign;
 using Armada2526.SharedUI;
-using Armada2526.SharedUI.CommonUI;
-using Armada2526.EmpireUI;
+using static Armada2526.SharedUI.CommonUI;
 
 namespace Armada2526.CampaignUI
 {

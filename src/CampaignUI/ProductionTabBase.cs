@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using Cydato;
-using Cydato.Core;
 using Cydato.Forms;
 using Armada2526.CoreTypes;
 using Armada2526.CoreGame;

@@ -9,7 +9,6 @@ using Armada2526.SharedUI;
 using Armada2526.HelpAndAdvice;
 using Cydato;
 using Cydato.Forms;
-using Armada2526.Resources;
 
 namespace Armada2526.CampaignUI
 {

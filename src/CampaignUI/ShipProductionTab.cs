@@ -6,7 +6,6 @@ using Cydato;
 using Armada2526.CoreTypes;
 using Armada2526.Campaign;
 using Armada2526.CoreGame;
-using Armada2526.UI.Util;
 
 #endregion
 

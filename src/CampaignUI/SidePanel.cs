@@ -6,7 +6,6 @@ using Armada2526.CoreGame;
 using Armada2526.SharedUI;
 using Armada2526.CoreTypes;
 using Armada2526.Campaign;
-using Armada2526.Resources;
 using Armada2526.FrontEnd;
 using Cydato;
 

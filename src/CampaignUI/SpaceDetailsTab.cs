@@ -4,11 +4,10 @@ using System.Windows.Forms;
 using System.Drawing;
 
 using Armada2526.CoreTypes;
-using Armada2526.CampaignUI.UIElem;
 using Armada2526.CoreGame;
 using Armada2526.Campaign;
 using Armada2526.SharedUI;
-using Armada2526.SharedUI.CommonUI;
+using static Armada2526.SharedUI.CommonUI;
 using Armada2526.Diplomacy;
 using Armada2526.Diplomacy.UI;
 using Cydato;

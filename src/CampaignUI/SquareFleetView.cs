@@ -3,11 +3,9 @@ using System.Drawing;
 using Cydato.Forms;
 using Cydato;
 
-using Armada2526.Squadrons;
 using Armada2526.Campaign;
 using Armada2526.CoreTypes;
 using Armada2526.Sound;
-using Armada2526.Text;
 using Armada2526.SharedUI;
 using Armada2526.CoreGame;
 

@@ -13,7 +13,6 @@ using Armada2526.D3DGraphics;
 using Armada2526.SharedUI;
 using Armada2526.CoreTypes;
 using Armada2526.HelpAndAdvice;
-using Armada2526.SparkleMotion;
 
 using SD=System.Drawing;
 

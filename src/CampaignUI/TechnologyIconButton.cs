@@ -8,7 +8,7 @@ using Armada2526.CampaignUI;
 using Armada2526.CoreTypes;
 using Armada2526.CoreGame;
 using Armada2526.SharedUI;
-using Armada2526.SharedUI.CommonUI;
+using static Armada2526.SharedUI.CommonUI;
 
 namespace Armada2526.CampaignUI
 {

@@ -7,7 +7,7 @@ using Armada2526.Diplomacy;
 using Intel = Armada2526.Intelligence;
 using Armada2526.CampaignAI;
 using Armada2526.Campaign;
-using Armada2526.Campaign.Trade;
+using static Armada2526.Campaign.Trade;
 
 namespace Armada2526.CoreGame
 {

@@ -1,6 +1,5 @@
 using System;
 using Cydato;
-using CoreTypes;
 
 namespace Armada2526.CoreGame {
     static class GameAction {

@@ -7,7 +7,7 @@ using Armada2526.CoreTypes;
 using Armada2526.Campaign;
 using Armada2526.Diplomacy;
 using System.Diagnostics;
-using Armada2526.Campaign.MovePath;
+using static Armada2526.Campaign.MovePath;
 
 namespace Armada2526.CoreGame
 {

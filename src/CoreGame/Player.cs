@@ -5,7 +5,7 @@ using System.Collections;
 using System.Runtime.Serialization;
 using System.IO;
 using Armada2526.Campaign;
-using Armada2526.Campaign.NewGame;
+using static Armada2526.Campaign.NewGame;
 using Armada2526.CampaignAI;
 using Armada2526.CoreTypes;
 using Armada2526.PBEM;

@@ -7,7 +7,7 @@ using Armada2526.Campaign;
 using Armada2526.CampaignUI;
 using Armada2526.CoreTypes;
 using Armada2526.SharedUI;
-using Armada2526.SharedUI.CommonUI;
+using static Armada2526.SharedUI.CommonUI;
 using Cydato;
 using Cydato.Forms;
 

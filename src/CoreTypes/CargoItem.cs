@@ -1,7 +1,6 @@
 #region Using Directives
 
 using System;
-using Armada2526.CoreGame.BattleReadyGround;
 using Cydato;
 
 #endregion

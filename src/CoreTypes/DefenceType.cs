@@ -6,7 +6,6 @@ using SlimDX;
 using SlimDX.D3DCompiler;
 using SlimDX.Direct3D9;
 using SlimDX.DXGI;
-using Utilities;
 
 namespace Armada2526.CoreTypes
 {

@@ -5,7 +5,6 @@ using System.Drawing.Imaging;
 using System.Runtime.Serialization;
 
 using Cydato;
-using Cydato.Input;
 #endregion
 
 

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using DataManager;
+using static DataManager;
 using System.Xml;
 using Cydato;
 

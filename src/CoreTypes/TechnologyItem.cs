@@ -7,7 +7,6 @@ using System.Drawing;
 using System.Runtime.Serialization;
 
 using Cydato;
-using Armada2526.Stars;
 
 
 

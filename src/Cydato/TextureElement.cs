@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Armada2526.D3DGraphics;
-using Armada2526.Sprites;
 
 namespace Cydato
 {

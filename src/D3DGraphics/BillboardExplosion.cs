@@ -1,7 +1,7 @@
 using System;
 using SlimDX;
 using SlimDX.Direct3D9;
-using Armada2526.SlimDX.CustomVertex;
+using static Armada2526.SlimDX.CustomVertex;
 using System.Drawing;
 using Armada2526.Battle.UI;
 using Cydato;

@@ -3,7 +3,7 @@ using System.Drawing;
 
 using SlimDX;
 using SlimDX.Direct3D9;
-using Armada2526.SlimDX.CustomVertex;
+using static Armada2526.SlimDX.CustomVertex;
 
 using Cydato;
 

@@ -12,7 +12,7 @@ using Armada2526.D3DGraphics;
 using Armada2526.Diplomacy;
 using Armada2526.Battle.UI;
 using Armada2526.Campaign;
-using Armada2526.CoreGame.Star;
+using static Armada2526.CoreGame.Star;
 using Armada2526.SharedUI;
 using Armada2526.PBEM;
 

@@ -2,8 +2,6 @@ using Armada2526.CampaignAI;
 using Armada2526.CoreGame;
 using Armada2526.DebugAndTest;
 using Armada2526.Diplomacy;
-using Armada2526.FelCSPSys;
-using Armada2526.RuleSys;
 using System;
 using System.Windows.Forms;
 using Armada2526.CoreTypes;

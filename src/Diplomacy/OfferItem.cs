@@ -5,7 +5,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using Armada2526.CoreGame;
-using Armada2526.SharedUI.CommonUI;
+using static Armada2526.SharedUI.CommonUI;
 using Armada2526.Diplomacy.UI;
 
 namespace Armada2526.Diplomacy

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using Armada2526.CoreTypes;
 using Armada2526.CoreGame;
-using Armada2526.Campaign.NewGame;
+using static Armada2526.Campaign.NewGame;
 using Armada2526.Sound;
 using Armada2526.Battle;
 using Armada2526.Battle.UI;

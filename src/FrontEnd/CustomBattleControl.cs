@@ -1,9 +1,8 @@
-using Armada2526.Campaign.NewGame;
+using static Armada2526.Campaign.NewGame;
 using Armada2526.CoreGame;
-using Armada2526.CoreGame.Star;
+using static Armada2526.CoreGame.Star;
 using Armada2526.CoreTypes;
 using Armada2526.FrontEnd;
-using Armada2526.IO;
 using Armada2526.Properties;
 using Armada2526.SharedUI;
 using Armada2526.Sound;

@@ -9,7 +9,7 @@ using Cydato;
 using Armada2526.Campaign;
 using Armada2526.CoreTypes;
 using Armada2526.CoreGame;
-using Armada2526.Campaign.NewGame;
+using static Armada2526.Campaign.NewGame;
 using SPos = Armada2526.CoreTypes.SPos;
 using ItemType = Armada2526.CoreTypes.CargoItem.ItemType;
 using Armada2526.Battle;

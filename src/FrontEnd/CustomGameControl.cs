@@ -9,8 +9,6 @@ using Armada2526.CampaignUI.Reports;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
 using Armada2526.SharedUI;
-using Armada2526.State;
-using Armada2526.Utils;
 using Cydato;
 using Cydato.Forms;
 using NewPlayer = Armada2526.Campaign.NewGame.NewPlayer;

@@ -9,7 +9,7 @@ using Cydato;
 using Cydato.Network;
 using Armada2526.SharedUI;
 using Armada2526.PBEM;
-using Armada2526.Campaign.NewGame;
+using static Armada2526.Campaign.NewGame;
 using Armada2526.CoreGame;
 
 namespace Armada2526.FrontEnd

@@ -7,7 +7,6 @@ using System.IO;
 using Armada2526.SharedUI;
 using Armada2526.Campaign;
 using Armada2526.Editor;
-using Armada2526.FrontEnd.Options;
 using Armada2526.CampaignUI;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;

@@ -3,8 +3,8 @@ using System.IO;
 using System.Windows.Forms;
 using System.Drawing;
 
-using Cydato.StringDB;
-using DataManager;
+using static Cydato.StringDB;
+using static DataManager;
 
 using Armada2526.Campaign;
 using Armada2526.CoreGame;

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 
-using Armada2526.DX;
 using Armada2526.SharedUI;
 using Armada2526.CoreGame;
 using Armada2526.PBEM;

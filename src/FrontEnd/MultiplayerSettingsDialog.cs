@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 using System.Drawing;
-using Cydato.StringDB;
+using static Cydato.StringDB;
 
 using Armada2526.SharedUI;
 using Armada2526.PBEM;

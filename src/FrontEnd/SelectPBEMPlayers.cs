@@ -10,8 +10,8 @@ using Cydato;
 using Cydato.Forms;
 using Armada2526;
 using Armada2526.SharedUI;
-using Armada2526.SharedUI.CommonUI;
-using Armada2526.Campaign.NewGame;
+using static Armada2526.SharedUI.CommonUI;
+using static Armada2526.Campaign.NewGame;
 using Armada2526.PBEM;
 
 using MailBee.SmtpMail;

@@ -7,10 +7,10 @@ using Cydato.Forms;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
 using Armada2526.SharedUI;
-using Armada2526.SharedUI.CommonUI;
+using static Armada2526.SharedUI.CommonUI;
 using Armada2526.CampaignUI;
 using Armada2526.Campaign;
-using Armada2526.Campaign.NewGame;
+using static Armada2526.Campaign.NewGame;
 
 namespace Armada2526.FrontEnd
 {

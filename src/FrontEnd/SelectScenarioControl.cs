@@ -6,7 +6,7 @@ using System.IO;
 
 
 using Armada2526.SharedUI;
-using Armada2526.SharedUI.CommonUI;
+using static Armada2526.SharedUI.CommonUI;
 using Armada2526.Campaign;
 using Armada2526.CampaignUI;
 

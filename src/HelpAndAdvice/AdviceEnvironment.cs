@@ -6,7 +6,7 @@ using Armada2526.CoreGame;
 using Armada2526.Campaign;
 using Armada2526.Diplomacy;
 using Armada2526.Battle;
-using Armada2526.Campaign.BattleResolver;
+using static Armada2526.Campaign.BattleResolver;
 
 namespace Armada2526.HelpAndAdvice
 {

@@ -7,7 +7,6 @@ using Cydato.Forms;
 using Armada2526.CoreTypes;
 using Armada2526.SharedUI;
 using Armada2526.CoreGame;
-using Armada2526.SystemsMap;
 namespace Armada2526.HelpAndAdvice
 {
     /// <summary>

@@ -6,8 +6,6 @@ using System.Drawing;
 using Cydato;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
-using Armada2526.Planets;
-using Armada2526.PlayerTypes;
 using Armada2526.SharedUI;
 
 namespace Armada2526.HelpAndAdvice

@@ -7,7 +7,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
 using System.Timers;
-using Armada2526.Graphics;
 using Armada2526.SharedUI;
 using Cydato;
 #endregion

@@ -3,7 +3,6 @@ using System.Xml;
 using System.Collections.Generic;
 using Cydato;
 using Armada2526.Diplomacy.UI;
-using Armada2526.Data;
 namespace Armada2526.HelpAndAdvice
 {
     /// <summary>

@@ -7,7 +7,6 @@ using Armada2526.SharedUI;
 using Armada2526.CoreGame;
 using System.IO;
 using System.Collections.Generic;
-using Armada2526.Music;
 
 
 

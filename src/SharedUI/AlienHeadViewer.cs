@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using SlimDX.Multimedia;
 using SlimDX.DirectSound;
 
-using Armada2526.Campaign.Trade;
+using static Armada2526.Campaign.Trade;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
 using Armada2526.Sound;

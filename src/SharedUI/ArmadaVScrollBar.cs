@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using System.Drawing;
-using Cydato.Core;
 using Cydato.Forms;
 
 using Armada2526.SharedUI;

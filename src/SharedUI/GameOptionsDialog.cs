@@ -2,8 +2,6 @@ using Armada2526;
 using Armada2526.CampaignUI;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
-using Armada2526.Missions;
-using Armada2526.MissionTypes;
 using Armada2526.Properties;
 using Armada2526.SharedUI;
 using System.Windows.Forms;

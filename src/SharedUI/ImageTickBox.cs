@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using Armada2526;
 
 using Cydato.Forms;
-using CommonUI;
+using static Armada2526.SharedUI.CommonUI;
 
 namespace Armada2526.SharedUI
 {

@@ -4,7 +4,7 @@ using Cydato;
 
 using Armada2526.FrontEnd;
 using Armada2526.CoreGame;
-using Armada2526.Campaign.NewGame;
+using static Armada2526.Campaign.NewGame;
 
 namespace Armada2526.SharedUI
 {

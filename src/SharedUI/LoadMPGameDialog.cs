@@ -8,7 +8,7 @@ using System.Windows.Forms;
 
 using Cydato;
 using Cydato.Forms;
-using CommonUI;
+using static Armada2526.SharedUI.CommonUI;
 
 using Armada2526.FrontEnd;
 using Armada2526.CoreGame;

@@ -6,11 +6,10 @@ using System.Drawing;
 
 using Cydato;
 using Cydato.Forms;
-using CommonUI;
+using static Armada2526.SharedUI.CommonUI;
 using Armada2526.CampaignUI;
 using Armada2526.CoreGame;
 using Armada2526.FrontEnd;
-using Armada2526.Database;
 
 namespace Armada2526.SharedUI
 {

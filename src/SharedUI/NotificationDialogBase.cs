@@ -1,7 +1,7 @@
 using System;
 using Cydato;
 using System.Windows.Forms;
-using Armada2526.SharedUI.CommonUI;
+using static Armada2526.SharedUI.CommonUI;
 using System.Drawing;
 
 namespace Armada2526.SharedUI

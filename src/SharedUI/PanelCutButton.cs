@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using Cydato.Control.Tooltip;
 using System;
 using Armada2526.DebugAndTest;
 using Cydato.Forms;

@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using Cydato;
 using Cydato.Forms;
-using Cydato.Forms.ListViewerPanel;
+using static Cydato.Forms.ListViewerPanel;
 
 namespace Armada2526.SharedUI
 {

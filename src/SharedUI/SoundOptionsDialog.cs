@@ -4,9 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Armada2526;
-using Armada2526.UI;
 using Armada2526.Sound;
-using Armada2526.Graphics.Particles;
 using Cydato;
 using Cydato.Forms;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Armada2526.Resources;
 using Armada2526.CoreTypes;
 using System.Drawing;
 using Cydato.Forms;

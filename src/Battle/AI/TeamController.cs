@@ -2,9 +2,7 @@
 
 using System;
 using SlimDX;
-using Armada2526.Missions;
 using Cydato;
-using Armada2526.Util;
 using Armada2526.CoreTypes;
 using System.Collections.Generic;
 using Armada2526.CampaignAI;

@@ -7,7 +7,7 @@ using SlimDX;
 using SlimDX.Direct3D9;
 using Armada2526.D3DGraphics;
 using Cydato;
-using Armada2526.SlimDX.CustomVertex;
+using static Armada2526.SlimDX.CustomVertex;
 
 #endregion
 

@@ -4,7 +4,7 @@ using SlimDX;
 using SlimDX.Direct3D9;
 using System.Drawing;
 using Cydato;
-using Armada2526.CoreGame.Star;
+using static Armada2526.CoreGame.Star;
 
 using D3D = SlimDX.Direct3D9;
 using Armada2526.D3DGraphics;

@@ -2,7 +2,6 @@ using System;
 using SlimDX;
 using SlimDX.Direct3D9;
 using Armada2526.D3DGraphics;
-using Armada2526.Types;
 using Armada2526.SlimDX;
 
 namespace Armada2526.Battle.Graphix {

@@ -3,9 +3,8 @@ using System.Linq;
 using SlimDX;
 using SlimDX.Direct3D9;
 using System.Drawing;
-using Armada2526.SlimDX.CustomVertex;
+using static Armada2526.SlimDX.CustomVertex;
 using Armada2526.D3DGraphics;
-using Armada2526.Cydato;
 
 namespace Armada2526.Battle.Graphix
 {

@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using System.Drawing;
-using Utilities;
 using Armada2526.SharedUI;
 using Armada2526.Sound;
 

@@ -10,7 +10,6 @@ using System.Windows.Forms;
 
 using Armada2526.CoreTypes;
 using Armada2526.Battle.Graphix;
-using Armada2526.Resource;
 using Armada2526.CoreGame;
 using Armada2526.SharedUI;
 using Armada2526.Sound;

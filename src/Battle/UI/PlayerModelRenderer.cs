@@ -12,7 +12,6 @@ using SlimDX;
 using SlimDX.Direct3D9;
 using Armada2526.Properties;
 using Point = System.Drawing.Point;
-using Armada2526.UI;
 
 namespace Armada2526.Battle.UI
 {

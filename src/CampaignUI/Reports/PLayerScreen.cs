@@ -4,11 +4,11 @@ using System.Windows.Forms;
 using System.Drawing;
 using Armada2526.CoreGame;
 using Cydato.Forms;
-using Armada2526.SharedUI.CommonUI;
+using static Armada2526.SharedUI.CommonUI;
 using Cydato;
 using Armada2526.Campaign;
 using Armada2526.CoreTypes;
-using Cydato.Forms.ListViewerPanel;
+using static Cydato.Forms.ListViewerPanel;
 
 namespace Armada2526.CampaignUI.Reports
 {

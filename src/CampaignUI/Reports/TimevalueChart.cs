@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using Cydato;
 using System.Drawing.Drawing2D;
 using Armada2526.SharedUI;
-using Armada2526.SharedUI.CommonUI;
+using static Armada2526.SharedUI.CommonUI;
 using Armada2526.CoreGame;
 
 namespace Armada2526.CampaignUI.Reports

@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Armada2526.CoreGame;
-using Armada2526.SharedUI.CommonUI;
+using static Armada2526.SharedUI.CommonUI;
 using Cydato;
 using Cydato.Forms;
-using Cydato.Forms.ListViewerPanel;
+using static Cydato.Forms.ListViewerPanel;
 
 
 namespace Armada2526.Diplomacy.UI

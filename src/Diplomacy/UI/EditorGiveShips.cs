@@ -3,9 +3,9 @@ using System.Collections.Generic;
 
 using System.Windows.Forms;
 
-using Cydato.StringDB;
+using static Cydato.StringDB;
 using Cydato.Forms;
-using DataManager;
+using static DataManager;
 
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;

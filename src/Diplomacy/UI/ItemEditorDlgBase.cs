@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using Cydato;
 using Cydato.Forms;
 using Armada2526.CoreGame;
-using Armada2526.CoreGame.OfferData;
 
 namespace Armada2526.Diplomacy.UI
 {

@@ -8,7 +8,7 @@ namespace Armada2526.Diplomacy.UI
 	using Armada2526.CoreGame;
 	using Armada2526.CoreTypes;
 	using Armada2526.SharedUI;
-	using Armada2526.SharedUI.CommonUI;
+	using static Armada2526.SharedUI.CommonUI;
 	using Armada2526.Sound;
 
 using Cydato;

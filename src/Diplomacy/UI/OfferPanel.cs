@@ -5,7 +5,7 @@ using System.Drawing;
 using System.Diagnostics;
 using Cydato;
 using Cydato.Forms;
-using Cydato.Forms.ListViewerPanel;
+using static Cydato.Forms.ListViewerPanel;
 
 namespace Armada2526.Diplomacy.UI
 {

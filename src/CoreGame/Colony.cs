@@ -1,0 +1,9 @@
+using System;
+
+namespace Armada2526.CoreGame
+{
+	[Serializable]
+	class Colony
+	{
+	}
+}
