@@ -406,6 +406,7 @@ namespace Armada2526
         /// </summary>
         public static string FindLastModFolderWithFile(string fileName)
         {
+            fileName = fileName.Replace('\\', Path.DirectorySeparatorChar);
             // The search runs on a copy so that reversing it leaves modFolders in command-line
             // order.
             List<string> modFolderCopy = new List<string>(modFolders);
@@ -427,6 +428,7 @@ namespace Armada2526
         /// <returns></returns>
         public static string GetLastModablePath(string fileName)
         {
+            fileName = fileName.Replace('\\', Path.DirectorySeparatorChar);
             List<string> modFolderCopy = new List<string>(modFolders);
             modFolderCopy.Reverse();
             foreach (string folder in modFolderCopy)
@@ -445,6 +447,7 @@ namespace Armada2526
         /// </summary>
         public static string GetLastModableFolderPath(string folderName)
         {
+            folderName = folderName.Replace('\\', Path.DirectorySeparatorChar);
             List<string> modFolderCopy = new List<string>(modFolders);
             modFolderCopy.Reverse();
             foreach (string folder in modFolderCopy)
@@ -467,7 +470,7 @@ namespace Armada2526
         /// </summary>
         static bool CheckAndCreatePaths()
         {
-            string appName = "Armada 2526\\Supernova";
+            string appName = Path.Combine("Armada 2526", "Supernova");
             string myDocuments = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
@@ -501,8 +504,8 @@ namespace Armada2526
             }
 
             UserMapPath = Path.Combine(exeFolder, "Maps");
-            UserScenarioPath = Path.Combine(exeFolder, "Scenarios\\Campaigns");
-            UserCustomBattlePath = Path.Combine(exeFolder, "Scenarios\\Battles");
+            UserScenarioPath = Path.Combine(exeFolder, "Scenarios", "Campaigns");
+            UserCustomBattlePath = Path.Combine(exeFolder, "Scenarios", "Battles");
             // Save games sit in the root of the user folder, and the PBEM and LAN folders below
             // are made under it.
             SaveGamePath = exeFolder;
@@ -545,7 +548,7 @@ namespace Armada2526
 
             // exeFolder is already an absolute path, so Path.Combine returns it and ignores
             // myDocuments.
-            string screenCapPath = Path.Combine(myDocuments, Path.Combine(exeFolder, "ScreenCapture\\\\Series"));
+            string screenCapPath = Path.Combine(myDocuments, Path.Combine(exeFolder, "ScreenCapture", "Series"));
             ScreenCapture.SetBaseName(screenCapPath);
 
 
@@ -617,7 +620,7 @@ namespace Armada2526
                 return;
             }
 
-            if (Directory.Exists("..\\Art"))
+            if (Directory.Exists(Path.Combine("..", "Art")))
             {
                 Directory.SetCurrentDirectory("..");
             }
@@ -915,7 +918,7 @@ namespace Armada2526
         {
             try
             {
-                string testFile = Path.Combine(path, Path.Combine("Sound\\JaneComposer", "The Forge 2m.ogg"));
+                string testFile = Path.Combine(path, Path.Combine("Sound", "JaneComposer", "The Forge 2m.ogg"));
                 if (File.Exists(testFile))
                 {
                     return true;
@@ -952,13 +955,15 @@ namespace Armada2526
 
         public static string GetExpansionOrBasePath(string fn)
         {
-            // fn must be relative and use backslashes so that ".\\" + folder matches a cache key;
-            // a file with no folder part gives an empty folder, which is never a key.
+            // fn must be relative so that "." + separator + folder matches a cache key; its
+            // backslashes become the platform separator first. A file with no folder part gives an
+            // empty folder, which is never a key.
+            fn = fn.Replace('\\', Path.DirectorySeparatorChar);
             string dirName = Path.GetDirectoryName(fn).ToLower();
             string baseName = Path.GetFileName(fn).ToLower();
 
             Dictionary<string, int> fileSet = null;
-            if (fileNameCache.TryGetValue(".\\" + dirName, out fileSet))
+            if (fileNameCache.TryGetValue("." + Path.DirectorySeparatorChar + dirName, out fileSet))
             {
                 if (fileSet.ContainsKey(baseName))
                 {
@@ -975,9 +980,10 @@ namespace Armada2526
 
         public static string GetExpansionOrBaseFolder(string folderName)
         {
+            folderName = folderName.Replace('\\', Path.DirectorySeparatorChar);
             string path = Path.Combine(Directory.GetCurrentDirectory(), folderName);
 
-            if (fileNameCache.ContainsKey(".\\" + folderName.ToLower()))
+            if (fileNameCache.ContainsKey("." + Path.DirectorySeparatorChar + folderName.ToLower()))
             {
                 return folderName;      // found locally
             }
@@ -1141,7 +1147,7 @@ namespace Armada2526
             }
             // The path is relative to the working folder, so the splash images must be local and
             // are not taken from mods or the base game.
-            splashScreen.BackgroundImage = new Bitmap(fn);
+            splashScreen.BackgroundImage = new Bitmap(fn.Replace('\\', Path.DirectorySeparatorChar));
             splashScreen.BackgroundImageLayout = ImageLayout.Stretch;
             
             splashScreen.Show();

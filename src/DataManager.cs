@@ -404,6 +404,7 @@ namespace Armada2526
         /// </summary>
         internal static IEnumerable<XmlReader> GetModAddFiles(string fileName)
         {
+            fileName = fileName.Replace('\\', Path.DirectorySeparatorChar);
             foreach (string modFolder in Armada.modFolders)
             {
                 string filePath = Path.Combine(modFolder, fileName);

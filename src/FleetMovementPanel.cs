@@ -255,11 +255,11 @@ namespace Armada2526
             else
                 caps = new MoveCaps(EnumerateSelectedTypes(), player);
 
-            // Unstable takes precedence: unstable on gives Standard, wormholes on gives
-            // WormholesOnly, neither gives NoWormholes. OrderSelectedShips repeats this mapping so
+            // Unstable takes precedence: unstable on gives None, wormholes on gives
+            // NoUnstableWormholes, neither gives NoWormholes. OrderSelectedShips repeats this mapping so
             // the order matches the preview.
-            MovePath.MovementRestriction restriction = useUnstableButton.Selected ? MovePath.MovementRestriction.Standard :
-                useWormholesButton.Selected ? MovePath.MovementRestriction.WormholesOnly : MovePath.MovementRestriction.NoWormholes;
+            MovePath.MovementRestriction restriction = useUnstableButton.Selected ? MovePath.MovementRestriction.None :
+                useWormholesButton.Selected ? MovePath.MovementRestriction.NoUnstableWormholes : MovePath.MovementRestriction.NoWormholes;
             
             // When the source square itself is outside the movement mask, the mask is ignored so a
             // path can still start here.
@@ -626,8 +626,8 @@ namespace Armada2526
             }
             else
             {
-                MovePath.MovementRestriction restriction = useUnstableButton.Selected ? MovePath.MovementRestriction.Standard :
-                                useWormholesButton.Selected ? MovePath.MovementRestriction.WormholesOnly : MovePath.MovementRestriction.NoWormholes;
+                MovePath.MovementRestriction restriction = useUnstableButton.Selected ? MovePath.MovementRestriction.None :
+                                useWormholesButton.Selected ? MovePath.MovementRestriction.NoUnstableWormholes : MovePath.MovementRestriction.NoWormholes;
                 
                 if (!Game.UIPlayer.MovementMask.Allowed(sourceSq))
                     restriction |= MovePath.MovementRestriction.IgnoreMoveMask;

@@ -148,7 +148,7 @@ namespace Armada2526
 
 			// Removal must come after the dispose loop, or unreferenced meshes would leave the
 			// list still holding device memory.
-			meshList.RemoveUnreferenced<MeshRef>();
+			D3DResource.RemoveUnreferenced<MeshRef>(meshList);
 
 			foreach( TextureRef surf in textures.Values )
 			{
@@ -162,7 +162,7 @@ namespace Armada2526
 				}
 			}
 
-			textures.RemoveUnreferenced<TextureRef>();
+			D3DResource.RemoveUnreferenced<TextureRef>(textures);
 
 			// Sprites are always disposed on device loss, whether referenced or not; OnDeviceReset
 			// creates a new sprite for each one left in the list.
@@ -185,7 +185,7 @@ namespace Armada2526
 				effR.DisposeEffect();
 			}
 
-			effectList.RemoveUnreferenced<EffectRef>();
+			D3DResource.RemoveUnreferenced<EffectRef>(effectList);
 		}
 
 		/// <summary>

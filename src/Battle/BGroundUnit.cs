@@ -85,7 +85,7 @@ namespace Armada2526.Battle {
             this.Dir3 = dir;
             Dest = Pos3;
             Battle.Current.MObjectGrid.AddObject(this, p, Radius);
-            Vector3 v = p - Battle.Graphix.PlanetRenderer.Origin;
+            Vector3 v = p - Graphix.PlanetRenderer.Origin;
             v.Normalize();
             UpDir3 = v;
             FaceWhenNotFiring = Dir3;
@@ -129,13 +129,13 @@ namespace Armada2526.Battle {
                 needToFace = true;
             }
             if (needToFace) {
-                Vector3 u = Pos3 - Battle.Graphix.PlanetRenderer.Origin;
+                Vector3 u = Pos3 - Graphix.PlanetRenderer.Origin;
                 // Projecting onto the plane normal to the radius keeps the turn along the surface,
                 // so the unit never tilts into or out of the ground.
                 Vector3 q = Armada2526.SlimDX.Helper.ProjectToPlane(ruler, u);
                 q.Normalize();
                 TurnToFace(q, timeInterval);
-                Vector3 r=Pos3-Battle.Graphix.PlanetRenderer.Origin;
+                Vector3 r=Pos3-Graphix.PlanetRenderer.Origin;
                 r.Normalize();
                 UpDir3 = r;
             }
@@ -248,8 +248,8 @@ namespace Armada2526.Battle {
         /// the tangent plane at p. The result is not normalized.
         /// </summary>
         public static Vector3 GetDefaultFacing(Vector3 p) {
-            Vector3 up = p - Battle.Graphix.PlanetRenderer.Origin;
-            Vector3 norm = Battle.Graphix.PlanetRenderer.Origin;
+            Vector3 up = p - Graphix.PlanetRenderer.Origin;
+            Vector3 norm = Graphix.PlanetRenderer.Origin;
             norm.Z -= 16000f;
             Vector3 toNorm = norm - p;
             Vector3 facing = Armada2526.SlimDX.Helper.ProjectToPlane(toNorm, up);
@@ -267,7 +267,7 @@ namespace Armada2526.Battle {
                 return;
             }
             Sound.SoundSet.Play("GroundUnitExplosion", Pos3, 1);
-            Vector3 n = Pos3 - Battle.Graphix.PlanetRenderer.Origin;
+            Vector3 n = Pos3 - Graphix.PlanetRenderer.Origin;
             ParticleSystem s = ParticleSystemManager.CreateSystem("GroundExplosion", Pos3, n);
             ParticleSystemManager.Add(s);
         }

@@ -12,7 +12,7 @@ using Vector3 = SlimDX.Vector3;
 
 namespace Armada2526.Battle
 {
-    using SMatrix = SlimDX.Matrix;
+    using SMatrix = global::SlimDX.Matrix;
 
     /// <summary>
     /// A continuous beam that deals damage every frame for up to DischargeTime. A beam cut short

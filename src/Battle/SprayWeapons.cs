@@ -7,7 +7,6 @@ using Armada2526.D3DGraphics;
 using Armada2526.CoreTypes;
 using Armada2526.CoreGame;
 
-using AutoResolver = Armada2526.Battle.BattleManager.AutoResolver;
 
 namespace Armada2526.Battle
 {

@@ -8,7 +8,6 @@ using Armada2526.CoreTypes;
 using Armada2526.Sound;
 
 using Vector3 = SlimDX.Vector3;
-using AutoResolver = Armada2526.Battle.BattleManager.AutoResolver;
 
 namespace Armada2526.Battle
 {

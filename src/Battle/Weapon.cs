@@ -333,7 +333,7 @@ namespace Armada2526.Battle
                 }
                 moVec.Normalize();
 
-                if ( SlimDX.Vector3.Dot( moVec, nd ) < minDot )
+                if ( global::SlimDX.Vector3.Dot( moVec, nd ) < minDot )
                 {
                     continue; //mo is outside of the arc of fire
                 }
@@ -482,7 +482,7 @@ namespace Armada2526.Battle
             if ( ArcOfFire >= 0 )
             {
                 tPos.Normalize();
-                if ( SlimDX.Vector3.Dot( tPos, d ) < (float)Math.Cos( ArcOfFire ) )
+                if ( global::SlimDX.Vector3.Dot( tPos, d ) < (float)Math.Cos( ArcOfFire ) )
                 {
                     return false;
                 }
@@ -760,7 +760,7 @@ namespace Armada2526.Battle
                     return false;
                 }
                 targetVec.Normalize();
-                if ( SlimDX.Vector3.Dot( targetVec, d ) < (float)Math.Cos( ArcOfFire ) )
+                if ( global::SlimDX.Vector3.Dot( targetVec, d ) < (float)Math.Cos( ArcOfFire ) )
                 {
                     return false;
                 }

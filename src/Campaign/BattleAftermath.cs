@@ -795,8 +795,7 @@ namespace Armada2526.Campaign
                    
                 }
 
-                MovePath.MovementRestriction mr = MovePath.MovementRestriction.n_DontAttackEnemies
-                    | MovePath.MovementRestriction.d_DontEnterEnemyPlanetarySystemsUnlessLastInPath;
+                MovePath.MovementRestriction mr = MovePath.MovementRestriction.None;
                 fleet.SetPath(mr);
                 // The fleet moves one square right away, so it leaves the battle location this
                 // turn.

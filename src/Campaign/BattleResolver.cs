@@ -1182,7 +1182,7 @@ namespace Armada2526.Campaign
         public static SPos FindRetreatDestination( Player p, SPos battlePos, List<Ship> ships )
         {
             SPos dest = new SPos(0,0);
-            MovePath.MovementRestriction r = MovePath.MovementRestriction.KnownMines | MovePath.MovementRestriction.OwnFuelUse;
+            MovePath.MovementRestriction r = MovePath.MovementRestriction.None;
             MoveCaps mc = new MoveCaps( ships, p );
             
             float minTime = float.MaxValue;
@@ -1237,7 +1237,7 @@ namespace Armada2526.Campaign
                 }
                 if ( Game.sMap.OnMap( dest ) )
                 {
-                    List<SPos> path = PathManager.GetPath( battlePos, dest, p, mc, r, 12.0f ) ;
+                    MovePath path = PathManager.GetPath( battlePos, dest, p, mc, r, 12.0f ) ;
                     if ( path != null )
                         return dest ;
                }

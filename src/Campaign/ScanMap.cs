@@ -139,14 +139,14 @@ namespace Armada2526.Campaign {
             byte mask = 0x03 << HypersenseShift;
             // mask out any scan info from the scan-blocked squares
             foreach (SPos blocked in sMap.ScanBlockedSquares) {
-                // Must run after all colony and fleet scans and before cloaking fields, which are
+                // Must run after all colony and fleet scans and before nano-spies, which are
                 // allowed to show through blockage.
                 scanData[blocked.X, blocked.Y] &= mask;
             }
 
-            // Cloaking Field: scan as if at MaxLevel
+            // Nano-spies: scan as if at MaxLevel
             foreach (CovertAgent ca in p.CovertAgents) {
-                if (ca.Type == CovertAgent.AgentType.CloakingField) {
+                if (ca.Type == CovertAgent.AgentType.NanoSpy) {
                     // Applied last so it is not masked by blocked squares; full MaxLevel on the
                     // colony square, decaying to 1 one square away.
                     ScanFromPoint(ca.Colony.Pos, (byte)Info.MaxLevel, 0, 1, 0);

@@ -814,9 +814,8 @@ namespace Armada2526.Campaign
 			return (GetTradeRange(ts, t) != -1f);
 		}
 
-		public static MoveCaps standardTradeCaps = new MoveCaps(MFT.Normal);
-		public static MovePath.MovementRestriction standardMoveRestrictions = MovePath.MovementRestriction.AllowNeutralTerritory
-			| MovePath.MovementRestriction.MustStayInRange;
+		public static MoveCaps standardTradeCaps = new MoveCaps(4, 0);
+		public static MovePath.MovementRestriction standardMoveRestrictions = MovePath.MovementRestriction.None;
 
 		/// <summary>
 		/// The actual routine where distances are calculated for colony destinations

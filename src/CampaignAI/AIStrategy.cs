@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using ColorSupport;
 using System.Collections.Generic;
 using System.Xml;
 using System.Diagnostics;
@@ -189,9 +188,9 @@ namespace Armada2526.CampaignAI
                     {
                         String modeName = xr.GetAttribute("Name");
                         GlobalDirector.StrategyMode mode = GlobalDirector.StrategyMode.Num;
-                        // Only modes from Normal through Retreat are accepted. Unknown names are
+                        // Only modes from Normal through PreparingForWar are accepted. Unknown names are
                         // dropped silently, and Num is used as a "not found" marker.
-                        for (GlobalDirector.StrategyMode i = GlobalDirector.StrategyMode.Normal; i <= GlobalDirector.StrategyMode.Retreat; i++)
+                        for (GlobalDirector.StrategyMode i = GlobalDirector.StrategyMode.Normal; i <= GlobalDirector.StrategyMode.PreparingForWar; i++)
                         {
                             if (i.ToString() == modeName)
                             {

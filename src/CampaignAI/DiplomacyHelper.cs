@@ -34,7 +34,7 @@ namespace Armada2526.CampaignAI
 					Relationship.DiplomaticStance stance = p.AIPlayer.Relations.GetStance(enemy);
 
 					// At war, bases are only wanted when our stance is hostile.
-					if (stance != Relationship.DiplomaticStance.SeekWar &&
+					if (stance != Relationship.DiplomaticStance.ContinueWar &&
 						stance != Relationship.DiplomaticStance.OfferTerms &&
 						stance != Relationship.DiplomaticStance.Crush)
 					{

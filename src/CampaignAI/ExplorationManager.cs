@@ -94,7 +94,7 @@ namespace Armada2526.CampaignAI
                 // potential enemies in other stances are ignored.
                 if (stance == Relationship.DiplomaticStance.Attack ||
                     stance == Relationship.DiplomaticStance.PrepareToAttack ||
-                    stance == Relationship.DiplomaticStance.Bully ||
+                    stance == Relationship.DiplomaticStance.ContinueWar ||
                     stance == Relationship.DiplomaticStance.Crush ||
                     stance == Relationship.DiplomaticStance.OfferTerms)
                 {

@@ -293,8 +293,8 @@ namespace Armada2526.CampaignAI
 
             // The race item is appended after the category bonuses, so it only counts toward the
             // trade mission bonuses below.
-            if (currentLevel == 0 && TradeItem.RaceItems[(int)player.Race.Index] != null)   // at level zero the race item can still be exported
-                localExports.Add(TradeItem.RaceItems[(int)player.Race.Index]);
+            if (currentLevel == 0 && Trade.RaceItems[(int)player.Race.Index] != null)   // at level zero the race item can still be exported
+                localExports.Add(Trade.RaceItems[(int)player.Race.Index]);
 
             // if there's a trade mission we can export any special items we can but others can't    
             foreach (Facility trader in player.ForeignFacilities)
@@ -338,7 +338,7 @@ namespace Armada2526.CampaignAI
             foreach (TradeItem ti in c.SpecialExportItems)
             {
                 expInCat[(int)ti.Category]++;
-                if (ti == TradeItem.Cydato)
+                if (ti == Trade.Cydato)
                     cydato = true;
                 if (ti.HappinessBonus)
                     happiness = true;
@@ -350,7 +350,7 @@ namespace Armada2526.CampaignAI
             for (int n = 0; n < 4; n++)
             {
                 if (potentialExportersInCategory[n] > expInCat[n])
-                    totalBudget += (int)TradeItem.GetBaseBudget(c, (TradeItemCategory)n);
+                    totalBudget += (int)Trade.GetBaseBudget(c, (TradeItemCategory)n);
             }
 
             float bonus = 0;
@@ -395,7 +395,7 @@ namespace Armada2526.CampaignAI
                     // reaches it. Otherwise it is merely potential.
                     if (c.MaxExportLevel >= ti.ExportLevel)
                         actualExportersInCategory[(int)ti.Category]++;
-                    if (ti == TradeItem.Cydato)
+                    if (ti == Trade.Cydato)
                         potentialCydatoExports = true;
                     if (ti.HappinessBonus)
                         potentialHappinessExports = true;

@@ -210,7 +210,7 @@ namespace Armada2526.CampaignAI
                 if (fleet.Player == player) // all players can see our own fleets
                     continue;
                 ScanMap.Info scan = Game.TurnPlayerScanMap[fleet.Pos.X, fleet.Pos.Y];
-                if (scan == ScanMap.Info.Nothing)
+                if (scan == ScanMap.Info.Unobserved)
                     continue;
                 // try to filter out debris
                 // we only filter out debris ships with the current hypersense facilities. so just because the fleet is not visible turn 1 (because it
@@ -220,7 +220,7 @@ namespace Armada2526.CampaignAI
                 // CountVisibleShips may downgrade the scan after the hypersense check, for example
                 // when the fleet turns out to be debris, so the result is checked again.
                 scan = fleet.CountVisibleShips(player, scan, hyperSenseLevel, out ourShips, out enemyShips);
-                if (scan == ScanMap.Info.Nothing)
+                if (scan == ScanMap.Info.Unobserved)
                     continue;
 
                 SquareIntell intel = LookupSquareIntel(fleet.Pos, fleet.Player);
@@ -364,7 +364,7 @@ namespace Armada2526.CampaignAI
                 int numNeeded = 0;
                 Relationship.DiplomaticStance stance = aiPlayer.Relations.GetStance(p);
                 if (stance == Relationship.DiplomaticStance.Attack ||
-                    stance == Relationship.DiplomaticStance.Ceasefire ||
+                    stance == Relationship.DiplomaticStance.SeekTerms ||
                     stance == Relationship.DiplomaticStance.PrepareToAttack ||
                     stance == Relationship.DiplomaticStance.Weaken)
                 {

@@ -11,6 +11,7 @@ using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
 using Armada2526.DebugAndTest;
 using Armada2526.Battle;
+using DifficultyLevels = Armada2526.CoreGame.Game.Difficulty;
 
 #endregion
 
@@ -418,7 +419,7 @@ namespace Armada2526.CampaignAI
 				// worth having.
 				if (stance == Relationship.DiplomaticStance.Attack ||
 					stance == Relationship.DiplomaticStance.PrepareToAttack ||
-					stance == Relationship.DiplomaticStance.Peace ||
+					stance == Relationship.DiplomaticStance.OfferEqualPeace ||
 					stance == Relationship.DiplomaticStance.Crush ||
 					stance == Relationship.DiplomaticStance.SeekTerms ||
 					stance == Relationship.DiplomaticStance.OfferTerms)
@@ -542,7 +543,7 @@ namespace Armada2526.CampaignAI
 				}
 
 				ScanMap.Info info = Game.TurnPlayerScanMap[f.Pos.X, f.Pos.Y];
-				if (info == ScanMap.Info.None)
+				if (info == ScanMap.Info.Unobserved)
 					continue;
 				ScanMap hypermap = Game.TurnPlayerScanMap;
 				int hyperLevel = hypermap.GetHypersenseLevel(f.Pos);
@@ -551,7 +552,7 @@ namespace Armada2526.CampaignAI
 				int memoryShips;
 				// Fleets this player cannot currently see, or cannot recall, produce no threat.
 				info = f.CountVisibleShips(player, info, hyperLevel, out knownShips, out memoryShips);
-				if (info == ScanMap.Info.None)
+				if (info == ScanMap.Info.Unobserved)
 					continue;
 
 				bool isEnemyAttacking = false;

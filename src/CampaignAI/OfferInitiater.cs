@@ -488,7 +488,7 @@ namespace Armada2526.CampaignAI
                 // Scored as the receiver's value minus this player's cost to develop the tech.
                 // float.MinValue rules a tech out. A tech this player cannot develop (cost
                 // float.MaxValue) scores half its value.
-                giveTech = offerItems.FindBestMax(delegate(TechnologyItem x)
+                giveTech = AIUtils.FindBestMax(offerItems, delegate(TechnologyItem x)
                     {
                         float value = p.AIPlayer.ResearchManager.ValueToOwn(x);
                         if (value == 0)
@@ -512,7 +512,7 @@ namespace Armada2526.CampaignAI
 
             // Scored as this player's value plus the cost it saves. A tech it cannot develop
             // counts double, and one already under research scores 0.
-            receiveTech = requestItems.FindBestMax(delegate(TechnologyItem x)
+            receiveTech = AIUtils.FindBestMax(requestItems, delegate(TechnologyItem x)
                 {
                     if (ResearchArea.IsUnderDevelopment(x, player))
                         return 0;

@@ -281,7 +281,7 @@ namespace Armada2526.CampaignAI {
         public delegate float ShipValuer(Ship s);
 
         void CalcShipBuildPriorities() {
-            for (ShipCategory cat = ShipCategory.GroundAttack; cat < ShipCategory.MAX; cat++) {
+            for (ShipCategory cat = ShipCategory.GroundAttack; cat < ShipCategory.Num; cat++) {
                 for (int i = 0; i < 3; i++) {
                     
                 }
@@ -293,10 +293,10 @@ namespace Armada2526.CampaignAI {
         /// only if its Speed reaches that band's threshold; otherwise it gets 0 there.
         /// </summary>
         private static void CalcStaticShipPowers() {
-            shipCategoryPower = new float[ShipType.Types.Count, (int)ShipCategory.MAX, 3];
+            shipCategoryPower = new float[ShipType.Types.Count, (int)ShipCategory.Num, 3];
             foreach (ShipType st in ShipType.Types) {
                 int index = st.Index;
-                for (ShipCategory cat = ShipCategory.GroundAttack; cat < ShipCategory.MAX; cat++) {
+                for (ShipCategory cat = ShipCategory.GroundAttack; cat < ShipCategory.Num; cat++) {
                     float val = GetShipTypePower(st, cat);
                     for (int j = 0; j < 3; j++) {
                         // The Slow threshold is 0, so every design keeps its full power in the
@@ -318,8 +318,8 @@ namespace Armada2526.CampaignAI {
         /// the values are 140 and 280.
         /// </summary>
         private static void CalcStaticShipPowerAsMoney() {
-            shipPowerAsValue = new float[ShipType.Types.Count, (int)ShipCategory.MAX, 3];
-            for (ShipCategory cat = ShipCategory.GroundAttack; cat < ShipCategory.MAX; cat++) {
+            shipPowerAsValue = new float[ShipType.Types.Count, (int)ShipCategory.Num, 3];
+            for (ShipCategory cat = ShipCategory.GroundAttack; cat < ShipCategory.Num; cat++) {
                 for (int j = 0; j < 3; j++) {
                     float v1 = 0;
                     float v2 = 0;
@@ -346,8 +346,8 @@ namespace Armada2526.CampaignAI {
         /// construction cost.
         /// </summary>
         private static void FindBestValueShipsInCategory() {
-            bestValueShipTypeInCategory = new ShipType[(int)ShipCategory.MAX, 3];
-            for (ShipCategory cat = ShipCategory.GroundAttack; cat < ShipCategory.MAX; cat++) {
+            bestValueShipTypeInCategory = new ShipType[(int)ShipCategory.Num, 3];
+            for (ShipCategory cat = ShipCategory.GroundAttack; cat < ShipCategory.Num; cat++) {
                 for (int j = 0; j < 3; j++) {
                     float bestVal = 0f;
                     ShipType best = null;
@@ -415,7 +415,7 @@ namespace Armada2526.CampaignAI {
                 tw.WriteLine(cat);
                 foreach (ShipType st in ShipType.Types) {
                     string msg = st.ID + ",";
-                    for (int j = 0; j < (int)ShipCategory.MAX; j++) {
+                    for (int j = 0; j < (int)ShipCategory.Num; j++) {
                         msg += String.Format("{0:F1},", shipCategoryPower[st.Index, j, i]);
                     }
                     tw.WriteLine(msg);
@@ -429,7 +429,7 @@ namespace Armada2526.CampaignAI {
                 tw.WriteLine(cat);
                 foreach (ShipType st in ShipType.Types) {
                     string msg = st.ID + ",";
-                    for (int j = 0; j < (int)ShipCategory.MAX; j++)
+                    for (int j = 0; j < (int)ShipCategory.Num; j++)
                         msg += String.Format("{0:F1},", shipPowerAsValue[st.Index, j, i]);
                     tw.WriteLine(msg);
                 }
@@ -440,7 +440,7 @@ namespace Armada2526.CampaignAI {
             tw.WriteLine("Best Value In Category");
             for (int i = 2; i >= 0; i--) {
                 string cat = i == 2 ? "Fast" : (i == 1 ? "Normal" : "Slow");
-                for (int j = 0; j < (int)ShipCategory.MAX; j++) {
+                for (int j = 0; j < (int)ShipCategory.Num; j++) {
                     string msg = ((ShipCategory)j).ToString() + "," + cat + ",";
                     ShipType st = bestValueShipTypeInCategory[j, i];
                     // A category with no best-value design writes an empty ID field.

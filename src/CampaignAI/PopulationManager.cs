@@ -5,6 +5,7 @@ using Armada2526.CoreTypes;
 using Armada2526.CoreGame;
 using Armada2526.Campaign;
 using Armada2526.DebugAndTest;
+using DiffLevel = Armada2526.CoreGame.Game.Difficulty;
 
 namespace Armada2526.CampaignAI
 {
@@ -130,7 +131,7 @@ namespace Armada2526.CampaignAI
         PlanColonize pc = p as PlanColonize;
         if (pc != null)
           if (pc.Target == pos)
-            if (pc.CurrentPhase > PlanTransport.Phase.Draft) return true;
+            if (pc.CurrentPhase > PlanTransport.Phase.GatheringTransports) return true;
       }
       return false;
     }
@@ -188,7 +189,7 @@ namespace Armada2526.CampaignAI
           if (p is PlanColonize) continue;
           if (pos != pt.Source)
           {
-            if (pt.CurrentPhase != PlanTransport.Phase.Draft)
+            if (pt.CurrentPhase != PlanTransport.Phase.GatheringTransports)
               continue;
           } else
           {
@@ -198,7 +199,7 @@ namespace Armada2526.CampaignAI
               // still at this position.
               if (pt.AssignedShips.Count > 0 && pt.AssignedShips[0].Pos != pos)
                 continue;
-            } else if (pt.CurrentPhase != PlanTransport.Phase.Draft) continue;
+            } else if (pt.CurrentPhase != PlanTransport.Phase.GatheringTransports) continue;
           }
           if (pt.Amount == 0) continue;
           // Skip plans that already have one transport per unit of population.
@@ -330,7 +331,7 @@ namespace Armada2526.CampaignAI
               }
             }
           }
-          if (pt.CurrentPhase == PlanTransport.Phase.Draft)
+          if (pt.CurrentPhase == PlanTransport.Phase.GatheringTransports)
           {
             Colony c = Colony.GetColonyAt(pt.Source);
             if (c != null && c.ControllingPlayer == player)
@@ -376,7 +377,7 @@ namespace Armada2526.CampaignAI
         if (c != null && c.ControllingPlayer == player)
         {
           t = GetOrCreateTerminal(pt.Source);
-          if (pt.CurrentPhase == PlanTransport.Phase.Draft || pt.CurrentPhase == PlanTransport.Phase.Dispatch)
+          if (pt.CurrentPhase == PlanTransport.Phase.GatheringTransports || pt.CurrentPhase == PlanTransport.Phase.Dispatch)
           {
             if (pt.Amount > t.Population)
               pt.Amount = t.Population;
@@ -1014,7 +1015,7 @@ namespace Armada2526.CampaignAI
               if (pt == null) continue;
               if (pt.Source != t1.Pos) continue;
               if (pt.Target != t2.Pos) continue;
-              if (pt.CurrentPhase == PlanTransport.Phase.Draft ||
+              if (pt.CurrentPhase == PlanTransport.Phase.GatheringTransports ||
                 pt.CurrentPhase == PlanTransport.Phase.Dispatch)
               {
                 alreadyExists = true;
@@ -1341,7 +1342,7 @@ namespace Armada2526.CampaignAI
           bool gotArkShip = false;
           foreach (Ship s in this.Fleet)
           {
-            if (s.Cargo != null && s.Cargo.CargoType == CargoType.Population)
+            if (s.Cargo != null && s.Cargo.CargoType == CargoItem.ItemType.Population)
               this._population++;
             else
             {

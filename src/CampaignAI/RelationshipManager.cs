@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Armada2526.Diplomacy;
-using Feeling = Armada2526.CampaignAI.Relationship.Feeling;
+using Feeling = Armada2526.CampaignAI.Feeling;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
 namespace Armada2526.CampaignAI
@@ -827,12 +827,12 @@ namespace Armada2526.CampaignAI
 		}
 
 		/// <summary>
-		/// Only non-AI players are embargoed, never on VeryEasy, and only for hostile stances. An
+		/// Only non-AI players are embargoed, never on Easy, and only for hostile stances. An
 		/// existing trade obligation to them blocks it.
 		/// </summary>
 		public bool WantToEmbargo(Player p)
 		{
-			if (Game.DifficultyLevel == Game.Difficulty.VeryEasy || p.AI)
+			if (Game.DifficultyLevel == Game.Difficulty.Easy || p.AI)
 			{
 				return false;
 			}
@@ -1667,7 +1667,7 @@ namespace Armada2526.CampaignAI
 						att *= 2;
 					}
 
-					if (Game.DifficultyLevel != Game.Difficulty.VeryEasy)
+					if (Game.DifficultyLevel != Game.Difficulty.Easy)
 					{
 						int possVictoryRank = Game.GetVictoryRank(p);
 

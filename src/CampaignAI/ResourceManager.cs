@@ -6,6 +6,7 @@ using Cydato;
 using Armada2526.Campaign;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
+using CargoType = Armada2526.CoreTypes.CargoItem.ItemType;
 
 namespace Armada2526.CampaignAI {
     /// <summary>

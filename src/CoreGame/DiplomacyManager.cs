@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 using Cydato;
 using Armada2526.Diplomacy;
-using Intel = Armada2526.Intelligence;
 using Armada2526.CampaignAI;
 using Armada2526.Campaign;
 using static Armada2526.Campaign.Trade;
@@ -581,7 +580,7 @@ namespace Armada2526.CoreGame
             return null;
         }
 
-        public Negotiation GetNegotiationRelatedToCondition(Player p, Player p2, Predicate<Armada2526.Diplomacy.Negotiation> pred)
+        public Negotiation GetNegotiationRelatedToCondition(Player p, Player p2, System.Predicate<Armada2526.Diplomacy.Negotiation> pred)
         {
             foreach (ObligationBase ob in ObligationsTo(p, p2))
             {

@@ -2323,7 +2323,7 @@ namespace Armada2526.CoreGame
 			{
 				RenamePreviousAutoSaves();
 				string fname = GetAutoSaveFileName();
-				string tempName = Armada.SaveGamePath + "\\temp.sav.tmp";
+				string tempName = System.IO.Path.Combine(Armada.SaveGamePath, "temp.sav.tmp");
 				
 				if (Game.SaveGame(tempName))
 				{
@@ -2387,11 +2387,11 @@ namespace Armada2526.CoreGame
 		{
 			if (MultiplayerType == GameType.LAN)
 			{
-				return Armada.LANSavePath + "\\" + LANAutoSaveFileName;
+				return System.IO.Path.Combine(Armada.LANSavePath, LANAutoSaveFileName);
 			}
 			else
 			{
-				return Armada.SaveGamePath + "\\" + AutoSaveFileName;
+				return System.IO.Path.Combine(Armada.SaveGamePath, AutoSaveFileName);
 			}
 		}
 

@@ -1,5 +1,6 @@
 using System;
 using Cydato;
+using Armada2526.CoreTypes;
 
 namespace Armada2526.CoreGame {
     static class GameAction {

@@ -1009,6 +1009,19 @@ namespace Armada2526.CoreGame
 				player.ContactInfo.NotifyAddrees = this.stringParam1;
 		}
 
+		/// <summary>
+		/// Shows the message in the chat window when it is for everybody (-1) or for the UI player.
+		/// </summary>
+		protected void ExecuteSendChatMessage()
+		{
+			Player to = (intParam1 == -1) ? null : Game.players[intParam1];
+			if (to == null || to == Game.UIPlayer)
+			{
+				if (Game.MainGamePanel != null && Game.MainGamePanel.chatWindow != null)
+					Game.MainGamePanel.chatWindow.AddMessage(player, to, stringParam1, to != null);
+			}
+		}
+
 		#region Fixup
 
 		/// <summary>
@@ -1297,7 +1310,7 @@ namespace Armada2526.CoreGame
 				// note: dont destroy ship here. is destroyed when order executed in the
 				// normal way.
 			}
-			else if (type == CovertAgent.AgentType.CovertOps)
+			else if (type == CovertAgent.AgentType.Spy)
 			{
 				// create a new spy
 				CovertAgent.CreateSpy(this.player, colony);

@@ -634,13 +634,13 @@ namespace Armada2526.CoreGame
 				if (!wormholeKnowledge[w.Index].KnowsMouth1)
 				{
 					SPos p = w.Mouth1;
-					if (wsc[p.X, p.Y] >= ScanMap.Info.Detailed)
+					if (wsc[p.X, p.Y] >= ScanMap.Info.BaseLevel)
 						wormholeKnowledge[w.Index].KnowsMouth1 = true;
 				}
 				if (!wormholeKnowledge[w.Index].KnowsMouth2)
 				{
 					SPos p = w.Mouth2;
-					if (wsc[p.X, p.Y] >= ScanMap.Info.Detailed)
+					if (wsc[p.X, p.Y] >= ScanMap.Info.BaseLevel)
 						wormholeKnowledge[w.Index].KnowsMouth2 = true;
 				}
 			}
@@ -743,15 +743,15 @@ namespace Armada2526.CoreGame
 				{
 					ScanMap.Info t = wsc[f.Pos.X, f.Pos.Y];
 
-					// Only fleets above Intelligence level are checked; contact needs at least
-					// Reverse visibility.
-					if (t > ScanMap.Info.Intelligence)	// fleet spotted
+					// Only fleets on observed squares are checked; contact needs at least
+					// PlayerOnly visibility.
+					if (t > ScanMap.Info.Unobserved)	// fleet spotted
 					{
 						// detect fleet this turn
 						int h = wsc.GetHypersenseLevel(f.Pos);
 						int ignore1, ignore2;
 						ScanMap.Info vk = f.CountVisibleShips(this, t, h, out ignore1, out ignore2);
-						if (vk >= ScanMap.Info.Reverse)
+						if (vk >= ScanMap.Info.PlayerOnly)
 							Game.Diplomacy.SetKnown(this, f.Player);
 					}
 				}
@@ -1008,11 +1008,11 @@ namespace Armada2526.CoreGame
 				int h = Game.TurnPlayerScanMap.GetHypersenseLevel(f.Pos);
 
 				// A hypersense level of -1 means no hypersense contact at that square.
-				if (t > ScanMap.Info.None || h != -1)
+				if (t > ScanMap.Info.Unobserved || h != -1)
 				{
 					int ignore1, ignore2;
 					ScanMap.Info vk = f.CountVisibleShips(this, t, h, out ignore1, out ignore2);
-					if (vk >= ScanMap.Info.Reverse)
+					if (vk >= ScanMap.Info.PlayerOnly)
 						return true;
 				}
 			}

@@ -106,7 +106,7 @@ namespace Armada2526.CoreGame
                 // In a reply, the other party is whichever side of the negotiation is not the UI
                 // player.
                 Player otherPlayer = (Game.UIPlayer == negotiation.Proposer) ? negotiation.Listener : negotiation.Proposer;
-                if (response.Answer == Armada2526.Diplomacy.ResponseAnswer.Accepted)
+                if (response.Answer == Armada2526.Diplomacy.Response.ResponseType.Accept)
                 {
                     message = string.Format(StringDB.LOC[1111], otherPlayer.ShortName);
                 }

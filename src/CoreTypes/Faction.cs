@@ -52,7 +52,7 @@ namespace Armada2526.CoreTypes
         /// distinct rebel factions gives the cap. For example, 30 symbols and 2 distinct rebel
         /// factions allow 28.
         /// </summary>
-        public static int MaxFactions { get { return SpriteManager.NumFactionSymbols - NumRebelFactions;} }
+        public static int MaxFactions { get { return PlayerSymbolSet.NumSymbolSets - NumRebelFactions;} }
 
         public enum EliminationType { NoPopulation, NoBaseShips, DormantNoPopulation }
 
@@ -490,7 +490,7 @@ namespace Armada2526.CoreTypes
                 int p = 0;
                 foreach (StartShip ss in Ships)
                 {
-                    if (ss.cargo != null && ss.cargo.CargoType == CargoItem.CargoItemType.Population) p++;
+                    if (ss.cargo != null && ss.cargo.CargoType == CargoItem.ItemType.Population) p++;
                 }
                 return p;
             }
@@ -772,7 +772,7 @@ namespace Armada2526.CoreTypes
 
         private static void AssignSymbols()
         {
-            bool[] taken = new bool[SpriteManager.NumFactionSymbols];
+            bool[] taken = new bool[PlayerSymbolSet.NumSymbolSets];
             foreach (Faction f in Factions)
             {
                 // Explicit symbols are trusted as they stand here. Two factions naming the same
@@ -788,7 +788,7 @@ namespace Armada2526.CoreTypes
                     // The scan resumes after the last slot handed out. Everything before j is
                     // either taken or was already skipped, so each slot is examined at most once
                     // overall. If the slots run out, the faction keeps -1.
-                    for (int i = j; i < SpriteManager.NumFactionSymbols; i++)
+                    for (int i = j; i < PlayerSymbolSet.NumSymbolSets; i++)
                     {
                         if (!taken[i])
                         {
@@ -809,7 +809,7 @@ namespace Armada2526.CoreTypes
         /// </summary>
         public static void AssignSymbolsToGenericFactions(List<Faction> generics)
         {
-            bool[] taken = new bool[SpriteManager.NumFactionSymbols];
+            bool[] taken = new bool[PlayerSymbolSet.NumSymbolSets];
             foreach (Faction f in Factions)
             {
                 if (f.SymbolSet != -1) taken[f.SymbolSet] = true;
@@ -823,7 +823,7 @@ namespace Armada2526.CoreTypes
             {
                 if (f.SymbolSet == -1)
                 {
-                    for (int i = j; i < SpriteManager.NumFactionSymbols; i++)
+                    for (int i = j; i < PlayerSymbolSet.NumSymbolSets; i++)
                     {
                         if (!taken[i])
                         {
@@ -839,7 +839,7 @@ namespace Armada2526.CoreTypes
 
         private static void TestSymbols()
         {
-            bool[] taken = new bool[SpriteManager.NumFactionSymbols];
+            bool[] taken = new bool[PlayerSymbolSet.NumSymbolSets];
             List<Faction> violations = new List<Faction>();
             foreach (Faction f in Factions)
             {

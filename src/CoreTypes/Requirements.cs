@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using static DataManager;
+using static Armada2526.DataManager;
 using System.Xml;
 using Cydato;
 

@@ -2,7 +2,7 @@ namespace Armada2526.D3DGraphics
 {
     using System;
     using System.Xml;
-    using SlimDX;
+    using global::SlimDX;
 
     /// <summary>
     /// A class representing the properties of a particle emitter.

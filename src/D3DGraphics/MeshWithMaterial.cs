@@ -64,10 +64,10 @@ namespace Armada2526.D3DGraphics
                 // with no specular or emissive light.
                 Material basicMat = new Material();
 
-                basicMat.Diffuse = new SlimDX.Color4(System.Drawing.Color.White);
-                basicMat.Ambient = new SlimDX.Color4(System.Drawing.Color.White);
-                basicMat.Specular = new SlimDX.Color4(System.Drawing.Color.Black);
-                basicMat.Emissive = new SlimDX.Color4(System.Drawing.Color.Black);
+                basicMat.Diffuse = new global::SlimDX.Color4(System.Drawing.Color.White);
+                basicMat.Ambient = new global::SlimDX.Color4(System.Drawing.Color.White);
+                basicMat.Specular = new global::SlimDX.Color4(System.Drawing.Color.Black);
+                basicMat.Emissive = new global::SlimDX.Color4(System.Drawing.Color.Black);
                 basicMat.Power = 0.0f;
 
                 Materials = new Material[1];

@@ -96,7 +96,7 @@ namespace Armada2526.D3DGraphics
             internal void Remove(IVisualEffect v) { items.Remove(v); }
             internal void RemoveAll() { items.Clear(); }
 
-            internal void RemoveAll(Predicate<IVisualEffect> pred)
+            internal void RemoveAll(System.Predicate<IVisualEffect> pred)
             {
                 List<IVisualEffect> l = new List<IVisualEffect>();
                 foreach (IVisualEffect v in items)
@@ -184,7 +184,7 @@ namespace Armada2526.D3DGraphics
                 }
             }
 
-            internal IVisualEffect Find(Predicate<IVisualEffect> match)
+            internal IVisualEffect Find(System.Predicate<IVisualEffect> match)
             {
                 foreach (IVisualEffect v in items)
                 {
@@ -353,7 +353,7 @@ namespace Armada2526.D3DGraphics
             buckets.Clear();
         }
 
-        public void RemoveAll(Predicate<IVisualEffect> pred)
+        public void RemoveAll(System.Predicate<IVisualEffect> pred)
         {
             List<RenderBucker> empties = null;
             foreach (RenderBucker b in buckets)
@@ -419,7 +419,7 @@ namespace Armada2526.D3DGraphics
             }
         }
 
-        public IVisualEffect Find(Predicate<IVisualEffect> match)
+        public IVisualEffect Find(System.Predicate<IVisualEffect> match)
         {
             IVisualEffect v;
             foreach (RenderBucker b in buckets)

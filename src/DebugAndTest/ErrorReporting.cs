@@ -14,7 +14,7 @@ namespace Armada2526.DebugAndTest
         static bool errorReportedAlready;
         static Dictionary<string, Type> alreadyReported;
 
-        public static void LogException(string msg, Exception ex, bool onceOnly)
+        public static void LogException(string msg, Exception ex = null, bool onceOnly = false)
         {
             // The dictionary is created lazily on the first once-only call.
             if (onceOnly && alreadyReported == null)

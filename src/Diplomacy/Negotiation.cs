@@ -172,7 +172,7 @@ namespace Armada2526.Diplomacy
 
         public void Conclude(bool accepted)
         {
-            Response.ResponseType r = accepted ? Response.ResponseType.Accepted : Response.ResponseType.Rejected;
+            Response.ResponseType r = accepted ? Response.ResponseType.Accept : Response.ResponseType.Decline;
             Listener.AIPlayer.Relations.NegotiationConcluded(this, r);
             Proposer.AIPlayer.Relations.NegotiationConcluded(this, r);
             if (accepted)

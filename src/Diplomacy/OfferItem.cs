@@ -5,7 +5,9 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using Armada2526.CoreGame;
+using Armada2526.SharedUI;
 using static Armada2526.SharedUI.CommonUI;
+using StringDB = Cydato.StringDB;
 using Armada2526.Diplomacy.UI;
 
 namespace Armada2526.Diplomacy

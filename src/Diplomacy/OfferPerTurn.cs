@@ -179,7 +179,7 @@ namespace Armada2526.Diplomacy
                         {
                             // Both sides of the negotiation are searched, so one colony cannot get
                             // the same building type through an offer and a demand.
-                            Predicate<OfferItemInstance> pred = x =>
+                            System.Predicate<OfferItemInstance> pred = x =>
                                 x is InstanceBuildBuilding building
                                 && building.BuildingType == ft && building.Colony == col;
                             if (!neg.ItemsDemanded.Exists(pred) && !neg.ItemsOffered.Exists(pred))
@@ -281,7 +281,7 @@ namespace Armada2526.Diplomacy
                                     out _);
                                 // The demand needs identity-level scan information at the fleet's
                                 // position.
-                                fineWithEnc = infoWas >= ScanMap.Info.CurrentLevelScanWithIdentity
+                                fineWithEnc = infoWas >= ScanMap.Info.BaseLevel
                                     && numInvisibleShips >= 0;
                             }
                             fine = fineWithEnc;

@@ -81,7 +81,7 @@ namespace Armada2526.Editor
 			Text = StringDB.LOC[164];
 			this.BackColor = Color.FromArgb(0, 0, 0);
 
-			screenMainMenu = new MainMenu();
+			screenMainMenu = new System.Windows.Forms.MainMenu();
 			MenuItem fileMenuItem = screenMainMenu.MenuItems.Add(StringDB.LOC[165]);
 			MenuItem viewMenuItem = screenMainMenu.MenuItems.Add(StringDB.LOC[166]);
 			screenMainMenu.MenuItems.Add(StringDB.LOC[167]);

@@ -209,7 +209,7 @@ namespace Armada2526.FrontEnd
             for (int j = 0; j < setup.Factions.Length; j++)
             {
                 Player p;
-                NewGame.NewPlayer np = setup.Factions[j];
+                NewPlayer np = setup.Factions[j];
                 if (np == null)
                 {
                     players.Add(null);

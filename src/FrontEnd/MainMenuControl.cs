@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using System.Drawing;
 
 using static Cydato.StringDB;
-using static DataManager;
+using static Armada2526.DataManager;
 
 using Armada2526.Campaign;
 using Armada2526.CoreGame;

@@ -126,7 +126,7 @@ namespace Armada2526.PBEM
 		}
 		private static void SendGame(List<Player> toList)
 		{
-			string fromAddress = Armada2526.MultiplayerSettings.Settings.GMail;
+			string fromAddress = MultiplayerSettings.Settings.GMail;
 			ISPMail gameMessageNoAttachment = null;
 			ISPMail notifyMessage = null;
 
@@ -249,7 +249,7 @@ namespace Armada2526.PBEM
 		{
 			string gmailaddr;
 			string gmailpw;
-			lock (Armada2526.MultiplayerSettings.SettingsLock) {
+			lock (MultiplayerSettings.SettingsLock) {
 				gmailaddr = MultiplayerSettings.Settings.GMail;
 				gmailpw = MultiplayerSettings.Settings.GMailPW;
 			}
@@ -283,7 +283,7 @@ namespace Armada2526.PBEM
 				List<int> messageInts = new List<int>();
 				string gmailaddr;
 				string gmailpw;
-				lock (Armada2526.MultiplayerSettings.SettingsLock) {
+				lock (MultiplayerSettings.SettingsLock) {
 					gmailaddr = MultiplayerSettings.Settings.GMail;
 					gmailpw = MultiplayerSettings.Settings.GMailPW;
 				}

@@ -6,6 +6,7 @@ using System.Xml;
 using System.Reflection;
 using SlimDX;
 using SlimDX.Direct3D9;
+using Font = System.Drawing.Font;
 
 using Microsoft.Win32;
 

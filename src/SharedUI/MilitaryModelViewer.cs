@@ -3,8 +3,8 @@ namespace Armada2526.SharedUI
     using System.Drawing;
     using System.Windows.Forms;
 
-    using SlimDX;
-    using SlimDX.Direct3D9;
+    using global::SlimDX;
+    using global::SlimDX.Direct3D9;
     using Armada2526.Battle.Graphix;
     using Armada2526.CoreTypes;
     using Armada2526.D3DGraphics;

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using SlimDX;
 using SlimDX.Direct3D9;
 using SlimDX.SampleFramework;
+using Window = System.Windows.Forms.Form;
 namespace Armada2526.SlimDX
 {
 	class GraphicsManager : Sample

@@ -236,9 +236,9 @@ namespace Armada2526.Battle.Graphix
 			lods[2] = new LodDetails(8);
 			lods[3] = new LodDetails(4);
  			foreach (LodDetails lod in lods)
-				ImageManager.RegisterBuffer(lod);
-			shieldTexture = ImageManager.LoadTexture(@"Art\Effects\Shield.png");
-			selectedTexture = ImageManager.LoadTexture(@"Art\Effects\SelectedShield.dds");
+				Battle.ImageManager.RegisterBuffer(lod);
+			shieldTexture = Battle.ImageManager.LoadTexture(@"Art\Effects\Shield.png");
+			selectedTexture = Battle.ImageManager.LoadTexture(@"Art\Effects\SelectedShield.dds");
 		}
 
  		public static void ReleaseResources()
@@ -246,7 +246,7 @@ namespace Armada2526.Battle.Graphix
 			shieldTexture.DecRefCount();
 			selectedTexture.DecRefCount();
 			foreach (LodDetails lod in lods)
-				ImageManager.ReleaseBuffer(lod);
+				Battle.ImageManager.ReleaseBuffer(lod);
 		}
 
 		public static void RenderShield(MilitaryObject mo, BattleViewer bv, int baseColor, float scale)

@@ -244,12 +244,12 @@ namespace Armada2526.Battle.Graphix {
 				Power = 10f
 			};
 
-			diffuseTexture = ImageManager.LoadTexture(pt.DiffuseTexture);
+			diffuseTexture = Battle.ImageManager.LoadTexture(pt.DiffuseTexture);
 
 			if (pt.AtmosphereTexture != null) {
-				this.atmosphereTexture = Armada2526.Battle.ImageManager.LoadTexture(pt.AtmosphereTexture);
+				this.atmosphereTexture = Battle.ImageManager.LoadTexture(pt.AtmosphereTexture);
 				this.atmosVb = new DynamicVBRef(4 * CustomVertex.PositionTextured.Size, CustomVertex.PositionTextured.Format);
-				Armada2526.Battle.ImageManager.RegisterBuffer(this.atmosVb);
+				Battle.ImageManager.RegisterBuffer(this.atmosVb);
 			}
 			if (Armada2526.Battle.Graphix.ShadowMapManager.Active) {				
 				this.effectRef = PlanetFX.Get();
@@ -281,7 +281,7 @@ namespace Armada2526.Battle.Graphix {
 				atmosphereTexture.DecRefCount();
 			}
 			if (atmosVb!=null){
-				Armada2526.Battle.ImageManager.ReleaseBuffer(atmosVb);
+				Battle.ImageManager.ReleaseBuffer(atmosVb);
 			}
 
 			if (disposig) {
@@ -540,7 +540,7 @@ namespace Armada2526.Battle.Graphix {
 			DataStream buf = this.atmosVb.Buffer.Lock(0, 0, LockFlags.Discard);
 			buf.WriteRange<CustomVertex.PositionTextured>(verts);
 			this.atmosVb.Buffer.Unlock();
-			Device device = Armada2526.Battle.Armada.GraphicsDevice;
+			Device device = Armada.GraphicsDevice;
 			device.SetTexture(0, this.atmosphereTexture.Texture);
 			device.VertexFormat = CustomVertex.PositionTextured.Format;
 			device.SetRenderState(RenderState.AlphaBlendEnable, true);

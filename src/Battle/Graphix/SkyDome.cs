@@ -247,8 +247,8 @@ namespace Armada2526.Battle.Graphix {
         public static void Create(string textureName) {
             refCount++;
             mesh = new LodDetails(40);
-            ImageManager.RegisterBuffer(mesh);
-            tex = ImageManager.LoadTexture(textureName);
+            Battle.ImageManager.RegisterBuffer(mesh);
+            tex = Battle.ImageManager.LoadTexture(textureName);
         }
 
         public static void ReleaseResources() {
@@ -257,7 +257,7 @@ namespace Armada2526.Battle.Graphix {
                 return;
             }
             tex.DecRefCount();
-            ImageManager.ReleaseBuffer(mesh);
+            Battle.ImageManager.ReleaseBuffer(mesh);
         }
         
 

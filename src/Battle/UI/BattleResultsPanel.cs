@@ -99,9 +99,9 @@ namespace Armada2526.Battle.UI
 			{
 				if (headerSpacerBM == null)
 				{
-					headerSpacerBM = ImageManager.LoadFile("@BattleResultSeparator");
-					ownHeaderGraphic = ImageManager.LoadFile("@BattleMainPlayerHeader");
-					allyHeaderGraphic = ImageManager.LoadFile("@BattleMainAllyHeader");
+					headerSpacerBM = Battle.ImageManager.LoadFile("@BattleResultSeparator");
+					ownHeaderGraphic = Battle.ImageManager.LoadFile("@BattleMainPlayerHeader");
+					allyHeaderGraphic = Battle.ImageManager.LoadFile("@BattleMainAllyHeader");
 				}
 			}
 			/// <summary>

@@ -81,7 +81,7 @@ namespace Armada2526.Battle.UI
             // bitmap.
             if (groupListBorder == null)
             {
-                groupListBorder = ImageManager.GetImage("@groupListBorder");
+                groupListBorder = Battle.ImageManager.GetImage("@groupListBorder");
             }
         }
 
@@ -684,12 +684,12 @@ namespace Armada2526.Battle.UI
 
                 if (mixedUnitIcon == null)
                 {
-                    mixedUnitIcon = ImageManager.GetImage("@MixedUnitIcon");
-                    aiControlIcon = ImageManager.GetImage("@aiControlIcon");
-                    retreatingActionIcon = ImageManager.GetImage("@retreatingActionIcon");
-                    movingActionIcon = ImageManager.GetImage("@movingActionIcon");
-                    underFireIcon = ImageManager.GetImage("@underFireIcon");
-                    firingIcon = ImageManager.GetImage("@firingIcon");
+                    mixedUnitIcon = Battle.ImageManager.GetImage("@MixedUnitIcon");
+                    aiControlIcon = Battle.ImageManager.GetImage("@aiControlIcon");
+                    retreatingActionIcon = Battle.ImageManager.GetImage("@retreatingActionIcon");
+                    movingActionIcon = Battle.ImageManager.GetImage("@movingActionIcon");
+                    underFireIcon = Battle.ImageManager.GetImage("@underFireIcon");
+                    firingIcon = Battle.ImageManager.GetImage("@firingIcon");
 
                     // Hit areas are in row-local coordinates, matching the points GetSubArea
                     // receives; the unit icon areas take their size from the mixed icon.

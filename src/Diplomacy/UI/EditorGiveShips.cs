@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 using static Cydato.StringDB;
 using Cydato.Forms;
-using static DataManager;
+using static Armada2526.DataManager;
 
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;

@@ -70,7 +70,7 @@ namespace Armada2526.Diplomacy.UI
 
 			foreach (Trade.TradeItem item in Trade.Items)
 			{
-				Race r = item.Race;
+				CoreTypes.Race r = item.Race;
 				// Lists items with no race, or those of this player's race, and never items of the
 				// other player's race.
 				if (r != other.Race && (r == null || r == player.Race))
