@@ -33,7 +33,7 @@ namespace Armada2526.SharedUI
 
 		public ArmadaForm()
 		{
-			Text = "Armada 2526";
+			Text = Application.ProductName;
 			Icon = Resources.SN_Icon;
 			BackColor = Color.Black;
 			// The form sees every key first, so the screens' handlers on its key events get the
@@ -209,8 +209,7 @@ namespace Armada2526.SharedUI
 		#region Closing
 
 		/// <summary>
-		/// Closing the window ends the game: the window position and the settings are saved and
-		/// the message loop ends.
+		/// Closing the window ends the game: the window position is kept for the next start.
 		/// </summary>
 		protected override void OnFormClosing(FormClosingEventArgs e)
 		{
@@ -222,6 +221,14 @@ namespace Armada2526.SharedUI
 				regularEventsTimer.Stop();
 			if (!FullScreen && WindowState == FormWindowState.Normal)
 				Settings.Default.ScreenPos = Location;
+		}
+
+		/// <summary>
+		/// Once the window has closed the settings are saved and the message loop ends.
+		/// </summary>
+		protected override void OnFormClosed(FormClosedEventArgs e)
+		{
+			base.OnFormClosed(e);
 			Armada.Quit();
 		}
 

@@ -7,6 +7,7 @@ namespace Armada2526
     /// </summary>
     public enum Quality5
     {
+        Off = -1,
         Lowest,
         Low,
         Medium,

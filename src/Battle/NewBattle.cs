@@ -79,10 +79,10 @@ namespace Armada2526.Battle
             if (xr.IsStartElement("Settings"))
             {
                 string s = xr.GetAttribute("Difficulty");
-                // The difficulty is matched by enum name across the range Easy to Impossible, so
+                // The difficulty is matched by enum name across the range Easy to VeryHard, so
                 // this relies on those values being in ascending order. A missing or unknown name
                 // leaves the existing value, Normal by default.
-                for (Game.Difficulty di = Game.Difficulty.Easy; di <= Game.Difficulty.Impossible; ++di)
+                for (Game.Difficulty di = Game.Difficulty.Easy; di <= Game.Difficulty.VeryHard; ++di)
                 {
                     if (di.ToString() == s)
                     {
@@ -253,10 +253,10 @@ namespace Armada2526.Battle
             {
                 colony = new Colony(primaryDefender, pos, false);
                 if (defences != null)
-                    foreach (var d in defences)
+                    foreach (DefenceType d in defences)
                         colony.Defences.Add(d, defences.GetCount(d));
                 if (groundUnits != null)
-                    foreach (var gr in groundUnits)
+                    foreach (GroundUnitType gr in groundUnits)
                         colony.GroundUnits.Add(gr, groundUnits.GetCount(gr));
                 if (planetType == null)
                     planetType = Star.PlanetType.DefaultBattlePlanetType;

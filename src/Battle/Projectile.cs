@@ -462,9 +462,9 @@ namespace Armada2526.Battle
             Battle.Current.VERenderer.Add(be);
 
             if (pwt.ExplodeSoundSet != null)
-                Sound.SoundSet.Play(WeaponType.ExplodeSoundSet, Pos3);
+                Sound.SoundSet.Play(WeaponType.ExplodeSoundSet, Pos3, 1f);
             else
-                Sound.Sound3D.Play(WeaponType.ExplodeSoundEffect, Pos3);
+                Sound.Sound3D.Play(WeaponType.ExplodeSoundEffect, Pos3, 1f);
 
             if (doDamageOnExplode)
             {

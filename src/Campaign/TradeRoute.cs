@@ -246,7 +246,7 @@ namespace Armada2526.Campaign
             float mod = 1.0f;
             Player dp = Destination.ControllingPlayer;
             // Any population state above Normal gives no tourism at all.
-            if (SourceColony != null && SourceColony.PopulationState > Colony.PopulationStatus.Normal)
+            if (SourceColony != null && SourceColony.PopulationState > Colony.PopulationStatus.Calm)
                 return 0;
 
             // Domestic tourism is worth a third. Foreign tourism scales with liking: at -0.5 or

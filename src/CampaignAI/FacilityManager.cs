@@ -361,7 +361,7 @@ namespace Armada2526.CampaignAI
                     bonus = 200;
             }
 
-            if (!happiness && potentialHappinessExports && c.PopulationState != Colony.PopulationStatus.Local)
+            if (!happiness && potentialHappinessExports && c.PopulationState != Colony.PopulationStatus.Calm)
                 bonus += 200;
 
             float value = totalBudget + bonus;
@@ -506,7 +506,7 @@ namespace Armada2526.CampaignAI
         /// </summary>
         float ValueForPublicOrder(int level, Colony c, bool countForUnpopular)
         {
-            if (c.PopulationState == Colony.PopulationStatus.Local)
+            if (c.PopulationState == Colony.PopulationStatus.Calm)
                 return 0;
             if (!countForUnpopular && c.PopulationState == Colony.PopulationStatus.Unpopular)
                 return 0;

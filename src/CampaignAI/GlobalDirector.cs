@@ -652,7 +652,7 @@ namespace Armada2526.CampaignAI
 				}
 
 				// Unrest above Ok always means low tax, whatever the money.
-				if (col.PopulationState > Colony.PopStatus.Ok)
+				if (col.PopulationState > Colony.PopulationStatus.Unpopular)
 				{
 					col.TaxRate = Colony.TaxRates.Low;
 					Order.AddChangeTaxRateOrder(col, Colony.TaxRates.Low);
@@ -661,7 +661,7 @@ namespace Armada2526.CampaignAI
 				{
 					// When money is short, only colonies at the best population state take high
 					// tax. The others keep their current rate.
-					if (col.PopulationState == Colony.PopStatus.AsGoodAsItGets)
+					if (col.PopulationState == Colony.PopulationStatus.Calm)
 					{
 						col.TaxRate = Colony.TaxRates.High;
 						Order.AddChangeTaxRateOrder(col, Colony.TaxRates.High);
@@ -672,7 +672,7 @@ namespace Armada2526.CampaignAI
 					col.TaxRate = Colony.TaxRates.Low;
 					Order.AddChangeTaxRateOrder(col, Colony.TaxRates.Low);
 				}
-				else if (col.PopulationState <= Colony.PopStatus.Ok)
+				else if (col.PopulationState <= Colony.PopulationStatus.Unpopular)
 				{
 					col.TaxRate = Colony.TaxRates.Medium;
 					Order.AddChangeTaxRateOrder(col, Colony.TaxRates.Medium);

@@ -257,7 +257,7 @@ namespace Armada2526.CampaignUI
             CommonUI.TextStyle numStyle = Descriptor.GetTextStyle("DefenceNumberStyle");            
             defenceViewers = new List<DefenceViewer>();
             groundUnitViewers = new List<GroundUnitViewer>();
-            foreach (var defTypeAlloc in colony.Defences)
+            foreach (DefenceType defTypeAlloc in colony.Defences)
             {
                 DefenceViewer dv = new DefenceViewer(defTypeAlloc, colony.Defences.GetCount(defTypeAlloc), colony);
                 dv.TextStyle = numStyle;
@@ -265,7 +265,7 @@ namespace Armada2526.CampaignUI
                 defenceViewers.Add(dv);
                 dv.MouseClick += dv_MouseClick;                
             }
-            foreach (var gunitTypeAlloc in colony.GroundUnits)
+            foreach (GroundUnitType gunitTypeAlloc in colony.GroundUnits)
             {
                 GroundUnitViewer gv = new GroundUnitViewer(gunitTypeAlloc, colony.GroundUnits.GetCount(gunitTypeAlloc), colony);
                 gv.TextStyle = numStyle;

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Geom = Cydato.Geometry;
 using Armada2526.SharedUI;
 using Cydato.Forms;
 
@@ -142,7 +141,7 @@ namespace Armada2526.CampaignUI
 				if (CoreGame.Game.MultiplayerType == CoreGame.Game.GameType.LAN && CoreGame.Game.UIPlayer != null)
 				{
 					// Display a warning if the player has uncommited orders
-					CoreGame.StandingOrderCollection orders =
+					System.Collections.Generic.List<CoreGame.Order> orders =
 						CoreGame.Order.GetPlayerOrders(CoreGame.Game.UIPlayer);
 					if (orders.Count > 0)
 					{

@@ -649,7 +649,7 @@ namespace Armada2526.CampaignUI
             foreach (Ship s2 in f)
             {
                 s = s2.VisibilityLevel(p, info, hsLevel, stealthLevel);
-                if (s >= ScanMap.Info.Level2)
+                if (s >= ScanMap.Info.BaseLevel)
                 {
                     bool added = false;
                     foreach (ShipListEntry sle in shipEntries)

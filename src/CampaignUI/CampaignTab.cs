@@ -103,12 +103,12 @@ internal class CampaignTab : DescriptorTabControl
                 hypersenseLevel = Game.UIPlayerScanMap.GetHypersenseLevel(pos);
             }
 
-            foreach (var fl in Fleet.InSquare(pos))
+            foreach (Fleet fl in Fleet.InSquare(pos))
             {
                 // Own fleets always count. Other fleets count only if the square is scanned or
                 // hypersensed and at least one ship shows. One match is enough, because the fleet
                 // page covers the whole square.
-                if (fl.Player == Game.UIPlayer || ((scanMapInfo != ScanMap.Info.None || hypersenseLevel != -1) && fl.CountVisibleShips(Game.UIPlayer, scanMapInfo, hypersenseLevel, out _, out _) != 0))
+                if (fl.Player == Game.UIPlayer || ((scanMapInfo != ScanMap.Info.Unobserved || hypersenseLevel != -1) && fl.CountVisibleShips(Game.UIPlayer, scanMapInfo, hypersenseLevel, out _, out _) != 0))
                 {
                     fleetPresent = true;
                     // The fleet page goes after the colony pages, so its index equals the number

@@ -8,7 +8,6 @@ using static Armada2526.SharedUI.CommonUI;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
 using Armada2526.Campaign;
-using Video = Armada2526.EmpireUI.Video;
 
 namespace Armada2526.CampaignUI
 {

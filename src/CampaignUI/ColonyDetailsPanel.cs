@@ -700,14 +700,14 @@ namespace Armada2526.CampaignUI
             // data exactly.
             if (largestRace.Capabilities.HasCapability(CapabilityType.MineralLover))
             {
-                Predicate<SystemFeature> containsGemsOrRareEffect = delegate(SystemFeature x)
+                System.Predicate<SystemFeature> containsGemsOrRareEffect = delegate(SystemFeature x)
                 {
-                    return x.Effects.Exists(delegate(SystemFeature.Effect y) { return y.Type == SystemFeature.Effect.Types.Mining && y.Target == "Gems"; });
+                    return x.Effects.Exists(delegate(SystemFeature.Effect y) { return y.Type == SystemFeature.EffectType.TradeItem && y.Target == "Gems"; });
                 };
 
-                Predicate<SystemFeature> containsGemsOrRareEffect2 = delegate(SystemFeature x)
+                System.Predicate<SystemFeature> containsGemsOrRareEffect2 = delegate(SystemFeature x)
                 {
-                    return x.Effects.Exists(delegate(SystemFeature.Effect y) { return y.Type == SystemFeature.Effect.Types.Mining && y.Target == "Rare Minerals"; });
+                    return x.Effects.Exists(delegate(SystemFeature.Effect y) { return y.Type == SystemFeature.EffectType.TradeItem && y.Target == "Rare Minerals"; });
                 };
 
                 List<SystemFeature> sfList = colony.SystemFeatures;

@@ -307,7 +307,7 @@ namespace Armada2526.CampaignUI
 		{
 			// Stability draws no icon, and neither Revolt nor any unlisted state reaches the
 			// drawing code below.
-			if( colony.PopulationState == Colony.PopulationStatus.Stability )
+			if( colony.PopulationState == Colony.PopulationStatus.Calm )
 				return;
 
 			string bmName = "";
@@ -413,7 +413,7 @@ namespace Armada2526.CampaignUI
 					g.DrawImage ( f.Icon, r ) ;
 					moonCount ++ ;
 				}
-				else if ( f.Effects.Exists( delegate( SystemFeature.Effect x ) { return ( x.Type == SystemFeature.Effect.EffectType.COPY && x.Target == "Antimatter" ); } ) )
+				else if ( f.Effects.Exists( delegate( SystemFeature.Effect x ) { return ( x.Type == SystemFeature.EffectType.TradeItem && x.Target == "Antimatter" ); } ) )
 				{
 					Rectangle ir = pd.GetArea ( "FeatureIconArea" + systemFeatureCount ) ;
 					g.DrawImage ( f.Icon, ir ) ;
@@ -682,7 +682,7 @@ namespace Armada2526.CampaignUI
 					CreateFeatureTT(ttm, f, r, ttTag);
 					moonCount++;
 				}
-				else if ( f.Effects.Exists( delegate( SystemFeature.Effect x ) { return ( x.Type == SystemFeature.Effect.EffectType.COPY && x.Target == "Antimatter" ); } ) )
+				else if ( f.Effects.Exists( delegate( SystemFeature.Effect x ) { return ( x.Type == SystemFeature.EffectType.TradeItem && x.Target == "Antimatter" ); } ) )
 				{
 					Rectangle ir = pd.GetArea("FeatureIconArea" + systemFeatureCount);
 					CreateFeatureTT(ttm, f, ir, ttTag);

@@ -89,7 +89,7 @@ namespace Armada2526.CampaignUI
 
 			// With nothing scanned here, only the player's own fleets are listed and no rival
 			// section is built.
-			if (squareInfo == ScanMap.Info.Unknown) return;
+			if (squareInfo == ScanMap.Info.Unobserved) return;
 
 			bool unknownEnemyPresenceOnly = false;
 
@@ -125,7 +125,7 @@ namespace Armada2526.CampaignUI
 
 						// A fleet that can't be detected at all adds no section and leaves no
 						// trace.
-						if (info == ScanMap.Info.Unknown) continue;
+						if (info == ScanMap.Info.Unobserved) continue;
 
 						if (info == ScanMap.Info.PresenceOnly)
 						{

@@ -1869,7 +1869,7 @@ namespace Armada2526.CampaignUI
 			}
 
 			// population status only shown with direct visibility
-			if (directView && colony.PopulationState != Colony.PopulationStates.Normal)
+			if (directView && colony.PopulationState != Colony.PopulationStatus.Calm)
 			{
 				string popPolicyTT = ColonyViewHelper.CreatePublicOrderToolTip(colony, ownerView);
 				Rectangle popPolicyArea = Descriptor.GetArea("PopulationStatusIconArea");

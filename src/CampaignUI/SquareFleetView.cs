@@ -47,7 +47,7 @@ namespace Armada2526.CampaignUI
         /// Every zoom level uses five size icons, which matches the five rows of
         /// FleetSymbol.sizeModifiers.
         /// </summary>
-        static int[] numIcons = new int[StarSystemUI.numZoomLevels] { 5, 5, 5, 5, 5 };
+        static int[] numIcons = new int[(StarMapViewer.MAX_ZOOM_LEVEL - StarMapViewer.MIN_ZOOM_LEVEL + 1)] { 5, 5, 5, 5, 5 };
         static int[] numFleetPositions;
 
         bool createToolTip;
@@ -61,7 +61,7 @@ namespace Armada2526.CampaignUI
         /// </summary>
         static SquareFleetView()
         {
-            int maxLevel = StarSystemUI.numZoomLevels - 1;
+            int maxLevel = (StarMapViewer.MAX_ZOOM_LEVEL - StarMapViewer.MIN_ZOOM_LEVEL + 1) - 1;
             numFleetPositions = new int[maxLevel + 1];
             PanelDescriptor[] panels = new PanelDescriptor[maxLevel + 1];
             for (int l = 0; l <= maxLevel; ++l)
@@ -558,12 +558,12 @@ namespace Armada2526.CampaignUI
 
         public class FleetSymbol: IAutoToolTip
         {
-            public static Rectangle[,] fleetAreas = new Rectangle[StarSystemUI.numZoomLevels, 4];
+            public static Rectangle[,] fleetAreas = new Rectangle[(StarMapViewer.MAX_ZOOM_LEVEL - StarMapViewer.MIN_ZOOM_LEVEL + 1), 4];
             public Rectangle bounds;
             public int Frame;
             public PlayerSymbolSet symbol;
             public float sizeModifier;
-            public static float[,] sizeModifiers = new float[5, StarSystemUI.numZoomLevels];
+            public static float[,] sizeModifiers = new float[5, (StarMapViewer.MAX_ZOOM_LEVEL - StarMapViewer.MIN_ZOOM_LEVEL + 1)];
             public ToolTipType ttType;
             public SPos pos;
 
@@ -743,7 +743,7 @@ namespace Armada2526.CampaignUI
                         // Full breakdowns need at least ConstructionAndEnemies detail, or no fog
                         // of war. PlayerOnly detail shows only the owner, and lower levels show
                         // only the reported ship counts.
-                        if (detail >= Info.ConstructionAndEnemies || !Game.FogOfWar)
+                        if (detail >= Info.BaseLevel || !Game.FogOfWar)
                         {
                             fleetInfoTxt = fleetInfoTxt + pre + f.Player.FleetPhrase + "</Color>\n";
                             fleetInfoTxt += f.GetBreakdownString(false);

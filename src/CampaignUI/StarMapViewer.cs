@@ -889,7 +889,7 @@ namespace Armada2526.CampaignUI
 					Math.Abs(movDist.Y) >= 3))//real mouse trembling
 				{
 					Dragging = true;
-					Cursor = Cursors.Hand;
+					Cursor = System.Windows.Forms.Cursors.Hand;
 				}
 				if (Dragging)
 				{
@@ -1019,7 +1019,7 @@ namespace Armada2526.CampaignUI
 			if (!form.FullScreen)
 			{
 				this.mouseScrollBits = ScrollDirBits.NONE;
-				this.Cursor = Cursors.Default;
+				this.Cursor = System.Windows.Forms.Cursors.Default;
 				return;
 			}
 
@@ -1102,7 +1102,7 @@ namespace Armada2526.CampaignUI
 						break;
 				}
 			if (dir == ScrollDirBits.NONE && this.mouseScrollBits != dir)
-				this.Cursor = Cursors.Default;
+				this.Cursor = System.Windows.Forms.Cursors.Default;
 			this.mouseScrollBits = dir;
 		}
 
@@ -1491,7 +1491,7 @@ namespace Armada2526.CampaignUI
 		{
 			if (Dragging)
 			{
-				Cursor = Cursors.Default;
+				Cursor = System.Windows.Forms.Cursors.Default;
 				Dragging = false;
 			}
 		}
@@ -1617,7 +1617,7 @@ namespace Armada2526.CampaignUI
 						// Moon groups are numbered from 1, so rectangle i matches group i+1.
 						// Background groups below are numbered from 0.
 						if (feat.MoonGroup == i + 1 &&
-							(seenBefore || feat.Visibility == SystemFeature.VisibilityType.Observed))
+							(seenBefore || feat.Visibility == SystemFeature.DiscoveryType.System))
 							return feat;
 					}
 			}
@@ -1639,7 +1639,7 @@ namespace Armada2526.CampaignUI
 					{
 						if (feat.IsBackground &&
 							feat.BackgroundGroup == i &&
-							(seenBefore || feat.Visibility == SystemFeature.VisibilityType.Observed))
+							(seenBefore || feat.Visibility == SystemFeature.DiscoveryType.System))
 							return feat;
 					}
 				}
@@ -1722,7 +1722,7 @@ namespace Armada2526.CampaignUI
 			{
 				if (highKnownness)
 					shownFeatures.Add(feature);
-				else if (feature.Visibility == SystemFeature.VisibilityType.Observed)
+				else if (feature.Visibility == SystemFeature.DiscoveryType.System)
 					shownFeatures.Add(feature);
 			}
 			string ttipText = "\n<HS>";
@@ -1850,7 +1850,7 @@ namespace Armada2526.CampaignUI
 
 			StarMap.DustLevel dl = sMap.GetDustLevel(s);
 			// Any dust level other than Light and Heavy falls through to the default text.
-			if (dl != StarMap.DustLevel.NONE)
+			if (dl != StarMap.DustLevel.None)
 			{
 				switch (dl)
 				{

@@ -1465,7 +1465,7 @@ namespace Armada2526.CampaignUI
                             }
                         }
 
-                        if (showGasGiants && s.Quality != CoreGame.Star.QualityType.None)
+                        if (showGasGiants && s.Quality != CoreGame.Star.QualityType.Poor)
                         {
                             if (isKnown || PlayerHasVisited(s))
                             {
@@ -1577,7 +1577,7 @@ namespace Armada2526.CampaignUI
                                 bool discovered = (isKnown || ((player != null) && player.Surveyed(s.Index)));
                                 foreach (CoreGame.SystemFeature feature in s.DiscoveredFeatures)
                                 {
-                                    if (discovered || feature.Visibility == CoreGame.SystemFeature.SFVisibility.standard)
+                                    if (discovered || feature.Visibility == CoreGame.SystemFeature.DiscoveryType.System)
                                     {
                                         if (feature.IsBackground)
                                         {
@@ -2143,7 +2143,7 @@ namespace Armada2526.CampaignUI
 
                     SizeF symbolSizeF = Size.Truncate(symbolSize);
 
-                    SquareFleetView.Slot slot = (f.Player == player) ? SquareFleetView.Slot.Center : SquareFleetView.Slot.Enemy;
+                    SquareFleetView.Slot slot = (f.Player == player) ? SquareFleetView.Slot.Own : SquareFleetView.Slot.Enemy;
                     Point symbolOffset = SquareFleetView.FleetSymbol.CalcSlotLocation(slot, symbolSize, ZoomLevel);
 
                     int symFrame = ad.Frame;
@@ -2152,7 +2152,7 @@ namespace Armada2526.CampaignUI
                     Point pos2 = SquareToPoint(end);
                     // An own fleet waiting for orders is drawn in the home slot at high zoom. If
                     // the fleet is moving, it slides from the centre slot into the home slot.
-                    if ((slot == SquareFleetView.Slot.Center) && (f.IsWaitingForOrders()) && (ZoomLevel >= 3))
+                    if ((slot == SquareFleetView.Slot.Own) && (f.IsWaitingForOrders()) && (ZoomLevel >= 3))
                     {
                         Point bottomSlotOffset = SquareFleetView.FleetSymbol.CalcSlotLocation(SquareFleetView.Slot.OwnHome, Size.Round(symbolSize), ZoomLevel);
                         pos2.Offset(bottomSlotOffset);
@@ -2847,17 +2847,17 @@ namespace Armada2526.CampaignUI
                         }
                         else
                         {
-                            symbol = (int)SquareFleetView.Slot.Center;
+                            symbol = (int)SquareFleetView.Slot.Own;
                         }
 
                         if (sfv.symbols[symbol] == null)
                         {
-                            symbol = symbol = (int)SquareFleetView.Slot.Center;
+                            symbol = symbol = (int)SquareFleetView.Slot.Own;
                         }
                     }
                     else if (!Game.Diplomacy.AtWar(player, f.Player))
                     {
-                        symbol = (int)SquareFleetView.Slot.Friendly;
+                        symbol = (int)SquareFleetView.Slot.Neutral;
                         if (sfv.symbols[symbol] == null)
                         {
                             symbol = (int)SquareFleetView.Slot.Enemy;
@@ -2866,7 +2866,7 @@ namespace Armada2526.CampaignUI
 
                     if (sfv.symbols[symbol] == null)
                     {
-                        symbol = (int)SquareFleetView.Slot.Center;
+                        symbol = (int)SquareFleetView.Slot.Own;
                     }
 
                     if (sfv.symbols[symbol] != null)

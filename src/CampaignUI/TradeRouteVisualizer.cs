@@ -488,7 +488,7 @@ namespace Armada2526.CampaignUI
                         // reset count for this pacate to 0
                         itCounts[maxIdx] = 0;
 
-                        Armada2526.CoreTypes.GoodsType g = ir.Item;
+                        Trade.TradeItem g = ir.Item;
                         Segment startSeg = null;
                         foreach (Segment seg in segments)
                         {

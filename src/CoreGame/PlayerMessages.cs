@@ -865,7 +865,7 @@ namespace Armada2526.CoreGame
             brd.ShowDialog();
 
             // If we have colony invasion results... and we were asked to invade or bomb
-            if(battle.ColonyAttackResults != null && battle.ColonyOptionChoice != Colony.AttackOption.None)
+            if(battle.ColonyAttackResults != null && battle.ColonyOptionChoice != AttackerColonyOptions.Action.None)
                 Campaign.BattleResolver.ShowColonyAttackResults(battle.Attacker, battle.Defender, battle.ColonyAttackResults);
         }
     }

@@ -372,7 +372,7 @@ namespace Armada2526.CoreGame
         {
             // Rioting and anything ordered after it produce no mine income. This relies on the
             // enum order of PopulationStatus.
-            if (order >= Colony.PopulationStatus.Rioting)
+            if (order >= Colony.PopulationStatus.Riot)
             {
                 return 0;
             }
@@ -449,7 +449,7 @@ namespace Armada2526.CoreGame
         {
 
             // As with mine income, rioting or worse produces no taxes.
-            if (order >= Colony.PopulationStatus.Rioting)
+            if (order >= Colony.PopulationStatus.Riot)
             {
                 return 0;
             }

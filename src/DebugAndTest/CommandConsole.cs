@@ -1146,8 +1146,8 @@ namespace Armada2526.DebugAndTest
             }
             else if (args == "NA")
             {
-                Obligation ob1 = new ObligationNonAggression(first, second, 1000, null);
-                Obligation ob2 = new ObligationNonAggression(second, first, 1000, null);
+                ObligationBase ob1 = new ObligationNonAggression(first, second, 1000, null);
+                ObligationBase ob2 = new ObligationNonAggression(second, first, 1000, null);
                 ob1.RecipricalObligation = ob2;
                 ob2.RecipricalObligation = ob1;
                 Game.Diplomacy.AddObligation(ob1);
@@ -1158,15 +1158,15 @@ namespace Armada2526.DebugAndTest
             }
             else if (args == "DA")
             {
-                Obligation ob1 = new ObligationNonAggression(first, second, 1000, null);
-                Obligation ob2 = new ObligationNonAggression(second, first, 1000, null);
+                ObligationBase ob1 = new ObligationNonAggression(first, second, 1000, null);
+                ObligationBase ob2 = new ObligationNonAggression(second, first, 1000, null);
                 ob1.RecipricalObligation = ob2;
                 ob2.RecipricalObligation = ob1;
                 Game.Diplomacy.AddObligation(ob1);
                 Game.Diplomacy.AddObligation(ob2);
                 GameEventManager.NonAggressionPact(first, second, 1000);
-                Obligation ob3 = new ObligationDefensiveAlliance(first, second, 1000, null);
-                Obligation ob4 = new ObligationDefensiveAlliance(second, first, 1000, null);
+                ObligationBase ob3 = new ObligationDefensiveAlliance(first, second, 1000, null);
+                ObligationBase ob4 = new ObligationDefensiveAlliance(second, first, 1000, null);
                 ob3.RecipricalObligation = ob4;
                 ob4.RecipricalObligation = ob3;
                 Game.Diplomacy.AddObligation(ob3);

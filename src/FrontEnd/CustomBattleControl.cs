@@ -583,7 +583,7 @@ namespace Armada2526.FrontEnd
             // add user provided battles
             try
             {
-                dir = Armada.UserCustomBattlePath + "\\";
+                dir = Armada.UserCustomBattlePath + Path.DirectorySeparatorChar;
                 info = new DirectoryInfo(dir);
                 FileSystemInfo[] userFiles = info.GetFileSystemInfos(pattern);
                 // pre-create the last custombattle for easy retrieval

@@ -287,7 +287,7 @@ namespace Armada2526.FrontEnd
                 // connection and disconnect it
                 if (fail) {
                     NetOutgoingMessage m = LANHelper.Server.CreateMessage();
-                    m.Write((int)LANHelper.MessageType.PlayerJoinFail);
+                    m.Write((int)LANHelper.MessageType.JoinDenied);
                     LANHelper.Server.SendMessage(m, msg.SenderConnection, NetDeliveryMethod.ReliableOrdered);
                     msg.SenderConnection.Disconnect("Bye");
                     return;
@@ -315,7 +315,7 @@ namespace Armada2526.FrontEnd
 
             // need to send a reply to the client, telling them that workd
             NetOutgoingMessage msgReply = LANHelper.Server.CreateMessage();
-            msgReply.Write((int)LANHelper.MessageType.PlayerJoined);
+            msgReply.Write((int)LANHelper.MessageType.JoinAccepted);
             msgReply.Write(gameID);
             msgReply.Write(activeFactions.Count);
             foreach (NewPlayer np in activeFactions) {
@@ -327,7 +327,7 @@ namespace Armada2526.FrontEnd
 
             // the host should also pass down which faction they are using and their own name
             NetOutgoingMessage newMessage = LANHelper.Server.CreateMessage();
-            newMessage.Write((int)LANHelper.MessageType.PlayerDetails);
+            newMessage.Write((int)LANHelper.MessageType.PlayerJoined);
             newMessage.Write(gameID);
             newMessage.Write(MultiplayerSettings.Settings.PlayerName);
             newMessage.Write(hostFactionIndex);
@@ -348,7 +348,7 @@ namespace Armada2526.FrontEnd
 
         void SendPlayerJoinedMessage(PlayerLine p, NetConnection conc) {
             NetOutgoingMessage newMessage = LANHelper.Server.CreateMessage();
-            newMessage.Write((int)LANHelper.MessageType.PlayerDetails);
+            newMessage.Write((int)LANHelper.MessageType.PlayerJoined);
             newMessage.Write(gameID);
             newMessage.Write(p.Name);
             newMessage.Write(p.FactionIndex);
@@ -597,7 +597,7 @@ namespace Armada2526.FrontEnd
                 ms1.Close();
 
                 NetOutgoingMessage msg = LANHelper.Server.CreateMessage();
-                msg.Write((int)LANHelper.MessageType.Game);
+                msg.Write((int)LANHelper.MessageType.GameStarted);
                 msg.Write(gameID);
                 msg.Write(output);
                 SendToAll(msg, NetDeliveryMethod.ReliableOrdered, null);
@@ -673,7 +673,7 @@ namespace Armada2526.FrontEnd
         void backButton_Click(object sender, EventArgs e) {
             // tell the clients that the game is closing down
             NetOutgoingMessage msg = LANHelper.Server.CreateMessage();
-            msg.Write((int)LANHelper.MessageType.Close);
+            msg.Write((int)LANHelper.MessageType.GameAborted);
             msg.Write(gameID);
             SendToAll(msg, NetDeliveryMethod.ReliableOrdered, null);
 

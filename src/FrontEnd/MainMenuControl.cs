@@ -122,7 +122,7 @@ namespace Armada2526.FrontEnd
 		{
 			// This background is never shown; the loading screen is placed on bg1.
 			FrontEndBackground bg = new FrontEndBackground();
-			string path = "Scenarios\\Campaigns\\Tutorial.xml";
+			string path = Path.Combine("Scenarios", "Campaigns", "Tutorial.xml");
 			Scenario scen = new Scenario(path);
 			LoadingScreenLoader loader = new LoadingScreenLoader(
 				delegate(LoadingScreen lc) {

@@ -60,12 +60,12 @@ namespace Armada2526.FrontEnd
                 if (s.StartsWith(customString))
                 {
                     s = s.Substring(customString.Length);
-                    return Armada.UserMapPath + @"\" + s + ".2526stm";
+                    return Path.Combine(Armada.UserMapPath, s + ".2526stm");
                 }
                 else
                 {
                     string basePath = Armada.GetExpansionOrBaseFolder(standardMapDir);
-                    return basePath + @"\" + s + ".2526stm";
+                    return Path.Combine(basePath, s + ".2526stm");
                 }
             }
         }

@@ -231,7 +231,7 @@ namespace Armada2526.FrontEnd
 			// keeps only the built-in scenarios.
 			try
 			{
-				path = Armada2526.Armada.UserScenarioPath + "\\";
+				path = Armada2526.Armada.UserScenarioPath + Path.DirectorySeparatorChar;
 				dir = new DirectoryInfo( path );
 				files = dir.GetFileSystemInfos(search);
 

@@ -1102,7 +1102,7 @@ namespace Armada2526.HelpAndAdvice
     #region Marking world
     static void MarkItemsForAdvice(AdviceItem item)
       {
-      if (item.ItemToMark != null && item.Area == AdviceItem.AreaType.Campaign)
+      if (item.ItemToMark != null && item.Area == AdviceArea.Campaign)
         Game.MainGamePanel.IndicateItem(item.ItemToMark, item.MarkedItemType, item.MarkedItemAction);
       }
 

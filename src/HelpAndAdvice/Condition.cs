@@ -243,10 +243,10 @@ namespace Armada2526.HelpAndAdvice
                     // The fleet/square helpers return null when the trigger has neither. The case
                     // then breaks, and the null check after the switch turns that into the assert
                     // and a false answer.
-                    boolParamater = MakeFleetOrSquareQuery(delegate(Fleet f) { return f.HasArkShip(); }, trigger);
+                    boolParamater = MakeFleetOrSquareQuery(delegate(Fleet f) { return f.HasArkShip(0); }, trigger);
                     break;
                 case "SourceHasArkShip":
-                    boolParamater = MakeFleetOrSourceQuery(delegate(Fleet f) { return f.HasArkShip(); }, trigger);
+                    boolParamater = MakeFleetOrSourceQuery(delegate(Fleet f) { return f.HasArkShip(0); }, trigger);
                     break;
                 case "HasEmptyTransports":
                     boolParamater = MakeFleetOrSquareQuery(delegate(Fleet f) { return f.HasEmptyTransports(); }, trigger);
@@ -493,7 +493,7 @@ namespace Armada2526.HelpAndAdvice
                             // Income effects count as trade goods unless their target is Tourism.
                             // SystemHasTourism below is the exact complement, for income effects
                             // only.
-                            if (f.Effects.Exists(delegate(SystemFeature.Effect ef) { return ef.Type == SystemFeature.Effect.EffectType.Income && ef.Target != "Tourism"; }))
+                            if (f.Effects.Exists(delegate(SystemFeature.Effect ef) { return ef.Type == SystemFeature.EffectType.TradeItem && ef.Target != "Tourism"; }))
                                 return true;
                         }
                         return false;
@@ -524,7 +524,7 @@ namespace Armada2526.HelpAndAdvice
                         foreach (SystemFeature f in star.DiscoveredFeatures)
                         {
                             if (f.Effects.Exists(delegate(SystemFeature.Effect ef) 
-                            { return ef.Type == SystemFeature.Effect.EffectType.Income && ef.Target == "Tourism"; }))
+                            { return ef.Type == SystemFeature.EffectType.TradeItem && ef.Target == "Tourism"; }))
                                 return true;
                         }
                         return false;

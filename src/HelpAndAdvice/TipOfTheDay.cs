@@ -65,7 +65,7 @@ namespace Armada2526.HelpAndAdvice
             ReadDefinitionsFromFile(xr, false);
             DataManager.CloseXMLReader(xr);
             // Handle Mod Add files if there are some
-            List<XmlReader> addXRs = DataManager.GetModAddFiles(@"XML\TipOfTheDay_Add.xml");
+            IEnumerable<XmlReader> addXRs = DataManager.GetModAddFiles(@"XML\TipOfTheDay_Add.xml");
             foreach (XmlReader addXR in addXRs)
             {
                 ReadDefinitionsFromFile(addXR, true);

@@ -122,7 +122,7 @@ namespace Armada2526.SharedUI
             ReadDefinitionsFromFile(xr);
 			DataManager.CloseXMLReader(xr);
 
-			List<XmlReader> modXrList = DataManager.GetModAddFiles(@"XML\UI\ColorsAndFonts_Add.xml");
+			IEnumerable<XmlReader> modXrList = DataManager.GetModAddFiles(@"XML\UI\ColorsAndFonts_Add.xml");
 			foreach (XmlReader subXr in modXrList)
 			{
 				ReadDefinitionsFromFile(subXr);

@@ -11,11 +11,14 @@ namespace SlimDX
 		public float D;
 
 		public Plane( float a, float b, float c, float d ) { Normal = new Vector3( a, b, c ); D = d; }
-		public Plane( Vector3 normal, float d ) { Normal = normal; D = d; }
-		public Plane( Vector3 point, Vector3 normal ) { Normal = normal; D = -Vector3.Dot( normal, point ); }
+		/// <summary>The plane through three points; its unit normal is (p2 - p1) x (p3 - p1).</summary>
+		public Plane( Vector3 p1, Vector3 p2, Vector3 p3 )
+		{
+			Normal = Vector3.Normalize( Vector3.Cross( p2 - p1, p3 - p1 ) );
+			D = -Vector3.Dot( Normal, p1 );
+		}
 
-		/// <summary>Plane equation at the point (x, y, z, 1): signed distance when the normal has unit length.</summary>
-		public static float Dot( Plane p, Vector3 point ) { return Vector3.Dot( p.Normal, point ) + p.D; }
+		/// <summary>Plane equation at the point; for (x, y, z, 1) the signed distance when the normal has unit length.</summary>
 		public static float Dot( Plane p, Vector4 point ) { return p.Normal.X * point.X + p.Normal.Y * point.Y + p.Normal.Z * point.Z + p.D * point.W; }
 
 		public static Plane Normalize( Plane p )
@@ -23,9 +26,8 @@ namespace SlimDX
 			float len = p.Normal.Length();
 			if( len == 0 )
 				return p;
-			return new Plane( p.Normal / len, p.D / len );
+			return new Plane( p.Normal.X / len, p.Normal.Y / len, p.Normal.Z / len, p.D / len );
 		}
-		public void Normalize() { this = Normalize( this ); }
 
 		/// <summary>Where the line through start and end meets the plane; false when the line runs parallel to it.</summary>
 		public static bool Intersects( Plane p, Vector3 start, Vector3 end, out Vector3 point )

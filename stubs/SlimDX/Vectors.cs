@@ -54,6 +54,7 @@ namespace SlimDX
 
 		public Vector3( float x, float y, float z ) { X = x; Y = y; Z = z; }
 		public Vector3( float value ) { X = value; Y = value; Z = value; }
+		public Vector3( Vector2 v, float z ) { X = v.X; Y = v.Y; Z = z; }
 
 		public static Vector3 Zero { get { return new Vector3( 0, 0, 0 ); } }
 

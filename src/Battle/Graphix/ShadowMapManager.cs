@@ -283,14 +283,14 @@ namespace Armada2526.Battle.Graphix
 			// radius of 1000 this gives zlen ≈ 218 + 500 = 718 and sizeInXY ≈ 623 + 300 = 923.
 			const float frustumTilt = (float)(Math.PI * 2.0 / 7.0);
 
-            float zlen = (float)(PlanetRenderer.SphereRadius * (1 - Math.Sin(frustumTilt)));
+            float zlen = (float)(PlanetRenderer.Radius * (1 - Math.Sin(frustumTilt)));
             zlen = zlen + 500;
 
-            float sizeInXY = (float)(PlanetRenderer.SphereRadius * Math.Cos(frustumTilt) + 300);
+            float sizeInXY = (float)(PlanetRenderer.Radius * Math.Cos(frustumTilt) + 300);
 
             Vector3 max;
             max = PlanetRenderer.Origin;
-            max.Z -= (float)(PlanetRenderer.SphereRadius * Math.Sin(frustumTilt) - 200);
+            max.Z -= (float)(PlanetRenderer.Radius * Math.Sin(frustumTilt) - 200);
             max.Z -= zlen / 2.0f;
 
             Vector3 lower = new Vector3(max.X - sizeInXY, max.Y - sizeInXY, max.Z - zlen / 2.0f);

@@ -5,6 +5,7 @@ using SlimDX.Direct3D9;
 using System.Drawing;
 using static Armada2526.SlimDX.CustomVertex;
 using Armada2526.D3DGraphics;
+using Cydato;
 
 namespace Armada2526.Battle.Graphix
 {

@@ -706,7 +706,7 @@ namespace Armada2526.Battle.UI
 
 			string type = mo.Type.Name;
 
-			if (mo.CurrentPsiState != PsiState.Normal)
+			if (mo.CurrentPsiState != PsiState.None)
 			{
 				if (mo.CurrentPsiState == PsiState.Panicking)
 					type += (Cydato.StringDB.LOC[1620]);

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using SlimDX.Direct3D9;
 using Cydato;
-using MyGeneric;
 using Armada2526.SharedUI;
 
 namespace Armada2526.Battle.UI

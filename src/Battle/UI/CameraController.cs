@@ -846,7 +846,7 @@ namespace Armada2526.Battle.UI
 		private void SetNoScrollCursor()
 		{
 			ArmadaForm f = Armada.Form;
-            f.Cursor = Cursors.Default;
+            f.Cursor = System.Windows.Forms.Cursors.Default;
 		}
 
 		#endregion
@@ -863,7 +863,7 @@ namespace Armada2526.Battle.UI
 				if ((!Dragging && Math.Abs(cursorOffset.X) >= 3 || Math.Abs(cursorOffset.Y) >= 3))
 				{
 					Dragging = true;
-					battleViewer.Cursor = Cursors.Hand;
+					battleViewer.Cursor = System.Windows.Forms.Cursors.Hand;
 				}
 
 				if (Dragging)
@@ -894,7 +894,7 @@ namespace Armada2526.Battle.UI
 		{
 			if (Dragging)
 			{
-				battleViewer.Cursor = Cursors.Default;
+				battleViewer.Cursor = System.Windows.Forms.Cursors.Default;
 				Dragging = false;
 			}
 		}

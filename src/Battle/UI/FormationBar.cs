@@ -5,7 +5,6 @@ using System.Drawing;
 using SlimDX.Direct3D9;
 using Cydato;
 using Cydato.Forms;
-using MyGeneric;
 using Armada2526.SharedUI;
 using Armada2526.CoreTypes;
 

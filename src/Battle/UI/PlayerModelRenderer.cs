@@ -1060,7 +1060,7 @@ namespace Armada2526.Battle.UI
                                 markColor = Color.Black;
                                 // Psi states take precedence over the selection colour; a
                                 // selected, panicking object shows gold.
-                                if (mo.CurrentPsiState != PsiState.PsiInactive)
+                                if (mo.CurrentPsiState != PsiState.None)
                                 {
                                     if (mo.CurrentPsiState == PsiState.Panicking)
                                     {

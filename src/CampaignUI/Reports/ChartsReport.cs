@@ -147,7 +147,7 @@ namespace Armada2526.CampaignUI.Reports
             int playerRank = rankedPlayers.IndexOf(player);
             playerRank++;            
             string rankStr = playerRank.ToString();
-            TextStyle ts = Descriptor.GetTextStyle("PlayerRankStyle");
+            CommonUI.TextStyle ts = Descriptor.GetTextStyle("PlayerRankStyle");
             RectangleF r = Descriptor.GetAreaF("PlayerRankArea");
             g.DrawString(rankStr, ts.font, ts.brush, r, centredFormat);
            
