@@ -26,7 +26,7 @@ namespace Armada2526.CampaignAI
 			{
 				Player p = AIPlayer.Current.Player;
 				MoveCaps mc = new MoveCaps(4, 0);
-				Colony c = AIUtils.FindBestMin<Colony>(Colony.ColoniesOf(p), delegate(Colony x) { return PathManager.GetTurns(x.Pos, Target, p, mc);});
+				Colony c = AIUtils.FindBestMin<Colony>(Colony.ColoniesOf(p), delegate(Colony x) { return PathManager.GetTurns(x.Pos, Target, p, mc, MovePath.MovementRestriction.NoUnstableWormholes);});
 				SourceSquare = c.Pos;
 			}
 		}

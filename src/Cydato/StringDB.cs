@@ -39,6 +39,54 @@ namespace Cydato {
         /// </summary>
         public static String[] LOC; // Global array of LOC messages
 
+        // LOC numbers by name, for code that indexes LOC with (int)StringDB.Section.Name. Each is
+        // the number of the same text where other code indexes LOC directly.
+
+        /// <summary>
+        /// The load failure notice, as LoadSaveGamePanel shows it (LOC[915] and LOC[916]).
+        /// </summary>
+        public enum Menus
+        {
+            LoadFailed = 915,
+            LoadFailedBody = 916,
+        }
+
+        /// <summary>
+        /// The "Turn" label put before a turn number, as on the end turn panel (LOC[387]).
+        /// </summary>
+        public enum LAN
+        {
+            Turn = 387,
+        }
+
+        public enum Common
+        {
+            Turn = 387,
+        }
+
+        /// <summary>
+        /// The texts of the multiplayer load dialog. No other code shows them, so they have no
+        /// known number in the table; they are numbered on from its last known entry
+        /// (LOC[2092]), in the order the dialog first uses them.
+        /// </summary>
+        public enum Load
+        {
+            PBEM = 2093,
+            PBEMHosted,
+            CheckMail,
+            CheckingMail,
+            DownloadedMessages,
+            NoMessages,
+            BadLogin,
+            SecurityError,
+            MailCheckError,
+            NoOutboxMessages,
+            NumOutboxMessages,
+            HostAvailable,
+            HostPending,
+            Latest5Message,
+        }
+
         /// <summary>
         /// Each record is an Int16 length and tag chars, then an Int16 length and value chars, in
         /// code page 1252. Tags must number 0, 1, 2 and so on in order.
@@ -145,5 +193,17 @@ namespace Cydato {
             }
             return true;
         }
+    }
+
+    /// <summary>
+    /// LOC numbers of the advice window's button tool tips. The help and advice texts are
+    /// numbered file by file (LOC[191] to LOC[227]); these three fill the only gap, LOC[212] to
+    /// LOC[214], in the order AdviceWindow uses them.
+    /// </summary>
+    enum TchKeys
+    {
+        Advisor_tooltip_make_it_so = 212,
+        Advisor_tooltip_zoom_to = 213,
+        Advisor_tooltip_block_speaking = 214,
     }
 }

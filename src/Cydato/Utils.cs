@@ -34,7 +34,7 @@ namespace Cydato
 		/// <summary>
 		/// Integer division rounded towards positive infinity, e.g. 7 / 2 gives 4 and -7 / 2 gives -3.
 		/// </summary>
-		public static int DivideRoundingUp(int dividend, int divisor)
+		public static int DivideRoundingUp(this int dividend, int divisor)
 		{
 			int quotient = dividend / divisor;
 			if (dividend % divisor != 0 && ((dividend < 0) == (divisor < 0)))

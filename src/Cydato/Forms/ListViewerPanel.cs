@@ -49,7 +49,9 @@ namespace Cydato.Forms
             scrollBar.Value = 0;
             scrollBar.Hide();
             scrollBar.Scroll += new ScrollEventHandler(scrollBar_Scroll);
-            Controls.Add(scrollBar);
+            // A bar the owner has already put on its own panel stays there.
+            if (scrollBar.Parent == null)
+                Controls.Add(scrollBar);
             innerRectangle = ClientRectangle;
         }
 
@@ -85,7 +87,10 @@ namespace Cydato.Forms
             {
                 _fixedPositionScrollBar = value;
                 if (value)
-                    Controls.Remove(scrollBar);
+                {
+                    if (scrollBar.Parent == this)
+                        Controls.Remove(scrollBar);
+                }
                 else if (!Controls.Contains(scrollBar))
                     Controls.Add(scrollBar);
                 ItemListChanged();
