@@ -467,7 +467,7 @@ namespace Armada2526.CoreTypes {
 		public string EngineMesh {
 			get {
 				if (_engineMesh == null)
-					return "art\\Effects\\Meshes\\DefaultEngine.X";
+					return "Art\\Effects\\Meshes\\DefaultEngine.X";
 				return _engineMesh;
 			}
 			set { _engineMesh = value; }

@@ -99,7 +99,7 @@ namespace Cydato {
             List<string> tmp = new List<string>();
             try
             {
-                br = new BinaryReader(File.OpenRead(fileName), Encoding.GetEncoding(textCodePage));
+                br = new BinaryReader(File.OpenRead(fileName.Replace('\\', Path.DirectorySeparatorChar)), Encoding.GetEncoding(textCodePage));
                 while (br.PeekChar() != -1)
                 {
                     //Read everything in :) by spec order
@@ -168,7 +168,7 @@ namespace Cydato {
             BinaryReader br = null;
 
             try {
-                br = new BinaryReader(File.OpenRead(fileName), Encoding.GetEncoding(textCodePage));
+                br = new BinaryReader(File.OpenRead(fileName.Replace('\\', Path.DirectorySeparatorChar)), Encoding.GetEncoding(textCodePage));
                 while (br.PeekChar() != -1) {
                     string tag, textValue;
                     //Read everything in :) by spec order

@@ -386,7 +386,7 @@ namespace Armada2526.SharedUI
         {
             try
             {
-                String filePath = animationDir + '\\' + @"Base.jpg";
+                String filePath = System.IO.Path.Combine(animationDir, @"base.jpg");
                 baseFrame = new Bitmap(filePath);
                 baseFrame.SetResolution(dpX, dpY);
             }
