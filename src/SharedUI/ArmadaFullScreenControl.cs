@@ -134,8 +134,9 @@ namespace Armada2526.SharedUI
 
 			base.OnVisibleChanged(e);
 
-			// Parent must be set before the control becomes visible, or this dereference throws.
-			if (this.Visible)
+			// Mono also raises this when a visible control is removed from its parent, which leaves
+			// no parent to match.
+			if (this.Visible && this.Parent != null)
 				this.Size = this.Parent.ClientSize;
 		}
 
