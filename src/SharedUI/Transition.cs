@@ -85,17 +85,10 @@ namespace Armada2526.SharedUI
 			try
 			{
 				Form f = Armada.Form;
-				Graphics g = f.CreateGraphics();
-				sourceBM = new Bitmap(f.ClientRectangle.Width, f.ClientRectangle.Height, g); // rough guess at right format
-				Graphics gSrc = Graphics.FromImage(sourceBM);
-
-				IntPtr sHdc = g.GetHdc();
-				IntPtr dHdc = gSrc.GetHdc();
-				// 0x00CC0020 is GDI's SRCCOPY, which copies the form's client area straight into
-				// the bitmap.
-				BitBlt(dHdc, 0, 0, f.ClientRectangle.Width, f.ClientRectangle.Height, sHdc, 0, 0, 0x00CC0020);
-				g.ReleaseHdc(sHdc);
-				gSrc.ReleaseHdc(dHdc);
+				sourceBM = new Bitmap(f.ClientRectangle.Width, f.ClientRectangle.Height);
+				// GDI's BitBlt is not there under Mono, so the form draws its client area into the
+				// bitmap itself.
+				f.DrawToBitmap(sourceBM, f.ClientRectangle);
 			}
 			catch
 			{

@@ -24,9 +24,18 @@ namespace Armada2526.Tests
 		[Fact]
 		public void ReadLOCKeepsTagsInOrderAndStopsAtOneOutOfSequence()
 		{
-			StringDB.ReadLOC(WriteTable("MISC0000", "Hello\\nthere", "MISC0001", "Two", "MISC0003", "Skipped", "MISC0004", "Late"));
+			string[] gameTable = StringDB.LOC;
+			try
+			{
+				StringDB.ReadLOC(WriteTable("MISC0000", "Hello\\nthere", "MISC0001", "Two", "MISC0003", "Skipped", "MISC0004", "Late"));
 
-			Assert.Equal(new[] { "Hello\nthere", "Two" }, StringDB.LOC);
+				Assert.Equal(new[] { "Hello\nthere", "Two" }, StringDB.LOC);
+			}
+			finally
+			{
+				// The rest of the tests read the game's own table.
+				StringDB.LOC = gameTable;
+			}
 		}
 
 		[Fact]

@@ -1,0 +1,62 @@
+using System;
+using System.Drawing;
+using System.Linq;
+using Armada2526.Campaign;
+using Armada2526.CampaignUI;
+using Armada2526.CoreGame;
+using Armada2526.CoreTypes;
+using Xunit;
+
+namespace Armada2526.Tests
+{
+	/// <summary>
+	/// A campaign started from the shipped Skirmish scenario the way the scenario screen starts one; the human player's
+	/// home colony queues ships in a production facility and the colony panel's queue viewer shows that queue.
+	/// </summary>
+	public class ProductionQueueViewerTests : IDisposable
+	{
+		public void Dispose()
+		{
+			if (Game.IsCampaign && Game.BattleResolver != null)
+			{
+				Game.EndGame();
+			}
+			Game.IsCampaign = false;
+		}
+
+		static Colony StartSkirmishAndGetHomeColony()
+		{
+			TestGame.EnsureStarted();
+			Assert.True(DataManager.OnLoadCampaign());
+			Scenario scenario = new Scenario(Armada.GetLastModablePath("Scenarios\\Campaigns\\Skirmish.xml"));
+			Assert.True(scenario.CreateGame(null, Game.Difficulty.Normal, "Test"));
+			return Colony.ColoniesOf(Game.players[0]).First();
+		}
+
+		[Fact]
+		public void TheViewerListsTheColonyQueueInOrderOneIconApart()
+		{
+			Colony colony = StartSkirmishAndGetHomeColony();
+			ProductionQueue queue = colony.ProductionQueueList.Find(q => q.CanProduce(ProductionItem.ProductionCategory.Ship));
+			Assert.NotNull(queue);
+			ShipType[] ships = ShipType.Types.Where(t => queue.CanProduce(t)).ToArray();
+			Assert.NotEmpty(ships);
+			queue.Add(ships[0]);
+			queue.Add(ships[ships.Length - 1]);
+
+			ProductionQueueViewer viewer = new ProductionQueueViewer(queue);
+
+			// Icons are 64x56, left to right in queue order with a one-pixel gap.
+			Assert.Same(queue.GetItem(0), viewer.ItemAtPoint(new Point(0, 0)));
+			Assert.Same(queue.GetItem(0), viewer.ItemAtPoint(new Point(63, 55)));
+			Assert.Null(viewer.ItemAtPoint(new Point(64, 10)));
+			Assert.Same(queue.GetItem(1), viewer.ItemAtPoint(new Point(65, 10)));
+			Assert.Null(viewer.ItemAtPoint(new Point(130, 10)));
+			Assert.Null(viewer.ItemAtPoint(new Point(10, 56)));
+
+			string tip = ProductionQueueViewer.GetBaseTT(queue.GetItem(1), colony);
+			Assert.StartsWith("<B>" + ships[ships.Length - 1].Name + "</B>", tip);
+			Assert.Contains("<B>" + queue.GetItem(1).TimeLeft + "</B>", tip);
+		}
+	}
+}
