@@ -1,0 +1,136 @@
+using System;
+using Armada2526.CampaignAI;
+using Armada2526.CoreGame;
+using Armada2526.Diplomacy;
+using Xunit;
+
+namespace Armada2526.Tests
+{
+	/// <summary>
+	/// Offers of the human (player 0) answered by the computer player (player 1) of a new campaign,
+	/// through its RelationshipManager as the negotiation dialog and the AI's own offers ask it.
+	/// </summary>
+	public class NegotiationTests
+	{
+		Player human;
+		Player ai;
+
+		public NegotiationTests()
+		{
+			TestCampaign.Start();
+			human = Game.players[0];
+			ai = Game.players[1];
+		}
+
+		Response Answer(Negotiation neg)
+		{
+			neg.Update();
+			return ai.AIPlayer.Relations.RespondToOffer(neg);
+		}
+
+		Negotiation GiftOf(int amount)
+		{
+			Negotiation neg = new Negotiation(human, ai);
+			neg.ItemsOffered.Add(new InstanceSinglePayment(amount, human, ai));
+			neg.Gift = true;
+			return neg;
+		}
+
+		[Fact]
+		public void AGiftIsAcceptedButOneUnderATwentiethOfATurnsIncomeIsAnInsult()
+		{
+			int income = ai.ExpectedIncome();
+			Assert.True(income >= 40);
+			int least = (int)Math.Ceiling(income / 20f);
+
+			Negotiation gift = GiftOf(least);
+			Response taken = Answer(gift);
+			Assert.Equal(Negotiation.StatusType.Gift, gift.Status);
+			Assert.Equal(Response.ResponseType.Accept, taken.Answer);
+
+			Response insult = Answer(GiftOf(least - 1));
+			Assert.Equal(Response.ResponseType.Decline, insult.Answer);
+			Assert.Equal(Speech.DeclineGift(ai, Speech.Hint.Insulted), insult.Message);
+		}
+
+		[Fact]
+		public void AnItemCostingRefusedForcesADecline()
+		{
+			// more money than the computer player has
+			InstanceSinglePayment tooMuch = new InstanceSinglePayment(ai.Money + 1, ai, human);
+			Assert.Equal(Negotiator.Refused, ai.AIPlayer.Relations.GetItemCost(tooMuch, true));
+			Assert.True(ai.AIPlayer.Relations.GetItemCost(new InstanceSinglePayment(ai.Money, ai, human), true) < Negotiator.Refused);
+
+			// asked for its price, and demanded outright
+			Negotiation price = new Negotiation(human, ai);
+			price.ItemsDemanded.Add(tooMuch);
+			Response r = Answer(price);
+			Assert.Equal(Negotiation.StatusType.AskingPrice, price.Status);
+			Assert.Equal(Response.ResponseType.Decline, r.Answer);
+
+			Negotiation demand = new Negotiation(human, ai);
+			demand.ItemsDemanded.Add(tooMuch);
+			demand.Gift = true;
+			r = Answer(demand);
+			Assert.Equal(Negotiation.StatusType.Demand, demand.Status);
+			Assert.Equal(Response.ResponseType.Decline, r.Answer);
+
+			// and as the key of a trade it cannot be bargained away
+			Negotiation trade = new Negotiation(human, ai);
+			trade.ItemsOffered.Add(new InstanceSinglePayment(500, human, ai));
+			trade.ItemsDemanded.Add(tooMuch);
+			trade.KeyItems.Add(tooMuch);
+			r = Answer(trade);
+			Assert.Equal(Response.ResponseType.Decline, r.Answer);
+		}
+
+		[Fact]
+		public void ATradeTheComputerPlayerLosesOnIsCounteredFairlyButAnUltimatumIsDeclined()
+		{
+			// the computer player is asked for its map and all its money for 10
+			Negotiation trade = new Negotiation(human, ai);
+			trade.ItemsOffered.Add(new InstanceSinglePayment(10, human, ai));
+			trade.ItemsDemanded.Add(new InstanceMapInformation(ai, human));
+			trade.ItemsDemanded.Add(new InstanceSinglePayment(ai.Money, ai, human));
+			trade.KeyItems.Add(trade.ItemsDemanded[0]);
+
+			// it offers the map alone, for a price between what the map costs it and what it is
+			// worth to the human
+			Response r = Answer(trade);
+			Assert.Equal(Response.ResponseType.Counter, r.Answer);
+			Negotiation counter = r.CounterOffer;
+			Assert.Same(ai, counter.Proposer);
+			Assert.Same(trade, counter.Previous);
+			OfferItemInstance map = Assert.Single(counter.ItemsOffered);
+			Assert.Same(trade.ItemsDemanded[0], map);
+			InstanceSinglePayment price = Assert.IsType<InstanceSinglePayment>(Assert.Single(counter.ItemsDemanded));
+			Assert.Same(human, price.Giver);
+			Assert.True(price.Amount > ai.AIPlayer.Relations.GetItemCost(map, true));
+			Assert.True(price.Amount < human.AIPlayer.Relations.GetItemValue(map, false));
+
+			// an ultimatum from a player no stronger than itself is neither given in to nor bargained over
+			trade.OfferStyle = Negotiation.OfferStyleType.Ultimatum;
+			r = Answer(trade);
+			Assert.Equal(Negotiation.OfferStyleType.Ultimatum, trade.OfferStyle);
+			Assert.Equal(Response.ResponseType.Decline, r.Answer);
+		}
+
+		[Fact]
+		public void AnOfferWithoutItsKeyItemIsDeclined()
+		{
+			// the human's counter must pay at least the 100 asked for before
+			Negotiation neg = new Negotiation(human, ai);
+			neg.ItemsDemanded.Add(new InstanceMapInformation(ai, human));
+			neg.KeyItems.Add(new InstanceSinglePayment(100, human, ai));
+
+			neg.ItemsOffered.Add(new InstanceSinglePayment(50, human, ai));
+			Response r = Answer(neg);
+			Assert.Equal(Response.ResponseType.Decline, r.Answer);
+			Assert.Equal(Speech.KeyItemNotIncluded(ai), r.Message);
+
+			neg.ItemsOffered[0] = new InstanceSinglePayment(150, human, ai);
+			r = Answer(neg);
+			Assert.Equal(Response.ResponseType.Accept, r.Answer);
+		}
+	}
+}
