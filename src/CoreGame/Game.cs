@@ -80,7 +80,9 @@ namespace Armada2526.CoreGame
 			// Order data
 			private System.Collections.Generic.List<Order> orders;
 
-			// Random number generator
+			// Random number generator; System.Random is not serializable under Mono, so on load the
+			// generator is rebuilt from seed0, the seed the saving game went on with.
+			[NonSerialized]
 			private Random rnd;
 
 			// Path info
@@ -196,7 +198,7 @@ namespace Armada2526.CoreGame
 				Fleet.OnLoadGame(fleetMap, fleetList);
 				ProductionQueue.OnLoadGame();
 
-				Armada.GameRandom = rnd;
+				Armada.GameRandom = new Random(seed0);
 
 				Plan.NextUniqueID = nextPlanID;
 				ProductionRequestBase.nextUniqueID = nextProductionID;
@@ -1276,7 +1278,7 @@ namespace Armada2526.CoreGame
 			try
 			{
 				System.GC.Collect();
-				System.GC.WaitForFullGCComplete();
+				System.GC.WaitForPendingFinalizers(); // WaitForFullGCComplete throws NotImplementedException under Mono
 				serializer.Serialize(fs, gsh);
 			}
 			catch (OutOfMemoryException)

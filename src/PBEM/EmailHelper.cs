@@ -138,7 +138,7 @@ namespace Armada2526.PBEM
 				//give up other threads the opportunity to create their own memory hogs
 				//and then take some memory back to minimize the risk of memory erros later.
 				System.GC.Collect ();
-				System.GC.WaitForFullGCComplete ();
+				System.GC.WaitForPendingFinalizers (); // WaitForFullGCComplete throws NotImplementedException under Mono
 
 				var gameSaveHelper = new Game.GameSaveHelper ();
 				b = new MemoryStream ();
@@ -536,7 +536,7 @@ namespace Armada2526.PBEM
 					//give up other threads the opportunity to create their own memory hogs
 					//and then take some memory back to minimize the risk of memory erros later.
 					System.GC.Collect ();
-					System.GC.WaitForFullGCComplete ();
+					System.GC.WaitForPendingFinalizers (); // WaitForFullGCComplete throws NotImplementedException under Mono
 
 					var gameSaveHelper = new Game.GameSaveHelper ();
 					localPath = Path.Combine (Armada.OutboxPath, Game.GameName) + ".2526sav";

@@ -583,7 +583,7 @@ namespace Armada2526.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("0")]
+        [global::System.Configuration.DefaultSettingValueAttribute("1")]
         public int CBTechLevel {
             get {
                 return ((int)(this["CBTechLevel"]));

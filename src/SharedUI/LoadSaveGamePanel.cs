@@ -429,7 +429,7 @@ namespace Armada2526.SharedUI
 
 		protected virtual void Save()
 		{
-			string fileName = folderPath + "\\" + textBox.Text;
+			string fileName = Path.Combine(folderPath, textBox.Text);
 			// The extension check ignores case, so a typed "x.2526SAV" is not given a second
 			// extension.
 			if (!fileName.ToLower().EndsWith(".2526sav"))
@@ -659,7 +659,7 @@ namespace Armada2526.SharedUI
 		protected override void Save()
 		{
 			setup.Name = textBox.Text;
-			string fileName = Armada.UserCustomBattlePath + "\\" + textBox.Text;
+			string fileName = Path.Combine(Armada.UserCustomBattlePath, textBox.Text);
 			if (!fileName.ToLower().EndsWith(".xml"))
 			{
 				fileName += ".xml";

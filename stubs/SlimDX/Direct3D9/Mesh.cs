@@ -76,13 +76,41 @@ namespace SlimDX.Direct3D9
 			return size;
 		}
 
+		/// <summary>Half the edge of the box that stands for the geometry of an art file.</summary>
+		const float PlaceholderHalfSize = 50;
+
 		/// <summary>
-		/// The mesh of an art file. The placeholder art carries no geometry: the mesh has no vertices, one subset,
-		/// one white material and (as meshes read from files have) skin information.
+		/// The mesh of an art file. The placeholder art carries no geometry: the mesh is a box of
+		/// 2 * PlaceholderHalfSize around the origin (4 vertices and 2 faces on each side, outward normals), so that
+		/// sizes, bounds and picking computed from the vertices are real. It has one subset, one white material and
+		/// (as meshes read from files have) skin information.
 		/// </summary>
 		internal static Mesh FromArt( Device device, string name, MeshFlags options )
 		{
-			Mesh m = new Mesh( device, 0, 0, options, positionNormalTexture );
+			Mesh m = new Mesh( device, 12, 24, options, positionNormalTexture );
+			DataStream vs = m.LockVertexBuffer( LockFlags.None ), ids = m.LockIndexBuffer( LockFlags.None );
+			for( int side = 0; side < 6; side++ )
+			{
+				// normal along axis side / 2, sign from side % 2; u and v are the two other axes, ordered so the
+				// faces wind the same way on every side
+				float sign = side % 2 == 0 ? 1 : -1;
+				int axis = side / 2;
+				float[] nf = new float[3], uf = new float[3], vf = new float[3];
+				nf[axis] = sign;
+				uf[(axis + 1) % 3] = 1;
+				vf[(axis + 2) % 3] = sign;
+				Vector3 n = new Vector3( nf[0], nf[1], nf[2] ), u = new Vector3( uf[0], uf[1], uf[2] ), v = new Vector3( vf[0], vf[1], vf[2] );
+				for( int corner = 0; corner < 4; corner++ )
+				{
+					float cu = corner == 1 || corner == 2 ? 1 : -1, cv = corner >= 2 ? 1 : -1;
+					vs.Write( (n + u * cu + v * cv) * PlaceholderHalfSize );
+					vs.Write( n );
+					vs.Write( new Vector2( (cu + 1) / 2, (cv + 1) / 2 ) );
+				}
+				int b = side * 4;
+				foreach( int i in new[] { b, b + 1, b + 2, b, b + 2, b + 3 } )
+					ids.Write( (ushort)i );
+			}
 			Material white = new Material();
 			white.Diffuse = new Color4( 1, 1, 1, 1 );
 			white.Ambient = new Color4( 1, 1, 1, 1 );
