@@ -3,7 +3,8 @@
 set -eo pipefail
 cd "$(dirname "$0")/.."
 dotnet build tests/Armada2526.Tests/Armada2526.Tests.csproj -nologo -v:q
-runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 wrap=""
 [ -n "$DISPLAY" ] || wrap="xvfb-run -a"
 set +e
