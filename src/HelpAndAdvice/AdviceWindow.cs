@@ -181,6 +181,13 @@ namespace Armada2526.HelpAndAdvice
 			}
 		}
 
+		// a click on the panel closes it
+		protected override void OnClick(EventArgs e)
+		{
+			base.OnClick(e);
+			Advisor.ToggleAdviceWindow();
+		}
+
 		// zoom to handler
 		void zoomToButton_Click(object sender, EventArgs e)
 		{
