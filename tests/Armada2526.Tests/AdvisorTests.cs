@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using Armada2526.CoreGame;
 using Armada2526.HelpAndAdvice;
 using Xunit;
@@ -66,6 +67,18 @@ namespace Armada2526.Tests
 
 			Assert.Equal("C_Welcome", Advisor.SpeechWindow.CurrentItem.ID);
 			Assert.Same(Advisor.AdviceItems["C_Welcome"], Advisor.LastItem);
+		}
+
+		[Fact]
+		public void AClickOnTheAdvicePanelClosesIt()
+		{
+			Advisor.ShowAdviceItem("C_Welcome");
+			Assert.True(Advisor.SpeechWindow.Visible);
+
+			MethodInfo onClick = typeof(AdviceWindow).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
+			onClick.Invoke(Advisor.SpeechWindow, new object[] { EventArgs.Empty });
+
+			Assert.False(Advisor.SpeechWindow.Visible);
 		}
 	}
 }
