@@ -15,6 +15,17 @@ namespace Armada2526.Tests
 		public AdvisorTests()
 		{
 			TestGame.EnsureStarted();
+			PutInPlace();
+		}
+
+		public void Dispose()
+		{
+			TakeAway();
+		}
+
+		// the speech window and advisor bar in place, as a campaign screen puts them when it opens, with nothing shown yet
+		internal static void PutInPlace()
+		{
 			Advisor.ResetAdvice();
 			Advisor.AdviceHistory.Clear();
 			Advisor.Control = new AdvisorControl();
@@ -22,7 +33,7 @@ namespace Armada2526.Tests
 			Advisor.SpeechWindow.Hide();
 		}
 
-		public void Dispose()
+		internal static void TakeAway()
 		{
 			Advisor.PlayerTurnOver();
 			Advisor.SpeechWindow = null;

@@ -27,20 +27,12 @@ namespace Armada2526.Tests
 			Assert.True(scenario.CreateGame(null, Game.Difficulty.Easy, "Tutorial"));
 			currentTurn.SetValue(null, 1);
 			uiPlayer.SetValue(null, Game.players[0]);
-			Advisor.AdviceHistory.Clear();
-			Advisor.Control = new AdvisorControl();
-			Advisor.SpeechWindow = new AdviceWindow(false);
-			Advisor.SpeechWindow.Hide();
+			AdvisorTests.PutInPlace();
 		}
 
 		public void Dispose()
 		{
-			Advisor.PlayerTurnOver();
-			Advisor.SpeechWindow = null;
-			Advisor.Control = null;
-			Advisor.ResetAdvice();
-			Advisor.AdviceHistory.Clear();
-			Advisor.LastItem = null;
+			AdvisorTests.TakeAway();
 			uiPlayer.SetValue(null, null);
 			currentTurn.SetValue(null, turnBefore);
 			typeof(Game).GetProperty("IsTutorial").SetValue(null, false);
