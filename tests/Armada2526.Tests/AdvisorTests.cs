@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using Armada2526.CoreGame;
 using Armada2526.HelpAndAdvice;
 using Xunit;
@@ -14,6 +15,17 @@ namespace Armada2526.Tests
 		public AdvisorTests()
 		{
 			TestGame.EnsureStarted();
+			PutInPlace();
+		}
+
+		public void Dispose()
+		{
+			TakeAway();
+		}
+
+		// the speech window and advisor bar in place, as a campaign screen puts them when it opens, with nothing shown yet
+		internal static void PutInPlace()
+		{
 			Advisor.ResetAdvice();
 			Advisor.AdviceHistory.Clear();
 			Advisor.Control = new AdvisorControl();
@@ -21,7 +33,7 @@ namespace Armada2526.Tests
 			Advisor.SpeechWindow.Hide();
 		}
 
-		public void Dispose()
+		internal static void TakeAway()
 		{
 			Advisor.PlayerTurnOver();
 			Advisor.SpeechWindow = null;
@@ -66,6 +78,18 @@ namespace Armada2526.Tests
 
 			Assert.Equal("C_Welcome", Advisor.SpeechWindow.CurrentItem.ID);
 			Assert.Same(Advisor.AdviceItems["C_Welcome"], Advisor.LastItem);
+		}
+
+		[Fact]
+		public void AClickOnTheAdvicePanelClosesIt()
+		{
+			Advisor.ShowAdviceItem("C_Welcome");
+			Assert.True(Advisor.SpeechWindow.Visible);
+
+			MethodInfo onClick = typeof(AdviceWindow).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
+			onClick.Invoke(Advisor.SpeechWindow, new object[] { EventArgs.Empty });
+
+			Assert.False(Advisor.SpeechWindow.Visible);
 		}
 	}
 }
