@@ -26,7 +26,6 @@ internal class NetClient : Peer
         base.Shutdown(message);
         if (discoverySender != null)
         {
-            discoverySender.Shutdown(SocketShutdown.Both);
             discoverySender.Close();
         }
     }

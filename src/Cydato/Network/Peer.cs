@@ -53,7 +53,6 @@ internal class Peer
             // before the socket is closed anyway.
             discoveryGate.Set();
             discoveryServiceThread.Join(500);
-            discoveryListener.Shutdown(SocketShutdown.Both);
             discoveryListener.Close(1);
         }
 
