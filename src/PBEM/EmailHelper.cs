@@ -91,6 +91,7 @@ namespace Armada2526.PBEM
 		private static System.Threading.EventWaitHandle sendGate 
 			= new System.Threading.EventWaitHandle (true, EventResetMode.AutoReset);
 		private static bool sendCancelled = false;
+		private static Exception sendError = null;
 		
 		public static void BeginSendGame (List<Player> toList)
 		{
@@ -145,13 +146,7 @@ namespace Armada2526.PBEM
 				BinaryFormatter bf = new BinaryFormatter ();
 				bf.Serialize (b, gameSaveHelper);
 				b.Seek (0, SeekOrigin.Begin);
-				ISPAttachment ae = new ISPAttachment (b, "application/octet-stream");
-				var cd = ae.ContentDisposition;
-				cd.CreationDate = DateTime.Now;
-				cd.ModificationDate = DateTime.Now;
-				cd.ReadDate = DateTime.Now;
-				cd.FileName = Game.GameName + ".2526sav";
-				gameMessageNoAttachment.Attachments.Add (ae);
+				gameMessageNoAttachment.Attachments.Add (CreateFileAttachment (b, Game.GameName + ".2526sav"));
 
 				SendMailAsync (gameMessageNoAttachment);
 				notifyMessage = CreateNotification (gameMessageNoAttachment, toList);
@@ -174,11 +169,27 @@ namespace Armada2526.PBEM
 			EmailHelper.currentSender.SendCompleted += currentSender_SendCompleted;
 			EmailHelper.currentSender.SendAsync (mail, null);
 			EmailHelper.sendGate.WaitOne ();
+			if (EmailHelper.sendError != null)
+				throw EmailHelper.sendError;
 		}
 		private static void currentSender_SendCompleted (object sender, System.ComponentModel.AsyncCompletedEventArgs e)
 		{
 			EmailHelper.sendCancelled = e.Cancelled;
+			EmailHelper.sendError = e.Error;
 			EmailHelper.sendGate.Set ();
+		}
+		/// <summary>
+		/// The game or order file in s as an attachment named fileName, the name CheckInbox looks for.
+		/// </summary>
+		internal static ISPAttachment CreateFileAttachment (Stream s, string fileName)
+		{
+			ISPAttachment ae = new ISPAttachment (s, fileName, "application/octet-stream");
+			var cd = ae.ContentDisposition;
+			cd.CreationDate = DateTime.Now;
+			cd.ModificationDate = DateTime.Now;
+			cd.ReadDate = DateTime.Now;
+			cd.FileName = fileName;
+			return ae;
 		}
 		private static ISPMail PrepSendGameMsgWithoutAttachment(List<Player> toList) {
 			string fromAddress = MultiplayerSettings.Settings.GMail;
@@ -438,14 +449,7 @@ namespace Armada2526.PBEM
 				EmailHelper.SavePlayerOrders (s);
 				s.Seek (0, SeekOrigin.Begin);
 
-				ISPAttachment ae = new ISPAttachment (s, "application/octet-stream");
-				var cd = ae.ContentDisposition;
-				cd.CreationDate = DateTime.Now;
-				cd.ModificationDate = DateTime.Now;
-				cd.ReadDate = DateTime.Now;
-				cd.FileName = GetOrderFileName (Game.CurrentTurn, Game.TurnPlayer.Index);
-
-				messageNoAttachment.Attachments.Add (ae);
+				messageNoAttachment.Attachments.Add (CreateFileAttachment (s, GetOrderFileName (Game.CurrentTurn, Game.TurnPlayer.Index)));
 
 				SendMailAsync (messageNoAttachment);
 				notifyMessage = CreateNotification (messageNoAttachment, null);
