@@ -64,6 +64,8 @@ ssl_dh = </usr/share/dovecot/dh.pem
 ssl_min_protocol = TLSv1
 disable_plaintext_auth = yes
 auth_mechanisms = plain login
+# every player logs in from 127.0.0.1, so one player's failed logins must not slow the others down
+login_trusted_networks = 127.0.0.0/8
 mail_location = maildir:/var/mail/armada/%d/%n
 pop3_uidl_format = %08Xu%08Xv
 passdb {
@@ -116,8 +118,7 @@ for s in submission smtps; do
 done
 postconf -P "submission/inet/smtpd_tls_security_level=encrypt" "smtps/inet/smtpd_tls_wrappermode=yes"
 
-[ -e /run/armada-dovecot/master.pid ] && kill "$(cat /run/armada-dovecot/master.pid)" && sleep 1
-# The servers run on in the background, with their output in their logs.
-dovecot -c $conf/dovecot.conf </dev/null >>/var/log/armada-dovecot.log 2>&1
+# The servers run on in the background, with their output in their logs; a second run reloads them.
+dovecot -c $conf/dovecot.conf reload 2>/dev/null || dovecot -c $conf/dovecot.conf </dev/null >>/var/log/armada-dovecot.log 2>&1
 if postfix status >/dev/null 2>&1; then postfix reload; else postfix start </dev/null >>/var/log/armada-postfix.log 2>&1; fi
 echo "mail server ready: SMTP 587/465, POP3 995/110 on 127.0.0.1 for: $(cut -d: -f1 $conf/users | tr '\n' ' ')"
