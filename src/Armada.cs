@@ -661,9 +661,8 @@ namespace Armada2526
                         // search the registry for the installation location
                         string regKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
                         Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regKey);
-                        // Assumes the Uninstall key exists; if OpenSubKey returns null here, this
-                        // throws outside any try block.
-                        string[] subKeys = key.GetSubKeyNames();
+                        // Mono's registry has no Uninstall key; a missing key is no entry found.
+                        string[] subKeys = key == null ? new string[0] : key.GetSubKeyNames();
 
                         foreach (string subKeyName in subKeys)
                         {

@@ -553,7 +553,7 @@ namespace Armada2526.FrontEnd
             List<IViewableListItem> items = new List<IViewableListItem>();
 
             string pattern = "*.xml";
-            string dir = Path.GetFullPath("Scenarios\\Battles");
+            string dir = "Scenarios\\Battles";
             dir = Armada.GetLastModableFolderPath(dir);
             DirectoryInfo info = new DirectoryInfo(dir);
 

@@ -210,7 +210,7 @@ namespace Armada2526.FrontEnd
 
 			string search = "*.xml";
 
-			string path = Path.GetFullPath( "Scenarios\\Campaigns" );
+			string path = "Scenarios\\Campaigns";
 			// Built-in scenarios come from the folder Armada.GetLastModableFolderPath chooses for
 			// Scenarios\Campaigns; any failure here is not caught.
 			path = Armada.GetLastModableFolderPath( path );

@@ -49,8 +49,8 @@ namespace Armada2526.Battle.UI
 
 
 
-			// Entry 0 is the type column; entries 1 to 4 are the centres of the numeric columns
-			// and header labels.
+			// Entry 0 is the type column; entries 1 to 4 are the centres of the numeric columns.
+			// The header labels stand over entries 0 to 3.
 			if (columnTabs == null)
 			{
 				columnTabs = new Point[5];
@@ -350,8 +350,8 @@ namespace Armada2526.Battle.UI
 		
 		
 		/// <summary>
-		/// Only four headers are defined, for columns 1 to 4 of the five tabs. OnPaint draws
-		/// exactly these four.
+		/// Only four headers are defined, for columns 0 to 3 of the five tabs; the kills column
+		/// has none. OnPaint draws exactly these four, each aligned as its column's rows are.
 		/// </summary>
 		private static string[] headerStrings = new string[]
 			{	StringDB.LOC[1614],//"Type",
@@ -443,9 +443,10 @@ namespace Armada2526.Battle.UI
 				for (int i = 0; i < 4; i++)
 				{
 					SizeF sz = g.MeasureString(headerStrings[i], ts.font);
-					PointF p2 = columnTabs[i + 1];
+					PointF p2 = columnTabs[i];
 					p2.Y += yoff;
-					p2.X -= sz.Width * 0.5f;
+					if (i != 0)
+						p2.X -= sz.Width * 0.5f;
 					g.DrawString(headerStrings[i], ts.font, ts.brush, p2);
 				}
 			}

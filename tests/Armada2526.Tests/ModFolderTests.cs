@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Armada2526.CoreGame;
+using Armada2526.FrontEnd;
+using Cydato.Forms;
+using Xunit;
+
+namespace Armada2526.Tests
+{
+	/// <summary>
+	/// A mod given with "-mods": New Game's scenario list as SelectScenarioControl fills it.
+	/// </summary>
+	public class ModFolderTests : IDisposable
+	{
+		readonly List<string> modFolders = new List<string>(Armada.modFolders);
+		readonly string mod = Path.Combine(Path.GetTempPath(), "tc_mod_" + Guid.NewGuid().ToString("N"));
+
+		public void Dispose()
+		{
+			Armada.modFolders.Clear();
+			Armada.modFolders.AddRange(modFolders);
+			if (Directory.Exists(mod))
+			{
+				Directory.Delete(mod, true);
+			}
+		}
+
+		[Fact]
+		public void NewGameListsTheScenariosInTheModsCampaignFolder()
+		{
+			TestGame.EnsureStarted();
+			string campaigns = Path.Combine(mod, "Scenarios", "Campaigns");
+			Directory.CreateDirectory(campaigns);
+			File.Copy(Path.Combine(TestGame.DataFolder, "Scenarios", "Campaigns", "Skirmish.xml"), Path.Combine(campaigns, "Mod Skirmish.xml"));
+			Armada.modFolders.Clear();
+			Armada.modFolders.Add(mod);
+
+			SelectScenarioControl control = new SelectScenarioControl(new FrontEndBackground(), Game.GameType.SinglePlayer);
+
+			ListViewerPanel list = (ListViewerPanel)typeof(SelectScenarioControl)
+				.GetField("scenarioList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(control);
+			SelectScenarioControl.ScenarioFileLine line = list.ItemList.OfType<SelectScenarioControl.ScenarioFileLine>()
+				.Single(l => l.FileName == "Mod Skirmish.xml");
+			Assert.Equal(campaigns, line.FilePath);
+			Assert.False(line.user);
+		}
+	}
+}
