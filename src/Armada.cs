@@ -769,7 +769,9 @@ namespace Armada2526
                             index = smPath.LastIndexOf(Path.DirectorySeparatorChar);
                             string startMenu = smPath.Substring(index + 1);
                             string startmenuCandidate = Path.Combine(localSettingsParent, startMenu);
-                            candidateNames[3] = startmenuCandidate;
+                            // Mono has no Start Menu folder; an empty name is no folder to search,
+                            // not the whole parent folder.
+                            candidateNames[3] = smPath.Length > 0 ? startmenuCandidate : smPath;
                             recurse[3] = true;
 
                             for (int i = 0; i < candidateNames.Length; i++)
