@@ -661,9 +661,8 @@ namespace Armada2526
                         // search the registry for the installation location
                         string regKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
                         Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regKey);
-                        // Assumes the Uninstall key exists; if OpenSubKey returns null here, this
-                        // throws outside any try block.
-                        string[] subKeys = key.GetSubKeyNames();
+                        // Mono's registry has no Uninstall key; a missing key is no entry found.
+                        string[] subKeys = key == null ? new string[0] : key.GetSubKeyNames();
 
                         foreach (string subKeyName in subKeys)
                         {
@@ -770,7 +769,9 @@ namespace Armada2526
                             index = smPath.LastIndexOf(Path.DirectorySeparatorChar);
                             string startMenu = smPath.Substring(index + 1);
                             string startmenuCandidate = Path.Combine(localSettingsParent, startMenu);
-                            candidateNames[3] = startmenuCandidate;
+                            // Mono has no Start Menu folder; an empty name is no folder to search,
+                            // not the whole parent folder.
+                            candidateNames[3] = smPath.Length > 0 ? startmenuCandidate : smPath;
                             recurse[3] = true;
 
                             for (int i = 0; i < candidateNames.Length; i++)
