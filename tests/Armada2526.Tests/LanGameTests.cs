@@ -87,7 +87,8 @@ namespace Armada2526.Tests
 				CampaignNetworkHandler.StartTurn();
 				Assert.Equal(1, CampaignNetworkHandler.PendingOrdersCount);
 
-				// on the joiner's machine: an order, then the end of its turn
+				// on the joiner's machine (the network handler is static, so it is switched to the joiner's side for
+				// the end of its turn): an order, then the end of its turn
 				Order.AddChangeTaxRateOrder(guest.Capital, Colony.TaxRates.High);
 				CampaignNetworkHandler.IsHost = false;
 				CampaignNetworkHandler.LocalPlayerIndex = guest.Index;
