@@ -24,7 +24,7 @@ namespace Armada2526.Tests
 			Game.IsCampaign = false;
 		}
 
-		static Colony StartSkirmishAndGetHomeColony()
+		internal static Colony StartSkirmishAndGetHomeColony()
 		{
 			TestGame.EnsureStarted();
 			Assert.True(DataManager.OnLoadCampaign());
