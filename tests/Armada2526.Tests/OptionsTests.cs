@@ -1,4 +1,6 @@
+using System;
 using System.Reflection;
+using System.Windows.Forms;
 using Armada2526.Properties;
 using Armada2526.SharedUI;
 using Armada2526.Sound;
@@ -28,7 +30,11 @@ namespace Armada2526.Tests
 				slider.Value = 54;
 				typeof(SoundOptionsDialog).GetMethod("masterVolume_Scroll", Hidden).Invoke(dialog, new object[] { slider, null });
 				dialog.Close();
-				Armada.Quit();
+				// quit from inside a message loop, as the menu's Quit button does, so the loop takes its quit message
+				EventHandler quit = null;
+				quit = delegate { Application.Idle -= quit; Armada.Quit(); };
+				Application.Idle += quit;
+				Application.Run();
 				// unsaved, so gone at the next start
 				Settings.Default.MasterVolume = 0.9f;
 
