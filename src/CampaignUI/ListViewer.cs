@@ -42,6 +42,8 @@ namespace Armada2526.CampaignUI
             scrollPanel.MouseClick += new MouseEventHandler(scrollPanel_MouseClick);
             scrollPanel.ItemList = new List<IViewableListItem>();
             Controls.Add(scrollPanel);
+            // The campaign screen shows the list when the UI player's turn starts.
+            Hide();
         }
 
         /// <summary>

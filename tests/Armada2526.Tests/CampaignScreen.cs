@@ -1,0 +1,114 @@
+using System;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using Armada2526.CampaignUI;
+using Armada2526.CoreGame;
+using Armada2526.SharedUI;
+using Xunit;
+
+namespace Armada2526.Tests
+{
+	/// <summary>
+	/// The campaign screen (MainGamePanel) built and driven as the game's screens do, for tests of whole turns.
+	/// </summary>
+	static class CampaignScreen
+	{
+		/// <summary>
+		/// Runs a step of the game that may open the modal "your turn" dialog; while the dialog is up the list viewer of
+		/// the campaign screen is painted if it is showing (as the screen under the dialog repaints), then the dialog is
+		/// closed with its OK button. Returns what that paint threw, or null.
+		/// </summary>
+		public static Exception RunPaintingListUnderDialog(MethodInvoker step)
+		{
+			Exception thrown = null;
+			Timer timer = new Timer();
+			timer.Interval = 50;
+			timer.Tick += delegate
+			{
+				Form dialog = Application.OpenForms.OfType<PlayerTurnStartDialog>().FirstOrDefault(f => f.Visible);
+				if (dialog == null)
+					return;
+				ListViewer list = Game.MainGamePanel.listViewer;
+				if (list.Visible && thrown == null)
+				{
+					try
+					{
+						Paint(list);
+					}
+					catch (Exception e)
+					{
+						thrown = e;
+					}
+				}
+				dialog.DialogResult = DialogResult.OK;
+			};
+			timer.Start();
+			try
+			{
+				step();
+			}
+			finally
+			{
+				timer.Dispose();
+			}
+			return thrown;
+		}
+
+		/// <summary>
+		/// Paints the lines of a list viewer as the screen does.
+		/// </summary>
+		public static void Paint(ListViewer list)
+		{
+			DescriptorScrollPanel lines = list.Controls.OfType<DescriptorScrollPanel>().Single();
+			using (Bitmap bm = new Bitmap(lines.Width, lines.Height))
+				lines.DrawToBitmap(bm, new Rectangle(Point.Empty, lines.Size));
+		}
+
+		/// <summary>
+		/// Runs the message loop (where the computer players' turns end) until done says so, for at most a minute.
+		/// </summary>
+		public static void PumpUntil(Func<bool> done)
+		{
+			DateTime giveUp = DateTime.Now.AddSeconds(60);
+			while (!done() && DateTime.Now < giveUp)
+				Application.DoEvents();
+			Assert.True(done());
+		}
+
+		/// <summary>
+		/// Builds the campaign screen as the scenario and load screens do. The game window's graphics device, released
+		/// when TestGame's start quit, is made again first the way Armada.Main makes it.
+		/// </summary>
+		public static MainGamePanel NewCampaignScreen()
+		{
+			if (Armada.GraphicsDevice == null)
+			{
+				typeof(Armada).GetProperty("GManager").SetValue(null,
+					new SlimDX.GraphicsManager(new Form(), true, 1024, 768));
+			}
+			MainGamePanel mgp = new MainGamePanel();
+			Game.MainGamePanel = mgp;
+			return mgp;
+		}
+
+		/// <summary>
+		/// Ends the campaign as quitting to the main menu does, and lets go of its players as loading a game does.
+		/// </summary>
+		public static void EndCampaign()
+		{
+			if (Game.IsCampaign && Game.BattleResolver != null)
+			{
+				Game.EndGame();
+			}
+			Game.UIPlayer = null;
+			Game.TurnPlayer = null;
+			if (Game.MainGamePanel != null)
+			{
+				Game.MainGamePanel.Dispose();
+				Game.MainGamePanel = null;
+			}
+			Game.IsCampaign = false;
+		}
+	}
+}

@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using System.Linq;
+using Armada2526.Campaign;
+using Armada2526.CampaignUI;
+using Armada2526.CoreGame;
+using Armada2526.SharedUI;
+using Xunit;
+
+namespace Armada2526.Tests
+{
+	/// <summary>
+	/// A campaign saved on the human's turn with a fleet-arrived message, loaded as Main menu -> Load does
+	/// (Game.LoadGame, a new campaign screen, Game.ResumeGame).
+	/// </summary>
+	public class SaveLoadTests : IDisposable
+	{
+		public void Dispose()
+		{
+			CampaignScreen.EndCampaign();
+		}
+
+		[Fact]
+		public void ASaveHoldingAFleetArrivedMessageLoadsAndListsTheMessageOnTheTurnItResumes()
+		{
+			TestCampaign.Start();
+			CampaignScreen.NewCampaignScreen();
+			Player human = Game.players[0];
+			Assert.Null(CampaignScreen.RunPaintingListUnderDialog(delegate
+			{
+				Game.BeginGame();
+				CampaignScreen.PumpUntil(() => Game.UIPlayer == human);
+			}));
+			Fleet fleet = Fleet.FleetsOf(human).Cast<Fleet>().First();
+			human.AddPlayerMessage(new PMFleetArrived(fleet.GetShips(), TestCampaign.Spare.Pos));
+			string file = Path.Combine(Path.GetTempPath(), "SaveLoadTests.2526sav");
+			Assert.True(Game.SaveGame(file));
+			CampaignScreen.EndCampaign();
+
+			Game.LoadGame(file);
+			File.Delete(file);
+			CampaignScreen.NewCampaignScreen();
+			Exception thrown = CampaignScreen.RunPaintingListUnderDialog(Game.ResumeGame);
+
+			Assert.Null(thrown);
+			Assert.Equal(Game.GamePhase.PlayerTurn, Game.CurrentPhase);
+			Assert.Same(Game.players[0], Game.UIPlayer);
+			ListViewer list = Game.MainGamePanel.listViewer;
+			Assert.True(list.Visible);
+			Assert.Contains(list.Controls.OfType<DescriptorScrollPanel>().Single().ItemList, m => m is PMFleetArrived);
+			CampaignScreen.Paint(list);
+		}
+	}
+}
