@@ -77,16 +77,25 @@ namespace Armada2526.Tests
 		}
 
 		/// <summary>
-		/// Builds the campaign screen as the scenario and load screens do. The game window's graphics device, released
-		/// when TestGame's start quit, is made again first the way Armada.Main makes it.
+		/// Makes the graphics device the campaign screen draws with again, the way Armada.Main makes it; TestGame's
+		/// start released it when it quit.
 		/// </summary>
-		public static MainGamePanel NewCampaignScreen()
+		public static void EnsureDevice()
 		{
+			TestGame.EnsureStarted();
 			if (Armada.GraphicsDevice == null)
 			{
 				typeof(Armada).GetProperty("GManager").SetValue(null,
 					new SlimDX.GraphicsManager(new Form(), true, 1024, 768));
 			}
+		}
+
+		/// <summary>
+		/// Builds the campaign screen as the load screen does.
+		/// </summary>
+		public static MainGamePanel NewCampaignScreen()
+		{
+			EnsureDevice();
 			MainGamePanel mgp = new MainGamePanel();
 			Game.MainGamePanel = mgp;
 			return mgp;
