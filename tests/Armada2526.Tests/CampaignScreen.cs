@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Armada2526.CampaignUI;
 using Armada2526.CoreGame;
+using Armada2526.FrontEnd;
 using Armada2526.SharedUI;
 using Xunit;
 
@@ -88,6 +89,24 @@ namespace Armada2526.Tests
 				typeof(Armada).GetProperty("GManager").SetValue(null,
 					new SlimDX.GraphicsManager(new Form(), true, 1024, 768));
 			}
+		}
+
+		/// <summary>
+		/// Starts a single-player campaign from the shipped Skirmish scenario through the scenario screen, as New Game ->
+		/// Skirmish -> OK does (the loading screen, SelectScenarioControl's loader, the campaign screen, the first round),
+		/// and waits for the human's first turn.
+		/// </summary>
+		public static void StartSkirmish()
+		{
+			EnsureDevice();
+			FrontEndBackground back = new FrontEndBackground();
+			SelectScenarioControl screen = new SelectScenarioControl(back, Game.GameType.SinglePlayer);
+			back.AddCenteredControl(screen);
+			Assert.Null(RunPaintingListUnderDialog(delegate
+			{
+				screen.LoadNamedScenario(Armada.GetLastModablePath("Scenarios\\Campaigns\\Skirmish.xml"));
+				PumpUntil(() => Game.UIPlayer != null);
+			}));
 		}
 
 		/// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Armada2526.Campaign;
 using Armada2526.CoreGame;
-using Armada2526.FrontEnd;
 using Armada2526.SharedUI;
 using Xunit;
 
@@ -22,16 +21,7 @@ namespace Armada2526.Tests
 		[Fact]
 		public void TheSkirmishScenarioStartsOnTurnOneWithTheHumansColonyAndFleet()
 		{
-			CampaignScreen.EnsureDevice();
-			FrontEndBackground back = new FrontEndBackground();
-			SelectScenarioControl screen = new SelectScenarioControl(back, Game.GameType.SinglePlayer);
-			back.AddCenteredControl(screen);
-
-			Assert.Null(CampaignScreen.RunPaintingListUnderDialog(delegate
-			{
-				screen.LoadNamedScenario(Armada.GetLastModablePath("Scenarios\\Campaigns\\Skirmish.xml"));
-				CampaignScreen.PumpUntil(() => Game.UIPlayer != null);
-			}));
+			CampaignScreen.StartSkirmish();
 
 			Player human = Game.UIPlayer;
 			Assert.Equal(1, Game.CurrentTurn);
