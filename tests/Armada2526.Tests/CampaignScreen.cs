@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using Armada2526.CampaignUI;
 using Armada2526.CoreGame;
 using Armada2526.FrontEnd;
+using Armada2526.HelpAndAdvice;
 using Armada2526.SharedUI;
 using Xunit;
 
@@ -110,7 +111,8 @@ namespace Armada2526.Tests
 		}
 
 		/// <summary>
-		/// Builds the campaign screen as the load screen does.
+		/// Builds the campaign screen as the load screen does. It is kept off the game's window, which closed when
+		/// TestGame's start quit, so what its parts show is their own visibility.
 		/// </summary>
 		public static MainGamePanel NewCampaignScreen()
 		{
@@ -136,6 +138,9 @@ namespace Armada2526.Tests
 				Game.MainGamePanel.Dispose();
 				Game.MainGamePanel = null;
 			}
+			// the advisor's windows went with the screen
+			Advisor.Control = null;
+			Advisor.SpeechWindow = null;
 			Game.IsCampaign = false;
 		}
 	}
