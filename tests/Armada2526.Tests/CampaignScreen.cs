@@ -111,6 +111,20 @@ namespace Armada2526.Tests
 		}
 
 		/// <summary>
+		/// Ends the UI player's turn as the End Turn button does and waits for that player's turn in the next round.
+		/// </summary>
+		public static void EndTurn()
+		{
+			Player player = Game.UIPlayer;
+			int next = Game.CurrentTurn + 1;
+			Assert.Null(RunPaintingListUnderDialog(delegate
+			{
+				Game.EndPlayerTurn();
+				PumpUntil(() => Game.CurrentTurn == next && Game.TurnPlayer == player);
+			}));
+		}
+
+		/// <summary>
 		/// Builds the campaign screen as the load screen does. It is kept off the game's window, which closed when
 		/// TestGame's start quit, so what its parts show is their own visibility.
 		/// </summary>

@@ -29,12 +29,9 @@ namespace Armada2526.Tests
 			int humanMoney = human.Money;
 			int aiMoney = ai.Money;
 
-			Assert.Null(CampaignScreen.RunPaintingListUnderDialog(delegate
-			{
-				Game.EndPlayerTurn();
-				CampaignScreen.PumpUntil(() => Game.CurrentTurn == 2 && Game.TurnPlayer == human);
-			}));
+			CampaignScreen.EndTurn();
 
+			Assert.Equal(2, Game.CurrentTurn);
 			Assert.Equal(Game.GamePhase.PlayerTurn, Game.CurrentPhase);
 			Assert.Same(human, Game.UIPlayer);
 			// the item the computer player queued has had a turn's work
