@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Armada2526.CampaignUI;
 using Armada2526.CoreGame;
@@ -94,8 +95,8 @@ namespace Armada2526.Tests
 
 		/// <summary>
 		/// Starts a single-player campaign from the shipped Skirmish scenario through the scenario screen, as New Game ->
-		/// Skirmish -> OK does (the loading screen, SelectScenarioControl's loader, the campaign screen, the first round),
-		/// and waits for the human's first turn.
+		/// Skirmish -> OK -> OK does (the set-up screen, the loading screen, SelectScenarioControl's loader, the campaign
+		/// screen, the first round), and waits for the human's first turn.
 		/// </summary>
 		public static void StartSkirmish()
 		{
@@ -106,6 +107,11 @@ namespace Armada2526.Tests
 			Assert.Null(RunPaintingListUnderDialog(delegate
 			{
 				screen.LoadNamedScenario(Armada.GetLastModablePath("Scenarios\\Campaigns\\Skirmish.xml"));
+				// Skirmish shows its set-up screen first; its OK starts the game with the players it lists
+				SelectPlayersControl setup = Armada.Form.Controls.OfType<FrontEndBackground>()
+					.SelectMany(b => b.Controls.OfType<SelectPlayersControl>()).Last();
+				typeof(SelectPlayersControl).GetMethod("okButton_Click", BindingFlags.NonPublic | BindingFlags.Instance)
+					.Invoke(setup, new object[] { null, EventArgs.Empty });
 				PumpUntil(() => Game.UIPlayer != null);
 			}));
 		}
