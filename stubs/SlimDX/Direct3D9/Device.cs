@@ -151,7 +151,13 @@ namespace SlimDX.Direct3D9
 		public Result BeginScene() { inScene = true; return Result.Ok; }
 		public Result EndScene() { inScene = false; return Result.Ok; }
 		public Result Present() { return Result.Ok; }
-		public Result Present( Rectangle sourceRectangle, Rectangle destinationRectangle, IntPtr windowOverride ) { return Result.Ok; }
+		public Result Present( Rectangle sourceRectangle, Rectangle destinationRectangle, IntPtr windowOverride )
+		{
+			// Nothing was drawn, so the window is given a blank frame rather than keeping what last lay over it.
+			using (Graphics g = Graphics.FromHwnd( windowOverride ))
+				g.FillRectangle( Brushes.Black, destinationRectangle );
+			return Result.Ok;
+		}
 
 		public Result DrawPrimitives( PrimitiveType primitiveType, int startIndex, int primitiveCount ) { return Result.Ok; }
 		public Result DrawIndexedPrimitives( PrimitiveType primitiveType, int baseVertexIndex, int minimumVertexIndex, int numberOfVertices, int startIndex, int primitiveCount )
