@@ -114,5 +114,20 @@ namespace Armada2526.Tests
 				MultiplayerSettings.Settings.PlayerName = ownName;
 			}
 		}
+
+		/// <summary>
+		/// With no host address typed, the join screen searches the whole network; its Back button then stops the
+		/// search and the client, which closes the client's sockets.
+		/// </summary>
+		[Fact]
+		public void BackFromAJoinScreenSearchingTheWholeNetworkStopsItsClient()
+		{
+			TestGame.EnsureStarted();
+			JoinLANGame joiner = new JoinLANGame(new FrontEndBackground());
+			Assert.True(PumpUntil(() => ((RegularCallback)Field(joiner, "discoveryCallback")).TimeInterval == 5000));
+			Call(joiner, "StopMessageHandling");
+			LANHelper.StopClient();
+			Assert.Null(LANHelper.Client);
+		}
 	}
 }
