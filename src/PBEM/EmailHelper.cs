@@ -638,6 +638,7 @@ namespace Armada2526.PBEM
 						mm.LoadMessage (f);
 						mailBees = new ISPMail ();
 						mailBees.Subject = mm.Subject;
+						mailBees.Body = string.Empty;
 						mailBees.From = new MailAddress (mm.From.Email, mm.From.DisplayName);
 						mailBees.Sender = mailBees.From;
 						foreach (MBAddress a in mm.To) {
