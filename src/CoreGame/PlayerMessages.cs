@@ -528,13 +528,16 @@ namespace Armada2526.CoreGame
             this.Pos = pos;
             this.title = title;
             dialogTitle = title; // default
-            // The star view is also built here. Unlike the other messages, it exists straight
-            // after construction as well as after LoadGraphics.
-            controls = new List<Control>();
-            mv = new MicroViewSpace(pos);
-            controls.Add(mv);
 
             SetIcon("@MsgColonyAttacked");
+        }
+
+        public override void LoadGraphics()
+        {
+            base.LoadGraphics();
+            controls = new List<Control>();
+            mv = new MicroViewSpace(Pos.Value);
+            controls.Add(mv);
         }
 
         public override void Open()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Armada2526.Campaign;
@@ -10,7 +11,7 @@ using Xunit;
 namespace Armada2526.Tests
 {
 	/// <summary>
-	/// A campaign saved on the human's turn with a fleet-arrived message, loaded as Main menu -> Load does
+	/// A campaign saved on the human's turn with a fleet-arrived and a colony-attacked message, loaded as Main menu -> Load does
 	/// (Game.LoadGame, a new campaign screen, Game.ResumeGame).
 	/// </summary>
 	public class SaveLoadTests : IDisposable
@@ -21,7 +22,7 @@ namespace Armada2526.Tests
 		}
 
 		[Fact]
-		public void ASaveHoldingAFleetArrivedMessageLoadsAndListsTheMessageOnTheTurnItResumes()
+		public void ASaveHoldingFleetArrivedAndLocationMessagesLoadsAndListsThemOnTheTurnItResumes()
 		{
 			TestCampaign.Start();
 			CampaignScreen.NewCampaignScreen();
@@ -33,6 +34,8 @@ namespace Armada2526.Tests
 			}));
 			Fleet fleet = Fleet.FleetsOf(human).Cast<Fleet>().First();
 			human.AddPlayerMessage(new PMFleetArrived(fleet.GetShips(), TestCampaign.Spare.Pos));
+			// the computer player's contamination of the human's colony tells the human through a location message
+			AttackerColonyOptions.DoContaminate(human.Capital, Game.players[1], new List<Ship>(), true, null);
 			string file = Path.Combine(Path.GetTempPath(), "SaveLoadTests.2526sav");
 			Assert.True(Game.SaveGame(file));
 			CampaignScreen.EndCampaign();
@@ -48,6 +51,7 @@ namespace Armada2526.Tests
 			ListViewer list = Game.MainGamePanel.listViewer;
 			Assert.True(list.Visible);
 			Assert.Contains(list.Controls.OfType<DescriptorScrollPanel>().Single().ItemList, m => m is PMFleetArrived);
+			Assert.Contains(list.Controls.OfType<DescriptorScrollPanel>().Single().ItemList, m => m is PMLocationEvent);
 			CampaignScreen.Paint(list);
 		}
 	}
