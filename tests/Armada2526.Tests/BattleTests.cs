@@ -18,9 +18,9 @@ namespace Armada2526.Tests
 	{
 		/// <summary>
 		/// A battle between two AI players, the attacker flying the first list of ship types and the defender the
-		/// second.
+		/// second, and setUp given the battle's set-up before the battle is made from it.
 		/// </summary>
-		static Battle.Battle StartUnwatchedBattle(string[] attackerShips, string[] defenderShips)
+		static Battle.Battle StartUnwatchedBattle(string[] attackerShips, string[] defenderShips, System.Action<NewBattle> setUp = null)
 		{
 			TestGame.EnsureStarted();
 			Game.CreateBattleGame();
@@ -48,6 +48,7 @@ namespace Armada2526.Tests
 			}
 			nb.starType = Star.StarType.DefaultBattleStarType;
 			Game.players = new List<Player>(nb.players);
+			setUp?.Invoke(nb);
 
 			return new Battle.Battle(nb, new AutoResolver());
 		}
@@ -180,6 +181,24 @@ namespace Armada2526.Tests
 				Assert.Equal(target.Y + depth, p.Pos.Y, 2);
 				Assert.Equal(new Vector3(0, 1, 0), p.Dir);
 			}
+		}
+
+		[Fact]
+		public void MarinesAboardADropshipAtAColonyGoIntoTheBattleAndLetTheAttackerTakeIt()
+		{
+			Battle.Battle b = StartUnwatchedBattle(new[] { "Corvette", "Dropship" }, new string[0], nb =>
+			{
+				nb.colony = new Colony(nb.primaryDefender, nb.pos, false);
+				nb.colony.AddPopulation(nb.primaryDefender.Race, 3);
+				nb.ships[1].Cargo = new CargoItem(GroundUnitType.FindByID("Marines"));
+			});
+			b.AutoResolver.Resolve(b);
+
+			Assert.True(b.Results.AttackerWon);
+			Assert.Equal("Marines", Assert.Single(b.Teams[0].GroundUnitsInShips).GroundUnitType.ID);
+			// The corvette's bombardment alone is far too weak for a colony of three.
+			string tip;
+			Assert.True(AttackerColonyOptions.CanSubjugate(b, out tip));
 		}
 
 		[Fact]
