@@ -1,7 +1,11 @@
 using System;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using Armada2526.CampaignAI;
 using Armada2526.CoreGame;
 using Armada2526.Diplomacy;
+using Armada2526.Diplomacy.UI;
 using Xunit;
 
 namespace Armada2526.Tests
@@ -131,6 +135,51 @@ namespace Armada2526.Tests
 			neg.ItemsOffered[0] = new InstanceSinglePayment(150, human, ai);
 			r = Answer(neg);
 			Assert.Equal(Response.ResponseType.Accept, r.Answer);
+		}
+
+		[Fact]
+		public void TheAgreementsCanBeReviewedAfterAnAnsweredOfferAndANewOfferMade()
+		{
+			CampaignScreen.StartSkirmish();
+			try
+			{
+				// a gift offered from the diplomacy dialog and accepted by the computer player
+				Player me = Game.UIPlayer, other = Game.players.First(p => p != me);
+				NegotiationDialog dialog = Game.MainGamePanel.negotiationDialog;
+				dialog.OpenForNew(me, other);
+				dialog.Negotiation.ItemsOffered.Add(new InstanceSinglePayment(500, me, other));
+				dialog.Negotiation.Gift = true;
+				dialog.Negotiation.Update();
+				dialog.Send();
+				Assert.Equal(Response.ResponseType.Accept, NegotiationDialog.LastResponse.Answer);
+
+				// Review current agreements, closed as soon as it shows
+				bool reviewed = false;
+				using (Timer timer = new Timer { Interval = 50 })
+				{
+					timer.Tick += delegate
+					{
+						Form review = Application.OpenForms.OfType<ReviewAgreements>().FirstOrDefault(f => f.Visible);
+						if (review != null)
+						{
+							reviewed = true;
+							review.DialogResult = DialogResult.Cancel;
+						}
+					};
+					timer.Start();
+					typeof(NegotiationDialog).GetMethod("currentAgreementsButton_Click", BindingFlags.NonPublic | BindingFlags.Instance)
+						.Invoke(dialog, new object[] { null, EventArgs.Empty });
+				}
+				Assert.True(reviewed);
+
+				// the New button's fresh negotiation
+				dialog.OpenForNew(me, other);
+				Assert.Equal(Negotiation.StatusType.Unititialized, dialog.Negotiation.Status);
+			}
+			finally
+			{
+				CampaignScreen.EndCampaign();
+			}
 		}
 	}
 }

@@ -223,7 +223,7 @@ using Cydato;
 			this.SetBalancePos(response.CounterOffer);
 
 			// Clearing the negotiation comes last because the calls above still read it. After
-			// this, UpdateButtons and the button handlers would dereference null.
+			// this, the offer buttons stay off until the New button starts a fresh negotiation.
 			if(response.Answer == Response.ResponseType.Accept || response.Answer == Response.ResponseType.Decline)
 			{
 				this.Negotiation = null;
@@ -583,6 +583,11 @@ using Cydato;
 		private void currentAgreementsButton_Click(object sender, EventArgs e)
 		{
 			Game.MainGamePanel.ReviewAgreementsDialog.OpenForPlayers(this.playerHead.Player, this.nonPlayerHead.Player);
+			// An answered offer leaves no negotiation to refresh.
+			if(this.Negotiation == null)
+			{
+				return;
+			}
 			// The agreements dialog can change what is currently allowed, so the negotiation and
 			// all the panels are refreshed afterwards.
 			this.Negotiation.Update();
