@@ -19,11 +19,7 @@ namespace Armada2526.Tests
 	{
 		public void Dispose()
 		{
-			if (Game.IsCampaign && Game.BattleResolver != null)
-			{
-				Game.EndGame();
-			}
-			Game.IsCampaign = false;
+			CampaignScreen.EndCampaign();
 		}
 
 		[Fact]
