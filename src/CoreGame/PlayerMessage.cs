@@ -16,7 +16,7 @@ namespace Armada2526.CoreGame
         protected static readonly StringFormat leftTopFormat;
 
 		/// <summary>
-		/// Panel descriptors and controls are not saved; AfterDeserialization rebuilds them through
+		/// Panel descriptors and controls are not saved; the list viewer rebuilds them through
 		/// LoadGraphics.
 		/// </summary>
 		[NonSerialized]
@@ -231,10 +231,9 @@ namespace Armada2526.CoreGame
 		[System.Runtime.Serialization.OnDeserialized]
 		internal void AfterDeserialization(System.Runtime.Serialization.StreamingContext context)
 		{
-            // The icon is reloaded before LoadGraphics, mirroring the order used when the message
-            // is built.
+            // Only the icon is reloaded here: the list viewer calls LoadGraphics before it shows the
+            // message, once the loaded map is in place.
             if (iconName != null) SetIcon(iconName);
-			LoadGraphics();
 		}
 
         #endregion

@@ -11,8 +11,8 @@ using Xunit;
 namespace Armada2526.Tests
 {
 	/// <summary>
-	/// A campaign saved on the human's turn with a fleet-arrived and a colony-attacked message, loaded as Main menu -> Load does
-	/// (Game.LoadGame, a new campaign screen, Game.ResumeGame).
+	/// A campaign saved on the human's turn with a fleet-arrived message and colony-attacked messages in both players' lists,
+	/// loaded as Main menu -> Load does in a game just started (Game.LoadGame, a new campaign screen, Game.ResumeGame).
 	/// </summary>
 	public class SaveLoadTests : IDisposable
 	{
@@ -36,9 +36,12 @@ namespace Armada2526.Tests
 			human.AddPlayerMessage(new PMFleetArrived(fleet.GetShips(), TestCampaign.Spare.Pos));
 			// the computer player's contamination of the human's colony tells the human through a location message
 			AttackerColonyOptions.DoContaminate(human.Capital, Game.players[1], new List<Ship>(), true, null);
+			// and the human's contamination of the computer player's capital tells the computer player
+			AttackerColonyOptions.DoContaminate(Game.players[1].Capital, human, new List<Ship>(), true, null);
 			string file = Path.Combine(Path.GetTempPath(), "SaveLoadTests.2526sav");
 			Assert.True(Game.SaveGame(file));
 			CampaignScreen.EndCampaign();
+			Game.sMap = null; // as in a game just started
 
 			Game.LoadGame(file);
 			File.Delete(file);
