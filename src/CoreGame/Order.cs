@@ -500,6 +500,8 @@ namespace Armada2526.CoreGame
 		protected void ExecuteUnload()
 		{
 			Colony c = Colony.GetColonyAt(pos);
+			if (c == null)
+				return;
 
 			for (int i = 0; i < this.shipIndices.Count; i++)
 			{

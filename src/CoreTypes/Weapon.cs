@@ -150,7 +150,7 @@ namespace Armada2526.CoreTypes
 		{
 			float ret = Range;
 			// if we have extended ranged, we use that - basic / distributed
-			int extendedRange = capList.CapabilityLevel(CapabilityType.ExtraBeamRange);
+			int extendedRange = capList == null ? -1 : capList.CapabilityLevel(CapabilityType.ExtraBeamRange);
 			// The range is scaled only when the capability has been researched (level 0 or above)
 			// and this weapon lists it as an upgrading capability.
 			if (extendedRange >= 0 && UpgradingCapabilities.Contains(CapabilityType.ExtraBeamRange))

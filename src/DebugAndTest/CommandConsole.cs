@@ -1367,8 +1367,9 @@ namespace Armada2526.DebugAndTest
 
         /// <summary>
         /// Runs a battle from a file without showing it and goes straight to the results screen. An
-        /// empty argument uses the last custom battle. Ship and symbol state are reset before the
-        /// battle is built, so that earlier state does not carry over.
+        /// empty argument uses the last custom battle. The game is made a battle game and ship and
+        /// symbol state are reset before the battle is built, so that earlier state does not carry
+        /// over; the battle's players become the game's players, as in a custom battle.
         /// </summary>
         bool AutoResolve(string args)
         {
@@ -1378,10 +1379,12 @@ namespace Armada2526.DebugAndTest
                 fileName = Path.Combine(Armada.UserCustomBattlePath, "LastCustomBattle.xml");
             }
 
+            Game.CreateBattleGame();
             Ship.InitShips();
             PlayerSymbolSet.ResetUsedSymbols();
 
             NewBattle newBattle = new NewBattle(fileName);
+            Game.players = new List<Player>(newBattle.players);
             AutoResolver autoResolver = new AutoResolver();
             Battle.Battle battle = new Battle.Battle(newBattle, autoResolver);
             autoResolver.Resolve(battle);

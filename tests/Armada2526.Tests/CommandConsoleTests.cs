@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using Armada2526.CoreGame;
+using Armada2526.CoreTypes;
 using Armada2526.DebugAndTest;
 using Xunit;
 
@@ -23,23 +25,16 @@ namespace Armada2526.Tests
 			return box.Text.Substring(before);
 		}
 
-		[Fact]
-		public void AddMoneyPaysThePlayerNamedAndAnUnknownCommandIsAnswered()
+		/// <summary>
+		/// Runs the lines typed into a new console, keeping the user's list of recent commands as it was.
+		/// </summary>
+		static void WithConsole(System.Action<CommandConsole> typing)
 		{
-			TestCampaign.Start();
 			string recent = Path.Combine(Armada.ConfigDataPath, "RecentCommands.txt");
 			string saved = File.Exists(recent) ? File.ReadAllText(recent) : null;
 			try
 			{
-				CommandConsole console = new CommandConsole();
-				Player ai = Game.players[1];
-				int money = ai.Money;
-
-				Assert.Equal("\r\nMoney Added\r\n", Enter(console, "AddMoney " + ai.FullName + " 250"));
-				Assert.Equal(money + 250, ai.Money);
-
-				Assert.Equal("\r\nUnknown Command\n\r\n", Enter(console, "Frobnicate 5"));
-				Assert.Equal(money + 250, ai.Money);
+				typing(new CommandConsole());
 			}
 			finally
 			{
@@ -48,6 +43,43 @@ namespace Armada2526.Tests
 				else
 					File.WriteAllText(recent, saved);
 			}
+		}
+
+		[Fact]
+		public void AddMoneyPaysThePlayerNamedAndAnUnknownCommandIsAnswered()
+		{
+			TestCampaign.Start();
+			WithConsole(console =>
+			{
+				Player ai = Game.players[1];
+				int money = ai.Money;
+
+				Assert.Equal("\r\nMoney Added\r\n", Enter(console, "AddMoney " + ai.FullName + " 250"));
+				Assert.Equal(money + 250, ai.Money);
+
+				Assert.Equal("\r\nUnknown Command\n\r\n", Enter(console, "Frobnicate 5"));
+				Assert.Equal(money + 250, ai.Money);
+			});
+		}
+
+		[Fact]
+		public void KillEndsAComputerPlayerWhoseUnloadOrderAtItsColonyIsStillQueued()
+		{
+			TestCampaign.Start();
+			Player ai = Game.players[1];
+			Colony home = ai.Capital;
+			Ship transport = new Ship(ShipType.Types.Find(t => t.Name == "Transport"), ai, home.Pos);
+			Player turnPlayer = Game.TurnPlayer;
+			Game.TurnPlayer = ai;
+			Order.AddUnloadOrder(home.Pos, new List<int> { transport.GetOrderTag() });
+			Game.TurnPlayer = turnPlayer;
+
+			WithConsole(console => Enter(console, "Kill " + ai.FullName));
+			// the orders as the end of the round runs them
+			Order.ExecuteOrders(false);
+			Order.ClearOrders();
+
+			Assert.Empty(Colony.ColoniesOf(ai));
 		}
 	}
 }
