@@ -1367,9 +1367,9 @@ namespace Armada2526.DebugAndTest
 
         /// <summary>
         /// Runs a battle from a file without showing it and goes straight to the results screen. An
-        /// empty argument uses the last custom battle. The game is made a battle game and ship and
-        /// symbol state are reset before the battle is built, so that earlier state does not carry
-        /// over; the battle's players become the game's players, as in a custom battle.
+        /// empty argument uses the last custom battle. The game is made a battle game (which resets the
+        /// symbols) and the ships are reset before the battle is built, so that earlier state does not
+        /// carry over; the battle's players become the game's players, as in a custom battle.
         /// </summary>
         bool AutoResolve(string args)
         {
@@ -1381,7 +1381,6 @@ namespace Armada2526.DebugAndTest
 
             Game.CreateBattleGame();
             Ship.InitShips();
-            PlayerSymbolSet.ResetUsedSymbols();
 
             NewBattle newBattle = new NewBattle(fileName);
             Game.players = new List<Player>(newBattle.players);
