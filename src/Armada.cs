@@ -333,9 +333,9 @@ namespace Armada2526
         public static int NextGameRandom(int n)
         {
             // n must be zero or more; Random.Next throws on a negative n, and n of 0 returns 0,
-            // which then equals n and recurses without end.
+            // which is passed back as it is.
             int val = GameRandom.Next(n);
-            if (val == n)
+            if (val == n && n > 0)
             {
                 return NextGameRandom(n);
             }
@@ -353,10 +353,9 @@ namespace Armada2526
         public static int NextGameRandom(int n1, int n2)
         {
             // The upper bound n2 is exclusive for Random.Next(n1, n2), so the result lies in
-            // n1..n2-1; when n1 equals n2, Next returns n1, which equals n2, so this method
-            // recurses without end.
+            // n1..n2-1; when n1 equals n2, Next returns n1, which is passed back as it is.
             int val = GameRandom.Next(n1, n2);
-            if (val == n2)
+            if (val == n2 && n1 < n2)
             {
                 return NextGameRandom(n1, n2);
             }
@@ -374,7 +373,7 @@ namespace Armada2526
             // Uses the graphics source so visual effects never consume values from GameRandom and
             // never shift the gameplay sequence.
             int val = GraphicsRandom.Next(n);
-            if (val == n)
+            if (val == n && n > 0)
             {
                 return NextGraphicsRandom(n);
             }
@@ -390,10 +389,9 @@ namespace Armada2526
         /// <returns></returns>
         public static int NextGraphicsRandom(int n1, int n2)
         {
-            // Same rule as the game version: n1 must be below n2 or the equality test recurses
-            // forever; n2 itself is never returned.
+            // Same rule as the game version: when n1 equals n2, n1 is passed back as it is.
             int val = GraphicsRandom.Next(n1, n2);
-            if (val == n2)
+            if (val == n2 && n1 < n2)
             {
                 return NextGraphicsRandom(n1, n2);
             }
