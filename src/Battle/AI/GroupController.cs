@@ -297,7 +297,7 @@ namespace Armada2526.Battle.AI
 
                 // if this is zero, than all actions and all groups are equal
                 // so just leave it
-                if( best.Dif() == 0)
+                if( best.bestPri == 0)
                 {
                     return;
                 }
