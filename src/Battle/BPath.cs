@@ -1045,14 +1045,18 @@ namespace Armada2526.Battle
                 do
                 {
                     if (Next != null)
+                    {
+                        if (CurrentDestNode != null && CurrentDestNode.Value.Length != 0)
+                            segTraverseSpeed = prev / CurrentDestNode.Value.Length;
                         GotoNextNode();
+                    }
 
                     // get the starting speed
                     double startSpeed = prev + accelTime * maxAcceleration * Math.Sign(parametricAcceleration);
 
                     double timeSeg2 = expectedTime - decelTime;
                     // get target speed
-                    double speedDiff = startSpeed - timeSeg2 * maxAcceleration * Math.Sign(parametricDeceleration);
+                    double speedDiff = startSpeed + timeSeg2 * maxAcceleration * Math.Sign(parametricDeceleration);
 
                     double tTime = expectedTime;
                     totalTime += (float)tTime;
@@ -1525,10 +1529,10 @@ namespace Armada2526.Battle
                 if (CurrentDestNode != null)
                 {
                     // The exit speed of the finished segment becomes the entry speed of the next
-                    // one. A zero-length segment has no rate, so the object's current speed is
-                    // used.
+                    // one. A segment shorter than 0.01 has no usable rate, so the object's current
+                    // speed is used.
                     float length = CurrentDestNode.Value.Length;
-                    if (length != 0)
+                    if (length >= 0.01)
                         prev = (float)(segTraverseSpeed * length);
                     else
                         prev = controlledObject.CurrentSpeed;
