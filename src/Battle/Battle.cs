@@ -1154,13 +1154,13 @@ namespace Armada2526.Battle
 				foreach (BShip s in Ships)
 				{
 					// Homeless fighters are placed only with a carrier of the same player. For the
-					// ship pass the loop cannot finish while toLoad is above zero and no fighter
-					// of that player remains, because nothing then changes.
-					if (!s.OutOfAction && !s.Type.Has(CapabilityType.FighterCarrier))
+					// ship pass the loop stops once no fighter of that player remains.
+					if (s.Team == side && !s.OutOfAction && s.Type.Has(CapabilityType.FighterCarrier))
 					{
 						int toLoad = s.Type.Level(CapabilityType.FighterCarrier) + 1 - s.AttachedShips.Count;
 						while (toLoad > 0 && fighters.Count > 0)
 						{
+							bool loaded = false;
 							foreach (BShip f in fighters)
 							{
 								if (f.Player == s.Player)
@@ -1169,8 +1169,13 @@ namespace Armada2526.Battle
 									f.Attached = true;
 									toLoad--;
 									fighters.Remove(f);
+									loaded = true;
 									break;
 								}
+							}
+							if (!loaded)
+							{
+								break;
 							}
 						}
 						if (fighters.Count == 0)
@@ -1191,6 +1196,7 @@ namespace Armada2526.Battle
 						int toLoad = d.Type.Level(CapabilityType.FighterCarrier) + 1 - d.AttachedShips.Count;
 						while (toLoad > 0 && fighters.Count > 0)
 						{
+							bool loaded = false;
 							foreach (BShip f in fighters)
 							{
 								if (f.Player == d.Player)
@@ -1199,8 +1205,13 @@ namespace Armada2526.Battle
 									f.Attached = true;
 									toLoad--;
 									fighters.Remove(f);
+									loaded = true;
 									break;
 								}
+							}
+							if (!loaded)
+							{
+								break;
 							}
 						}
 					}
