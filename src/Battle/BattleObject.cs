@@ -90,9 +90,9 @@ namespace Armada2526.Battle {
                 m.M41 = m.M42 = m.M43 = 0;
                 m = Matrix.Transpose(m);
                 Vector3 pos = Pos3;
-                m.M41 = -pos.X;
-                m.M42 = -pos.Y;
-                m.M43 = -pos.Z;
+                m.M41 = -(pos.X * m.M11) - (pos.Y * m.M21) - (pos.Z * m.M31);
+                m.M42 = -(pos.X * m.M12) - (pos.Y * m.M22) - (pos.Z * m.M32);
+                m.M43 = -(pos.X * m.M13) - (pos.Y * m.M23) - (pos.Z * m.M33);
                 
                 return m;
             } 
