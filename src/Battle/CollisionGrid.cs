@@ -184,7 +184,10 @@ namespace Armada2526.Battle {
             List<MilitaryObject> objsFound = new List<MilitaryObject>();
 
             // add everything in the start square
-            objsFound.AddRange(mGrid[sq.X, sq.Y]);
+            foreach (MilitaryObject obj in mGrid[sq.X, sq.Y]) {
+                objsFound.Add(obj);
+                obj.SearchTag = searchTag;
+            }
 
             // Each step moves pt to just across the next cell border, so the loop ends once the
             // end cell is reached.
