@@ -129,6 +129,7 @@ namespace Armada2526.Battle
 		protected override void SetResizeData()
 		{
 			// Calculate a desired radius for when we're done.
+			Array.Resize(ref _radii, NumLines);
 			TargetRadius = CalculateDesiredRadius()[NumLines-1];
 		}
 
@@ -189,9 +190,9 @@ namespace Armada2526.Battle
 			double slopeX = Math.Cos(t) * Radii[ln];
 			double slopeY = -Math.Sin(t) * Radii[ln];
 
-			// The center is added to the slope here as well, unlike FormationEllipse, which
+			// The center is not added to the slope, so like FormationEllipse this
 			// returns a pure direction.
-			return new Vector3((float)slopeX + Center.X, (float)slopeY + Center.Y, 0);
+			return new Vector3((float)slopeX, (float)slopeY, 0);
 		}
 
 		/// <summary>
