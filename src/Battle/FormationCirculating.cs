@@ -182,11 +182,11 @@ namespace Armada2526.Battle {
 						// Wraps the gap into roughly -NumSegments/2..NumSegments/2 so a ship just
 						// behind the loop seam is not treated as almost a full lap behind. With 16
 						// segments a gap of 15 becomes -1.
-						if (paramDifference > NumSegments / 2) {
-							paramDifference -= NumSegments;
+						if (desiredDiff > NumSegments / 2) {
+							desiredDiff -= NumSegments;
 						}
-						if (paramDifference < -NumSegments / 2) {
-							paramDifference += NumSegments;
+						if (desiredDiff < -NumSegments / 2) {
+							desiredDiff += NumSegments;
 						}
 
 						// Convert to ship parametrics
@@ -600,14 +600,14 @@ namespace Armada2526.Battle {
 			}
 			if (diff < 0) {
 				Dir -= directionChangeRate;
-				// Clamping to TargetDir compares raw angles. Near the ±PI seam, that comparison
-				// can disagree with the wrapped difference.
-				if (Dir < TargetDir) {
+				// Clamping to TargetDir uses the wrapped difference, so it agrees with the
+				// turning direction near the ±PI seam.
+				if (diff >= -directionChangeRate) {
 					Dir = TargetDir;
 				}
 			} else if (diff > 0) {
 				Dir += directionChangeRate;
-				if (Dir > TargetDir) {
+				if (diff <= directionChangeRate) {
 					Dir = TargetDir;
 				}
 			}
@@ -883,6 +883,12 @@ namespace Armada2526.Battle {
 			sl2.Ship = Ships[s1];
 			// Each ship adopts the line of its new slot, so LineSpeed and KeyShips lookups follow
 			// the swap.
+			if (Ships[s1].Line != sl2.Line && KeyShips[Ships[s1].Line] == Ships[s1]) {
+				KeyShips[Ships[s1].Line] = null;
+			}
+			if (Ships[s2].Line != sl1.Line && KeyShips[Ships[s2].Line] == Ships[s2]) {
+				KeyShips[Ships[s2].Line] = null;
+			}
 			Ships[s1].Line = Ships[s1].Slot.Line;
 			Ships[s2].Line = Ships[s2].Slot.Line;
 			AssignFormationPath(Ships[s1].Slot, sl2.ParametricOffset);
