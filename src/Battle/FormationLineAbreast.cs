@@ -477,7 +477,8 @@ namespace Armada2526.Battle
 			// Slot positions are taken before TargetPos and TargetDir affect anything.
 			for (int i = 0; i < Ships.Count; ++i)//record existing params..
 			{
-				rotedTrgts[i] = ParamToPosAbs(Ships[i].Slot.ParametricOffset, Ships[i].Line);
+				if (Ships[i].Slot != null)
+					rotedTrgts[i] = ParamToPosAbs(Ships[i].Slot.ParametricOffset, Ships[i].Line);
 			}
 
 			Vector3[,] explicitPoints = new Vector3[Ships.Count, 5];//proto2
