@@ -436,6 +436,7 @@ namespace Armada2526.Battle.Graphix
 			endPoint2 = Vector3.TransformCoordinate(endPoint2, mInverse);
 
 			Vector3 diff = endPoint2 - endPoint1;
+			float segLength = diff.Length();
 			// Identical end points give a zero direction after normalising.
 			diff.Normalize();
 			Ray r = new Ray(endPoint1, diff);
@@ -444,8 +445,8 @@ namespace Armada2526.Battle.Graphix
 			bool intersects = BoundingSphere.Intersects(bs, r, out dist);
 			if (!intersects)
 				return false;
-			// Compared with 1 in shield space, not with the segment's real length.
-			if (dist > 1f)
+			// Compared with the segment's length in shield space.
+			if (dist > segLength)
 				return false;
 			return true;
 		}
