@@ -751,10 +751,10 @@ namespace Armada2526.Battle
                         if (w.Range > minRange)
                             minRange = w.Range;
                     }
-
-                    if (minRange < min)
-                        min = minRange;
                 }
+
+                if (minRange != float.MinValue && minRange < min)
+                    min = minRange;
             }
 
             return min;
@@ -784,7 +784,7 @@ namespace Armada2526.Battle
                 // edge of the concentration.
                 Vector3 dir = sphere.Center - c.Center;
                 dir.Normalize();
-                Vector3 dest = c.Center + (dir * range);
+                Vector3 dest = c.Center + (dir * (range + c.Radius));
 
                 MoveToInLine(this, dest, null, Units);
                 Dest = dest;
