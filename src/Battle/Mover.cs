@@ -118,7 +118,7 @@ namespace Armada2526.Battle
             float dist = accelTimeUsed * accelTimeUsed * acceleration / 2;
             dist += steadyTimeUsed * steadySpeed;
             // if it is the first turn, deceltime is 0, so this harmless
-            dist += decelTimeUsed * steadySpeed 
+            dist += decelTimeUsed * (accelTime * acceleration) 
                 - (decelTimeUsed * decelTimeUsed * acceleration / 2);
 
             Pos = StartPos + moveVec * dist;
@@ -220,7 +220,7 @@ namespace Armada2526.Battle
             parametricPos = 0;
             Pos = StartPos;
             
-            RequiredTime = (float)minTime / speed;
+            RequiredTime = 1f / parametricSpeed;
         }
 
         /** The pos of the object at the moment
