@@ -330,7 +330,7 @@ namespace Armada2526.Battle
                 if (mo.ARTargetGroup == null) return 0;
                 // In auto resolve, groups farther than 5000 from the centre line are out of psi
                 // reach.
-                if (Math.Abs(mo.ARTargetGroup.Pos) < 5000f) return 0;
+                if (Math.Abs(mo.ARTargetGroup.Pos) > 5000f) return 0;
 
                 effectChance *= 0.5f; // Random positiioning somewhere in the group -> * 0.5f
                 effectChance *= battle.AutoResolver.GetPsiBoost(1 - mo.Team);
