@@ -112,9 +112,9 @@ namespace Armada2526.Battle
 				pos = Vector3.TransformCoordinate(pos, Platform.ToWorldMatrix);
 
 				Vector3 dir = Dir;
-				// Dir is transformed as a coordinate, so the result includes the platform's
+				// Dir is transformed as a normal, so the result excludes the platform's
 				// translation.
-				dir = Vector3.TransformCoordinate(dir, Platform.ToWorldMatrix);
+				dir = Vector3.TransformNormal(dir, Platform.ToWorldMatrix);
 
 				if (soundSource != null)
 				{
