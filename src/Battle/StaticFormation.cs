@@ -172,8 +172,11 @@ namespace Armada2526.Battle
 
                 // The ship's old slot becomes empty in turn, so gaps move outward and backward
                 // through the formation.
-                best.Slot.Ship = null;
-                EmptySlots.Add(best.Slot);
+                if (best.Slot != null)
+                {
+                    best.Slot.Ship = null;
+                    EmptySlots.Add(best.Slot);
+                }
 
                 best.Slot = empty;
                 best.Line = empty.Line;
@@ -472,12 +475,12 @@ namespace Armada2526.Battle
         /// </summary>
         protected void MoveTo(Vector3 targetPos, float targetDir, bool moveFormed)
         {
-            double sin = Math.Sin(TargetDir);
-            double cos = Math.Cos(TargetDir);
+            double sin = Math.Sin(targetDir);
+            double cos = Math.Cos(targetDir);
 
-            Vector3 target = new Vector3((float)cos, (float)sin, 0);
+            Vector3 target = new Vector3((float)cos, -(float)sin, 0);
 
-            MoveTo(TargetPos, target, moveFormed);
+            MoveTo(targetPos, target, moveFormed);
         }
 
         /// <summary>
