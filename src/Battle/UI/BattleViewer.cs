@@ -430,6 +430,7 @@ namespace Armada2526.Battle.UI
 			if (backBuffer == null)
 				return;
 
+			bool sceneOpen = false;
 			try
 			{
 				// Only depth is cleared. The colour buffer is not cleared here.
@@ -477,15 +478,18 @@ namespace Armada2526.Battle.UI
 				CreateShipShadowMap();
 
 				device.BeginScene();
+				sceneOpen = true;
 				RenderScene(cam);
 				device.EndScene();
+				sceneOpen = false;
 				device.Present(ClientRectangle, ClientRectangle, Handle);
 			}
 			catch (Exception err)
 			{
 				ErrorReporting.LogException("Error Rendering Battle", err, true);
 				// Ends the scene on failure so the device is not left inside BeginScene.
-				device.EndScene();  // in case there was an exception it is probably still rendering, end it
+				if (sceneOpen)
+					device.EndScene();  // in case there was an exception it is probably still rendering, end it
 			}
 			finally
 			{
