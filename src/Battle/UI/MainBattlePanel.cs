@@ -1160,8 +1160,9 @@ namespace Armada2526.Battle.UI
             SpeedMultiplier = 0;
             FramesPerViewRefresh = 30;
 
-            // ActiveTeam is dereferenced here, so an active team must be set.
-            Advisor.ButtonPressed(this.Battle, this.ActiveTeam.Player, "End Battle");
+            // The advisor is only told when an active team is set.
+            if (this.ActiveTeam != null)
+                Advisor.ButtonPressed(this.Battle, this.ActiveTeam.Player, "End Battle");
         }
 
         /// <summary>
@@ -2761,6 +2762,11 @@ namespace Armada2526.Battle.UI
             if (targetObj.IsSpaceObject)
             {
                 haveAttackCapability = activeUnits.Exists(delegate(BGroundUnit s) { return s.Type.Attack > 0; });
+
+                if (targetObj is BShip && ((BShip)targetObj).Group == null)
+                {
+                    haveAttackCapability = false;
+                }
             }
             else
             {
