@@ -711,7 +711,7 @@ namespace Armada2526.Battle.UI
                     effect.SetValue("SpecExpon2", this.ModelType.MeshSet.SpecularPower2);
                     effectRef.SetTextures(Texture, SpecularTexture, NormalTexture, Battle.Current.BackgroundEnvMap);
 
-                    Matrix wvXf = device.GetTransform(TransformState.View) * device.GetTransform(TransformState.World);  // used for const ops
+                    Matrix wvXf = device.GetTransform(TransformState.View) * device.GetTransform(TransformState.Projection);  // used for const ops
 
 
                     Mesh curMesh = null;
