@@ -70,13 +70,13 @@ namespace Armada2526.Battle
             // Starts fully loaded, so a new weapon can fire on its first update.
             TimeSpentReloading = TimeBetweenShots;
             // For example a delay of 0.5 halves the attack, so two shots per second deal the same
-            // as one shot per second at full strength. DefenseAttack was copied from GroundAttack
-            // above and is not scaled here.
+            // as one shot per second at full strength. DefenseAttack is scaled the same way.
             if ( this is ProjectileLauncher && TimeBetweenShots < 1 )
             {
                 //scale the attack power to the shorter shot delay, so the same damage per second is done
                 AirAttack *= TimeBetweenShots;
                 GroundAttack *= TimeBetweenShots;
+                DefenseAttack *= TimeBetweenShots;
             }
 
 
@@ -91,8 +91,9 @@ namespace Armada2526.Battle
             //To compensate for the moving time from one combat round to the next in the 3d combat
             //we must reduce our fire power also the combat round is skipped
             AirAttack *= 0.55f;
-            // DefenseAttack is not reduced by this factor.
+            // DefenseAttack is reduced by this factor as well.
             GroundAttack *= 0.55f;
+            DefenseAttack *= 0.55f;
         }
 
 

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -44,6 +45,8 @@ namespace Armada2526.Tests
 			Assert.Equal(1, setup.colony.Defences.GetCount(DefenceType.FindByID("Missile Base")));
 
 			Game.players = setup.players;
+			// a fixed seed, as the campaign seeds the game random before its battles, so the fight is the same each run
+			Armada.GameRandom = new Random(0);
 			Battle.Battle b = new Battle.Battle(setup, new AutoResolver());
 			Assert.Equal(1, b.Defences.Count);
 			b.AutoResolver.Resolve(b);
