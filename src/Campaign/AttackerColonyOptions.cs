@@ -739,7 +739,7 @@ namespace Armada2526.Campaign
 					contaminateTT = StringDB.LOC[804];
 					return false;
 				}
-				if (!canContaminate && b.AutoResolver.ContaminationAttackList.Count == 0)
+				if (!canContaminate && !canSpores && b.AutoResolver.ContaminationAttackList.Count == 0)
 				{
 					contaminateTT = StringDB.LOC[805];
 					return false;
@@ -759,7 +759,7 @@ namespace Armada2526.Campaign
 					contaminateTT = StringDB.LOC[806];
 					return false;
 				}
-				if (!canContaminate)
+				if (!canContaminate && !canSpores)
 				{
 					contaminateTT = StringDB.LOC[805];
 					return false;
