@@ -701,14 +701,17 @@ namespace Armada2526.Campaign
 
         void DoSurrenders()
         {
-            // Results.Winner is read even when the battle was not won. In that case, anything
-            // other than 0 hands the surrendered ships to the defender.
+            // When the battle was won, surrendered ships go to the winner. Otherwise each ship
+            // goes to the side opposing its controlling player.
             Player winner = (Results.Winner == 0) ? Attacker : Defender;
             foreach (int tag in ShipsSurrendered)
             {
                 Ship ship = Ship.GetFromOrderTag(tag);
-                ship.ChangeControllingPlayer(winner);
-                ship.OwningPlayer = winner;
+                Player to = winner;
+                if (Results.CurrentStatus != BattleResults.Status.Won)
+                    to = attackerIndices.Contains(ship.ControlPlayer.Index) ? Defender : Attacker;
+                ship.ChangeControllingPlayer(to);
+                ship.OwningPlayer = to;
             }
         }
 
