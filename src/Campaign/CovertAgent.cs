@@ -41,6 +41,7 @@ namespace Armada2526.Campaign
 			{
 				if( agent.Type == AgentType.CovertUnit )
 					c.GroundUnits.Add(agent.UnitType, 1);
+				c.CovertAgents.Remove(agent);
 				agent.Player.CovertAgents.Remove(agent);
 			}
 		}
