@@ -150,8 +150,10 @@ namespace Armada2526.Campaign
 
         private void SetInfo(int speed, int level, bool fastWormholes)
         {
-            // Nothing is clamped here: a speed above 31 spills into the wormhole and level bits,
-            // and a level outside -1..2 spills past the byte and is cut off by the cast.
+            // Speed is capped at 31 and level at 2 so neither spills into the other fields;
+            // a level below -1 still spills past the byte and is cut off by the cast.
+            speed = Math.Min(speed, maxSpeed);
+            level = Math.Min(level, maxLevel);
             info = (byte)(((level + 1) << levelShift) | speed);
 
             if (fastWormholes)
