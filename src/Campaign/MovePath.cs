@@ -647,10 +647,13 @@ namespace Armada2526.Campaign
                 }
                 else
                 {
+                    float walkTime = OpenTeleportToDestTime(tp.Pos, dest, p, caps, mre);
+                    if (walkTime < 0.0f || timeToTP + walkTime > maxTime)
+                        continue;
                     fromSq = tp;
-                    // A level 1 source is always taken once reachable in time, replacing any
-                    // earlier choice, and toSq is not set for it.
-                    maxTime = timeToTP + OpenTeleportToDestTime(tp.Pos, dest, p, caps, mre);
+                    // A level 1 source is taken once it reaches the destination in time, replacing
+                    // any earlier choice, and toSq is not set for it.
+                    maxTime = timeToTP + walkTime;
                 }
             }
             MovePath complete = null;
@@ -675,9 +678,9 @@ namespace Armada2526.Campaign
                         {
                             complete.Steps.Add(MovePath.Move.UseTeleport2);
                             // When the destination blocks teleports, the ship lands on an adjacent
-                            // square and walks the rest. Passing a null player checks only feature
-                            // blocks, not colony shields.
-                            if (TeleportToSquareBlocked(dest, null))
+                            // square and walks the rest. Both feature blocks and colony shields
+                            // are checked, matching the timing.
+                            if (TeleportToSquareBlocked(dest, p))
                             {
                                 SPos loc2 = GetNearestAllowedTeleportSquare(dest, toSq.Pos);
                                 complete.TeleportLocation2 = loc2;
