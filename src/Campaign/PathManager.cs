@@ -437,7 +437,7 @@ namespace Armada2526.Campaign
          static void CachePath(MovePath mp)
          {
              if (mp == null) return;
-             PathCacheValue pcv = new PathCacheValue(mp);
+             PathCacheValue pcv = new PathCacheValue(mp.Clone());
              PathCacheKey pck = new PathCacheKey(mp);
              // Add throws if the key already exists; GetPath only calls this after a cache miss.
              pathCache.Add(pck, pcv);
