@@ -281,7 +281,7 @@ namespace Armada2526.Campaign
 						}
 						// A rebel faction is added once, even if several players share it, and
 						// never when a player already holds it.
-						if (!rebelFactions.Contains(rf) && !ng.players.Exists(x => x.faction == rf))
+						if (rf != null && !rebelFactions.Contains(rf) && !ng.players.Exists(x => x.faction == rf))
 						{
 							rebelFactions.Add(rf);
 						}
