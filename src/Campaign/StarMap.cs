@@ -639,8 +639,8 @@ namespace Armada2526.Campaign
                         starArray[j] = star;
                         contends = false;
                         // If any of the players had already chosen this star, choose another
-                        for (int k = 0; k < j; k++) {
-                            if (starArray[k] == star) {
+                        for (int k = 0; k < numPlayers; k++) {
+                            if (k != j && starArray[k] == star) {
                                 contends = true;
                                 starOK.Remove(star);
                                 break;
