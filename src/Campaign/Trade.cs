@@ -1395,9 +1395,9 @@ namespace Armada2526.Campaign
 				if (tradeRange == -1f)
 					continue;
 				Utils.AddNonExistingItems(exportItems, lti);
-				// Each route here receives the shared growing exportItems list, not its own lti. A
-				// later route therefore also lists the items of earlier sources.
-				newRoutes.Add(new TradeRoute(start, c, tradeRange, exportItems));
+				// Each route here receives its own lti, while exportItems collects the items of
+				// all sources.
+				newRoutes.Add(new TradeRoute(start, c, tradeRange, lti));
 			}
 			foreach (TradeShip start in TradeShip.ShipsOf(p))
 			{
@@ -1408,7 +1408,7 @@ namespace Armada2526.Campaign
 				if (tradeRange == -1f)
 					continue;
 				Utils.AddNonExistingItems(exportItems, lti);
-				newRoutes.Add(new TradeRoute(start, c, tradeRange, exportItems));
+				newRoutes.Add(new TradeRoute(start, c, tradeRange, lti));
 			}
 			return newRoutes;
 		}
