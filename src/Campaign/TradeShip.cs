@@ -129,7 +129,7 @@ namespace Armada2526.Campaign
             List<TradeRoute> removeList = new List<TradeRoute>();
             foreach (TradeRoute tr in ExportTradeRoutes)
             {
-                if (!Trade.InTradeRange(this, tr.Destination)) removeList.Add(tr);
+                if (!Trade.InTradeRange(this, tr.Destination)) { removeList.Add(tr); Trade.MarkForRecalc(tr.Destination); }
                 else Trade.MarkForRecalc(tr.Destination); //Trade must be recalced for any colony we have a route to
             }
             // Disconnect runs after the scan, since removing routes while iterating
