@@ -95,7 +95,7 @@ namespace Armada2526.CampaignAI
         {
             // Skip the strategies start tag
             xr.ReadStartElement("Strategies");
-            while (!xr.IsStartElement("Strategy")) xr.Read();
+            while (!xr.EOF && !xr.IsStartElement("Strategy")) xr.Read();
             while (xr.IsStartElement("Strategy"))
             {
                 // If this is an addition by mod, find the inheritable before
