@@ -70,6 +70,8 @@ namespace Armada2526.CampaignAI
                 for (int i = 0; i < attackerShipsLeftOverAfterAir.Count && defenderAirValue > 0; i++)
                 {
                     float val = PolicyManager.GetMaxAirCombatValue(attackerShipsLeftOverAfterAir[i].first);
+                    if (val <= 0)
+                        continue;
                     // The number of ships of this type needed to absorb the remaining defender air
                     // value. For example, 25 remaining at 10 per ship needs 3 ships.
                     int t = Utils.DivideRoundingUp(defenderAirValue, val);
@@ -128,7 +130,7 @@ namespace Armada2526.CampaignAI
                     }
                 }
             }
-            else if (ga > 0)
+            else if (ga + attackerGroundValue > 0)
             {
                 winGround = true;
                 winGroundMargin = float.MaxValue;
