@@ -401,9 +401,8 @@ namespace Armada2526.CampaignAI
             // For a maximum route length of 4: 4 + 2 = 6, doubled plus one is 13 squares per side.
             Int32 range = player.MaxTradeRouteLength + player.MaxTradeRouteLength / 2;
             range = range * 2 + 1;
-            // The rectangle starts at the position rather than being centred on it, so it covers
-            // only the area to the right and below.
-            Rectangle rectangle = new Rectangle(sPos.X, sPos.Y, range, range);
+            // The rectangle is centred on the position, covering the same distance on every side.
+            Rectangle rectangle = new Rectangle(sPos.X - range / 2, sPos.Y - range / 2, range, range);
             foreach (Star star in Game.sMap.StarsInRectangle(rectangle))
             {
                 Colony colony = Colony.GetColonyAt(star.Pos);
