@@ -415,7 +415,7 @@ namespace Armada2526.CampaignAI
             if (ft.Upgrades != null)
                 pollution -= ft.Upgrades.Level(CapabilityType.Pollution) + 1;
 
-            if (pollution == 0)
+            if (pollution <= 0)
                 return 0;
 
             Race largestRace = c.LargestRace;
