@@ -718,7 +718,7 @@ namespace Armada2526.CampaignAI
 				{
 					// Once in all-out war, either ratio alone keeps the mode. Entering it needs
 					// both.
-					if (EconomyRatio > 1.4f || MilitaryRatio > 1.4f)
+					if (EconomyRatio > 0.8f || MilitaryRatio > 0.8f)
 					{
 						return StrategyMode.AllOutWar;
 					}
