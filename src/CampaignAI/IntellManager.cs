@@ -375,9 +375,9 @@ namespace Armada2526.CampaignAI
                     numNeeded = 1;
                 }
 
-                // Only the hostile stances that set 2 ever reach AddSpy. The value 1 set for plain
-                // war does not pass this test.
-                if (numNeeded > 1)
+                // Hostile stances want 2 spies and plain war wants 1; with none needed AddSpy is
+                // not reached.
+                if (numNeeded > 0)
                 {
                     // Only spies in colonies currently controlled by p are counted, and at most
                     // one spy is added per player per update.
