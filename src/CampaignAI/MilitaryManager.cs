@@ -777,7 +777,7 @@ namespace Armada2526.CampaignAI
 							{
 							if (pt1.Strength == pt2.Strength)
 								return 0;
-							return pt1.Strength > pt2.Strength ? 1 : -1;
+							return pt1.Strength > pt2.Strength ? -1 : 1;
 							});
 
 					PlayerThreat largestThreat = bestPlayerThreat[0];
@@ -793,7 +793,7 @@ namespace Armada2526.CampaignAI
 						// (1 + 0.875) / 2 = 0.9375.
 						float value = baseVal * t.PriorityModifierForTime();
 						bestStrength = largestThreat.Strength;
-						ActionableThreat at = new ActionableThreat(t, bestStrength, value);
+						ActionableThreat at = new ActionableThreat(current, bestStrength, value);
 						lt.Threats.Add(at);
 					}
 				}
