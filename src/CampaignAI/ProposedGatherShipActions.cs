@@ -41,7 +41,7 @@ namespace Armada2526.CampaignAI
             // TurnsToTarget+1 is used as the search limit, so ships slightly slower than needed
             // still get a turn count.
             int turns = PathManager.GetTurns(s.Pos, Target, s.ControlPlayer, caps, MoveRestrictions, TurnsToTarget+1);
-            if (turns == -1)
+            if (turns == -1 || turns > TurnsToTarget)
                 return 0;
 
             float val = ValueForAction(s);
@@ -124,6 +124,13 @@ namespace Armada2526.CampaignAI
         public override bool NeedsShip()
         {
             return AssignedShips.Count < MaxShipsNeeded;
+        }
+
+        public override float PriorityForShip(Ship s)
+        {
+            if (!ShipList.Contains(s))
+                return 0;
+            return base.PriorityForShip(s);
         }
 
         protected override void OrderSubset(List<Ship> ships, List<int> shipIndices)
