@@ -171,9 +171,9 @@ namespace Armada2526.CampaignAI
             {
                 ws = new WarStrength(player);
             }
-            if (immediate && ourMilAgainstP + ws.enemyTotalAgainstUsMil > 1.2 * ws.ourStrengthMil)
+            if (immediate)
             {
-                return true;
+                return ourMilAgainstP + ws.enemyTotalAgainstUsMil > 1.2 * ws.ourStrengthMil;
             }
 			if (ourMilAgainstP + ourEcAgainstP + ws.enemyTotalAgainstUsMil + ws.enemyTotalAgainstUsEc >
 				 1.2 * (ws.ourStrengthMil + ws.ourStrengthEc))
