@@ -46,7 +46,7 @@ namespace Armada2526.CampaignAI
 			if (!MatchShip(api))
 				return null;
 			// Checked after MatchShip, so a full request still pays for the match test.
-			if (numberRequired == 0)
+			if (numberRequired <= 0)
 				return null;
 			float v = CalcValue(api);
 			if (v == 0)
@@ -73,7 +73,7 @@ namespace Armada2526.CampaignAI
 					float v = CalcValue(pi.AIProductionItem);
 					// Existing interests are rescored so the allocator sees the reduced count; a
 					// zero value or count withdraws them.
-					if (v == 0 || numberRequired == 0)
+					if (v == 0 || numberRequired <= 0)
 					{
 						pi.Value = 0;
 						pi.Number = 0;
