@@ -137,9 +137,14 @@ namespace Armada2526.CampaignAI {
                         pi.Value = 0;
                         pi.Number = 0;
                     } else {
-                        // The re-score leaves out the PropTracker modifier that IsInterested
+                        // The re-score applies the same PropTracker modifier that IsInterested
                         // applied.
-                        pi.Value = Priority + value;
+                        float v = Priority + value;
+                        if (PropTracker != null) {
+                            ShipType st = pi.AIProductionItem.Item as ShipType;
+                            v *= PropTracker.ModifierForSetItem(PropTracker.GetBestPowerWeightedIndex(st), st);
+                        }
+                        pi.Value = v;
                         pi.Number = num;
                     }
                 }
@@ -174,9 +179,10 @@ namespace Armada2526.CampaignAI {
         /// <param name="forThis">True if it was produced because of this request rather than some other request.</param>
         public override void ItemProduced(AIProductionItem aip, bool forThis) {
             base.ItemProduced(aip, forThis);
-            // Counts every produced ship, even ones produced for another request, unlike the
-            // defence requests.
-            StrengthNeeded -= GetValue(aip.Item as ShipType);
+            // A non-exclusive request counts every produced ship, even ones produced for another
+            // request, unlike the defence requests.
+            if (forThis || !Exclusive)
+                StrengthNeeded -= GetValue(aip.Item as ShipType);
         }
 
         /// <summary>
