@@ -208,9 +208,8 @@ namespace Armada2526.CampaignAI
                                  * quickly? Obviously set one of the pools to 100% to adopt the new project*/
                                 float priorityOfNew = PriorityToStartItem(ti, i);
                                 // Among idle areas with no own points, the best value-per-point
-                                // item is picked, but only for an area that already has a pool
-                                // share.
-                                if (priorityOfNew > bestMatch && player.Research[i].Proportion > 0)
+                                // item is picked.
+                                if (priorityOfNew > bestMatch)
                                 {
                                     bestMatch = priorityOfNew;
                                     bestAllRes = ti;
