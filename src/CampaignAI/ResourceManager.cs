@@ -571,6 +571,9 @@ namespace Armada2526.CampaignAI {
                         topTwo.bestPriority = topTwo.secondBestPriority;
                         topTwo.secondBestPriority = priority;
                         topTwo.secondBestAction = pa;
+                        topTwo.sharedInterests = null;
+                        topTwo.sharedInterestPriorities = null;
+                        MarkForRecalc(i);
                     }
                 }
             }
