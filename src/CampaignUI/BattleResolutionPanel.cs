@@ -380,9 +380,9 @@ namespace Armada2526.CampaignUI
         {
             if (e.Button == MouseButtons.Left)
             {
-                // This cast assumes the item under the mouse is a PendingBattleViewer or null; the
-                // string item shown for an empty list is not one.
-                PendingBattleViewer newItem = (PendingBattleViewer) displayPanel.ItemUnderMouse;
+                // Any item that is not a PendingBattleViewer, such as the string item shown for an
+                // empty list, is treated as no item.
+                PendingBattleViewer newItem = displayPanel.ItemUnderMouse as PendingBattleViewer;
                 // Clicking the already selected item does nothing, so the map is not re-centred on
                 // each repeat click.
                 if (newItem != lastSelected)
