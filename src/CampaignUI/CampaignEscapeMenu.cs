@@ -95,9 +95,9 @@ namespace Armada2526.CampaignUI
 					// The game host has the power to create the game in the first place
 					// as well as the power to cancel it if the other players drift away
 					if (CoreGame.Game.UIPlayer != null &&
-						CoreGame.Game.HostEmail == CoreGame.Game.UIPlayer.ContactInfo.EmailAddress)
+						CoreGame.Game.HostEmail != CoreGame.Game.UIPlayer.ContactInfo.EmailAddress)
 					{
-						// A PBEM player whose email matches the host's cannot quit from this menu.
+						// A PBEM player whose email does not match the host's cannot quit from this menu.
 						quitButton.Enabled = false;
 					}
 				}
