@@ -465,6 +465,11 @@ namespace Armada2526.CampaignUI
 
         private ExpanderButton expanderButton;
 
+        private int HeaderHeight
+        {
+            get { return ShowHeader ? descriptor.Size.Height : 0; }
+        }
+
         #endregion
 
         #region Constructors
@@ -493,8 +498,8 @@ namespace Armada2526.CampaignUI
                 expanderButton = descriptor.CreateExpanderButton("ExpanderButton");
                 expanderButton.ValueChanged += new EventHandler(expanderButton_ValueChanged);
             }
-            // Must be set before PositionControls, Paint and Height run, because all three offset
-            // the entries by this amount.
+            // Shared value; PositionControls, Paint and Height offset the entries by this list's
+            // own HeaderHeight.
             titleHeight = showHeader?descriptor.Size.Height:0;
             
             shipEntries = new List<ShipListEntry>();
@@ -903,7 +908,7 @@ namespace Armada2526.CampaignUI
             }
             // Entries are stacked under the title in list order. This has to match the order in
             // Paint and Height so the controls line up with the drawn rows.
-            int upTo = titleHeight + r.Y;
+            int upTo = HeaderHeight + r.Y;
             Rectangle tr;
             foreach (ShipListEntry sle in shipEntries)
             {
@@ -933,7 +938,7 @@ namespace Armada2526.CampaignUI
                 }
 
                 Rectangle backR = r;
-                backR.Height = titleHeight;
+                backR.Height = HeaderHeight;
 
                 Bitmap background;
                 switch (type)
@@ -1077,7 +1082,7 @@ namespace Armada2526.CampaignUI
                 loc.X += 10;
                 g.DrawString(status + location, normalStyle.font, normalStyle.brush, loc.X, loc.Y);
             }
-            int upTo = titleHeight + r.Y;
+            int upTo = HeaderHeight + r.Y;
             Rectangle tr;
             // Entry rows are drawn only while the list is expanded; otherwise only the header
             // shows.
@@ -1101,7 +1106,7 @@ namespace Armada2526.CampaignUI
         {
             get 
             {
-                int total = titleHeight;
+                int total = HeaderHeight;
                 if (Expanded)
                 {
                     foreach (ShipListEntry sle in shipEntries)
