@@ -75,8 +75,8 @@ internal class CampaignTab : DescriptorTabControl
         if (colony != null)
         {
             if (Game.UIPlayer == colony.ControllingPlayer) canSeeColony = true;
-            else if (Game.UIPlayer.HasDirectViewOf(colony)) canSeeColony = true;
-            else if (Game.UIPlayer.GetObservation(colony) != null) canSeeColony = true;
+            else if (Game.UIPlayer != null && Game.UIPlayer.HasDirectViewOf(colony)) canSeeColony = true;
+            else if (Game.UIPlayer != null && Game.UIPlayer.GetObservation(colony) != null) canSeeColony = true;
 
             if (canSeeColony)
             {
@@ -85,6 +85,8 @@ internal class CampaignTab : DescriptorTabControl
                 {
                     colonyHere = true;
                     numPages++; // for details tab
+                    ourColony = true;
+                    numPages++; // for queues tab
                 }
             }
         }
@@ -112,7 +114,7 @@ internal class CampaignTab : DescriptorTabControl
                 {
                     fleetPresent = true;
                     // The fleet page goes after the colony pages, so its index equals the number
-                    // of pages counted so far. With a visible colony we own it is 2.
+                    // of pages counted so far. With a visible colony we own it is 3.
                     fleetPageIndex = numPages;
                     numPages++;
                     break;
