@@ -332,8 +332,10 @@ namespace Armada2526.CampaignUI
                 if (c != null)
                 {
                     int index = Colony.Colonies.IndexOf(c);
+                    int steps = 0;
                     do
                     {
+                        steps++;
                         if (next)
                         {
                             index++;
@@ -350,10 +352,13 @@ namespace Armada2526.CampaignUI
                                 index = Colony.Colonies.Count - 1;
                             }
                         }
-                    } while (Colony.Colonies[index].ControllingPlayer != Game.UIPlayer);
+                    } while (Colony.Colonies[index].ControllingPlayer != Game.UIPlayer && steps < Colony.Colonies.Count);
 
                     Colony newCol = Colony.Colonies[index];
-                    this.campaignTab.OpenForSquare(newCol.Pos, CampaignTab.Page.Previous);
+                    if (newCol.ControllingPlayer == Game.UIPlayer)
+                    {
+                        this.campaignTab.OpenForSquare(newCol.Pos, CampaignTab.Page.Previous);
+                    }
                 }
             }
         }
