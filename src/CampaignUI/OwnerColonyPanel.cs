@@ -2007,9 +2007,8 @@ namespace Armada2526.CampaignUI
 
 			foreach (DefenceType dt in defs)
 			{
-				// The count always comes from colony.Defences, even when the list of types comes
-				// from the observation.
-				DefenceViewer dv = new DefenceViewer(dt, colony.Defences.GetCount(dt), colony);
+				// The count comes from the same collection as the list of types.
+				DefenceViewer dv = new DefenceViewer(dt, defs.GetCount(dt), colony);
 				dv.TextStyle = ts;
 				Controls.Add(dv);
 				defenceViewers.Add(dv);
@@ -2024,7 +2023,7 @@ namespace Armada2526.CampaignUI
 
 			foreach (GroundUnitType gut in ground)
 			{
-				GroundUnitViewer gv = new GroundUnitViewer(gut, colony.GroundUnits.GetCount(gut), colony);
+				GroundUnitViewer gv = new GroundUnitViewer(gut, ground.GetCount(gut), colony);
 				gv.TextStyle = ts;
 				Controls.Add(gv);
 				groundUnitViewers.Add(gv);
