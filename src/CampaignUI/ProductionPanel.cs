@@ -171,13 +171,13 @@ namespace Armada2526.CampaignUI
             pqv.Invalidate();
 
             {
-                // Only the visible tab is refreshed here; the other tabs update when a queue
-                // viewer is right-clicked.
-                ProductionTabBase ptb = (ProductionTab.SelectedTab as ProductionTabBase);
-
-                ptb.OpenForColony(colony);
-                ptb.LayoutItems();
-                ptb.Invalidate();
+                // Every build tab is rebuilt so its enabled items and costs are current.
+                foreach (ProductionTabBase ptb in ProductionTab.Controls)
+                {
+                    ptb.OpenForColony(colony);
+                    ptb.LayoutItems();
+                    ptb.Invalidate();
+                }
                 
                 InvalidateWholePanel();
             }
