@@ -81,9 +81,12 @@ namespace Armada2526.CampaignUI.Reports
 				}
 				return;
 			}
+			if (Data.Count == 0)
+			{
+				return;
+			}
 			int yPos = Descriptor.GetValue("HistogramKeyYPos");
-			// A histogram with no data throws here; PaintKey guards this case but this method does
-			// not.
+			// A histogram with no data has no key areas, as in PaintKey.
 			Size symbolSize = Data[0].Player.Symbols.SmallSymbol.Size;
 			List<float> centers = HistogramBarCenters();
 			for (int n = 0; n < centers.Count; ++n)
