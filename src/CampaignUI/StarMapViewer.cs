@@ -900,6 +900,7 @@ namespace Armada2526.CampaignUI
 					pAdjust.Offset(movDist);
 					this.scrollPos = pAdjust;
 					this.ValidateScrollPos();
+					this.Invalidate();
 					FireViewAreaChangedEvent();
 				}
 			}
