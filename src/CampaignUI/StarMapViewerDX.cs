@@ -484,11 +484,13 @@ namespace Armada2526.CampaignUI
                     return;
                 }
 
+                bool inScene = false;
                 try
                 {
                     CreateVisibleMapRect();
 
                     dev.BeginScene();
+                    inScene = true;
 
                     int width = target.Description.Width;
                     int height = target.Description.Height;
@@ -564,6 +566,7 @@ namespace Armada2526.CampaignUI
                     DrawCursorGraphics();
 
                     dev.EndScene();
+                    inScene = false;
 
                     // Presents the top-left region of the back buffer, sized to the map area, into
                     // this control's window.
@@ -573,7 +576,10 @@ namespace Armada2526.CampaignUI
                 catch (Exception ex)
                 {
                     Console.WriteLine("Exception caught in StarmapViewerDX OnPaint " + ex.ToString());
-                    DX3D.Device.EndScene();
+                    if (inScene)
+                    {
+                        DX3D.Device.EndScene();
+                    }
                 }
             }
         }
@@ -1561,7 +1567,7 @@ namespace Armada2526.CampaignUI
                                         planetRenderer.Add(pVE);
                                     }
                             }
-                            else
+                            else if (unknownPlanetIndex >= 0)
                             {
                                 RectangleF pRect = new RectangleF((float)(loc.X + planetRect.X), (float)(loc.Y + planetRect.Y), (float)planetRect.Width, (float)planetRect.Height);
                                 int pFrame = (int)((planetAnimator/2 + x + y) % planetTE[unknownPlanetIndex].FrameCount);
