@@ -377,8 +377,11 @@ namespace Armada2526.CampaignUI
 
 				currentItemButton.TextStyle = Descriptor.GetTextStyle("NumTurnsText");
 				float remainingPoints = ri.PointsNeeded - ri.Points;
-				int numTurns = Utils.DivideRoundingUp(remainingPoints, totalPoints);
-				currentItemButton.NumTurns = numTurns;
+				if (totalPoints > 0)
+				{
+					int numTurns = Utils.DivideRoundingUp(remainingPoints, totalPoints);
+					currentItemButton.NumTurns = numTurns;
+				}
 				currentItemButton.MouseUp += new MouseEventHandler(ib_MouseUp);
 			}
 
@@ -441,6 +444,8 @@ namespace Armada2526.CampaignUI
 				// order records.
 				ResearchArea.StartNewSkunkworksItem(player, totalPoints);
 				Order.AddNewSkunkworksItem(player, player.Research[7].CurrentItem.Item);
+				newSkunkItemButton.ToolTipText = StringDB.LOC[651];
+				newSkunkItemButton.Enabled = false;
 				parent.UpdatePanels();
 			}
 
