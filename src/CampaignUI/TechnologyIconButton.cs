@@ -107,7 +107,7 @@ namespace Armada2526.CampaignUI
             set
             {
                 _secret = value;
-                imageBM = secretIcon;
+                imageBM = value ? secretIcon : Item.Icon;
             }
         }
 
@@ -139,7 +139,7 @@ namespace Armada2526.CampaignUI
                 r.Height = height;
                 g.FillRectangle(PQWorkDone.brush, r);
             }
-            if (NumTurns >= -1 && TextStyle != null)
+            if (NumTurns >= 0 && TextStyle != null)
             {
                 string text = NumTurns.ToString();
                 SizeF textsize = g.MeasureString(text, TextStyle.font);
