@@ -72,9 +72,11 @@ namespace Armada2526.CampaignUI
             // A direct repaint onto the window handle that leaves out the border bitmap, which is
             // restored for normal paints.
             drawBorder = false;
-            Graphics g = Graphics.FromHwnd(this.Handle);
-            PaintEventArgs e = new PaintEventArgs(g, this.ClientRectangle);
-            this.OnPaint(e);
+            using (Graphics g = Graphics.FromHwnd(this.Handle))
+            {
+                PaintEventArgs e = new PaintEventArgs(g, this.ClientRectangle);
+                this.OnPaint(e);
+            }
             drawBorder = true;
         }
     }
