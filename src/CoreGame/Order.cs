@@ -1113,8 +1113,7 @@ namespace Armada2526.CoreGame
 			else
 			{
 				int indexOfFacility = colony.Facilities.IndexOf(facility);
-				if (indexOfFacility != -1)
-					serializedFacilityIndex = indexOfFacility;
+				serializedFacilityIndex = indexOfFacility;
 			}
 		}
 
@@ -1662,6 +1661,8 @@ namespace Armada2526.CoreGame
 					case OrderType.Unload:
 					case OrderType.ScrapShips:
 					case OrderType.SetAutoManage:
+						if (order.shipIndices == null)
+							break;
 						writer.Write(order.shipIndices.Count);
 						foreach (int i in order.shipIndices)
 							writer.Write(i);
@@ -1717,6 +1718,8 @@ namespace Armada2526.CoreGame
 						case OrderType.Unload:
 						case OrderType.ScrapShips:
 						case OrderType.SetAutoManage:
+							if (order.shipIndices == null)
+								break;
 							if (order.shipIndices.Count != reader.ReadInt32())
 								matched = true;
 							foreach (int i in order.shipIndices)
