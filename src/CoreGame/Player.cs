@@ -96,7 +96,7 @@ namespace Armada2526.CoreGame
 				for (int i = 0; i < starObservations.Length; ++i)
 				{
 					// Struct defaults to turn 0; -1 marks never seen, so GetKnownStarSystems,
-					// which needs Turn > 0, skips it.
+					// which needs Turn >= 0, skips it.
 					starObservations[i].Turn			=-1;
 					starObservations[i].OwningPlayer	=null;
 				}
@@ -573,9 +573,9 @@ namespace Armada2526.CoreGame
 		public List<Star> GetKnownStarSystems()
 		{
 			List<Star> ret = new List<Star>();
-			// Turn 0 observations from game start are excluded as well as unseen stars.
+			// Turn 0 observations from game start are included; unseen stars are excluded.
 			for (int i = 0; i < starObservations.Length; ++i)
-				if (starObservations[i].Turn > 0)
+				if (starObservations[i].Turn >= 0)
 					ret.Add(Game.sMap.GetStar(i));
 			return ret;
 		}
