@@ -106,9 +106,13 @@ namespace Armada2526.CoreGame
         {
             // Fraction of headroom left below the cap, squared, so growth slows sharply near the
             // cap. Example: tp 50 of max 100 gives 0.5 squared, 0.25. At or over max the result is
-            // zero or grows again, because squaring a negative gives a positive. A max of zero
+            // zero, so growth stops. A max of zero
             // gives a float infinity or NaN rather than an exception.
             float popFactorSup = (float)(max - tp) / (float)max;
+            if (popFactorSup < 0)
+            {
+                popFactorSup = 0;
+            }
             float pfsSqd = popFactorSup * popFactorSup;
             return pfsSqd;
         }
