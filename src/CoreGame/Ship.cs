@@ -405,12 +405,14 @@ namespace Armada2526.CoreGame
         {
             if (!this.Type.Has(CapabilityType.FighterCarrier))
                 return;
+            if (ft == null)
+                return;
 
             int capacity = this.Type.Level(CapabilityType.FighterCarrier) + 1;
             if (this.CarriedShips.TotalCount < capacity)
             {
                 int limit = this.Type.Level(CapabilityType.FighterRegeneration) + 1;
-                // The loop adds ft even when it is null.
+                // ft is never null here.
                 for (; limit > 0 && this.CarriedShips.TotalCount < capacity; limit--)
                 {
                     this.CarriedShips.Add(ft, 1);
