@@ -207,8 +207,8 @@ namespace Armada2526.CoreGame
 
             // Integer division drops any leftover strip; the last column and row are stretched
             // below to cover it.
-            int numHorSquares = sm.Width/side;
-            int numVertSquares = sm.Height / side;
+            int numHorSquares = Math.Max(1, sm.Width/side);
+            int numVertSquares = Math.Max(1, sm.Height / side);
             
             for (int i = 0; i < numHorSquares; ++i)
             {
