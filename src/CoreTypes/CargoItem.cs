@@ -165,9 +165,21 @@ namespace Armada2526.CoreTypes
 
     public override int GetHashCode()
     {
-      // This is the object identity hash, so entries that compare equal can still hash differently
-      // in dictionaries and hash sets.
-      return base.GetHashCode();
+      // Built from the same fields that Equals compares, so equal entries hash alike.
+      int hash = (int)_cargoType;
+      switch (_cargoType)
+      {
+        case ItemType.Population:
+          if ((object)_race != null)
+            hash = hash * 31 + _race.GetHashCode();
+          break;
+        case ItemType.Defence:
+        case ItemType.GroundUnit:
+          if ((object)_militaryType != null)
+            hash = hash * 31 + _militaryType.GetHashCode();
+          break;
+      }
+      return hash;
     }
   }
 }
