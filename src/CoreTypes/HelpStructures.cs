@@ -595,6 +595,7 @@ namespace Armada2526.CoreTypes {
 		/// twice to the AI ratings.
 		/// </summary>
 		protected override void PrepareToReload() {
+			base.PrepareToReload();
 			_weapons = new List<Weapon>();
 			_meshSet = new Armada2526.D3DGraphics.LODSet();
 			_textureSet = new Armada2526.D3DGraphics.TextureSet();
