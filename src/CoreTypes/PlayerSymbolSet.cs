@@ -276,7 +276,7 @@ namespace Armada2526.CoreTypes
 
 			smallSymbols = new Bitmap[NumSymbolSets];
 			fileName = Armada.GetLastModablePath("Art\\UI\\Logo Players-20p.png");
-			LoadSymbolFile(fileName, new Size(24, 24), smallSymbols);
+			LoadSymbolFile(fileName, SmallSymbolSize, smallSymbols);
 		}
 
 		/// <summary>
