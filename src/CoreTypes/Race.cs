@@ -202,15 +202,23 @@ namespace Armada2526.CoreTypes
                 string name = xr.GetAttribute("Name");
                 Race r = null;
 
-                // A replaced race is removed and the new one is appended with Index equal to the
-                // list count. Removing an entry can leave Index values that no longer match list
-                // positions, for example a list of three where the race at position 0 is replaced
-                // gives indices 1, 2, 2.
+                // A replaced race takes the list position and Index of the earlier definition; a
+                // new race is appended with Index equal to the list count.
                 if (reload)
-                    _races.RemoveAll(x => x.Name == name);
+                {
+                    int existing = _races.FindIndex(x => x.Name == name);
+                    if (existing != -1)
+                    {
+                        r = new Race(name, existing);
+                        _races[existing] = r;
+                    }
+                }
 
-                r = new Race(name, _races.Count);
-                _races.Add(r);
+                if (r == null)
+                {
+                    r = new Race(name, _races.Count);
+                    _races.Add(r);
+                }
 
                 // Fields are read while the reader is deeper than the Race element itself;
                 // reaching the depth of Race again means its end tag was reached.
