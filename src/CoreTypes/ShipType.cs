@@ -290,8 +290,9 @@ namespace Armada2526.CoreTypes
                     {
                         CostPerAttackPoint += (float)st.ConstructionCost / (float)st.Attack;
                     }
-                    // Defence is divided without a zero check, unlike attack and ground attack.
-                    CostPerDefencePoint += (float)st.ConstructionCost / (float)st.Defence;
+                    // Defence is divided only when nonzero, like attack and ground attack.
+                    if (st.Defence > 0)
+                        CostPerDefencePoint += (float)st.ConstructionCost / (float)st.Defence;
                     if (st.GroundAttack > 0)
                     {
                         CostPerGroundAttackPoint += (float)st.ConstructionCost / (float)st.GroundAttack;
@@ -304,18 +305,24 @@ namespace Armada2526.CoreTypes
             // Attack and defence are averaged over all combat ships, including those with zero
             // attack. Example: costs per attack point 10 and 20, plus a third ship with no attack,
             // gives 30 / 3 = 10.
-            CostPerAttackPoint /= nCombatShips;
-            CostPerDefencePoint /= nCombatShips;
-            CostPerGroundAttackPoint /= nGroundAttackers;
+            if (nCombatShips > 0)
+            {
+                CostPerAttackPoint /= nCombatShips;
+                CostPerDefencePoint /= nCombatShips;
+            }
+            if (nGroundAttackers > 0)
+                CostPerGroundAttackPoint /= nGroundAttackers;
 
             for (int i = 0; i < CostPerTransportLevel.Length; i++)
             {
-                CostPerTransportLevel[i] /= transportsOf[i];
+                if (transportsOf[i] > 0)
+                    CostPerTransportLevel[i] /= transportsOf[i];
             }
 
             for (int i = 0; i < CostPerFoundColonyLevel.Length; i++)
             {
-                CostPerFoundColonyLevel[i] /= colonyShipsOf[i];
+                if (colonyShipsOf[i] > 0)
+                    CostPerFoundColonyLevel[i] /= colonyShipsOf[i];
             }
         }
 
