@@ -108,7 +108,11 @@ namespace Cydato.Forms
         public int ScrollInterval
         {
             get { return _scrollInterval; }
-            set { _scrollInterval = value; }
+            set
+            {
+                _scrollInterval = value;
+                ticker.Interval = value;
+            }
         }
 
         protected Rectangle DecArrowRectangle
@@ -265,6 +269,7 @@ namespace Cydato.Forms
 
             // The pointer has left the pressed region: skip this step but keep ticking so
             // repeating resumes when it returns.
+            overRegion = GetRegionFromPoint(PointToClient(MousePosition));
             if (mouseDownRegion != overRegion)
             {
                 ticker.Start();
