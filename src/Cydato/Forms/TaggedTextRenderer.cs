@@ -138,6 +138,9 @@ namespace Cydato.Forms
                                                 // Measurement uses the current tag font, so each run
                                                 // is sized with the font it is drawn in.
                                                 var stringDims = TextRenderer.MeasureText(g, seen, this.font, TaggedTextRenderer.proposedSize, TaggedTextRenderer.measureflags);
+                                                // An empty run ending at a newline still takes one line of the current font.
+                                                if (seen.Length == 0 && nextNewline != -1)
+                                                        stringDims.Height = this.font.Height;
 
                                                 // measure height for potential cursor movement
                                                 if (stringDims.Height > maxHeight)
