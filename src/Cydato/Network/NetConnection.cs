@@ -155,13 +155,17 @@ namespace Cydato.Network
 			try
 			{
 				byte[] buffer = (byte[])ar.AsyncState;
-				// Zero bytes means the remote end closed; nothing is passed on, and the loop then
-				// exits when the socket reports it is no longer connected.
+				// Zero bytes means the remote end closed; nothing is passed on, and the loop is
+				// told to stop.
 				int bytesReceived = socket.EndReceive(ar);
 
 				if (bytesReceived > 0)
 				{
 					packetHandler.DataReceived(buffer, bytesReceived);		// message will only be forwarded to client if your full message is there and not only a partial one...
+				}
+				else
+				{
+					abortListener = true;
 				}
 			}
 			catch
