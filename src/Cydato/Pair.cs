@@ -26,7 +26,7 @@ namespace Cydato
                 return false;
 
             Pair<T1, T2> c = obj as Pair<T1, T2>;
-            return first.Equals(c.first) && second.Equals(c.second);
+            return object.Equals(first, c.first) && object.Equals(second, c.second);
         }
         public override int GetHashCode()
         {
@@ -38,7 +38,7 @@ namespace Cydato
         }
         public override string ToString()
         {
-            return "Pair " + first.ToString() + " : " + second.ToString();
+            return "Pair " + first + " : " + second;
         }
 
     }
