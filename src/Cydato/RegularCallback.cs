@@ -81,6 +81,13 @@ namespace Cydato
                     pendingRemovals.Add(r);
                 }
             }
+            foreach(RegularCallback r in pendingAdds)
+            {
+                if(r.ToCall == cb)
+                {
+                    pendingRemovals.Add(r);
+                }
+            }
         }
 
         public void Remove(RegularCallback cb)
@@ -90,20 +97,20 @@ namespace Cydato
 
         public void Update()
         {
-            if (pendingRemovals.Count != 0)
-            {
-                foreach (RegularCallback r in pendingRemovals)
-                    callBacks.Remove(r);
-
-                pendingRemovals.Clear();
-            }
-
             if (pendingAdds.Count != 0)
             {
                 foreach (RegularCallback r in pendingAdds)
                     callBacks.Add(r);
 
                 pendingAdds.Clear();
+            }
+
+            if (pendingRemovals.Count != 0)
+            {
+                foreach (RegularCallback r in pendingRemovals)
+                    callBacks.Remove(r);
+
+                pendingRemovals.Clear();
             }
 
             bool rem;
