@@ -47,6 +47,10 @@ namespace Cydato
             catch (Exception)
             {
             }
+            finally
+            {
+                bmp.Dispose();
+            }
         }
 
         public static void StartNewSeries()
@@ -73,17 +77,19 @@ namespace Cydato
         public static Bitmap GetWindow(Control c)
         {
             Bitmap rtnImg = null;
+            Graphics grSrc = null;
+            Graphics grDest = null;
             try
             {
                 // Copies the control's client area from its screen device context with BitBlt; any
                 // failure returns null.
-                Graphics grSrc = c.CreateGraphics();
+                grSrc = c.CreateGraphics();
 
                 rtnImg = new Bitmap(
                     c.ClientRectangle.Width,
                     c.ClientRectangle.Height, grSrc);
 
-                Graphics grDest = Graphics.FromImage(rtnImg);
+                grDest = Graphics.FromImage(rtnImg);
 
                 IntPtr hdcSrc = grSrc.GetHdc();
                 IntPtr hdcDest = grDest.GetHdc();
@@ -99,7 +105,13 @@ namespace Cydato
             }
             catch
             {
+                if (rtnImg != null) rtnImg.Dispose();
                 rtnImg = null;
+            }
+            finally
+            {
+                if (grDest != null) grDest.Dispose();
+                if (grSrc != null) grSrc.Dispose();
             }
             return rtnImg;
         }
@@ -108,15 +120,16 @@ namespace Cydato
         {
             string root = Path.GetFileNameWithoutExtension(baseFileName);
             // Path.GetDirectoryName gives an empty string when baseFileName has no directory part,
-            // and Directory.GetFiles rejects an empty path.
-            string[] fileList = Directory.GetFiles(Path.GetDirectoryName(baseFileName),
+            // and Directory.GetFiles rejects an empty path, so the current directory is used then.
+            string dir = Path.GetDirectoryName(baseFileName);
+            string[] fileList = Directory.GetFiles(String.IsNullOrEmpty(dir) ? "." : dir,
                 root + "*.*");
             while (true)
             {
-                string start = baseFileName + "_" + seriesNumber;
-                // This is a prefix test on full paths, so series 1 also matches files of series
+                string start = Path.GetFileName(baseFileName) + "_" + seriesNumber;
+                // This is a prefix test on file names, so series 1 also matches files of series
                 // 10, 11 and so on.
-                if (Array.Find(fileList, delegate(string x) { return x.StartsWith(start); }) == null)
+                if (Array.Find(fileList, delegate(string x) { return Path.GetFileName(x).StartsWith(start); }) == null)
                     break;
 
                 seriesNumber++;
