@@ -42,9 +42,10 @@ namespace Armada2526.D3DGraphics
 		public override Resource Resource { get { return Buffer; } }
 		public override void DisposeResource()
 		{
-			// Unlike the other buffer refs there is no null check, so calling this when nothing is
-			// held throws.
-			this.Buffer.Dispose();
+			// Like the other buffer refs, calling this when nothing is
+			// held does nothing.
+			if(this.Buffer != null)
+				this.Buffer.Dispose();
 			this.Buffer = null;
 		}
     }
