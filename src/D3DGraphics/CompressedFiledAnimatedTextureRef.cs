@@ -76,7 +76,7 @@ namespace Armada2526.D3DGraphics
             {
                 // A short read means the end of the stream, so the animation rewinds and replays
                 // from frame 0.
-                int bytesRead = compStream.Read(frameBuffer, 0, frameSize + headerSize);
+                int bytesRead = ReadFrame();
                 if (bytesRead != (frameSize + headerSize))
                 {
                     CurrentFrame = -1;
@@ -84,7 +84,7 @@ namespace Armada2526.D3DGraphics
                     // leaveOpen is true, so Close on the old decompressor leaves fs open and fs
                     // can still be seeked and reused here.
                     compStream = new DeflateStream(fs, CompressionMode.Decompress, true);
-                    compStream.Read(frameBuffer, 0, frameSize + headerSize);
+                    ReadFrame();
                 }
 
                 int dataOffset = headerSize;
@@ -95,6 +95,19 @@ namespace Armada2526.D3DGraphics
             // CurrentFrame is -1 after a rewind, so this increment makes the first frame read
             // after the rewind frame 0.
             CurrentFrame++;
+        }
+
+        private int ReadFrame()
+        {
+            int total = 0;
+            while (total < frameSize + headerSize)
+            {
+                int n = compStream.Read(frameBuffer, total, frameSize + headerSize - total);
+                if (n <= 0)
+                    break;
+                total += n;
+            }
+            return total;
         }
 
         public override Resource Resource
