@@ -42,8 +42,9 @@ namespace Armada2526.D3DGraphics
 
         public bool SharesRenderState(IVisualEffect ve)
         {
-            // Every marker uses the same states, so markers can be batched with one another.
-            return ve is DirectionalMarker;
+            // Markers drawn with the same texture use the same states, so they can be batched with one another.
+            DirectionalMarker other = ve as DirectionalMarker;
+            return other != null && Equals(other.texElement.Texture.Texture, texElement.Texture.Texture);
         }
 
         public Type VertexType
