@@ -223,7 +223,7 @@ namespace Armada2526.D3DGraphics
                     {
                         // Skips "infopoint" plus one separator character.
                         name = name.Substring(10);
-                        InfoPoint info = new InfoVector(name, xd);
+                        InfoPoint info = new InfoPoint(name, xd);
                         InfoPoints.Add(info);
                         return;
                     }
