@@ -298,7 +298,7 @@ namespace Armada2526.D3DGraphics
 			// the resulting directions are linearly independent and
 			// unit length
 
-			if ( up == dir )
+			if ( up == dir || up == -dir )
 			{
 				// rather than a rapid change between values due to a loss of floating point variance due to changing
 				// Dir by a tiny amount when using acceleration changes to correct this problem
