@@ -24,6 +24,7 @@ namespace Armada2526.D3DGraphics
 
         static List<string> loadedfiles;
         static List<FileSystemWatcher> watchers;
+        static List<string> pendingReloads = new List<string>();
 
         //========================================\\
         // data required for watching files for changes.
@@ -57,6 +58,8 @@ namespace Armada2526.D3DGraphics
         public static void LoadDescriptorFile(string fileName)
         {
             XmlReader xr = DataManager.OpenXMLReader(fileName);
+            try
+            {
             while (true)
             {
                 if (xr.IsStartElement("System"))
@@ -79,7 +82,11 @@ namespace Armada2526.D3DGraphics
                 if (xr.NodeType == XmlNodeType.EndElement) break;
                 xr.Read();
             }
-            DataManager.CloseXMLReader(xr);
+            }
+            finally
+            {
+                DataManager.CloseXMLReader(xr);
+            }
             // Called on every load, including reloads; WatchFile itself ignores a path already
             // watched.
             WatchFile(fileName);
@@ -115,10 +122,13 @@ namespace Armada2526.D3DGraphics
         {
             // Only content changes to a loaded file trigger a reload; renames, deletes and
             // creations are received but ignored. The handler runs on a watcher thread, not the
-            // game thread.
-            if (e.ChangeType == WatcherChangeTypes.Changed && loadedfiles.Contains(e.FullPath))
+            // game thread, so the reload is queued for Update to perform on the game thread.
+            if (e.ChangeType == WatcherChangeTypes.Changed)
             {
-                LoadDescriptorFile(e.FullPath);
+                lock (pendingReloads)
+                {
+                    if (!pendingReloads.Contains(e.FullPath)) pendingReloads.Add(e.FullPath);
+                }
             }
         }
         public static void ReloadFiles()
@@ -170,6 +180,24 @@ namespace Armada2526.D3DGraphics
         /// <param name="time"></param>
         public static void Update(float time) // time in milliseconds.
         {
+            string[] reloads;
+            lock (pendingReloads)
+            {
+                reloads = pendingReloads.ToArray();
+                pendingReloads.Clear();
+            }
+            foreach (string s in reloads)
+            {
+                if (!loadedfiles.Contains(s)) continue;
+                try
+                {
+                    LoadDescriptorFile(s);
+                }
+                catch (Exception)
+                {
+                    // A file still being written raises another change event when it is complete.
+                }
+            }
             // Finished systems are dropped first so they neither count toward the particle total
             // nor get updated.
             activeSystems.RemoveAll(delegate(ParticleSystem x) { return x.Finished; });
