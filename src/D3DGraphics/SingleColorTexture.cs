@@ -39,10 +39,11 @@ namespace Armada2526.D3DGraphics
 
                 var col = Color.ToArgb();
 
-                // Four 32-bit writes, one per texel of the 2x2 texture, assuming each row of two
-                // texels is packed with no padding.
+                // Four 32-bit writes, one per texel of the 2x2 texture; the second row starts at
+                // the surface's row pitch.
                 data.Data.Write(col);
                 data.Data.Write(col);
+                data.Data.Position = data.Pitch;
                 data.Data.Write(col);
                 data.Data.Write(col);
 
