@@ -269,7 +269,7 @@ namespace Armada2526.DebugAndTest
             if (obj is Command)
             {
                 Command command = obj as Command;
-                textBox1.AppendText(command.HelpText + "\n");
+                textBox1.AppendText(command.HelpText + "\r\n");
                 textBox1.AppendText(command.Name + " ");
                 comboBox1.SelectedIndex = 0;
                 textBox1.Focus();
@@ -787,9 +787,9 @@ namespace Armada2526.DebugAndTest
                 PrintLine("Unknown Item");
                 return false;
             }
-            // This trims by Name, while the item was matched by ID. The count is parsed from what
+            // This trims off the ID that the item was matched by. The count is parsed from what
             // remains, and anything that does not parse falls back to 1.
-            args = args.Substring(prodItem.Name.Length);
+            args = args.Substring(prodItem.ID.Length);
             args = args.Trim();
             int number = 1;
             if (!int.TryParse(args, out number))
@@ -1314,7 +1314,7 @@ namespace Armada2526.DebugAndTest
                 return false;
             }
             int number = 0;
-            args = args.Substring(shipType.Name.Length);
+            args = args.Substring(shipType.ID.Length);
             args = args.TrimStart();
             try
             {
@@ -1489,8 +1489,8 @@ namespace Armada2526.DebugAndTest
                 PrintLine("No such infection");
                 return false;
             }
-            // This cuts by Name although the match was by ID, and the result of Trim is discarded.
-            args = args.Substring(type.Name.Length);
+            // This cuts off the ID that was matched, and the result of Trim is discarded.
+            args = args.Substring(type.ID.Length);
             args.Trim();
             float amount = 0;
             try
