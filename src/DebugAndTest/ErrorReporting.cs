@@ -35,13 +35,11 @@ namespace Armada2526.DebugAndTest
                 }
                 if (ex == null)
                 {
-                    // Add after a type mismatch would throw, because the message key already
-                    // exists.
                     alreadyReported.Add(msg, typeof(Exception));
                 }
                 else
                 {
-                    alreadyReported.Add(msg, ex.GetType());
+                    alreadyReported[msg] = ex.GetType();
                 }
             }
 
