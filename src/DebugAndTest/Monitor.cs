@@ -569,6 +569,8 @@ namespace Armada2526.DebugAndTest
 
 		#region Pathfinding
 
+		private delegate void AddNodeInfoDelegate(TreeNode node, string path, string value, bool append);
+
 		public static void SetPathingInfo(string path, string value)
 		{
 			if (instance.InvokeRequired)
@@ -577,7 +579,7 @@ namespace Armada2526.DebugAndTest
 				// the constructor; this path is not gated by aiTurnsToSave.
 				object[] args = { instance.treeView3.Nodes[1], path, value, false };
 
-				instance.Invoke(instance.addTreeInfo, args);
+				instance.Invoke(new AddNodeInfoDelegate(instance.InstanceAddTreeInfo), args);
 				return;
 			}
 
