@@ -381,9 +381,9 @@ namespace Armada2526.Diplomacy
 
             else if (otherAmount == Amount)
             {
-                // With equal amounts, the payment with fewer turns compares Greater, which is the
-                // opposite of the Amount rule below.
-                if (NumTurns < otherNum)
+                // With equal amounts, the payment with more turns compares Greater, matching the
+                // Amount rule below; zero turns means no time limit and beats any length.
+                if (otherNum != 0 && (NumTurns == 0 || NumTurns > otherNum))
                     return Comparison.Greater;
                 return Comparison.Less;
             }
