@@ -41,10 +41,10 @@ namespace Armada2526.Diplomacy.UI
             int amount;
             if (Giver == Game.UIPlayer)
             {
-                // When the local player is the giver, the cap is the proposer's cash plus the
+                // When the local player is the giver, the cap is the giver's cash plus the
                 // giver's income last turn; for example $1,000 cash and $250 income allow at most
                 // $1,250 per turn.
-                amount = Game.players[neg.Proposer.Index].Money + Giver.IncomeLastTurn.Total;
+                amount = Giver.Money + Giver.IncomeLastTurn.Total;
                 amountSpinner.Maximum = amount;
                 currentAmount.Text = StringDB.LOC[1535];
                 currentIncome.Text = StringDB.LOC[1536];
