@@ -28,9 +28,9 @@ namespace Armada2526.Diplomacy.UI
             // side gives, the range is effectively unbounded.
             if (Giver == Game.UIPlayer)
             {
-                // Reads the proposer's money, which is taken to be the giver here. Debt is shown
+                // Reads the giver's money. Debt is shown
                 // as $0, so Maximum never goes negative.
-                int playersMoney = Game.players[neg.Proposer.Index].Money;
+                int playersMoney = Game.players[Giver.Index].Money;
                 if (playersMoney < 0)
                 {
                     playersMoney = 0;
