@@ -498,12 +498,12 @@ namespace Armada2526.Editor
                     SetProbs(p3, 0.0f);
                     ++p2.Y;
                     ++p3.Y;
-                    ++p2.X;
+                    --p2.X;
                     SetProbs(p2, 0.0f);
                     SetProbs(p3, 0.0f);
                     ++p2.Y;
                     ++p3.Y;
-                    --p3.X;
+                    ++p3.X;
                 }
             }
 
