@@ -452,7 +452,7 @@ namespace Armada2526
 
             // Starts at 1 to skip the selected list. Old and rebuilt lists are paired by position,
             // so the rebuild must keep the same fleet order.
-            for (int i = 1; i < shipList.Count; i++)
+            for (int i = 1; i < shipList.Count && i < masterShipList.Count; i++)
             {
                 foreach (ShipSelectionList.ShipListEntry se in shipList[i].shipEntries)
                 {
@@ -463,6 +463,10 @@ namespace Armada2526
                     {
                         if (se2.Matches(se))
                         {
+                            // Locked fleets have no spinner and can't be selected from.
+                            if (se2.control == null)
+                                break;
+
                             int i2 = se.num;
                             // Clamped to what is left after loading, e.g. 5 selected before but 3
                             // remaining gives 3.
