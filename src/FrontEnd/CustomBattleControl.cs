@@ -138,6 +138,7 @@ namespace Armada2526.FrontEnd
                 NotificationDialog.Show(StringDB.LOC[35], StringDB.LOC[36]);
                 // just to make sure...
                 setup = backup;
+                justLoaded = false;
             }
         }
 
