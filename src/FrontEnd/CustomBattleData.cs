@@ -226,7 +226,7 @@ namespace Armada2526.FrontEnd
 								Ship smallest = null;
 								foreach (Ship s in ships)
 								{
-									if (s.Cargo == null && s.Type.TransportCapacity >= g.TransportSize)
+									if (s.ControlPlayer == p && s.Cargo == null && s.Type.TransportCapacity >= g.TransportSize)
 									{
 										if (smallest == null || s.Type.TransportCapacity < smallest.Type.TransportCapacity)
 											smallest = s;
