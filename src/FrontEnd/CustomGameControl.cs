@@ -160,6 +160,7 @@ namespace Armada2526.FrontEnd
 			// The initial state follows the scenario's game type, not the saved CGMultiplayer
 			// setting.
 			multiPlayerBox.Selected = (SelectScenarioControl.GameType == Game.GameType.HotSeat);
+			Controls.Add(multiPlayerBox);
 
 			forceNormalTickBox = Descriptor.CreateTickBox("ForceNormalTickBox");
 			forceNormalTickBox.Location = Descriptor.GetPoint("ForceNormalTickBoxPos");
@@ -827,7 +828,7 @@ namespace Armada2526.FrontEnd
 					Debug.Assert(rf != null);
 
 					// Each rebel faction is added once, and only if no seat already plays it.
-					if (!rebelFactions.Contains(rf) && ng.players.Exists(delegate(NewPlayer x) { return x.faction == rf; }) == false)
+					if (rf != null && !rebelFactions.Contains(rf) && ng.players.Exists(delegate(NewPlayer x) { return x.faction == rf; }) == false)
 						rebelFactions.Add(rf);
 				}
 			}
