@@ -259,7 +259,7 @@ namespace Armada2526.FrontEnd
                 bool fail = false;
                 // check the size of the game
                 int playerCount = playerPanel.ItemList.Count + 1; // host is added manually
-                if (playerCount >= activeFactions.Count) {
+                if (playerCount >= activeFactions.FindAll(x => !x.aiStartFrozen).Count) {
                     fail = true;
                 }
                 // check that the ID is correct
