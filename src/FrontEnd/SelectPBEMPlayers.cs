@@ -168,7 +168,7 @@ namespace Armada2526.FrontEnd
 				MultiplayerSettings.PreviousPlayer player = previousPlayers.Items[previousPlayers.SelectedIndex] as MultiplayerSettings.PreviousPlayer;
 				// A saved contact whose name already matches a line is not added again. Picking
 				// the same contact twice therefore does nothing.
-				if(!playerPanel.ItemList.Exists(x => (x as PlayerLine).NameBox.Text == player.Name))
+				if(playerPanel.ItemList.Count < activeFactions.Count - 1 && !playerPanel.ItemList.Exists(x => (x as PlayerLine).NameBox.Text == player.Name))
 				{
 					AddPlayer(player);
 				}
@@ -429,8 +429,8 @@ namespace Armada2526.FrontEnd
 		}
 		
 		/// <summary>
-		/// Gives the host, and then each line still on -1, a random faction from those not marked
-		/// aiStartFrozen and not already taken. The host is resolved first, so the opponents draw
+		/// Gives the host, and then each line still on -1, a random faction not already taken,
+		/// preferring those not marked aiStartFrozen. The host is resolved first, so the opponents draw
 		/// from what remains after it.
 		/// </summary>
 		void SetRandomFactions()
@@ -452,7 +452,9 @@ namespace Armada2526.FrontEnd
 			
 			if(hostFactionIndex == -1)
 			{
-				// If every eligible faction is already taken, work is empty and indexing it fails.
+				// If every eligible faction is already taken, any untaken faction is used instead.
+				if(work.Count == 0)
+					work = GetUntakenFactions();
 				int rand = Armada.NextGameRandom(work.Count);
 				hostFactionIndex = activeFactions.IndexOf(work[rand]);
 				work.RemoveAt(rand);
@@ -465,6 +467,8 @@ namespace Armada2526.FrontEnd
 				{
 					// Each draw removes its pick from work, so no two random picks can get the
 					// same faction.
+					if(work.Count == 0)
+						work = GetUntakenFactions();
 					int	rand = Armada.NextGameRandom(work.Count);
 					pl.FactionIndex = activeFactions.IndexOf(work[rand]);
 					work.RemoveAt(rand);
@@ -472,6 +476,15 @@ namespace Armada2526.FrontEnd
 			}
 		}
 		
+		
+		private List<NewPlayer> GetUntakenFactions()
+		{
+			List<NewPlayer> free = new List<NewPlayer>();
+			for(int i = 0; i < activeFactions.Count; ++i)
+				if(hostFactionIndex != i && !playerPanel.ItemList.Exists(x => (x as PlayerLine).FactionIndex == i))
+					free.Add(activeFactions[i]);
+			return free;
+		}
 		
 		void SavePreviousPlayerDetails()
 		{
