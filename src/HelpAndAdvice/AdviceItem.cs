@@ -180,7 +180,7 @@ namespace Armada2526.HelpAndAdvice
 			string s2 = TaggedTextRenderer.WrapString(Text, wrap);
 			string s = "<B>" + Title + "</B>\n<HS>" + s2;
 			if (Footnote != null)
-				s += "\n<HS><HS><I>" + Footnote+"</I";
+				s += "\n<HS><HS><I>" + Footnote+"</I>";
 			return s;
 		}
 		public string Title { get; private set; }
