@@ -241,7 +241,7 @@ namespace Armada2526.HelpAndAdvice
                     break;
                 case ActionType.DoubleLeftClick:
                     doubleClickHandler = new MouseEventHandler(target_DoubleMouseClick);
-                    target.MouseClick += doubleClickHandler;
+                    target.MouseDoubleClick += doubleClickHandler;
                     break;
             }
         }
@@ -360,7 +360,7 @@ namespace Armada2526.HelpAndAdvice
                     target.MouseClick -= singleClickHandler;
                     break;
                 case ActionType.DoubleLeftClick:
-                    target.MouseClick -= doubleClickHandler;
+                    target.MouseDoubleClick -= doubleClickHandler;
                     break;
             }
             // A null chain is what ticker_Elapsed takes as the signal to search again.
