@@ -160,10 +160,11 @@ namespace Armada2526.HelpAndAdvice
                         break;
                     }
                 }
-                foundFoundColonyFleet = false;
+                foundFoundColonyFleet = (playersColony == null);
 
                 // This relies on the player still holding Proxima Centauri; if it was lost,
-                // playersColony stays null and reading .Pos throws.
+                // playersColony stays null and no ark ship is added.
+                if (playersColony != null)
                 foreach (Fleet fleet in Fleet.InSquare(Game.UIPlayer, playersColony.Pos))
                 {
                     if (fleet.IsWaitingForOrders())
