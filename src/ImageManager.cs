@@ -339,7 +339,8 @@ namespace Armada2526
 			try
 			{
 				newImg = LoadFile(fileName);
-				
+				if (newImg == null)
+					MessageBox.Show(string.Format(StringDB.LOC[150], fileName, errMes));
 			}
 			catch
 			{
@@ -515,13 +516,14 @@ namespace Armada2526
 				if (!LoadTextureElementSet(setName))
 					return null;
 
-				// Locking level 0 read-only and decoding it with Image.FromStream requires the
-				// locked data to be an image file stream GDI+ can read.
+				// Level 0 is saved to an image file stream that GDI+ can read, and the decoded
+				// image is copied so the bitmap does not depend on the stream.
 				SDD.Surface sur = tes.TextureRef.Texture.GetSurfaceLevel(0);
-				SD.DataRectangle rect = sur.LockRectangle(SDD.LockFlags.ReadOnly);
-				SD.DataStream stream = rect.Data;
+				SD.DataStream stream = SDD.Surface.ToStream(sur, SDD.ImageFileFormat.Png);
 
-				tesBM = (Bitmap)Image.FromStream(stream);
+				Image img = Image.FromStream(stream);
+				tesBM = new Bitmap(img);
+				img.Dispose();
 
 				stream.Close();
 				sur.Dispose();
@@ -547,14 +549,13 @@ namespace Armada2526
 			Point p = new Point(te.X, te.Y);
 			p.X += te.Width * f;
 			// Frames are laid out left to right from the element's X; a frame offset past the
-			// sheet width wraps to the next row at X 0. Example: X 0, width 64, frame 5 on a
-			// 256-wide sheet gives X 320, so the loop moves it to X 0 and one sheet height lower.
-			// Because Y grows by the whole sheet height, any wrapped frame lands below the sheet
-			// unless the sheet is taller.
+			// sheet width wraps to the next row, continuing from X 0. Example: X 0, width 64, frame 5
+			// on a 256-wide sheet gives X 320, so the loop moves it to X 64 and one element height
+			// lower.
 			while(p.X >= tesBM.Width)
 			{
-				p.X = 0;
-				p.Y += tesBM.Height;
+				p.X -= tesBM.Width;
+				p.Y += te.Height;
 			}
 
 			Bitmap newB = new Bitmap(te.Width, te.Height);
@@ -749,6 +750,10 @@ namespace Armada2526
 						{
 							throw new DataManager.DataLoadingException("Unknown child element " + xmlIn.Name, xmlIn);
 						}
+					}
+					else
+					{
+						xmlIn.Read();
 					}
 				}
 

@@ -76,6 +76,31 @@ namespace SlimDX.Direct3D9
 
 		public DataRectangle LockRectangle( LockFlags flags ) { return new DataRectangle( pitch, new DataStream( data, 0, data.Length ) ); }
 		public Result UnlockRectangle() { return Result.Ok; }
+
+		/// <summary>The surface as an image file of the given format in memory.</summary>
+		public static DataStream ToStream( Surface surface, ImageFileFormat format )
+		{
+			MemoryStream file = new MemoryStream();
+			using( Bitmap b = surface.ToBitmap() )
+				b.Save( file, format == ImageFileFormat.Png ? System.Drawing.Imaging.ImageFormat.Png : System.Drawing.Imaging.ImageFormat.Bmp );
+			byte[] bytes = file.ToArray();
+			return new DataStream( bytes, 0, bytes.Length );
+		}
+
+		/// <summary>Its pixels as read from A8R8G8B8/X8R8G8B8 bytes, else blank.</summary>
+		internal Bitmap ToBitmap()
+		{
+			SurfaceDescription d = Description;
+			Bitmap b = new Bitmap( d.Width, d.Height );
+			if( d.Format == Format.A8R8G8B8 || d.Format == Format.X8R8G8B8 )
+				for( int y = 0; y < d.Height; y++ )
+					for( int x = 0; x < d.Width; x++ )
+					{
+						int argb = BitConverter.ToInt32( data, (y * d.Width + x) * 4 );
+						b.SetPixel( x, y, Color.FromArgb( d.Format == Format.X8R8G8B8 ? argb | unchecked( (int)0xff000000 ) : argb ) );
+					}
+			return b;
+		}
 	}
 
 	public abstract class BaseTexture : Resource
@@ -91,22 +116,11 @@ namespace SlimDX.Direct3D9
 		public Usage Usage { get; private set; }
 		public Format Format { get; private set; }
 
-		/// <summary>Writes the top level as an image file of the given format (its pixels as read from A8R8G8B8/X8R8G8B8 bytes, else blank).</summary>
+		/// <summary>Writes the top level as an image file of the given format.</summary>
 		public static Result ToFile( BaseTexture texture, string fileName, ImageFileFormat format )
 		{
-			Surface s = texture.TopSurface;
-			SurfaceDescription d = s.Description;
-			using( Bitmap b = new Bitmap( d.Width, d.Height ) )
-			{
-				if( d.Format == Format.A8R8G8B8 || d.Format == Format.X8R8G8B8 )
-					for( int y = 0; y < d.Height; y++ )
-						for( int x = 0; x < d.Width; x++ )
-						{
-							int argb = BitConverter.ToInt32( s.Data, (y * d.Width + x) * 4 );
-							b.SetPixel( x, y, Color.FromArgb( d.Format == Format.X8R8G8B8 ? argb | unchecked( (int)0xff000000 ) : argb ) );
-						}
+			using( Bitmap b = texture.TopSurface.ToBitmap() )
 				b.Save( fileName, format == ImageFileFormat.Png ? System.Drawing.Imaging.ImageFormat.Png : System.Drawing.Imaging.ImageFormat.Bmp );
-			}
 			return Result.Ok;
 		}
 
