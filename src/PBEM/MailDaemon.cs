@@ -98,7 +98,7 @@ internal class MailDaemon
 
                             // flash the task bar if required
                             if (!Armada.Form.Active)
-                                Armada.Form.Invoke(new MethodInvoker(() => Armada.Form.FlashInTaskBar(true)));
+                                Armada.Form.BeginInvoke(new MethodInvoker(() => Armada.Form.FlashInTaskBar(true)));
                         }
                         OutMail = EmailHelper.SendOutbox();
                         if (OutMail)
