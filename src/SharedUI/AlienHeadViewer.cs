@@ -174,6 +174,9 @@ namespace Armada2526.SharedUI
                 if (CurrentAnimation == AlienHeadViewer.Animations.None)
                     return 100.0f;
 
+                if (NumFrames <= 0)
+                    return 0.0f;
+
                 return (100 * frameNumber) / NumFrames;
             }
         }
