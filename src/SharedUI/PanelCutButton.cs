@@ -58,6 +58,7 @@ namespace Armada2526.SharedUI
                 br = new SolidBrush(this.BackColor);
 
             g.FillRectangle(br, this.ClientRectangle);
+            br.Dispose();
 
             if (!this.Enabled)
             {
@@ -65,6 +66,7 @@ namespace Armada2526.SharedUI
                 // button keeps a faint tint of its colour.
                 br = new SolidBrush(Color.FromArgb(80, 128, 128, 128));
                 g.FillRectangle(br, this.ClientRectangle);
+                br.Dispose();
             }
 
             int[] c = this.CornerCuts;
@@ -88,6 +90,7 @@ namespace Armada2526.SharedUI
             // This centres the text. For example, a width of 84 with text 40 wide gives x = 22.
             PointF textpt = new PointF((this.Width - sz.Width) / 2f, (this.Height - sz.Height) / 2f);
             g.DrawString(this.Text, this.Font, tbrush, textpt);
+            tbrush.Dispose();
         }
 
         protected virtual int[] CornerCuts
@@ -340,6 +343,7 @@ namespace Armada2526.SharedUI
         protected override void OnMouseUp(MouseEventArgs mevent)
         {
             ticker.Stop();
+            repeatEvent = null;
             base.OnMouseUp(mevent);
         }
 
@@ -348,15 +352,19 @@ namespace Armada2526.SharedUI
             // Repeats stop on mouse up, on the mouse leaving, and on focus loss, so a held button
             // cannot keep firing after it is released.
             ticker.Stop();
+            repeatEvent = null;
             base.OnMouseLeave(e);
         }
         protected override void OnLeave(EventArgs e)
         {
             ticker.Stop();
+            repeatEvent = null;
             base.OnLeave(e);
         }
         private void ticker_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
+            if (repeatEvent == null)
+                return;
             if (MouseHeld != null)
                 MouseHeld(this, repeatEvent);
             ticker.Start();
