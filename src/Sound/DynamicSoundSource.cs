@@ -137,6 +137,7 @@ namespace Armada2526.Sound
             if (ds.sound != null)
             {
                 ds.sound.Stop();
+                ds.sound.Dispose();
                 ds.sound = null;
             }
             activeSounds.Remove(ds);
@@ -153,14 +154,15 @@ namespace Armada2526.Sound
             // mark each sound as finished after irrKlang says so
             foreach (DynamicSoundSource ds in activeSounds)
             {
-                if (ds.sound == null || ds.sound.Finished)
+                if ((ds.sound == null && ds.looping == false) ||
+                    (ds.sound != null && ds.sound.Finished))
                 {
                     ds.Finished = true;
                 }
             }
             // Finished one-shot sources leave the active list here but are not put back on the
             // free list. Callers seeing Finished are expected to call Remove.
-            activeSounds.RemoveAll(ds => ds.Finished);
+            activeSounds.RemoveAll(ds => ds.Finished || ds.sound == null);
 
             listener = listenerPos;
             SortActiveSoundList();
