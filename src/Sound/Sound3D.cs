@@ -270,7 +270,13 @@ namespace Armada2526.Sound
 			listener = newListenerPos;
 
 			// update list of active sounds
-			activeSounds.RemoveAll(x => x.sound.Finished);
+			activeSounds.RemoveAll(x =>
+			{
+				if (!x.sound.Finished)
+					return false;
+				x.sound.Dispose();
+				return true;
+			});
 
             if (activeSounds.Count < MaxActiveSounds)
             {
