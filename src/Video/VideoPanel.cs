@@ -25,7 +25,7 @@ namespace Video
 		IntPtr[] frameRGBBuffer = null;
 		int tickRate = 33;
 
-		static BackgroundWorker decodeWorker = null;
+		BackgroundWorker decodeWorker = null;
 
 		// Used to indicate which buffers contain new frames
 		byte[] frameReady = null;
@@ -120,9 +120,6 @@ namespace Video
 				Thread.VolatileWrite( ref frameReady[nextToDecode], (byte)0 );
 				VideoDecoder.ConvertFrameToRGB888( videoHandle, frameRGBBuffer[nextToDecode] );
 
-				frameBM = new Bitmap( (int)info.width, (int)info.height, (int)info.width * 3, PixelFormat.Format24bppRgb, frameRGBBuffer[nextToDecode] );
-				frameBM.SetResolution( Armada.imageManager.dpX, Armada.imageManager.dpY );
-
 				// Consumed is cleared before ready is set, so the buffer is never seen as both
 				// free and ready.
 				Thread.VolatileWrite( ref frameConsumed[nextToDecode], (byte)0 );
@@ -158,11 +155,16 @@ namespace Video
 
 		public void Play( string fileName, float speedUp )
 		{
+			if (videoHandle.ToInt64() != 0)
+			{
+				Close();
+			}
+
 			CurrentFile = fileName;
 			OpenVideo( fileName );
 			Finished = false;
 
-			if (info != null)
+			if (info != null && info.fps_numerator != 0)
 			{
 				// The result is milliseconds per frame. For example, fps 30/1 gives 1000/30 = 33
 				// ms, and a speedUp of 2 gives 16 ms.
@@ -211,6 +213,7 @@ namespace Video
 			if (videoHandle.ToInt64() != 0)
 			{
 				VideoDecoder.CloseVideoStream( videoHandle );
+				videoHandle = IntPtr.Zero;
 
 				if (frameBM != null)
 				{
@@ -253,6 +256,14 @@ namespace Video
 				// See if a frame is ready
 				if (Thread.VolatileRead( ref frameReady[nextToDisplay] ) == 1 && framesDisplayed < framesDecoded)
 				{
+					if (frameBM != null)
+					{
+						frameBM.Dispose();
+					}
+
+					frameBM = new Bitmap( (int)info.width, (int)info.height, (int)info.width * 3, PixelFormat.Format24bppRgb, frameRGBBuffer[nextToDisplay] );
+					frameBM.SetResolution( Armada.imageManager.dpX, Armada.imageManager.dpY );
+
 					Refresh();
 
 					// Tell the decoder it's free to copy to this buffer again
@@ -269,7 +280,7 @@ namespace Video
 					// The time spent painting is taken off the next interval. For example, with a
 					// 33 ms rate and a 10 ms paint, the next tick comes in 23 ms. If painting
 					// overran, the next tick comes as soon as possible.
-					if (tickCountafter - tickCountb4 > tickRate)
+					if (tickCountafter - tickCountb4 >= tickRate)
 					{
 						ticker.Interval = 1;
 					}
