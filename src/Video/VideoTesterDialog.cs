@@ -64,9 +64,12 @@ namespace Video
 
 			// Frame period in milliseconds from the stream's rate, e.g. 1000 * 1 / 25 gives 40 ms.
 			// The integer cast truncates, so 30 fps gives 33 ms.
-			ticker.Interval = (int)(1000 * info.fps_denominator / info.fps_numerator);
-			ticker.Tick += new EventHandler(ticker_Tick);
-			ticker.Start();
+			if (info.fps_numerator != 0)
+			{
+				ticker.Interval = (int)(1000 * info.fps_denominator / info.fps_numerator);
+				ticker.Tick += new EventHandler(ticker_Tick);
+				ticker.Start();
+			}
 
 			CenterToParent();
 			ShowDialog();
@@ -87,6 +90,10 @@ namespace Video
 
 					// The bitmap wraps the unmanaged RGB buffer with a stride of width * 3, so the
 					// buffer must stay allocated for as long as the bitmap is shown.
+					if (frameBM != null)
+					{
+						frameBM.Dispose();
+					}
 					frameBM = new Bitmap((int)info.width, (int)info.height,
 						(int)info.width * 3, System.Drawing.Imaging.PixelFormat.Format24bppRgb,
 						frameRGBBuffer);
@@ -160,6 +167,9 @@ namespace Video
 					frameBM.Dispose();
 				}
 				Marshal.FreeHGlobal(frameRGBBuffer);
+				frameRGBBuffer = IntPtr.Zero;
+				frameBM = null;
+				videoHandle = IntPtr.Zero;
 			}
 			base.OnClosed(e);
 		}
