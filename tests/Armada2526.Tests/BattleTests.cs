@@ -1,11 +1,15 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 using SlimDX;
 using Armada2526.Battle;
 using Armada2526.Campaign;
+using Armada2526.CampaignUI;
 using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
+using Cydato.Forms;
 
 namespace Armada2526.Tests
 {
@@ -221,6 +225,25 @@ namespace Armada2526.Tests
 			Assert.Equal(1, b.Results.Winner);
 			Assert.False(b.Results.AttackerWon);
 			Assert.Empty(b.Teams[0].Ships);
+		}
+
+		[Fact]
+		public void ClickingTheNoBattlesLineOfTheResolveBattlesPanelSelectsNothing()
+		{
+			CampaignScreen.EnsureDevice();
+			Assert.True(DataManager.OnLoadCampaign());
+			using (BattleResolutionPanel panel = new BattleResolutionPanel())
+			{
+				// with no battles the list shows one line of text saying so
+				panel.Open(new List<BattleResolver.PendingBattleDescription>());
+				ListViewerPanel list = panel.Controls.OfType<ListViewerPanel>().Single();
+				IViewableListItem line = Assert.Single(list.ItemList);
+				Assert.IsType<ListViewerPanel.StringItem>(line);
+
+				typeof(Control).GetMethod("OnMouseClick", BindingFlags.Instance | BindingFlags.NonPublic)
+					.Invoke(list, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 2, 0) });
+				Assert.Same(line, list.ItemUnderMouse);
+			}
 		}
 	}
 }
