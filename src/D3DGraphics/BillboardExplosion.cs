@@ -36,12 +36,13 @@ namespace Armada2526.D3DGraphics
         #region Methods
 
         /// <summary>
-        /// All billboard explosions are batched together. The texture is set from the first item,
-        /// so explosions sharing a bucket should use the same texture.
+        /// Billboard explosions with the same texture are batched together, since the texture is
+        /// set from the first item.
         /// </summary>
         public bool SharesRenderState(IVisualEffect ve)
         {
-            return ve is BillboardExplosion;
+            BillboardExplosion other = ve as BillboardExplosion;
+            return other != null && Equals(other.texElement.Texture.Texture, texElement.Texture.Texture);
         }
 
         public virtual void Update(float time)
