@@ -100,5 +100,20 @@ namespace Armada2526.Tests
 			Assert.All(Game.sMap.Stars(), s => Assert.False(s.planetType.random));
 			Assert.NotNull(Game.players[0].Capital);
 		}
+
+		[Fact]
+		public void SetStarNamesNamesAFewStarsPlacedOnTheNewMap()
+		{
+			TestGame.EnsureStarted();
+			Game.IsCampaign = false;
+			Assert.True(DataManager.OnLoadCampaign());
+			StarMapEditor editor = new StarMapEditor();
+			// three stars placed by hand on the editor's new 40 x 30 map, then Set Star Names
+			Star[] stars = { Game.sMap.CreateStarAt(5, 5), Game.sMap.CreateStarAt(20, 15), Game.sMap.CreateStarAt(35, 25) };
+			typeof(StarMapEditor).GetMethod("OnSetStarNames", BindingFlags.NonPublic | BindingFlags.Instance)
+				.Invoke(editor, new object[] { null, EventArgs.Empty });
+
+			Assert.All(stars, s => Assert.True(s.HasNonDefaultName, s.name));
+		}
 	}
 }
