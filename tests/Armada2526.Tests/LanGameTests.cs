@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -11,6 +13,7 @@ using Armada2526.FrontEnd;
 using Armada2526.PBEM;
 using Armada2526.SharedUI;
 using Cydato;
+using Cydato.Network;
 using Xunit;
 
 namespace Armada2526.Tests
@@ -128,6 +131,29 @@ namespace Armada2526.Tests
 			Call(joiner, "StopMessageHandling");
 			LANHelper.StopClient();
 			Assert.Null(LANHelper.Client);
+		}
+
+		/// <summary>
+		/// A player at the far end of a connection leaves: the connection's receive thread ends instead of spinning.
+		/// </summary>
+		[Fact]
+		public void AConnectionStopsReceivingWhenItsFarEndCloses()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			TcpClient far = new TcpClient();
+			far.Connect((IPEndPoint)listener.LocalEndpoint);
+			NetConnection near = new NetConnection(listener.AcceptSocket(), new Peer(new NetPeerConfiguration("test")));
+			listener.Stop();
+			far.Close();
+			try
+			{
+				Assert.True(((Thread)Field(near, "listeneryServiceThread")).Join(5000));
+			}
+			finally
+			{
+				near.Disconnect("");
+			}
 		}
 	}
 }
