@@ -184,12 +184,12 @@ namespace Armada2526.D3DGraphics
         {
             Vector3 upV = _up;
             upV.Normalize();
-            // Up must not be parallel to the direction, or the orthogonal part of up below would
-            // be zero and could not be normalized.
-            if (upV == _dir)
-                upV = new Vector3(0, 0, 1);  // don't believe this ever happens but protect against crash
             Vector3 dirN = _dir;
             dirN.Normalize();
+            // Up must not be parallel to the direction, or the orthogonal part of up below would
+            // be zero and could not be normalized.
+            if (upV == dirN || upV == -dirN)
+                upV = new Vector3(0, 0, 1);  // don't believe this ever happens but protect against crash
             // Removes the part of up along the direction to give an orthogonal up; for example up
             // (0,1,0) with direction (0,0,1) stays (0,1,0).
             Vector3 u = upV - dirN * Vector3.Dot(upV, dirN);
