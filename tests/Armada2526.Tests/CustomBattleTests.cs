@@ -55,5 +55,29 @@ namespace Armada2526.Tests
 			Assert.Empty(b.Teams[1].Ships);
 			Assert.All(b.Defences, d => Assert.True(d.OutOfAction));
 		}
+
+		/// <summary>
+		/// The attacker's Marines go aboard the attacker's own Transport, not onto the defender's smaller Dropship.
+		/// </summary>
+		[Fact]
+		public void AttackingTroopsBoardTheirOwnSidesTransport()
+		{
+			TestGame.EnsureStarted();
+			Ship.InitShips();
+			DataManager.OnSetupCustomBattle();
+			Game.CreateBattleGame();
+			PlayerSymbolSet.ResetUsedSymbols();
+			CustomBattleData setup = new CustomBattleData(Path.Combine("Scenarios", "Battles", "CustomBattleDefault.xml"));
+
+			ChooseForcesControl cfc = new ChooseForcesControl(new FrontEndBackground(), setup);
+			Call(cfc, "SelectItem", 0, ShipType.FindByID("Transport"), 1);
+			Call(cfc, "SelectItem", 0, GroundUnitType.FindByID("Marines"), 1);
+			Call(cfc, "SelectItem", 2, ShipType.FindByID("Dropship"), 1);
+			Call(cfc, "InitBattle");
+
+			Ship loaded = Assert.Single(setup.ships, s => s.Cargo != null);
+			Assert.Same(setup.players[0], loaded.ControlPlayer);
+			Assert.Equal("Transport", loaded.Type.ID);
+		}
 	}
 }
