@@ -138,6 +138,24 @@ namespace Armada2526.Tests
 		}
 
 		[Fact]
+		public void AShorterRegularPaymentDoesNotStandInForItsKeyItemButOneWithNoTimeLimitDoes()
+		{
+			// the human's counter must pay 100 a turn for at least the 10 turns asked for before
+			Negotiation neg = new Negotiation(human, ai);
+			neg.ItemsDemanded.Add(new InstanceMapInformation(ai, human));
+			neg.KeyItems.Add(new InstanceRegularPayment(100, 10, human, ai));
+
+			neg.ItemsOffered.Add(new InstanceRegularPayment(100, 5, human, ai));
+			Response r = Answer(neg);
+			Assert.Equal(Response.ResponseType.Decline, r.Answer);
+			Assert.Equal(Speech.KeyItemNotIncluded(ai), r.Message);
+
+			neg.ItemsOffered[0] = new InstanceRegularPayment(100, 0, human, ai);
+			r = Answer(neg);
+			Assert.Equal(Response.ResponseType.Accept, r.Answer);
+		}
+
+		[Fact]
 		public void TheAgreementsCanBeReviewedAfterAnAnsweredOfferAndANewOfferMade()
 		{
 			CampaignScreen.StartSkirmish();
