@@ -434,14 +434,14 @@ namespace Armada2526.CampaignAI
         {
             int a = Current.Random.Next(n);
             //if it happens to be the same as n, ensure we still get 0-(n-1)
-            if (a == n) return NextAIRandom(n);
+            if (a == n && n > 0) return NextAIRandom(n);
             return a;
         }
 
         public static int NextAIRandom(int n1, int n2)
         {
             int a = Current.Random.Next(n1, n2);
-            if (a == n2) return NextAIRandom(n1, n2);
+            if (a == n2 && n1 < n2) return NextAIRandom(n1, n2);
             return a;
         }
 
