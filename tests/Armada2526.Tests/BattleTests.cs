@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using System.Threading.Tasks;
 using Xunit;
 using SlimDX;
 using Armada2526.Battle;
@@ -203,6 +204,42 @@ namespace Armada2526.Tests
 			// The corvette's bombardment alone is far too weak for a colony of three.
 			string tip;
 			Assert.True(AttackerColonyOptions.CanSubjugate(b, out tip));
+		}
+
+		[Fact]
+		public void HomelessFightersDockOnlyOnACarrierOfTheirOwnPlayer()
+		{
+			Battle.Battle b = StartUnwatchedBattle(new[] { "Corvette" }, new[] { "Frigate" });
+			BShip carrier = b.Teams[0].Ships[0];
+			ShipType fighterType = ShipType.Types.Find(x => x.ID == "Scout");
+			// Neither type is a carrier or fighter in the data, so the abilities are lent for this test.
+			carrier.ShipType.Capabilities.Add(new Capability(CapabilityType.FighterCarrier, 1));
+			fighterType.Capabilities.Add(new Capability(CapabilityType.Fighter, 0));
+			try
+			{
+				// One fighter of the carrier's player and one of an ally on the same side, neither docked.
+				Player ally = new Player(new NewGame.NewPlayer() { aiPlayer = true, faction = Faction.Factions[0] }, 2);
+				BShip own = new BShip(fighterType, carrier.Player, 0, carrier.Player.Capabilities);
+				BShip allied = new BShip(fighterType, ally, 0, ally.Capabilities);
+				foreach (BShip f in new[] { own, allied })
+				{
+					b.Ships.Add(f);
+					b.Teams[0].AddShip(f);
+					b.Results.AddObject(f);
+				}
+
+				// The carrier has room for two, but takes only its own player's fighter; the ally's has nowhere to go.
+				Assert.True(Task.Run(() => b.ReturnAllFightersToMothership(0)).Wait(10000));
+				Assert.Same(own, Assert.Single(carrier.AttachedShips));
+				Assert.True(own.Attached);
+				Assert.False(allied.Attached);
+				Assert.Empty(b.Teams[1].Ships[0].AttachedShips);
+			}
+			finally
+			{
+				carrier.ShipType.Capabilities.RemoveAll(c => c.Ability == CapabilityType.FighterCarrier);
+				fighterType.Capabilities.RemoveAll(c => c.Ability == CapabilityType.Fighter);
+			}
 		}
 
 		[Fact]
