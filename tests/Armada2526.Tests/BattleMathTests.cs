@@ -35,5 +35,20 @@ namespace Armada2526.Tests
 			Assert.False(cam.SphereInFrustum(new Vector3(0, 20500, 0), 100));
 			Assert.True(cam.SphereInFrustum(new Vector3(0, 19500, 0), 100));
 		}
+
+		[Fact]
+		public void GroundUnitOnAShortMoveSlowsFromItsPeakAndStopsAtTheTargetWithoutOvershooting()
+		{
+			// 100 units is too short to reach 50 u/s at 10 u/s²: the unit speeds up over the first half, slows over the second.
+			Armada2526.Battle.LinearMover m = new Armada2526.Battle.LinearMover(Vector3.Zero, new Vector3(100, 0, 0), 50, 10);
+			float last = 0;
+			while (!m.Finished)
+			{
+				m.UpdatePosition(0.1f);
+				Assert.True(m.Pos.X >= last && m.Pos.X <= 100.001f, "at " + m.Time + " s the unit is at " + m.Pos.X);
+				last = m.Pos.X;
+			}
+			Assert.Equal(100, m.Pos.X, 3);
+		}
 	}
 }
