@@ -68,6 +68,7 @@ namespace Armada2526.FrontEnd
 			multiPlayerBox.Location = Descriptor.GetPoint("MultiplayerTickBoxPos");
 			multiPlayerBox.ToolTipText = StringDB.LOC[60];
             multiPlayerBox.Selected = SelectScenarioControl.GameType == CoreGame.Game.GameType.HotSeat;
+			Controls.Add(multiPlayerBox);
 
 			playerPanel = new DescriptorScrollPanel("FactionListPanel");
 			playerPanel.Location = Descriptor.GetPoint("FactionListPanelPos");
