@@ -444,7 +444,7 @@ namespace Armada2526.SharedUI
         private void NewMailCallback(object sender, EventArgs e)
         {
             // this needs invoke to invalidate the correct window
-            this.Invoke(new MethodInvoker(delegate()
+            this.BeginInvoke(new MethodInvoker(delegate()
             {
                 UpdateNewMessagesArea();
                 statusText = StringDB.LOC[(int)StringDB.Load.DownloadedMessages];
@@ -455,7 +455,7 @@ namespace Armada2526.SharedUI
         private void OutBoxCallback(object sender, EventArgs e)
         {
             // this needs invoke to invalidate the correct window
-            this.Invoke(new MethodInvoker(delegate()
+            this.BeginInvoke(new MethodInvoker(delegate()
             {
                 UpdateOutBoxDetails();
                 Invalidate();
