@@ -1,6 +1,13 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net.Mail;
+using System.Reflection;
+using Armada2526.Campaign;
+using Armada2526.CoreTypes;
+using Armada2526.FrontEnd;
 using Armada2526.PBEM;
+using Armada2526.SharedUI;
 using Xunit;
 
 namespace Armada2526.Tests
@@ -32,6 +39,29 @@ namespace Armada2526.Tests
 			MailBee.Mime.Attachment file = Assert.Single(received.Attachments);
 			Assert.EndsWith("2526sav", file.Filename);
 			Directory.Delete(folder, true);
+		}
+
+		/// <summary>
+		/// A play-by-email game whose second faction starts frozen: the host takes the first faction with its arrow
+		/// and adds one opponent left on random. OK's random draw gives the opponent the only faction left.
+		/// </summary>
+		[Fact]
+		public void AnOpponentLeftOnRandomGetsTheFrozenFactionWhenNoOtherIsLeft()
+		{
+			TestGame.EnsureStarted();
+			List<NewGame.NewPlayer> players = new List<NewGame.NewPlayer> {
+				new NewGame.NewPlayer() { faction = Faction.Factions[0] },
+				new NewGame.NewPlayer() { faction = Faction.Factions[1], aiStartFrozen = true } };
+			SelectPBEMPlayers screen = new SelectPBEMPlayers(new FrontEndBackground(), players, null);
+			const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Instance;
+			typeof(SelectPBEMPlayers).GetMethod("hostNextFaction_Click", hidden).Invoke(screen, new object[] { null, EventArgs.Empty });
+			typeof(SelectPBEMPlayers).GetMethod("addPlayerButton_Click", hidden).Invoke(screen, new object[] { null, EventArgs.Empty });
+
+			typeof(SelectPBEMPlayers).GetMethod("SetRandomFactions", hidden).Invoke(screen, null);
+
+			DescriptorScrollPanel lines = (DescriptorScrollPanel)typeof(SelectPBEMPlayers).GetField("playerPanel", hidden).GetValue(screen);
+			object line = Assert.Single(lines.ItemList);
+			Assert.Equal(1, line.GetType().GetField("FactionIndex").GetValue(line));
 		}
 	}
 }
