@@ -55,5 +55,20 @@ namespace Armada2526.Tests
 
 			Assert.True(Tutorial.CanEndTurn());
 		}
+
+		/// <summary>
+		/// The fifth round starts although the player holds no colony at Proxima Centauri; with no colony there to put
+		/// it at, no spare ark ship is given.
+		/// </summary>
+		[Fact]
+		public void TheFifthRoundStartsWhenThePlayerHoldsNoColonyAtProximaCentauri()
+		{
+			currentTurn.SetValue(null, 5);
+			int fleets = Fleet.FleetsOf(Game.UIPlayer).Cast<Fleet>().Count();
+
+			Assert.False(Tutorial.StartRound());
+
+			Assert.Equal(fleets, Fleet.FleetsOf(Game.UIPlayer).Cast<Fleet>().Count());
+		}
 	}
 }
