@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using Armada2526.Campaign;
 using Armada2526.CampaignUI;
 using Armada2526.CoreGame;
@@ -53,6 +55,20 @@ namespace Armada2526.Tests
 			string tip = ProductionQueueViewer.GetBaseTT(queue.GetItem(1), colony);
 			Assert.StartsWith("<B>" + ships[ships.Length - 1].Name + "</B>", tip);
 			Assert.Contains("<B>" + queue.GetItem(1).TimeLeft + "</B>", tip);
+		}
+
+		[Fact]
+		public void TheCampaignTabOfAnOwnColonyHasAQueuesPageShowingTheProductionPanel()
+		{
+			CampaignScreen.StartSkirmish();
+			Colony home = Game.UIPlayer.Capital;
+			CampaignTab tab = Game.MainGamePanel.campaignTab;
+			tab.OpenForSquare(home.Pos, CampaignTab.Page.Colony);
+
+			Control queues = tab.Controls.Cast<Control>().Single(c => "QueuesTabLast".Equals(c.Tag) || "QueuesTab".Equals(c.Tag));
+			typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(queues, new object[] { EventArgs.Empty });
+
+			Assert.IsType<ProductionPanel>(tab.CurrentPage);
 		}
 	}
 }
