@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Armada2526.Campaign;
 using Armada2526.CampaignUI;
@@ -69,6 +70,30 @@ namespace Armada2526.Tests
 			typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(queues, new object[] { EventArgs.Empty });
 
 			Assert.IsType<ProductionPanel>(tab.CurrentPage);
+		}
+
+		[Fact]
+		public void NextColonyWhenThePlayerHoldsNoColonyLeavesTheTabOnTheColonyShown()
+		{
+			TestCampaign.Start();
+			CampaignScreen.NewCampaignScreen();
+			Player human = Game.players[0];
+			Player ai = Game.players[1];
+			Assert.Null(CampaignScreen.RunPaintingListUnderDialog(delegate
+			{
+				Game.BeginGame();
+				CampaignScreen.PumpUntil(() => Game.UIPlayer == human);
+			}));
+			human.Capital.ControllingPlayer = ai;
+			Assert.Empty(Colony.ColoniesOf(human));
+			CampaignTab tab = Game.MainGamePanel.campaignTab;
+			tab.OpenForSquare(ai.Capital.Pos, CampaignTab.Page.Colony);
+
+			// run apart, so a search that never ends fails the test instead of hanging it
+			Thread next = new Thread(() => Game.MainGamePanel.NextColony(true)) { IsBackground = true };
+			next.Start();
+			Assert.True(next.Join(10000));
+			Assert.Equal(ai.Capital.Pos, tab.Pos);
 		}
 	}
 }
