@@ -543,7 +543,7 @@ namespace Armada2526.FrontEnd
 
 					// Each rebel faction is added once, and never when it already has a player
 					// slot.
-					if (rebelFactions.Contains(rebel) == false
+					if (rebel != null && rebelFactions.Contains(rebel) == false
 						&& newGame.players.Exists( x => (x.faction == rebel)) == false)
 					{
 						rebelFactions.Add(rebel);
