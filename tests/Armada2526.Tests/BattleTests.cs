@@ -104,6 +104,18 @@ namespace Armada2526.Tests
 		}
 
 		[Fact]
+		public void WeaponsHitDefencesWithTheGroundStrengthScaledForTheSkippedRounds()
+		{
+			Battle.Battle b = StartUnwatchedBattle(new[] { "Corvette" }, new[] { "Scout" });
+			BShip corvette = b.Teams[0].Ships[0];
+			Weapon laser = corvette.WeaponSets.SelectMany(ws => ws.Weapons).First(w => w is BeamWeapon);
+
+			// The corvette has no defence attack bonus: ground attack 2, scaled down like the attack against ships.
+			Assert.Equal(2 * 0.55f, laser.GroundAttack, 4);
+			Assert.Equal(laser.GroundAttack, laser.DefenseAttack, 4);
+		}
+
+		[Fact]
 		public void ShipDestroyedByAHitLeavesItsGroupFormationAndTeam()
 		{
 			Battle.Battle b = StartUnwatchedBattle(new[] { "Corvette", "Corvette", "Corvette" }, new[] { "Scout" });
