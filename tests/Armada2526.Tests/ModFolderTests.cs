@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Xml;
+using Armada2526.CampaignAI;
 using Armada2526.CoreGame;
 using Armada2526.FrontEnd;
 using Cydato.Forms;
@@ -46,6 +49,43 @@ namespace Armada2526.Tests
 				.Single(l => l.FileName == "Mod Skirmish.xml");
 			Assert.Equal(campaigns, line.FilePath);
 			Assert.False(line.user);
+		}
+
+		[Fact]
+		public void AModsStrategyFileWithNoStrategiesIsReadToItsEnd()
+		{
+			TestGame.EnsureStarted();
+			string xml = Path.Combine(mod, "XML");
+			Directory.CreateDirectory(xml);
+			File.WriteAllText(Path.Combine(xml, "AIStrategy_Add.xml"), "<Strategies/>");
+			Armada.modFolders.Clear();
+			Armada.modFolders.Add(mod);
+			int strategies = AIStrategy.Strategies.Count;
+
+			// Read as AIStrategy.ReadDefinitionData reads each mod's file; on its own thread, so a reader stuck at the
+			// end of the file fails the test instead of hanging the run.
+			MethodInfo read = typeof(AIStrategy).GetMethod("ReadDefinitionsFromFile", BindingFlags.NonPublic | BindingFlags.Static);
+			Exception thrown = null;
+			Thread reading = new Thread(delegate()
+			{
+				try
+				{
+					foreach (XmlReader xr in DataManager.GetModAddFiles("XML\\AIStrategy_Add.xml"))
+					{
+						read.Invoke(null, new object[] { xr, true });
+						DataManager.CloseXMLReader(xr);
+					}
+				}
+				catch (Exception e)
+				{
+					thrown = e;
+				}
+			});
+			reading.IsBackground = true;
+			reading.Start();
+			Assert.True(reading.Join(TimeSpan.FromSeconds(10)));
+			Assert.Null(thrown);
+			Assert.Equal(strategies, AIStrategy.Strategies.Count);
 		}
 	}
 }
