@@ -154,9 +154,9 @@ namespace Armada2526.Diplomacy
             string clickSnippet;
 
             if (canEdit)
-                clickSnippet = (string)Cydato.StringDB.LOC[1396];
+                clickSnippet = Cydato.StringDB.LOC[1396];
             else
-                clickSnippet = (string)Cydato.StringDB.LOC[1397];
+                clickSnippet = Cydato.StringDB.LOC[1397];
 
             return SharedUI.CommonUI.FormatToolTip("", text, clickSnippet);
         }
@@ -178,7 +178,7 @@ namespace Armada2526.Diplomacy
         {
             get
             {
-                return (string)Cydato.StringDB.LOC[1360];
+                return Cydato.StringDB.LOC[1360];
             }
         }
 
@@ -190,7 +190,7 @@ namespace Armada2526.Diplomacy
 
         protected override string GetToolTip()
         {
-            return MakeToolTip((string)Cydato.StringDB.LOC[1398], false);
+            return MakeToolTip(Cydato.StringDB.LOC[1398], false);
         }
 
         /// <summary>
@@ -237,7 +237,7 @@ namespace Armada2526.Diplomacy
             get
             {
                 // get the opinion of us by the target, so we add theirName'sOpinion
-                return String.Format((string)Cydato.StringDB.LOC[1399], Target.FullName);
+                return String.Format(Cydato.StringDB.LOC[1399], Target.FullName);
             }
         }
 
@@ -250,7 +250,7 @@ namespace Armada2526.Diplomacy
 
         protected override string GetToolTip()
         {
-            return MakeToolTip((string)Cydato.StringDB.LOC[1400], true);
+            return MakeToolTip(Cydato.StringDB.LOC[1400], true);
         }
 
         public override Comparison Compare(OfferItemInstance other)
@@ -281,7 +281,7 @@ namespace Armada2526.Diplomacy
 
         public override string Text
         {
-            get { return String.Format((string)Cydato.StringDB.LOC[1401], Amount); }
+            get { return String.Format(Cydato.StringDB.LOC[1401], Amount); }
         }
 
         public override void Execute(Negotiation neg)
@@ -317,7 +317,7 @@ namespace Armada2526.Diplomacy
 
         protected override string GetToolTip()
         {
-            return MakeToolTip((string)Cydato.StringDB.LOC[1402], true);
+            return MakeToolTip(Cydato.StringDB.LOC[1402], true);
         }
 
     }
@@ -340,14 +340,14 @@ namespace Armada2526.Diplomacy
         {
             get
             {
-                string description = String.Format((string)Cydato.StringDB.LOC[1403], Amount);
+                string description = String.Format(Cydato.StringDB.LOC[1403], Amount);
 
                 // A NumTurns of zero or less is shown with the wording of text 1405 instead of a
                 // turn count.
                 if (NumTurns >= 1)
-                    description += (string)Cydato.StringDB.LOC[1404] + NumTurns + (string)Cydato.StringDB.LOC[1345];
+                    description += Cydato.StringDB.LOC[1404] + NumTurns + Cydato.StringDB.LOC[1345];
                 else
-                    description += (string)Cydato.StringDB.LOC[1405];
+                    description += Cydato.StringDB.LOC[1405];
 
                 return description;
             }
@@ -398,7 +398,7 @@ namespace Armada2526.Diplomacy
 
         protected override string GetToolTip()
         {
-            return MakeToolTip((string)Cydato.StringDB.LOC[1406], true);
+            return MakeToolTip(Cydato.StringDB.LOC[1406], true);
         }
 
     }
@@ -418,7 +418,7 @@ namespace Armada2526.Diplomacy
 
         public override string Text
         {
-            get { return String.Format((string)Cydato.StringDB.LOC[1407], NumTurns); }
+            get { return String.Format(Cydato.StringDB.LOC[1407], NumTurns); }
         }
 
         public override void Execute(Negotiation neg)
@@ -458,7 +458,7 @@ namespace Armada2526.Diplomacy
         }
         protected override string GetToolTip()
         {
-            return MakeToolTip((string)Cydato.StringDB.LOC[1408], true);
+            return MakeToolTip(Cydato.StringDB.LOC[1408], true);
         }
     }
 
@@ -476,7 +476,7 @@ namespace Armada2526.Diplomacy
 
         public override string Text
         {
-            get { return String.Format((string)Cydato.StringDB.LOC[1409], NumTurns); }
+            get { return String.Format(Cydato.StringDB.LOC[1409], NumTurns); }
         }
 
         public override void Execute(Negotiation neg)
@@ -508,7 +508,7 @@ namespace Armada2526.Diplomacy
         }
         protected override string GetToolTip()
         {
-            return MakeToolTip((string)Cydato.StringDB.LOC[1410], true);
+            return MakeToolTip(Cydato.StringDB.LOC[1410], true);
         }
     }
 
@@ -526,7 +526,7 @@ namespace Armada2526.Diplomacy
         {
             get
             {
-                return (string)Cydato.StringDB.LOC[1370];
+                return Cydato.StringDB.LOC[1370];
             }
         }
 
@@ -545,7 +545,7 @@ namespace Armada2526.Diplomacy
         }
         protected override string GetToolTip()
         {
-            return MakeToolTip((string)Cydato.StringDB.LOC[1411], false);
+            return MakeToolTip(Cydato.StringDB.LOC[1411], false);
         }
     }
 }

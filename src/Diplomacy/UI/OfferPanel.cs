@@ -31,9 +31,9 @@ namespace Armada2526.Diplomacy.UI
 
         bool showSendDescription;
         String sendDescriptionText;
-        static String helpText = (string)Cydato.StringDB.LOC[1596] +
-                                 (string)Cydato.StringDB.LOC[1597] +
-                                 (string)Cydato.StringDB.LOC[1598];
+        static String helpText = Cydato.StringDB.LOC[1596] +
+                                 Cydato.StringDB.LOC[1597] +
+                                 Cydato.StringDB.LOC[1598];
         OfferDetailsPanel offerDetails;
 
         SharedUI.ImageButton sendButton;
@@ -57,25 +57,25 @@ namespace Armada2526.Diplomacy.UI
             sendTextStyle = Descriptor.GetTextStyle("SendTextStyle");
             // sendButton tooltip
             sendButton = Descriptor.CreateButton("SendButton");
-            sendButton.ToolTipText = (string)Cydato.StringDB.LOC[1588];
+            sendButton.ToolTipText = Cydato.StringDB.LOC[1588];
 
             offerDetails = new OfferDetailsPanel();
             offerDetails.ItemList = itemList;
 
             // tooltip for accept button
             acceptButton = Descriptor.CreateButton("AcceptButton");
-            acceptButton.ToolTipText = (string)Cydato.StringDB.LOC[1589];
+            acceptButton.ToolTipText = Cydato.StringDB.LOC[1589];
 
             // tooltip for decline button
             declineButton= Descriptor.CreateButton("DeclineButton");
-            declineButton.ToolTipText = (string)Cydato.StringDB.LOC[1590];
+            declineButton.ToolTipText = Cydato.StringDB.LOC[1590];
 
             // counterButton tooltip
             counterButton = Descriptor.CreateButton("CounterButton");
-            counterButton.ToolTipText = (string)Cydato.StringDB.LOC[1591];
+            counterButton.ToolTipText = Cydato.StringDB.LOC[1591];
             // newButton tooltip
             newButton= Descriptor.CreateButton("NewButton");
-            newButton.ToolTipText = (string)Cydato.StringDB.LOC[1592];
+            newButton.ToolTipText = Cydato.StringDB.LOC[1592];
             newButton.Width = 200;
             
             // Layout is suspended while the child controls are added so OnLayout runs once after
@@ -358,7 +358,7 @@ namespace Armada2526.Diplomacy.UI
                 // Mutual items such as peace and non-aggression bind both sides, so they are
                 // listed once under a shared header and left out of the offered and demanded
                 // sections.
-                itemList.Add(new StringItem((string)Cydato.StringDB.LOC[1593], 
+                itemList.Add(new StringItem(Cydato.StringDB.LOC[1593], 
                     SharedUI.CommonUI.DipInstanceHeader.font, SharedUI.CommonUI.DipInstanceHeader.color));
                 itemList.AddRange(neg.ItemsOffered.FindAll(delegate(OfferItemInstance x) { return x.MutualObligation; }));
                 itemList.Add(new Spacer(15));
@@ -376,7 +376,7 @@ namespace Armada2526.Diplomacy.UI
                 // Headers 1594 and 1595 swap depending on whether the player looking at the screen
                 // is the proposer. The same offered items are then labelled from that viewer's
                 // side.
-                itemList.Add(new StringItem((string)Cydato.StringDB.LOC[stringn],
+                itemList.Add(new StringItem(Cydato.StringDB.LOC[stringn],
                 SharedUI.CommonUI.DipInstanceHeader.font, SharedUI.CommonUI.DipInstanceHeader.color));
                 foreach (OfferItemInstance oi in neg.ItemsOffered)
                 {
@@ -396,7 +396,7 @@ namespace Armada2526.Diplomacy.UI
                     if (addspacer)
                         itemList.Add(new Spacer(15));
                     stringn = (neg.Proposer == CoreGame.Game.UIPlayer) ? (uint)1594 : (uint)1595;
-	                itemList.Add(new StringItem((string)Cydato.StringDB.LOC[stringn],
+	                itemList.Add(new StringItem(Cydato.StringDB.LOC[stringn],
                       SharedUI.CommonUI.DipInstanceHeader.font, SharedUI.CommonUI.DipInstanceHeader.color));
                     foreach (OfferItemInstance odi in neg.ItemsDemanded)
                     {
