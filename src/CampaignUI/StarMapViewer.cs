@@ -977,29 +977,29 @@ namespace Armada2526.CampaignUI
 
 		private void LoadGraphics()
 		{
-			backgroundBM = (Bitmap)imageManager.LoadFile(@"Art\StarMap\background1.png");
+			backgroundBM = imageManager.LoadFile(@"Art\StarMap\background1.png");
 			Bitmap temp;
 			foreach (Star.StarType st in Star.StarType.items)
 			{
-				temp = (Bitmap)imageManager.LoadFile(st.imageName);
+				temp = imageManager.LoadFile(st.imageName);
 				starImages[st.index] = temp;
 			}
 			foreach (Star.PlanetType pt in Star.PlanetType.items)
 			{
 				if (!pt.isValid)
 					continue;
-				temp = (Bitmap)imageManager.LoadFile(pt.imageName);
+				temp = imageManager.LoadFile(pt.imageName);
 				planetImages[pt.index] = temp;
 			}
 
-			squareSurroundFWhiteBM = (Bitmap)imageManager.LoadFile(@"Art\StarMap\SquareSurround Full White.png");
-			squareSurroundAlphaWhiteBM = (Bitmap)imageManager.LoadFile(@"Art\StarMap\SquareSurround AlphaWhite.png");
-			squareSurroundAlphaGreenBM = (Bitmap)imageManager.LoadFile(@"Art\StarMap\SquareSurround AlphaGreem.png");
-			squareSurroundAlphaRedBM = (Bitmap)imageManager.LoadFile(@"Art\StarMap\SquareSurround AlphaRed.png");
-			planetGasGiantBM = (Bitmap)imageManager.LoadFile(@"Art\StarMap\Planet_GasGiant1.png");
-			asteroidBeltBM = (Bitmap)imageManager.LoadFile(@"Art\StarMap\AsteroidRingDust.png");
-			ortCloudBM = (Bitmap)imageManager.LoadFile(@"Art\StarMap\OrtCloud.png");
-			randomBM = (Bitmap)imageManager.LoadFile(@"Art\StarMap\QuestionMark.png");
+			squareSurroundFWhiteBM = imageManager.LoadFile(@"Art\StarMap\SquareSurround Full White.png");
+			squareSurroundAlphaWhiteBM = imageManager.LoadFile(@"Art\StarMap\SquareSurround AlphaWhite.png");
+			squareSurroundAlphaGreenBM = imageManager.LoadFile(@"Art\StarMap\SquareSurround AlphaGreem.png");
+			squareSurroundAlphaRedBM = imageManager.LoadFile(@"Art\StarMap\SquareSurround AlphaRed.png");
+			planetGasGiantBM = imageManager.LoadFile(@"Art\StarMap\Planet_GasGiant1.png");
+			asteroidBeltBM = imageManager.LoadFile(@"Art\StarMap\AsteroidRingDust.png");
+			ortCloudBM = imageManager.LoadFile(@"Art\StarMap\OrtCloud.png");
+			randomBM = imageManager.LoadFile(@"Art\StarMap\QuestionMark.png");
 		}
 
 		private void CheckPushScroll()
