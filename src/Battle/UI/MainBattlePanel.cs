@@ -2198,7 +2198,7 @@ namespace Armada2526.Battle.UI
             {
                 if (this.SelectedShips.Count > 0)
                 {
-                    Group g = (Group)this.Battle.CreateGroup(this.SelectedShips, ActiveTeam);
+                    Group g = this.Battle.CreateGroup(this.SelectedShips, ActiveTeam);
                     this.Select(g, false);
                 }
             }
@@ -2233,7 +2233,7 @@ namespace Armada2526.Battle.UI
 
                 if (allShips.Count > 0)
                 {
-                    Group g = (Group)this.Battle.CreateGroup(allShips, ActiveTeam);
+                    Group g = this.Battle.CreateGroup(allShips, ActiveTeam);
                     this.Select(g, false);
                 }
             }
@@ -2248,13 +2248,13 @@ namespace Armada2526.Battle.UI
             {
                 if (this.SelectedGroundUnits.Count > 0)
                 {
-                    GroundGroup g = (GroundGroup)this.Battle.CreateGroup(this.SelectedGroundUnits, ActiveTeam);
+                    GroundGroup g = this.Battle.CreateGroup(this.SelectedGroundUnits, ActiveTeam);
                     this.Select(g, false);
                 }
             }
             else if (this.SelectedGroundGroups.Count == 1)
             {
-                GroundGroup g = (GroundGroup)this.SelectedGroundGroups[0] as GroundGroup;
+                GroundGroup g = this.SelectedGroundGroups[0];
 
                 if (this.SelectedGroundUnits.Count == 0)
                     return;
@@ -2273,7 +2273,7 @@ namespace Armada2526.Battle.UI
                 }
 
                 allUnits.AddRange(this.SelectedGroundUnits);
-                GroundGroup d = (GroundGroup)this.Battle.CreateGroup(allUnits, ActiveTeam);
+                GroundGroup d = this.Battle.CreateGroup(allUnits, ActiveTeam);
                 this.Select(d, false);
             }
         }
