@@ -809,7 +809,7 @@ namespace Armada2526.CoreGame
 		{
 			TechnologyItem ti = TechnologyItem.IDToItem(stringParam1);
 
-			int area = (int)intParam1;
+			int area = intParam1;
 			player.Research[area].SetCurrentItem(ti);
 		}
 
@@ -818,14 +818,14 @@ namespace Armada2526.CoreGame
 		/// </summary>
 		protected void ExecuteCancelTechResearchOrder()
 		{
-			int area = (int)intParam1;
+			int area = intParam1;
 			player.Research[area].StopCurrentItem();
 		}
 
 		protected void ExecuteSetResearchProportionOrder()
 		{
-			int area = (int)intParam1;
-			player.Research[area].Proportion = (int)intParam2;
+			int area = intParam1;
+			player.Research[area].Proportion = intParam2;
 		}
 
 		protected void ExecuteNewSkunkworksItemOrder()
@@ -1452,17 +1452,17 @@ namespace Armada2526.CoreGame
 
 		public static void AddStartTechResearchOrder(Player p, int area, TechnologyItem ti)
 		{
-			new Order(OrderType.StartTechResearch, p, (int)area, ti.ID);
+			new Order(OrderType.StartTechResearch, p, area, ti.ID);
 		}
 
 		public static void AddCancelTechResearchOrder(int area)
 		{
-			new Order(OrderType.CancelTechResearch, Game.TurnPlayer, (int)area, 0);
+			new Order(OrderType.CancelTechResearch, Game.TurnPlayer, area, 0);
 		}
 
 		public static void AddSetResearchProportionOrder(Player p, int area, int amount)
 		{
-			new Order(OrderType.SetResearchProportion, p, (int)area, (int)amount);
+			new Order(OrderType.SetResearchProportion, p, area, amount);
 		}
 
 		public static void AddSetAutoManageExpensesOrder(int amount)
@@ -1562,7 +1562,7 @@ namespace Armada2526.CoreGame
 		{
 			int itemIndex;
 			if (item != null)
-				itemIndex = (int)Trade.Items.IndexOf(item);
+				itemIndex = Trade.Items.IndexOf(item);
 			else
 				itemIndex = -1;		// general embargo
 
