@@ -453,9 +453,9 @@ namespace Armada2526.CampaignAI
                         // Adding 2 gives every valid planet some worth even with zero
                         // habitability; invalid planet entries only raise the divisor.
                         habitability += 2;
-                        score += (Int32)habitability * (Int32)rList.GetProbability(p);
+                        score += (Int32)habitability * rList.GetProbability(p);
                     }
-                    maxScore += (Int32)rList.GetProbability(p);
+                    maxScore += rList.GetProbability(p);
                 }
 
                 // Probability weighted average with integer division, so fractions are dropped; an

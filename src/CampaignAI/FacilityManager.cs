@@ -293,8 +293,8 @@ namespace Armada2526.CampaignAI
 
             // The race item is appended after the category bonuses, so it only counts toward the
             // trade mission bonuses below.
-            if (currentLevel == 0 && Trade.RaceItems[(int)player.Race.Index] != null)   // at level zero the race item can still be exported
-                localExports.Add(Trade.RaceItems[(int)player.Race.Index]);
+            if (currentLevel == 0 && Trade.RaceItems[player.Race.Index] != null)   // at level zero the race item can still be exported
+                localExports.Add(Trade.RaceItems[player.Race.Index]);
 
             // if there's a trade mission we can export any special items we can but others can't    
             foreach (Facility trader in player.ForeignFacilities)
