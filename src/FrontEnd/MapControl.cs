@@ -351,8 +351,8 @@ namespace Armada2526.FrontEnd
         internal void SaveSettings()
         {
             Settings.Default.CGMapName = (string)mapBox.Items[mapBox.SelectedIndex]; ;
-            Settings.Default.CGDensity = (int)densityBox.SelectedIndex;
-            Settings.Default.CGAlgorithm = (int)algorithmBox.SelectedIndex;
+            Settings.Default.CGDensity = densityBox.SelectedIndex;
+            Settings.Default.CGAlgorithm = algorithmBox.SelectedIndex;
             Settings.Default.CGMapWidth = (int)widthBox.Value;
             Settings.Default.CGMapHeight = (int)heightBox.Value;
         }
