@@ -415,7 +415,7 @@ namespace Armada2526.CampaignUI
                     }
                     else if ((int)sMap.GetDustLevel(new SPos(x, y)) > 0)
                     {
-                        StarMap.DustLevel l = (StarMap.DustLevel)sMap.GetDustLevel(new SPos(x, y));
+                        StarMap.DustLevel l = sMap.GetDustLevel(new SPos(x, y));
                         Color c = l == StarMap.DustLevel.Light ? lightDustColor : heavyDustColor;
 
                         if (faint) c = Color.FromArgb(128, c);
