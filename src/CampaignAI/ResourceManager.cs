@@ -651,11 +651,11 @@ namespace Armada2526.CampaignAI {
             // All non-exclusive interests of the group become share candidates for each exclusive
             // action tested below.
             foreach (Pair<ProposedShipAction, float> pair in nonExShipInterests[groupIndex]) {
-                ProposedShipAction pa = (ProposedShipAction)pair.first;
+                ProposedShipAction pa = pair.first;
                 nonxIList.Add(pa);
             }
             foreach (Pair<ProposedShipAction, float> pair1 in shipInterests[groupIndex]) {
-                ProposedShipAction pa = (ProposedShipAction)pair1.first;
+                ProposedShipAction pa = pair1.first;
                 if (pa.Priority == 0) {//action has been completed between recalcs.
                     continue;
                 }
