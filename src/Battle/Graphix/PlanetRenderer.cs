@@ -593,7 +593,7 @@ namespace Armada2526.Battle.Graphix {
 				return er as PlanetFX;
 			}
 			public void SetData(Texture diffuseTexture) {
-                Device d = (D3D.Device)Armada.GraphicsDevice;
+                Device d = Armada.GraphicsDevice;
 				this.Effect.SetValue(EffectHandle.FromString("g_PlanetCenter"), PlanetRenderer.Origin);
                 this.Effect.SetValue(EffectHandle.FromString("g_WorldMVPXf"), d.GetTransform(TransformState.View) * d.GetTransform(TransformState.Projection));
 				this.Effect.SetValue(EffectHandle.FromString("g_LightVPXf"), Armada2526.Battle.Graphix.ShadowMapManager.LightViewMatrix * Armada2526.Battle.Graphix.ShadowMapManager.LightProjectionMatrix);
