@@ -294,8 +294,7 @@ namespace Armada2526.Battle
             }
 
             potentialTargets = Battle.Current.MObjectGrid.GetItemsInCone( firingPos, d, Range, ArcOfFire, Platform.Team );
-            BattleObject result2 = FindTarget( potentialTargets, firingPos, d, rangeSq );
-            return result2;
+            return FindTarget( potentialTargets, firingPos, d, rangeSq );
         }
 
         /// <summary>
