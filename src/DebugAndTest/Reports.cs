@@ -318,9 +318,7 @@ namespace Armada2526.DebugAndTest
 		/// </summary>
 		static string FixText(string s)
 		{
-			string ss = s.Replace("\t", "");
-			string sss = ss.Replace("\n", @"\n");
-			return sss;
+			return s.Replace("\t", "").Replace("\n", @"\n");
 		}
 	}
 }
