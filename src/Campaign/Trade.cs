@@ -1323,8 +1323,7 @@ namespace Armada2526.Campaign
 
 		public static List<TradeItem> GetNewItemsFromColony(Colony c, Player p)
 		{
-			List<TradeItem> extraItems = new List<TradeItem>();
-			return extraItems;
+			return new List<TradeItem>();
 		}
 		#region route building
 
