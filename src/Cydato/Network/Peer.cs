@@ -73,8 +73,7 @@ internal class Peer
 
     public virtual NetOutgoingMessage CreateMessage()
     {
-        var newMes = new NetOutgoingMessage();
-        return newMes;
+        return new NetOutgoingMessage();
     }
 
     /// <summary>
