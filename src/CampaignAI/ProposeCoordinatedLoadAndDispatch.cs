@@ -76,8 +76,7 @@ namespace Armada2526.CampaignAI
             if (s.Cargo != null && s.Cargo != Cargo)
                 return 0;
 
-            float p = base.PriorityForShip(s);
-            return p;
+            return base.PriorityForShip(s);
         }
 
         public override bool RecalcPrioritiesAfterAssignment(Ship s)

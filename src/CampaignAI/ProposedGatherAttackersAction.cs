@@ -186,8 +186,7 @@ namespace Armada2526.CampaignAI
 
         public override float PriorityForSharedShip(Ship s, ProposedShipAction sa)
         {
-            float p = Priority * ValueForAction(s);
-            return p; ;
+            return Priority * ValueForAction(s);
         }
 
         public override void AssignSharedShip(Ship s, ProposedShipAction sa)
