@@ -1809,15 +1809,13 @@ namespace Armada2526.Battle
                     target = flightUp * (1f - factor) + target * factor;
                 }
             }
-            Vector3 up2 = Helper.GetUpFromWorld(Dir3, target);
-            return up2;
+            return Helper.GetUpFromWorld(Dir3, target);
         }
 
         Vector3 SetNormalOrientation()
         {
             Vector3 target = new Vector3(0f, 0f, -1f);
-            Vector3 up2 = Helper.GetUpFromWorld(Dir3, target);
-            return up2;
+            return Helper.GetUpFromWorld(Dir3, target);
         }
 
         protected bool TestFinalPositionBlocked(Vector3 newPos, Vector3 newDir)
