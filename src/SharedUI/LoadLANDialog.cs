@@ -45,7 +45,7 @@ namespace Armada2526.SharedUI
             catch
             {
                 string msgTitle = StringDB.LOC[(int)StringDB.Menus.LoadFailed];
-                string msgBody = StringDB.LOC[(int)StringDB.Menus.LoadFailedBody]; ;
+                string msgBody = StringDB.LOC[(int)StringDB.Menus.LoadFailedBody];
                 NotificationDialog.ShowModal(msgTitle, msgBody);
                 ls.FSControl.GotoScreen(ArmadaForm.MainMenuScreen, true);
                 return;
