@@ -50,7 +50,7 @@ namespace Armada2526.Battle
 			// defence's position.
 			Vector3 oToBDir = pos - PlanetRenderer.Origin;
 			Vector3 oToCDir = PlanetRenderer.Origin;
-			oToCDir.Z -= 16000; // want the place right on the surface
+			oToCDir.Z -= PlanetRenderer.Radius; // want the place right on the surface
 
 			Vector3 bToCDir = oToCDir - pos;
 
@@ -73,7 +73,7 @@ namespace Armada2526.Battle
 			Pos3 = p;
 			Vector3 oToBDir = p - PlanetRenderer.Origin;
 			Vector3 oToCDir = PlanetRenderer.Origin;
-			oToCDir.Z -= 16000; // want the place right on the surface
+			oToCDir.Z -= PlanetRenderer.Radius; // want the place right on the surface
 
 			Vector3 bToCDir = oToCDir - p;
 

@@ -250,7 +250,7 @@ namespace Armada2526.Battle {
         public static Vector3 GetDefaultFacing(Vector3 p) {
             Vector3 up = p - Graphix.PlanetRenderer.Origin;
             Vector3 norm = Graphix.PlanetRenderer.Origin;
-            norm.Z -= 16000f;
+            norm.Z -= Graphix.PlanetRenderer.Radius;
             Vector3 toNorm = norm - p;
             Vector3 facing = Armada2526.SlimDX.Helper.ProjectToPlane(toNorm, up);
             return facing;

@@ -1331,7 +1331,7 @@ namespace Armada2526.Battle
             }
 
             //start or stop the spray if close enough
-            float p1dist = (Pos3 - PlanetRenderer.Origin).Length() - 16000f;
+            float p1dist = (Pos3 - PlanetRenderer.Origin).Length() - PlanetRenderer.Radius;
             if (p1dist < 1600f && !sprayOn)
             {
                 foreach (WeaponSet ws in WeaponSets)
@@ -1527,7 +1527,7 @@ namespace Armada2526.Battle
 
             Vector3 toPlanetCenter = Pos3 - PlanetRenderer.Origin;
             Vector3 planetCenter = PlanetRenderer.Origin;
-            planetCenter.Z -= 16000f;
+            planetCenter.Z -= PlanetRenderer.Radius;
 
             Vector3 planetCenterDir = planetCenter - Pos3;
             Vector3 surfaceTranDir = Helper.ProjectToPlane(planetCenterDir, toPlanetCenter);

@@ -584,7 +584,7 @@ namespace Armada2526.Battle
                     tmpposwhee = tmpposwhee + center;
                     Vector3 diff = tmpposwhee - PlanetRenderer.Origin;
                     diff.Normalize();
-                    diff *= 16000;
+                    diff *= PlanetRenderer.Radius;
                     tmpposwhee = diff + PlanetRenderer.Origin;
 
                     guList[doneUnits++].PositionOnPlanet(tmpposwhee);

@@ -216,7 +216,7 @@ namespace Armada2526.Battle
                     // origin, because the flat ring drifts off the curved surface.
                     Vector3 temp = offset - PlanetRenderer.Origin;
                     temp.Normalize();
-                    temp *= (16000f);
+                    temp *= (PlanetRenderer.Radius);
                     offset = temp + PlanetRenderer.Origin;
 
                     // The central item keeps its place in Items, is skipped in the rings, and is
@@ -239,7 +239,7 @@ namespace Armada2526.Battle
                 Vector3 cl = center; 
                 Vector3 normCl = cl - PlanetRenderer.Origin;
                 normCl.Normalize();
-                normCl *= (16000f);
+                normCl *= (PlanetRenderer.Radius);
                 cl = normCl + PlanetRenderer.Origin;
 
                 CentralItem.PositionOnPlanet(cl);

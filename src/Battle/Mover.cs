@@ -157,7 +157,7 @@ namespace Armada2526.Battle
             Vector3 midpoint = (StartPos + targetPos) / 2;
             Vector3 fromPlanet2 = midpoint - PlanetRenderer.Origin;
             fromPlanet2.Normalize();
-            double radius = 16000 + centerHeight;
+            double radius = PlanetRenderer.Radius + centerHeight;
             midpoint = PlanetRenderer.Origin + fromPlanet2 * (float)(radius);
 
             // find rotation center (solve using Pythagorus)

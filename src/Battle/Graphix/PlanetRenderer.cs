@@ -71,11 +71,11 @@ namespace Armada2526.Battle.Graphix {
 					double ringAngle = ring * (Math.PI / 2) / totalRings;
 
 					// Compute the size of this ring:
-					double ringSize = 16000 * Math.Sin(ringAngle);
+					double ringSize = Radius * Math.Sin(ringAngle);
 					if (front) {
-						center.Z = Origin.Z + ((float)(16000 * Math.Cos(ringAngle)));
+						center.Z = Origin.Z + ((float)(Radius * Math.Cos(ringAngle)));
 					} else {
-						center.Z = Origin.Z - ((float)(16000 * Math.Cos(ringAngle)));
+						center.Z = Origin.Z - ((float)(Radius * Math.Cos(ringAngle)));
 					}
 
 					// Compute the vertices in the ring:
@@ -88,7 +88,7 @@ namespace Armada2526.Battle.Graphix {
 						v2 = Utils.Clamp(v2, -1.0, 1.0);	// Stop acos() from exploding
 						float tv = (float)Math.Acos(v2);
 						float tu = (float)(tv/Math.PI);
-						double u2 = (center.X  - Origin.X)/ (16000 * Math.Sin(tu * Math.PI));
+						double u2 = (center.X  - Origin.X)/ (Radius * Math.Sin(tu * Math.PI));
 						u2 = Utils.Clamp(u2, -1.0, 1.0);	// Stop acos() from exploding
 						if (!front) {
 							tv = 0.5f - (float)(Math.Acos(u2) / (2 * Math.PI));
@@ -381,8 +381,8 @@ namespace Armada2526.Battle.Graphix {
 		/// ZMinusPole. For example, lat = PI/2 gives ZMinusPole for any lng. Angles are in radians.
 		/// </summary>
 		public Vector3 PolarToCartesian(double lat, double lng) {
-			double rt = (float)((16000 * Math.Cos(lat)));
-			float z = -(float)((16000 * Math.Sin(lat)));
+			double rt = (float)((Radius * Math.Cos(lat)));
+			float z = -(float)((Radius * Math.Sin(lat)));
 			float x = (float)(Math.Cos(lng) * rt);
 			float y = (float)(Math.Sin(lng) * rt);
 			return new Vector3(x+PlanetRenderer.Origin.X, y+PlanetRenderer.Origin.Y, z+PlanetRenderer.Origin.Z);

@@ -352,7 +352,7 @@ namespace Armada2526.Battle.UI
 			direction.Normalize();
 
 			Ray ray = new Ray(CameraPos, direction);
-			BoundingSphere sphere = new BoundingSphere(Graphix.PlanetRenderer.Origin, 16000f);
+			BoundingSphere sphere = new BoundingSphere(Graphix.PlanetRenderer.Origin, Graphix.PlanetRenderer.Radius);
 			float dist;
 			bool hit = Ray.Intersects(ray, sphere, out dist);
 
