@@ -26,24 +26,24 @@ namespace Armada2526.Battle {
             /// in cell 50.
             /// </summary>
             public Limits(Vector3 pos, float radius) {
-                left = (int)((pos.X - radius) / 1000);
+                left = (int)((pos.X - radius) / gridCellSize);
                 left += 50;
                 // Clamping puts anything beyond about +/-50000 units into the edge cells instead
                 // of indexing outside the array.
                 if (left < 0) left = 0;
                 if (left > 99) left = 99;
 
-                right = (int)((pos.X + radius) / 1000);
+                right = (int)((pos.X + radius) / gridCellSize);
                 right += 50;
                 if (right < 0) right = 0;
                 if (right > 99) right = 99;
 
-                top = (int)((pos.Y - radius) / 1000);
+                top = (int)((pos.Y - radius) / gridCellSize);
                 top += 50;
                 if (top < 0) top = 0;
                 if (top > 99) top = 99;
 
-                bottom = (int)((pos.Y + radius) / 1000);
+                bottom = (int)((pos.Y + radius) / gridCellSize);
                 bottom += 50;
                 if (bottom < 0) bottom = 0;
                 if (bottom > 99) bottom = 99;
@@ -73,12 +73,12 @@ namespace Armada2526.Battle {
             /// up.
             /// </summary>
             public static Point GetGridSquare(Vector2 v) {
-                int x = (int)(v.X / 1000);
+                int x = (int)(v.X / gridCellSize);
                 x += 50;
                 if (x < 0) x = 0;
                 if (x > 99) x = 99;
 
-                int y = (int)(v.Y / 1000);
+                int y = (int)(v.Y / gridCellSize);
                 y += 50;
                 if (y < 0) y = 0;
                 if (y > 99) y = 99;
@@ -194,9 +194,9 @@ namespace Armada2526.Battle {
             while (oldGrid != end_sq) {
                 float distX;
                 if (dirX == 1) {
-                    distX = (float)Math.Ceiling(pt.X / 1000f) * 1000f - pt.X;
+                    distX = (float)Math.Ceiling(pt.X / gridCellSize) * gridCellSize - pt.X;
                 } else {
-                    distX = pt.X - (float)Math.Floor(pt.X / 1000f) * 1000f;
+                    distX = pt.X - (float)Math.Floor(pt.X / gridCellSize) * gridCellSize;
                 }
                 // When pt sits exactly on a border, a full cell width is used so the step still
                 // makes progress.
@@ -206,9 +206,9 @@ namespace Armada2526.Battle {
 
                 float distY;
                 if (dirY == 1) {
-                    distY = (float)Math.Ceiling(pt.Y / 1000f) * 1000f - pt.Y;
+                    distY = (float)Math.Ceiling(pt.Y / gridCellSize) * gridCellSize - pt.Y;
                 } else {
-                    distY = pt.Y - (float)Math.Floor(pt.Y / 1000f) * 1000f;
+                    distY = pt.Y - (float)Math.Floor(pt.Y / gridCellSize) * gridCellSize;
                 }
                 if (distY == 0) {
                     distY = 999.999f;
@@ -229,8 +229,8 @@ namespace Armada2526.Battle {
                     float yy = slope * Math.Abs(distX);
                     // Capping the matching step at one cell keeps steep or shallow lines from
                     // jumping over a cell.
-                    if (yy > 1000) {
-                        yy = 1000;
+                    if (yy > gridCellSize) {
+                        yy = gridCellSize;
                     }
                     pt.Y += yy * dirY;
                 } else {
@@ -240,8 +240,8 @@ namespace Armada2526.Battle {
 
                     // find x value that corresponds to that point
                     float xx = Math.Abs(distY) / slope;
-                    if (xx > 1000) {
-                        xx = 1000;
+                    if (xx > gridCellSize) {
+                        xx = gridCellSize;
                     }
                     pt.X += xx * dirX;
                 }
@@ -373,12 +373,12 @@ namespace Armada2526.Battle {
         /// The same cell mapping as Limits.GetGridSquare.
         /// </summary>
         private Point GetGridPoint(PointF pf) {
-            int x = (int)(pf.X / 1000);
+            int x = (int)(pf.X / gridCellSize);
             x += 50;
             if (x < 0) x = 0;
             if (x > 99) x = 99;
 
-            int y = (int)(pf.Y / 1000);
+            int y = (int)(pf.Y / gridCellSize);
             y += 50;
             if (y < 0) y = 0;
             if (y > 99) y = 99;
