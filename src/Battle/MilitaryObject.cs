@@ -774,7 +774,7 @@ namespace Armada2526.Battle
 
 		private void TurnOnStasisShield()
 		{
-			StasisShieldTime = 10f;
+			StasisShieldTime = Rules.StasisShieldTime;
 			StasisShieldOn = true;
 			StasisShieldAvailable = false;
 			StopFiring();
