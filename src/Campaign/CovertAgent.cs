@@ -526,7 +526,7 @@ namespace Armada2526.Campaign
 					case AgentType.Spy:
 						// Spies cost 50 each. Covert units cost their unit's base upkeep, and
 						// nano-spies are free.
-						k += 50;
+						k += Rules.SpyUpkeep;
 						break;
 					
 					case AgentType.CovertUnit:

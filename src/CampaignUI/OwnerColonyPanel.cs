@@ -2411,7 +2411,7 @@ namespace Armada2526.CampaignUI
 					addSpyButton.Enabled = false;
 					// Separate messages for the two reasons a spy cannot be made: 400 or more
 					// money means the block has a reason other than cost.
-					if (Game.UIPlayer.Money >= 400)
+					if (Game.UIPlayer.Money >= Rules.SpyCost)
 					{
 						addSpyButton.ToolTipText = StringDB.LOC[1956];
 					}
@@ -2571,7 +2571,7 @@ namespace Armada2526.CampaignUI
 			CovertAgent.CreateSpy(Game.UIPlayer, colony);
 			// The spy cost is deducted locally at once, so the money display can be redrawn before
 			// the turn is processed.
-			Game.UIPlayer.SpendMoney(ExpenseSummary.Category.CovertOps, 400);
+			Game.UIPlayer.SpendMoney(ExpenseSummary.Category.CovertOps, Rules.SpyCost);
 			Game.MainGamePanel.RedrawMoney();
 
 			// Recalculate controls.

@@ -1315,7 +1315,7 @@ namespace Armada2526.CoreGame
 			{
 				// create a new spy
 				CovertAgent.CreateSpy(this.player, colony);
-				player.SpendMoney(ExpenseSummary.Category.CovertOps, 400);
+				player.SpendMoney(ExpenseSummary.Category.CovertOps, Rules.SpyCost);
 			}
 			else if (type == CovertAgent.AgentType.NanoSpy)
 			{
