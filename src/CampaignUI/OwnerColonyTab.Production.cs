@@ -150,7 +150,7 @@ namespace Armada2526.CampaignUI
                     	{
                     	    ppi.enabled = false;
                     	    // 16 slots is treated as the hard cap, so more population cannot help.
-                    	    if(Colony.NumFacilitySlots == 16) ppi.toolTipText = "No more buildings may be added";
+                    	    if(Colony.NumFacilitySlots == Rules.MaxFacilitiesPerColony) ppi.toolTipText = "No more buildings may be added";
                     	    else ppi.toolTipText = "No space for more buildings\nIncrease the population";
                     	}
                     	else if(ft.DoesProduction && !Colony.SpaceToAddProductionBuilding(true))

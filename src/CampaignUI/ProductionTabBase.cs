@@ -132,7 +132,7 @@ namespace Armada2526.CampaignUI
 						{
 							item.enabled = false;
 							// Different explanation text when the colony has 16 facility slots.
-							if (colony.NumFacilitySlots == 16)
+							if (colony.NumFacilitySlots == Rules.MaxFacilitiesPerColony)
 								item.toolTipText = StringDB.LOC[573];
 							else
 								item.toolTipText = StringDB.LOC[574];
