@@ -115,7 +115,7 @@ namespace Armada2526.CampaignUI
             base.OnPaint(e);
             Graphics g = e.Graphics;
             g.DrawImage(graphicBM, Point.Empty);
-            g.DrawString(Cydato.StringDB.LOC[387], turnTextStyle.font, turnTextStyle.brush, turnTextPos);
+            g.DrawString(Cydato.StringDB.LOC[(int)Cydato.StringDB.Common.Turn], turnTextStyle.font, turnTextStyle.brush, turnTextPos);
             string turnNum = Armada2526.CoreGame.Game.CurrentTurn.ToString();
             g.DrawString(turnNum, turnNumberStyle.font, turnNumberStyle.brush, turnNumberPos);
         }

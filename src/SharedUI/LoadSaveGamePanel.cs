@@ -564,8 +564,8 @@ namespace Armada2526.SharedUI
 			}
 			catch
 			{
-				string prompt = StringDB.LOC[915];
-				string reason = StringDB.LOC[916];
+				string prompt = StringDB.LOC[(int)StringDB.Menus.LoadFailed];
+				string reason = StringDB.LOC[(int)StringDB.Menus.LoadFailedBody];
 				// For a PBEM game with no local human player, the failure message gets a specific
 				// reason instead of the generic one.
 				if (Game.MultiplayerType == Game.GameType.PBEM)
