@@ -203,7 +203,7 @@ namespace Armada2526.HelpAndAdvice
 				CurrentItem.MakeItSo(Env);
 			}
 
-			// Bug #1498: need to prevent players from doing the "make it so" twice
+			// Prevents the player from doing the "make it so" twice
 			makeItSoButton.Enabled = false; 
 		}
 
