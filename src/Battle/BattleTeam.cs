@@ -575,19 +575,19 @@ namespace Armada2526.Battle
                 for (int i = 0; i < chunk; i++)
                 {
                     double angle = 2 * Math.PI * i / chunk;
-                    double xlel = cradius * Math.Cos(angle);
-                    double xleljr = cradius * Math.Sin(angle);
-                    double zlel = 0;
+                    double circleX = cradius * Math.Cos(angle);
+                    double circleY = cradius * Math.Sin(angle);
+                    double circleZ = 0;
 
-                    Vector3 tmpposwhee = new Vector3((float)xlel, (float)xleljr, (float)zlel);
-                    tmpposwhee = Vector3.TransformCoordinate(tmpposwhee, posToCart);
-                    tmpposwhee = tmpposwhee + center;
-                    Vector3 diff = tmpposwhee - PlanetRenderer.Origin;
+                    Vector3 unitPos = new Vector3((float)circleX, (float)circleY, (float)circleZ);
+                    unitPos = Vector3.TransformCoordinate(unitPos, posToCart);
+                    unitPos = unitPos + center;
+                    Vector3 diff = unitPos - PlanetRenderer.Origin;
                     diff.Normalize();
                     diff *= PlanetRenderer.Radius;
-                    tmpposwhee = diff + PlanetRenderer.Origin;
+                    unitPos = diff + PlanetRenderer.Origin;
 
-                    guList[doneUnits++].PositionOnPlanet(tmpposwhee);
+                    guList[doneUnits++].PositionOnPlanet(unitPos);
                 }
             }
         }
