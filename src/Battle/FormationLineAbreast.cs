@@ -356,20 +356,20 @@ namespace Armada2526.Battle
 			//see if necessary lines intersect:
 			float leftDist = (leftH -projCenter).LengthSquared();
 			float rightDist = (rightH -projCenter).LengthSquared();
-			Vector3 endw1, endw2, othr2;
+			Vector3 firstPivot, secondPivot, otherEnd;
 
 			// The wheel pivots on whichever current end is nearer the target line.
 			if (leftDist < rightDist)
 			{
-				endw1 = leftH;
-				endw2 = leftP;
-				othr2 = rightH;
+				firstPivot = leftH;
+				secondPivot = leftP;
+				otherEnd = rightH;
 			}
 			else
 			{
-				endw1 = rightH;
-				endw2 = rightP;
-				othr2 = leftH;
+				firstPivot = rightH;
+				secondPivot = rightP;
+				otherEnd = leftH;
 			}
 			
 			// If the current front and the target line cross, no two-wheel path exists.
@@ -377,13 +377,13 @@ namespace Armada2526.Battle
 				new Vector2(rightH.X, rightH.Y), new Vector2(leftP.X, leftP.Y), new Vector2(rightP.X, rightP.Y)))
 					return false;//do MoveToUnformed(target) and return
 						
-			Vector3 stick2 = endw2 - endw1;
+			Vector3 stick2 = secondPivot - firstPivot;
 			stick2.Normalize();
 
 			//formation line march edge case:
 			Vector3 c2 = Vector3.Cross(fwdAxis, stick2);
 			Vector3 d2 = Vector3.Cross(stick2, finalDir);
-			bool otherAhead = Vector3.Dot(stick2, othr2 - endw1) > 0;
+			bool otherAhead = Vector3.Dot(stick2, otherEnd - firstPivot) > 0;
 			// When the other end is ahead of the wheel and the final heading points back, the
 			// march would reverse, so the plan is rejected.
 			if (otherAhead &&
@@ -398,33 +398,33 @@ namespace Armada2526.Battle
 
 			if ((Vector3.Dot(c2, d2) > 0) == !otherAhead)
 			{
-				tempD = endw2 - endw1;
+				tempD = secondPivot - firstPivot;
 				dist = tempD.Length();
 				tempD.Normalize();
 				//normal case..
 				firstStick = Helper.MakeRotationMatrix(fwdAxis, tempD, x, out flip);
 				secondStick = Helper.MakeRotationMatrix(stick2, finalDir, x, out secondParam);
-				if (Vector3.Dot(stick2, othr2 - endw1) > 0)
+				if (Vector3.Dot(stick2, otherEnd - firstPivot) > 0)
 					flip = !flip;
 			}
 			else
 			{
 				//first iteration through to find out first param..
-				if (endw1 == leftH)
+				if (firstPivot == leftH)
 				{
-					endw2 = rightP;
-					othr2 = rightH;
+					secondPivot = rightP;
+					otherEnd = rightH;
 				}
 				else
 				{
-					endw2 = leftP;
-					othr2 = leftH;
+					secondPivot = leftP;
+					otherEnd = leftH;
 
 				}
-				stick2 = endw2 - endw1;
+				stick2 = secondPivot - firstPivot;
 				float sign = 1;
 
-				Vector3 protoCalcDir = endw1 - Center;
+				Vector3 protoCalcDir = firstPivot - Center;
 				if (Vector3.Cross(protoCalcDir, fwdAxis).Z < 0)
 					sign = -1;
 
@@ -439,32 +439,32 @@ namespace Armada2526.Battle
 				Matrix firstRotate = Matrix.RotationAxis(x, sign * (float)sinOfParam);
 				Vector3 fwdJoin = Vector3.TransformCoordinate(stick2, firstRotate);
 				fwdJoin *= (float)Math.Cos(sinOfParam);
-				fwdJoin = fwdJoin + endw1;
-				Vector3 diff = fwdJoin - othr2;
+				fwdJoin = fwdJoin + firstPivot;
+				Vector3 diff = fwdJoin - otherEnd;
 				if (Vector3.Dot(diff, finalDir) < 0)
 					return false;//MoveToUnformed(target) and return;
 
-				Vector3 firstDir = fwdJoin - endw1;
+				Vector3 firstDir = fwdJoin - firstPivot;
 				//same formation-march edge-case from above
 				if (firstDir.LengthSquared() < 100 * 100)
 					return false;
 
 				firstStick = Helper.MakeRotationMatrix(fwdAxis, firstDir, x, out flip);
-				Vector3 secondDir = fwdJoin - endw2;
+				Vector3 secondDir = fwdJoin - secondPivot;
 				Vector3 tempFinalDir = projStick;
-				if (endw2 == leftP)
+				if (secondPivot == leftP)
 					tempFinalDir = -tempFinalDir;
 				secondStick = Helper.MakeRotationMatrix(secondDir, tempFinalDir, x, out secondParam);
 
-				tempD = fwdJoin - endw1;
+				tempD = fwdJoin - firstPivot;
 				dist = tempD.Length();
 				tempD.Normalize();
 
-				Vector3 diffDir = fwdJoin - endw1;
-				if (Vector3.Dot(diffDir, othr2 - endw1) > 0)
+				Vector3 diffDir = fwdJoin - firstPivot;
+				if (Vector3.Dot(diffDir, otherEnd - firstPivot) > 0)
 					flip = !flip;
 
-				if (Vector3.Dot(fwdJoin - endw2, finalDir) > 0)
+				if (Vector3.Dot(fwdJoin - secondPivot, finalDir) > 0)
 					secondParam = !secondParam;
 			}
 
@@ -488,44 +488,44 @@ namespace Armada2526.Battle
 				BShip el = Ships[i];
 				// Removing the line offset puts every ship onto the front line, so all lines wheel
 				// about the same pivots. The last leg adds the offset back.
-				Vector3 smrgh = rotedTrgts[i] - fwdAxis * lineOffsets[el.Line];
+				Vector3 pathPoint = rotedTrgts[i] - fwdAxis * lineOffsets[el.Line];
 
-				explicitPoints[i, 0] = smrgh;
-				smrgh -= endw1;
-				smrgh = Vector3.TransformCoordinate(smrgh, firstStick);
-				smrgh += endw1;
-				explicitPoints[i, 1] = smrgh;
+				explicitPoints[i, 0] = pathPoint;
+				pathPoint -= firstPivot;
+				pathPoint = Vector3.TransformCoordinate(pathPoint, firstStick);
+				pathPoint += firstPivot;
+				explicitPoints[i, 1] = pathPoint;
 				// If a wheel leaves a point within 1 unit of where it was, the point is nudged 2
 				// units on so the spiral segment still has a length.
-				if ((explicitPoints[i, 0] - smrgh).LengthSquared() < 1)
+				if ((explicitPoints[i, 0] - pathPoint).LengthSquared() < 1)
 				{
-					Vector3 toInc = smrgh - rotedTrgts[i];
+					Vector3 toInc = pathPoint - rotedTrgts[i];
 					toInc.Normalize();
-					explicitPoints[i, 1] = smrgh + toInc * 2;
+					explicitPoints[i, 1] = pathPoint + toInc * 2;
 				}
 
 				float tempDist = dist;
-				smrgh += tempD * tempDist;
-				explicitPoints[i, 2] = smrgh;
+				pathPoint += tempD * tempDist;
+				explicitPoints[i, 2] = pathPoint;
 
 				//final point needs to account for lineOffsets and distance from initial spiral
 				//so need to redefine a temp var
-				Vector3 temper = endw2;
-				smrgh -= temper;
-				smrgh = Vector3.TransformCoordinate(smrgh, secondStick);
-				smrgh += temper;
-				explicitPoints[i, 3] = smrgh;
-				if ((explicitPoints[i, 2] - smrgh).LengthSquared() < 1)
+				Vector3 temper = secondPivot;
+				pathPoint -= temper;
+				pathPoint = Vector3.TransformCoordinate(pathPoint, secondStick);
+				pathPoint += temper;
+				explicitPoints[i, 3] = pathPoint;
+				if ((explicitPoints[i, 2] - pathPoint).LengthSquared() < 1)
 				{
-					Vector3 toInc = smrgh - explicitPoints[i, 1];
+					Vector3 toInc = pathPoint - explicitPoints[i, 1];
 					toInc.Normalize();
-					explicitPoints[i, 3] = smrgh + toInc * 2;
+					explicitPoints[i, 3] = pathPoint + toInc * 2;
 				}
 
 				// The final leg runs projLength plus the ship's line offset, which restores each
 				// line's depth behind the target.
-				smrgh += finalDir * (projLength + lineOffsets[el.Line]);
-				explicitPoints[i, 4] = smrgh;
+				pathPoint += finalDir * (projLength + lineOffsets[el.Line]);
+				explicitPoints[i, 4] = pathPoint;
 			}
 
 			int validShips = 0;
@@ -569,9 +569,9 @@ namespace Armada2526.Battle
 					continue;
 
 				el.Path.AddLinePoint(explicitPoints[i, 0], 0);
-				el.Path.AddSpiralPoint(explicitPoints[i, 1], x, endw1, flip, 0);
+				el.Path.AddSpiralPoint(explicitPoints[i, 1], x, firstPivot, flip, 0);
 				el.Path.AddLinePoint(explicitPoints[i, 2], 0);
-				el.Path.AddSpiralPoint(explicitPoints[i, 3], x, endw2, secondParam, 0);
+				el.Path.AddSpiralPoint(explicitPoints[i, 3], x, secondPivot, secondParam, 0);
 
 				// Every ship gets the same five-point path shape. Only the ships that qualify set
 				// the longest time per line.
