@@ -529,7 +529,7 @@ namespace Armada2526.PBEM
 			string localPath = null;
 			ISPMail gameMessageNoAttachment = null;
 			ISPMail notifyMessage = null;
-			MBMail gdoht = null;
+			MBMail outboxMail = null;
 			MBMail nht = null;
 
 			FileStream b = null;
@@ -558,9 +558,9 @@ namespace Armada2526.PBEM
 					cd.FileName = Game.GameName + ".2526sav";
 					gameMessageNoAttachment.Attachments.Add (ae);
 					string targetFile = Path.Combine (Armada.OutboxPath, gameMessageNoAttachment.Subject) + ".msg";
-					gdoht = new MBMail ();
-					gdoht.ConvertFromSystemNetMail (gameMessageNoAttachment);
-					gdoht.SaveMessage (targetFile);
+					outboxMail = new MBMail ();
+					outboxMail.ConvertFromSystemNetMail (gameMessageNoAttachment);
+					outboxMail.SaveMessage (targetFile);
 
 					notifyMessage = CreateNotification (gameMessageNoAttachment, toList);
 					if (notifyMessage != null) {
@@ -572,7 +572,7 @@ namespace Armada2526.PBEM
 				}
 				finally {
 					if (gameMessageNoAttachment != null) gameMessageNoAttachment.Dispose ();
-					if (gdoht != null) gdoht.Dispose ();
+					if (outboxMail != null) outboxMail.Dispose ();
 					if (notifyMessage != null) notifyMessage.Dispose ();
 					if (nht != null) nht.Dispose ();
 					if (b != null) b.Close ();
@@ -584,7 +584,7 @@ namespace Armada2526.PBEM
 		{
 			ISPMail messageNoAttachment = null;
 			ISPMail notifyMessage = null;
-			MBMail gohht = null;
+			MBMail outboxMail = null;
 			MBMail nht = null;
 
 			FileStream s = null;
@@ -605,9 +605,9 @@ namespace Armada2526.PBEM
 				messageNoAttachment.Attachments.Add (ae);
 
 				string targetFile = Path.Combine (Armada.OutboxPath, messageNoAttachment.Subject) + ".msg";
-				gohht = new MBMail ();
-				gohht.ConvertFromSystemNetMail (messageNoAttachment);
-				gohht.SaveMessage (targetFile);
+				outboxMail = new MBMail ();
+				outboxMail.ConvertFromSystemNetMail (messageNoAttachment);
+				outboxMail.SaveMessage (targetFile);
 
 				notifyMessage = CreateNotification (messageNoAttachment, null);
 				if (notifyMessage != null) {
@@ -619,7 +619,7 @@ namespace Armada2526.PBEM
 			}
 			finally {
 				if (messageNoAttachment != null) messageNoAttachment.Dispose ();
-				if (gohht != null) gohht.Dispose ();
+				if (outboxMail != null) outboxMail.Dispose ();
 				if (notifyMessage != null) notifyMessage.Dispose ();
 				if (nht != null) nht.Dispose ();
 				if (s != null) s.Close ();
