@@ -1042,10 +1042,10 @@ namespace Armada2526.FrontEnd
             lastInvoker.AddCenteredControl(bls);
             // The next screen must be a FrontEndBackground. The cast result is used without a null
             // check.
-            FrontEndBackground ffeg = FSControl.NextScreen as FrontEndBackground;
-            ffeg.Controls.Clear();
-            ffeg.AddCenteredControl(new CustomBattleControl(ffeg));
-            lastInvoker.NextScreen = ffeg;
+            FrontEndBackground nextScreen = FSControl.NextScreen as FrontEndBackground;
+            nextScreen.Controls.Clear();
+            nextScreen.AddCenteredControl(new CustomBattleControl(nextScreen));
+            lastInvoker.NextScreen = nextScreen;
             FSControl.GotoScreen(lastInvoker, false);
         }
 
