@@ -317,10 +317,10 @@ namespace Armada2526.CampaignUI
                         pb.Size = new Size(iconWidth, iconHeight);
                         controls.Add(pb);
                         ie.button = pb;
-                        string argh = ie.item.GetUnmetPrerequisites(player, area);
+                        string unmetPrerequisites = ie.item.GetUnmetPrerequisites(player, area);
                         // An empty result from GetUnmetPrerequisites means nothing is missing. Any
                         // other text greys the icon and is quoted in the tooltip.
-                        pb.Greyed = argh != "";
+                        pb.Greyed = unmetPrerequisites != "";
 
                         string addFacilities = Cydato.StringDB.LOC[647];
 
@@ -333,11 +333,11 @@ namespace Armada2526.CampaignUI
                                 + ResearchArea.AreaNames[otherArea] + "\n";
                             pb.ToolTipText = CommonUI.FormatToolTip(ie.item.Name, showOtherTree, addFacilities);
                         }
-                        else if (argh != "")
+                        else if (unmetPrerequisites != "")
                         {
-                            string newArgh = ie.item.ShortDescription;
-                            newArgh += Cydato.StringDB.LOC[649] + argh;
-                            pb.ToolTipText = CommonUI.FormatToolTip(ie.item.Name, newArgh, addFacilities);
+                            string description = ie.item.ShortDescription;
+                            description += Cydato.StringDB.LOC[649] + unmetPrerequisites;
+                            pb.ToolTipText = CommonUI.FormatToolTip(ie.item.Name, description, addFacilities);
                         }
                         else
                         {
