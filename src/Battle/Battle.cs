@@ -1032,13 +1032,13 @@ namespace Armada2526.Battle
 
 				float d;
 				int i;
-				IntersectInformation[] foos;
-				if (mesh.Intersects(r, out d, out i, out foos))
+				IntersectInformation[] intersections;
+				if (mesh.Intersects(r, out d, out i, out intersections))
 				{
 					// The unnormalised dir sets the pick length, so a mesh hit beyond |dir| is
 					// ignored. The comparison mixes local-space distance with world length, which
 					// only agrees when ToWorldMatrix has no scale.
-					if (foos[0].Distance >= 0.0f && foos[0].Distance <= oDir.Length())
+					if (intersections[0].Distance >= 0.0f && intersections[0].Distance <= oDir.Length())
 					{
 						return o;
 					}
