@@ -1533,12 +1533,12 @@ namespace Armada2526.CampaignAI
 				double enemyEcoStr = ws.ourStrengthEc + this.ws.enemyTotalAgainstUsEc + 0.1;
 
 				// Players p expects to be attacked by are counted on our side, except ourselves.
-				foreach (Player ottoman in p.AIPlayer.Relations.ExpectedToAttack)
+				foreach (Player attacker in p.AIPlayer.Relations.ExpectedToAttack)
 				{
-					if (ottoman != player)
+					if (attacker != player)
 					{
-						ourCombStr += IntellManager.GetMilitaryStrength(ottoman);
-						ourEcoStr += IntellManager.GetEconomicStrength(ottoman);
+						ourCombStr += IntellManager.GetMilitaryStrength(attacker);
+						ourEcoStr += IntellManager.GetEconomicStrength(attacker);
 					}
 				}
 
