@@ -144,14 +144,14 @@ namespace Armada2526.CampaignAI {
                     value *= 2;
 
                 // If more than two facs producing ships, reduce output.
-                int num2 = 0;
+                int shipyards = 0;
                 foreach (Facility f in c.Facilities)
                     if (f.FacilityType.Has(CapabilityType.ProduceShips))
-                        num2++;
+                        shipyards++;
                 // The value is spread across existing shipyards, e.g. four shipyards give a factor
                 // of 2/4 = 0.5, so new ones are discouraged.
-                if (num2 > 2)
-                    value *= 2.0f / num2;
+                if (shipyards > 2)
+                    value *= 2.0f / shipyards;
             } else if (CapabilityType is ResearchArea.ResearchCapabilityType) {
                 // Scales the value by the colony's modifier for the research area the capability
                 // belongs to.

@@ -59,13 +59,13 @@ namespace Armada2526.CampaignAI {
 
             // If we should not build ships so far away that they cannot get to the target
             // in one turn, then return no value.
-            int num2 = TurnsToTarget(api);
+            int turns = TurnsToTarget(api);
             // A negative turn count is treated as unreachable within MaxTurns.
-            if (num2 < 0)
+            if (turns < 0)
                 return 0;
             // Build delay is added, so the limit applies to the total time before arrival.
-            num2 += (int)api.Delay;
-            if (num2 > MaxTurns)
+            turns += (int)api.Delay;
+            if (turns > MaxTurns)
                 return 0;
 
             // Now calculate the value.
@@ -73,8 +73,8 @@ namespace Armada2526.CampaignAI {
             float v = value;
 
             // Now adjust for distance
-            if (num2 > WithinTurns)
-                v *= ((float)MaxTurns - (float)num2) / (MaxTurns + 1f - WithinTurns);
+            if (turns > WithinTurns)
+                v *= ((float)MaxTurns - (float)turns) / (MaxTurns + 1f - WithinTurns);
 
             // How many do we need to satisfy?
             num = Utils.DivideRoundingUp((int)valueStillRequired, value);

@@ -100,8 +100,8 @@ namespace Armada2526.CampaignAI {
             // Does it match the mix?
             if (PropTracker != null) {
                 ShipType st = api.Item as ShipType;
-                int num2 = PropTracker.GetBestPowerWeightedIndex(st);
-                float m = PropTracker.ModifierForSetItem(num2, st);
+                int setIndex = PropTracker.GetBestPowerWeightedIndex(st);
+                float m = PropTracker.ModifierForSetItem(setIndex, st);
                 // The mix modifier multiplies the whole bid, Priority included.
                 v *= m;
             }
