@@ -809,19 +809,19 @@ namespace Armada2526.Battle.UI
                 // 5.
                 if (composition.Count > 1)
                 {
-                    int num2;
+                    int secondCount;
                     if (composition.Count == 2)
                     {
                         ic = composition[1].first.Icon;
-                        num2 = composition[1].second;
+                        secondCount = composition[1].second;
                     }
                     else
                     {
                         ic = mixedUnitIcon;
-                        num2 = 0;
+                        secondCount = 0;
                         for (int i = 1; i < composition.Count; i++)
                         {
-                            num2 += composition[i].second;
+                            secondCount += composition[i].second;
                         }
                     }
 
@@ -831,7 +831,7 @@ namespace Armada2526.Battle.UI
 
                     iconPos = descriptor.GetPoint("UnitNumber2Pos");
                     iconPos.Offset(r.Location);
-                    g.DrawString(num2.ToString(), numberFormat.font, numberFormat.brush, iconPos);
+                    g.DrawString(secondCount.ToString(), numberFormat.font, numberFormat.brush, iconPos);
                 }
 
                 // Only fleets can retreat; ground groups count as never retreating.
