@@ -102,7 +102,7 @@ namespace Armada2526.CoreTypes
             // This text stays only when every requirement passes. Otherwise it is replaced by the
             // message of the first failure.
             explanation = "All requirements are met";
-            bool flag1 = true;
+            bool allMet = true;
             foreach (Requirement requirement in this)
             {
                 if (requirement is RequirementAtColony)
@@ -111,7 +111,7 @@ namespace Armada2526.CoreTypes
                         col = Armada2526.CoreGame.Colony.GetColonyAt(pos);
                     if (col == null || col.ControllingPlayer != p)
                     {
-                        flag1 = false;
+                        allMet = false;
                         // Separate messages for a colony controlled by someone else and for no
                         // colony at all.
                         explanation = col != null ? StringDB.LOC[1261] : StringDB.LOC[1260];
@@ -122,7 +122,7 @@ namespace Armada2526.CoreTypes
                         if (str != null)
                         {
                             explanation = str;
-                            flag1 = false;
+                            allMet = false;
                         }
                     }
                 }
@@ -132,15 +132,15 @@ namespace Armada2526.CoreTypes
                     if (str != null)
                     {
                         explanation = str;
-                        flag1 = false;
+                        allMet = false;
                     }
                 }
-                if (!flag1)
+                if (!allMet)
                 {
                     break;
                 }
             }
-            return flag1;
+            return allMet;
         }
 
         public T FirstType<T>() where T : Requirement
