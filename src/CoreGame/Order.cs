@@ -1566,7 +1566,7 @@ namespace Armada2526.CoreGame
 			else
 				itemIndex = -1;		// general embargo
 
-			new Order(OrderType.SetTradePolicy, p, target.Index, (int)itemIndex, policy,
+			new Order(OrderType.SetTradePolicy, p, target.Index, itemIndex, policy,
 				reason);
 		}
 

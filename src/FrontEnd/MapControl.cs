@@ -350,7 +350,7 @@ namespace Armada2526.FrontEnd
 
         internal void SaveSettings()
         {
-            Settings.Default.CGMapName = (string)mapBox.Items[mapBox.SelectedIndex]; ;
+            Settings.Default.CGMapName = (string)mapBox.Items[mapBox.SelectedIndex];
             Settings.Default.CGDensity = densityBox.SelectedIndex;
             Settings.Default.CGAlgorithm = algorithmBox.SelectedIndex;
             Settings.Default.CGMapWidth = (int)widthBox.Value;
