@@ -530,7 +530,7 @@ namespace Armada2526.PBEM
 			ISPMail gameMessageNoAttachment = null;
 			ISPMail notifyMessage = null;
 			MBMail outboxMail = null;
-			MBMail nht = null;
+			MBMail notifyMail = null;
 
 			FileStream b = null;
 			lock (outboxLock) {
@@ -564,17 +564,17 @@ namespace Armada2526.PBEM
 
 					notifyMessage = CreateNotification (gameMessageNoAttachment, toList);
 					if (notifyMessage != null) {
-						nht = new MBMail ();
-						nht.ConvertFromSystemNetMail (notifyMessage);
+						notifyMail = new MBMail ();
+						notifyMail.ConvertFromSystemNetMail (notifyMessage);
 						string notifyPath = Path.Combine (Armada.OutboxPath, Game.GameName + " Notify") + ".msg";
-						nht.SaveMessage (notifyPath);
+						notifyMail.SaveMessage (notifyPath);
 					}
 				}
 				finally {
 					if (gameMessageNoAttachment != null) gameMessageNoAttachment.Dispose ();
 					if (outboxMail != null) outboxMail.Dispose ();
 					if (notifyMessage != null) notifyMessage.Dispose ();
-					if (nht != null) nht.Dispose ();
+					if (notifyMail != null) notifyMail.Dispose ();
 					if (b != null) b.Close ();
 				}
 			}
@@ -585,7 +585,7 @@ namespace Armada2526.PBEM
 			ISPMail messageNoAttachment = null;
 			ISPMail notifyMessage = null;
 			MBMail outboxMail = null;
-			MBMail nht = null;
+			MBMail notifyMail = null;
 
 			FileStream s = null;
 			try {
@@ -611,17 +611,17 @@ namespace Armada2526.PBEM
 
 				notifyMessage = CreateNotification (messageNoAttachment, null);
 				if (notifyMessage != null) {
-					nht = new MBMail ();
-					nht.ConvertFromSystemNetMail (notifyMessage);
+					notifyMail = new MBMail ();
+					notifyMail.ConvertFromSystemNetMail (notifyMessage);
 					string notifyPath = Path.Combine (Armada.OutboxPath, Game.GameName + " Notify") + ".msg";
-					nht.SaveMessage (notifyPath);
+					notifyMail.SaveMessage (notifyPath);
 				}
 			}
 			finally {
 				if (messageNoAttachment != null) messageNoAttachment.Dispose ();
 				if (outboxMail != null) outboxMail.Dispose ();
 				if (notifyMessage != null) notifyMessage.Dispose ();
-				if (nht != null) nht.Dispose ();
+				if (notifyMail != null) notifyMail.Dispose ();
 				if (s != null) s.Close ();
 			}
 		}
