@@ -438,11 +438,9 @@ namespace Armada2526.CampaignUI
         public Fleet fleet;
         public int totalShips;
         /// <summary>
-        /// Static, so every list shares this value, and each new list overwrites it according to
-        /// its own showHeader flag. A list built without a header sets it to 0 for all lists,
-        /// including ones that have a header.
+        /// Set from this list's own showHeader flag: the header's height, or 0 without a header.
         /// </summary>
-        public static int titleHeight;
+        public int titleHeight;
         public ImageButton allButton;
         public ImageButton autoButton;
         public MicroViewSpace destinationViewer;
@@ -464,11 +462,6 @@ namespace Armada2526.CampaignUI
 
 
         private ExpanderButton expanderButton;
-
-        private int HeaderHeight
-        {
-            get { return ShowHeader ? descriptor.Size.Height : 0; }
-        }
 
         #endregion
 
@@ -498,8 +491,8 @@ namespace Armada2526.CampaignUI
                 expanderButton = descriptor.CreateExpanderButton("ExpanderButton");
                 expanderButton.ValueChanged += new EventHandler(expanderButton_ValueChanged);
             }
-            // Shared value; PositionControls, Paint and Height offset the entries by this list's
-            // own HeaderHeight.
+            // Must be set before PositionControls, Paint and Height run, because all three offset
+            // the entries by this amount.
             titleHeight = showHeader?descriptor.Size.Height:0;
             
             shipEntries = new List<ShipListEntry>();
@@ -908,7 +901,7 @@ namespace Armada2526.CampaignUI
             }
             // Entries are stacked under the title in list order. This has to match the order in
             // Paint and Height so the controls line up with the drawn rows.
-            int upTo = HeaderHeight + r.Y;
+            int upTo = titleHeight + r.Y;
             Rectangle tr;
             foreach (ShipListEntry sle in shipEntries)
             {
@@ -938,7 +931,7 @@ namespace Armada2526.CampaignUI
                 }
 
                 Rectangle backR = r;
-                backR.Height = HeaderHeight;
+                backR.Height = titleHeight;
 
                 Bitmap background;
                 switch (type)
@@ -1082,7 +1075,7 @@ namespace Armada2526.CampaignUI
                 loc.X += 10;
                 g.DrawString(status + location, normalStyle.font, normalStyle.brush, loc.X, loc.Y);
             }
-            int upTo = HeaderHeight + r.Y;
+            int upTo = titleHeight + r.Y;
             Rectangle tr;
             // Entry rows are drawn only while the list is expanded; otherwise only the header
             // shows.
@@ -1106,7 +1099,7 @@ namespace Armada2526.CampaignUI
         {
             get 
             {
-                int total = HeaderHeight;
+                int total = titleHeight;
                 if (Expanded)
                 {
                     foreach (ShipListEntry sle in shipEntries)
