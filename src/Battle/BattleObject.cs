@@ -84,17 +84,7 @@ namespace Armada2526.Battle {
         public Matrix ToModelMatrix { 
             get {
 
-                Matrix m = this.ToWorldMatrix;
-                // The translation is cleared before transposing, so only the rotation part is
-                // transposed.
-                m.M41 = m.M42 = m.M43 = 0;
-                m = Matrix.Transpose(m);
-                Vector3 pos = Pos3;
-                m.M41 = -(pos.X * m.M11) - (pos.Y * m.M21) - (pos.Z * m.M31);
-                m.M42 = -(pos.X * m.M12) - (pos.Y * m.M22) - (pos.Z * m.M32);
-                m.M43 = -(pos.X * m.M13) - (pos.Y * m.M23) - (pos.Z * m.M33);
-                
-                return m;
+                return ToModel(this.ToWorldMatrix, Pos3);
             } 
         }
 
@@ -129,7 +119,15 @@ namespace Armada2526.Battle {
         }
 
         public static Matrix ToModelShip(Vector3 pos, Vector3 dir, Vector3 upDir) {
-            Matrix m = ToWorldShip(pos, dir, upDir);
+            return ToModel(ToWorldShip(pos, dir, upDir), pos);
+        }
+
+        /// <summary>
+        /// The inverse of a world matrix of rotation and translation to pos.
+        /// </summary>
+        static Matrix ToModel(Matrix m, Vector3 pos) {
+            // The translation is cleared before transposing, so only the rotation part is
+            // transposed.
             m.M41 = m.M42 = m.M43 = 0;
             m = Matrix.Transpose(m);
             // The translation is minus pos expressed in the rotated axes, which undoes the world
