@@ -95,6 +95,19 @@ namespace Armada2526.CampaignAI {
             // cannot revive an item worth zero.
             if (value == 0 || num == 0)
                 return null;
+            float v = Bid(api, value);
+
+            // Return it.
+            ProductionInterest pi = new ProductionInterest(api, this, num, v, true);
+            if (store)
+                PIList.Add(pi);
+            return pi;
+        }
+
+        /// <summary>
+        /// What the request offers for the item, given its value.
+        /// </summary>
+        private float Bid(AIProductionItem api, float value) {
             float v = Priority + value;                // How much we say we want it for.
 
             // Does it match the mix?
@@ -105,12 +118,7 @@ namespace Armada2526.CampaignAI {
                 // The mix modifier multiplies the whole bid, Priority included.
                 v *= m;
             }
-
-            // Return it.
-            ProductionInterest pi = new ProductionInterest(api, this, num, v, true);
-            if (store)
-                PIList.Add(pi);
-            return pi;
+            return v;
         }
 
         /// <summary>
@@ -137,14 +145,8 @@ namespace Armada2526.CampaignAI {
                         pi.Value = 0;
                         pi.Number = 0;
                     } else {
-                        // The re-score applies the same PropTracker modifier that IsInterested
-                        // applied.
-                        float v = Priority + value;
-                        if (PropTracker != null) {
-                            ShipType st = pi.AIProductionItem.Item as ShipType;
-                            v *= PropTracker.ModifierForSetItem(PropTracker.GetBestPowerWeightedIndex(st), st);
-                        }
-                        pi.Value = v;
+                        // The re-score makes the same bid as IsInterested, mix modifier included.
+                        pi.Value = Bid(pi.AIProductionItem, value);
                         pi.Number = num;
                     }
                 }
