@@ -435,20 +435,7 @@ namespace Armada2526.FrontEnd
 		/// </summary>
 		void SetRandomFactions()
 		{
-			List<NewPlayer>	work = new List<NewPlayer>();
-			for(int i = 0; i < activeFactions.Count; ++i)
-				if(!activeFactions[i].aiStartFrozen)
-					work.Add(activeFactions[i]);
-			
-			if(hostFactionIndex != -1)
-				work.Remove(activeFactions[hostFactionIndex]);
-			
-			foreach(IViewableListItem iv in playerPanel.ItemList)
-			{
-				PlayerLine pl = iv as PlayerLine;
-				if(pl.FactionIndex != -1)
-					work.Remove(activeFactions[pl.FactionIndex]);
-			}
+			List<NewPlayer>	work = GetUntakenFactions().FindAll(x => !x.aiStartFrozen);
 			
 			if(hostFactionIndex == -1)
 			{
