@@ -28,9 +28,8 @@ namespace Armada2526.Diplomacy.UI
             // side gives, the range is effectively unbounded.
             if (Giver == Game.UIPlayer)
             {
-                // Reads the giver's money. Debt is shown
-                // as $0, so Maximum never goes negative.
-                int playersMoney = Game.players[Giver.Index].Money;
+                // Reads the giver's money. Debt is shown as $0, so Maximum never goes negative.
+                int playersMoney = Giver.Money;
                 if (playersMoney < 0)
                 {
                     playersMoney = 0;
