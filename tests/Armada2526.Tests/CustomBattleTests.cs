@@ -17,6 +17,17 @@ namespace Armada2526.Tests
 			typeof(ChooseForcesControl).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(cfc, args);
 		}
 
+		static CustomBattleData LoadShippedScenario()
+		{
+			TestGame.EnsureStarted();
+			Ship.InitShips();
+			DataManager.OnSetupCustomBattle();
+			Game.CreateBattleGame();
+			PlayerSymbolSet.ResetUsedSymbols();
+			CustomBattleData setup = new CustomBattleData(Path.Combine("Scenarios", "Battles", "CustomBattleDefault.xml"));
+			return setup;
+		}
+
 		/// <summary>
 		/// The shipped custom battle loaded as the custom battle screen loads a scenario, its forces made into a
 		/// battle by the choose-forces screen's OK button, and fought unwatched (the battle view needs the graphics
@@ -25,12 +36,7 @@ namespace Armada2526.Tests
 		[Fact]
 		public void ShippedScenarioSetUpThroughChooseForcesIsFoughtToAWinner()
 		{
-			TestGame.EnsureStarted();
-			Ship.InitShips();
-			DataManager.OnSetupCustomBattle();
-			Game.CreateBattleGame();
-			PlayerSymbolSet.ResetUsedSymbols();
-			CustomBattleData setup = new CustomBattleData(Path.Combine("Scenarios", "Battles", "CustomBattleDefault.xml"));
+			CustomBattleData setup = LoadShippedScenario();
 
 			ChooseForcesControl cfc = new ChooseForcesControl(new FrontEndBackground(), setup);
 			// the attacker spends the 360 points left on frigates, then OK
@@ -62,12 +68,7 @@ namespace Armada2526.Tests
 		[Fact]
 		public void AttackingTroopsBoardTheirOwnSidesTransport()
 		{
-			TestGame.EnsureStarted();
-			Ship.InitShips();
-			DataManager.OnSetupCustomBattle();
-			Game.CreateBattleGame();
-			PlayerSymbolSet.ResetUsedSymbols();
-			CustomBattleData setup = new CustomBattleData(Path.Combine("Scenarios", "Battles", "CustomBattleDefault.xml"));
+			CustomBattleData setup = LoadShippedScenario();
 
 			ChooseForcesControl cfc = new ChooseForcesControl(new FrontEndBackground(), setup);
 			Call(cfc, "SelectItem", 0, ShipType.FindByID("Transport"), 1);
