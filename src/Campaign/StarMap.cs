@@ -915,6 +915,7 @@ namespace Armada2526.Campaign
 
             try {
                 System.Runtime.Serialization.IFormatter bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                bf.Binder = Cydato.GameDataBinder.Instance;
                 ret = (StarMap)bf.Deserialize(fd);
             }
             catch {

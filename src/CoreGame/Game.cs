@@ -710,6 +710,7 @@ namespace Armada2526.CoreGame
 			try
 			{
 				BinaryFormatter bf = new BinaryFormatter();
+				bf.Binder = GameDataBinder.Instance;
 				PrepareForNewGame();
 
 				GameSaveHelper h = (GameSaveHelper)bf.Deserialize(s);
@@ -750,6 +751,7 @@ namespace Armada2526.CoreGame
 					}
 				}
 				BinaryFormatter bf = new BinaryFormatter();
+				bf.Binder = GameDataBinder.Instance;
 				GameSaveHelper h = (GameSaveHelper)bf.Deserialize(s);
 				_uiPlayer = null;
 				MainGamePanel.NewGame();
@@ -1345,6 +1347,7 @@ namespace Armada2526.CoreGame
 			{
 				fs = new FileStream(fileName, FileMode.Open);
 				BinaryFormatter deserializer = new BinaryFormatter();
+				deserializer.Binder = GameDataBinder.Instance;
 				PrepareForNewGame();
 				GameSaveHelper gsh = (GameSaveHelper)deserializer.Deserialize(fs);
 			}
@@ -1365,6 +1368,7 @@ namespace Armada2526.CoreGame
 				{
 					fs = new FileStream(debugFilename, FileMode.Open);
 					BinaryFormatter deserializer = new BinaryFormatter();
+					deserializer.Binder = GameDataBinder.Instance;
 					debugData = 
 						(Monitor.SaveData)deserializer.Deserialize(fs);
 				}

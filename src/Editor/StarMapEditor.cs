@@ -452,6 +452,7 @@ namespace Armada2526.Editor
 					{
 						System.Runtime.Serialization.IFormatter bf =
 							new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+						bf.Binder = Cydato.GameDataBinder.Instance;
 						newMap = (StarMap) bf.Deserialize(myStream);
 					}
 					catch

@@ -166,6 +166,7 @@ namespace Armada2526.FrontEnd
                     StarMap m = null;
 
                     IFormatter formatter = new BinaryFormatter();
+                    formatter.Binder = GameDataBinder.Instance;
                     m = (StarMap)formatter.Deserialize(f);
                     widthBox.Value = m.Width;
                     heightBox.Value = m.Height;

@@ -70,6 +70,7 @@ namespace Armada2526.PBEM
             Connected = true;
 
             formatter = new BinaryFormatter();
+            formatter.Binder = Cydato.GameDataBinder.Instance;
             ordersReceived = new List<Order>[Game.players.Count];
             endRoundReceived = new bool[Game.players.Count];
             expectingOrders = new bool[Game.players.Count];

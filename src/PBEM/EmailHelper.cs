@@ -499,6 +499,7 @@ namespace Armada2526.PBEM
 		{
 			using (System.IO.FileStream s = File.OpenRead (filePath)) {
 				BinaryFormatter bf = new BinaryFormatter ();
+				bf.Binder = GameDataBinder.Instance;
 				List<Order> orders = (List<Order>)bf.Deserialize (s);
 				foreach (var o in orders) {
 					o.FixupAfterDeserialization ();

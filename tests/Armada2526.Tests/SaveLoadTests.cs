@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using Armada2526.Campaign;
+using Armada2526.CampaignAI;
 using Armada2526.CampaignUI;
 using Armada2526.CoreGame;
 using Armada2526.SharedUI;
@@ -56,6 +59,28 @@ namespace Armada2526.Tests
 			Assert.Contains(list.Controls.OfType<DescriptorScrollPanel>().Single().ItemList, m => m is PMFleetArrived);
 			Assert.Contains(list.Controls.OfType<DescriptorScrollPanel>().Single().ItemList, m => m is PMLocationEvent);
 			CampaignScreen.Paint(list);
+		}
+
+		/// <summary>
+		/// A computer player's ship request, which keeps its match rule as a delegate to its own method, reads back, and a
+		/// file that holds a type the game never saves is refused before that type is built.
+		/// </summary>
+		[Fact]
+		public void GameDataReadsOnlyTheGamesOwnTypesAndTheirDelegates()
+		{
+			TestCampaign.Start();
+			var request = new RequestBuildShipsFromSet(Game.players[1], AIStrategy.Default.ShipProportions, 1, 1, false);
+			var stream = new MemoryStream();
+			new BinaryFormatter().Serialize(stream, request);
+			stream.Position = 0;
+			var formatter = new BinaryFormatter() { Binder = Cydato.GameDataBinder.Instance };
+			Assert.NotNull(((RequestBuildShipsFromSet)formatter.Deserialize(stream)).MatchDelegate);
+
+			string file = Path.Combine(Path.GetTempPath(), "SaveLoadTestsForeign.2526sav");
+			using (FileStream fs = File.Create(file))
+				new BinaryFormatter().Serialize(fs, new DirectoryInfo(Path.GetTempPath()));
+			Assert.Throws<SerializationException>(() => Game.LoadGame(file));
+			File.Delete(file);
 		}
 	}
 }
