@@ -3,6 +3,8 @@ using System.IO;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Security.Cryptography;
+using System.Text;
 using Armada2526;
 
 
@@ -58,12 +60,13 @@ namespace Armada2526.PBEM
 			set;
 		}
 
-		// GMail password
+		// GMail password, kept in the settings file encrypted for the current user
 		public string GMailPW
 		{
-			get;
-			set;
+			get { return gMailPW == null ? "" : Encoding.UTF8.GetString(ProtectedData.Unprotect(gMailPW, null, DataProtectionScope.CurrentUser)); }
+			set { gMailPW = ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser); }
 		}
+		private byte[] gMailPW;
 
 		// notification address
 		public string NotifyAddress

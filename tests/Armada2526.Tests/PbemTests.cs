@@ -42,6 +42,25 @@ namespace Armada2526.Tests
 		}
 
 		/// <summary>
+		/// The mail password entered under Multiplayer -> Settings is saved encrypted, and read back as it was typed.
+		/// </summary>
+		[Fact]
+		public void TheMailPasswordIsSavedEncryptedAndReadBack()
+		{
+			TestGame.EnsureStarted();
+			MultiplayerSettings.ProfileNumber = 9;
+			MultiplayerSettings.Settings.GMailPW = "secret1";
+			MultiplayerSettings.SaveSettings();
+			string file = Path.Combine(Armada.ConfigDataPath, "MultiPlayerData9.dat");
+			string saved = System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(file));
+			MultiplayerSettings.ProfileNumber = 9; // reads the file again
+			Assert.Equal("secret1", MultiplayerSettings.Settings.GMailPW);
+			File.Delete(file);
+			MultiplayerSettings.ProfileNumber = 0;
+			Assert.DoesNotContain("secret1", saved);
+		}
+
+		/// <summary>
 		/// A play-by-email game whose second faction starts frozen: the host takes the first faction with its arrow
 		/// and adds one opponent left on random. OK's random draw gives the opponent the only faction left.
 		/// </summary>
