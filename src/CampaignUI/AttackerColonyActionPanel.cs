@@ -137,12 +137,21 @@ namespace Armada2526.CampaignUI
             defGroundScrollBar = pd.CreateVScrollBar();
             defGroundScrollBar.Location = pd.GetArea("ScrollBarArea").Location;
             defGroundScrollBar.Height = pd.GetArea("ScrollBarArea").Height;
+            defGroundScrollBar.Maximum = DefenceSlots;
+            defGroundScrollBar.LargeChange = DefenceSlots / 2;
+            defGroundScrollBar.Visible = (colony.Defences.NumTypes + colony.GroundUnits.NumTypes > DefenceSlots);
+            defGroundScrollBar.Scroll += defGroundScrollBar_Scroll;
             Controls.Add(defGroundScrollBar);
 
             CreateFacilityControls();
             CreateDefenceAndGroundControls();
 
             ResumeLayout();
+        }
+
+        private void defGroundScrollBar_Scroll(object sender, ScrollEventArgs e)
+        {
+            LayoutDefenceAndGround();
         }
 
         private void noActionButton_Click(object sender, EventArgs e)
@@ -309,6 +318,7 @@ namespace Armada2526.CampaignUI
                         ax++;
                     }
                     dv.Location = new Point(pos.X + ax * defenceIconSize.Width, pos.Y + effIndex * defenceIconSize.Height);
+                    dv.Show();
                 }
                 index++;
             }
@@ -340,6 +350,7 @@ namespace Armada2526.CampaignUI
                         ax++;
                     }
                     gv.Location = new Point(pos.X + ax * defenceIconSize.Width, pos.Y + effIndex * defenceIconSize.Height);
+                    gv.Show();
                 }
                 index++;
             }
