@@ -261,7 +261,7 @@ namespace Armada2526.CoreTypes
         }
 
         //calculates the defence rate of the colony, going towards extinction
-        //bio and nano defences counteract their respective infection
+        //bio and nano defences counteract their respective infection, nano defence also the bio-nano one
         private float GetCounterMeasureRate(Colony c)
         {
             // -1 means no matching defence tech. Conversion and Seed always get level -1.
@@ -271,7 +271,7 @@ namespace Armada2526.CoreTypes
             else if (Type.Effect == InfectionType.EffectType.NanoAttack)
                 counterType = c.ControllingPlayer.Capabilities.CapabilityLevel(CapabilityType.NanoDefence);
             else if (Type.Effect == InfectionType.EffectType.BioNano)
-                counterType = c.ControllingPlayer.Capabilities.CapabilityLevel(CapabilityType.BioNanoAttack);
+                counterType = c.ControllingPlayer.Capabilities.CapabilityLevel(CapabilityType.NanoDefence);
 
 
             //base defence rule

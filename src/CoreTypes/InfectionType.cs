@@ -169,7 +169,7 @@ namespace Armada2526.CoreTypes
                     counterType = CapabilityType.NanoDefence;
                     break;
                 case EffectType.BioNano:
-                    counterType = CapabilityType.BioNanoAttack;
+                    counterType = CapabilityType.NanoDefence;
                     break;
                 case EffectType.Conversion:
                     break;

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Armada2526.Campaign;
 using Armada2526.CampaignAI;
 using Armada2526.CoreGame;
@@ -148,6 +149,24 @@ namespace Armada2526.Tests
 			money = human.Money;
 			Colony.GenerateIncomeForAll();
 			Assert.Equal(money, human.Money);
+		}
+
+		[Fact]
+		public void NanoDefenceCountersTheBioNanoInfection()
+		{
+			TestCampaign.Start();
+			Player human = Game.players[0];
+			Colony home = human.Capital;
+			InfectionType sin = InfectionType.GetInfectionType(InfectionType.EffectType.BioNano, 0);
+			human.Capabilities.Add(new Capability(CapabilityType.NanoDefence, 1));
+			Assert.Equal(1, sin.GetCounterLevel(human, out CapabilityType counter));
+			Assert.Same(CapabilityType.NanoDefence, counter);
+
+			// half the colony infected spreads by 0.4 * (0.5 - 0.25), 10 points, and level 1 defence
+			// takes 0.5 of the half, 25 points
+			home.Infect(sin, 50, Game.players[1]);
+			home.UpdateInfections();
+			Assert.Equal(35f, home.Infections.Single(i => i.Type == sin).Amount, 3);
 		}
 
 		[Fact]
