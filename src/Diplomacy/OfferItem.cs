@@ -599,12 +599,12 @@ namespace Armada2526.Diplomacy
 		}
 
 		/// <summary>
-		/// Returns null, meaning allowed, when the two players already have a defensive alliance or
-		/// a non-aggression item has been offered; otherwise it returns the reason text.
+		/// Returns null, meaning allowed, when the two players already have a non-aggression pact
+		/// or a non-aggression item has been offered; otherwise it returns the reason text.
 		/// </summary>
 		private string DisabledMessage()
 		{
-			if( Game.Diplomacy.HaveDefensiveAlliance( Negotiation.Proposer, Negotiation.Listener ) )
+			if( Game.Diplomacy.GetObligationsTo( Negotiation.Proposer, Negotiation.Listener ).Exists( x => x is ObligationNonAggression ) )
 			{
 				return null;
 			}

@@ -156,6 +156,18 @@ namespace Armada2526.Tests
 		}
 
 		[Fact]
+		public void ADefensiveAllianceCanBeProposedOnAnExistingNonAggressionPact()
+		{
+			Negotiation neg = new Negotiation(human, ai);
+			OfferDefensiveAlliance alliance = new OfferDefensiveAlliance(neg, false);
+			Assert.False(alliance.Enable(neg, false));
+
+			new InstanceNonAggression(10, human, ai).Execute(new Negotiation(human, ai));
+			Assert.True(OfferDefensiveAlliance.Include(neg));
+			Assert.True(alliance.Enable(neg, false));
+		}
+
+		[Fact]
 		public void TheAgreementsCanBeReviewedAfterAnAnsweredOfferAndANewOfferMade()
 		{
 			CampaignScreen.StartSkirmish();
