@@ -277,12 +277,12 @@ namespace Armada2526.Diplomacy
                             if (sm != null)
                             {
                                 ScanMap.Info infoWas = f.CountVisibleShips(receiver,
-                                    sm[f.Pos], sm.GetHypersenseLevel(f.Pos), out int numInvisibleShips,
+                                    sm[f.Pos], sm.GetHypersenseLevel(f.Pos), out int numVisibleShips,
                                     out _);
-                                // The demand needs identity-level scan information at the fleet's
-                                // position.
+                                // The demand needs identity-level scan information on every ship
+                                // of the fleet.
                                 fineWithEnc = infoWas >= ScanMap.Info.BaseLevel
-                                    && numInvisibleShips >= 0;
+                                    && numVisibleShips == f.NumShips;
                             }
                             fine = fineWithEnc;
                         }

@@ -2,8 +2,10 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using Armada2526.Campaign;
 using Armada2526.CampaignAI;
 using Armada2526.CoreGame;
+using Armada2526.CoreTypes;
 using Armada2526.Diplomacy;
 using Armada2526.Diplomacy.UI;
 using Xunit;
@@ -165,6 +167,31 @@ namespace Armada2526.Tests
 			new InstanceNonAggression(10, human, ai).Execute(new Negotiation(human, ai));
 			Assert.True(OfferDefensiveAlliance.Include(neg));
 			Assert.True(alliance.Enable(neg, false));
+		}
+
+		[Fact]
+		public void ShipsAreDemandedOnlyWhereTheDemanderIdentifiesEveryShipOfTheFleet()
+		{
+			CampaignScreen.StartSkirmish();
+			ShipType corvette = ShipType.Types.Find(t => t.Name == "Corvette");
+			try
+			{
+				// the computer player's transport at the human's capital, where the human scans at base level
+				Player me = Game.UIPlayer, other = Game.players.First(p => p != me);
+				SPos at = me.Capital.Pos;
+				Fleet.AssignToFleet(new Ship(ShipType.Types.Find(t => t.Name == "Transport"), other, at));
+				Assert.Contains(at, OfferShips.GetAllowedLocations(other, me, new Negotiation(me, other), true));
+
+				// and a stealthy corvette with it
+				corvette.Capabilities.Add(new Capability(CapabilityType.Stealth, 2));
+				Fleet.AssignToFleet(new Ship(corvette, other, at));
+				Assert.DoesNotContain(at, OfferShips.GetAllowedLocations(other, me, new Negotiation(me, other), true));
+			}
+			finally
+			{
+				corvette.Capabilities.RemoveAll(c => c.Ability == CapabilityType.Stealth);
+				CampaignScreen.EndCampaign();
+			}
 		}
 
 		[Fact]
