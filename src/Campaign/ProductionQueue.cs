@@ -86,14 +86,14 @@ namespace Armada2526.Campaign
         {            
             // Time and cost are fixed when queued, so later changes to colony rates do not affect
             // items already waiting.
-            ProductionQueueItem pqi = new ProductionQueueItem(pi, TurnsToProduce(pi), Cost(pi), Facility.Colony.ControllingPlayer);
+            ProductionQueueItem pqi = new ProductionQueueItem(pi, TurnsToProduce(pi), Cost(pi), Facility == null ? null : Facility.Colony.ControllingPlayer);
             Add(pqi);
         }
 
         // add an item in position 'n'
         public void Add(int n, ProductionItem pi)
         {
-            ProductionQueueItem pqi = new ProductionQueueItem(pi, TurnsToProduce(pi), Cost(pi), Facility.Colony.ControllingPlayer);
+            ProductionQueueItem pqi = new ProductionQueueItem(pi, TurnsToProduce(pi), Cost(pi), Facility == null ? null : Facility.Colony.ControllingPlayer);
             Add(n, pqi);
         }
 
@@ -447,7 +447,8 @@ namespace Armada2526.Campaign
             _timeSpent = 0;
             _productionTime = time;
             _cost = cost;
-            _uniqueID = owner.GetUniqueColonyTag();
+            // Items of a queue without a facility have no owner and keep ID 0, as the queue does.
+            if (owner != null) _uniqueID = owner.GetUniqueColonyTag();
         }
 
         // production item represented

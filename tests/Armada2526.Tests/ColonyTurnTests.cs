@@ -124,6 +124,22 @@ namespace Armada2526.Tests
 		}
 
 		[Fact]
+		public void AQueueWithoutAFacilityTakesItemsAtTheirListedTimeAndCostFreeOfCharge()
+		{
+			TestCampaign.Start();
+			FacilityType mine = FacilityType.FindByID("Mine");
+			ProductionQueue queue = new ProductionQueue("Planned");
+
+			queue.Add(mine);
+			queue.Add(0, mine);
+
+			Assert.Equal(2, queue.Count);
+			Assert.Equal(mine.ConstructionTime, queue.GetItem(1).ProductionTime);
+			Assert.Equal(mine.ConstructionCost, queue.GetItem(1).Cost);
+			Assert.True(queue.GetItem(0).PaidFor);
+		}
+
+		[Fact]
 		public void GenerateIncomeForAllPaysTaxesByPopulationRateAndOrderAndMineIncome()
 		{
 			TestCampaign.Start();
