@@ -490,7 +490,7 @@ namespace Armada2526.CoreTypes
                 int p = 0;
                 foreach (StartShip ss in Ships)
                 {
-                    if (ss.cargo != null && ss.cargo.CargoType == CargoItem.ItemType.Population) p++;
+                    if (ss.cargo != null && ss.cargo.CargoType == CargoItem.ItemType.Population) p += ss.number;
                 }
                 return p;
             }

@@ -1,7 +1,10 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Xml;
 using Armada2526.Campaign;
 using Armada2526.CoreGame;
+using Armada2526.CoreTypes;
 using Armada2526.SharedUI;
 using Xunit;
 
@@ -31,6 +34,22 @@ namespace Armada2526.Tests
 			Assert.NotEmpty(Colony.ColoniesOf(human));
 			Assert.NotEmpty(Fleet.FleetsOf(human).Cast<Fleet>());
 			Assert.Same(Game.MainGamePanel, Armada.Form.UI);
+		}
+
+		[Fact]
+		public void AStartFleetCountsThePopulationOfEveryShipItCreates()
+		{
+			CampaignScreen.StartSkirmish();
+			Player human = Game.UIPlayer;
+			XmlReader xr = XmlReader.Create(new StringReader("<Fleet Star='@Home'><Ship Type='Ark Ship' Cargo='Population' Number='2'/></Fleet>"));
+			xr.MoveToContent();
+			Faction.StartFleet start = new Faction.StartFleet(xr, human.Faction);
+			Func<int> carried = () => Fleet.FleetsOf(human).Cast<Fleet>().Sum(f => f.GetShips().Count(s => s.Cargo != null && s.Cargo.CargoType == CargoItem.ItemType.Population));
+			int before = carried();
+
+			start.Create(human);
+
+			Assert.Equal(carried() - before, start.GetPopulation());
 		}
 	}
 }
