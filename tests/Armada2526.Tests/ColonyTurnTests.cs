@@ -140,6 +140,20 @@ namespace Armada2526.Tests
 		}
 
 		[Fact]
+		public void ADefenceRequestIsSatisfiedOnlyOnceNoValueIsStillNeeded()
+		{
+			TestCampaign.Start();
+			RequestBuildDefence wanted = new RequestBuildDefence(Game.players[1].Capital, 1, 100);
+			RequestBuildDefence done = new RequestBuildDefence(Game.players[1].Capital, 1, 0);
+
+			wanted.ReInitialize(true);
+			done.ReInitialize(true);
+
+			Assert.False(wanted.IsSatisfied());
+			Assert.True(done.IsSatisfied());
+		}
+
+		[Fact]
 		public void GenerateIncomeForAllPaysTaxesByPopulationRateAndOrderAndMineIncome()
 		{
 			TestCampaign.Start();
