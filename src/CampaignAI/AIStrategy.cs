@@ -77,6 +77,7 @@ namespace Armada2526.CampaignAI
 
         public static void ReadDefinitionData(bool reload)
         {
+            readThisPass.Clear();
             // Read the base definition
             XmlReader xr = DataManager.OpenModableXMLReader("XML" + "\\" + "AIStrategy.xml");
             ReadDefinitionsFromFile(xr, reload);
@@ -120,7 +121,9 @@ namespace Armada2526.CampaignAI
                 {
                     // Locate existing version
                     strategy = Strategies.Find(x => x.Name == name);
-                    if (strategy != null)
+                    // Only its first entry in this pass goes back to the base values, so a mod
+                    // add file overlays what the main file set instead of dropping it.
+                    if (strategy != null && !readThisPass.Contains(strategy))
                         strategy.PrepareToReload();
                 }
 
@@ -141,6 +144,7 @@ namespace Armada2526.CampaignAI
                     }
                     Strategies.Add(strategy);
                 }
+                readThisPass.Add(strategy);
                 // The Core attribute is required on every entry, including mod overlays;
                 // bool.Parse throws if it is absent.
                 strategy.Core = bool.Parse(xr.GetAttribute("Core"));
@@ -320,6 +324,8 @@ namespace Armada2526.CampaignAI
         }
 
         public static List<AIStrategy> Strategies = new List<AIStrategy>();
+        // the strategies read so far by the current ReadDefinitionData
+        static List<AIStrategy> readThisPass = new List<AIStrategy>();
         public static AIStrategy Default;
 
         # region Serialization

@@ -87,5 +87,33 @@ namespace Armada2526.Tests
 			Assert.Null(thrown);
 			Assert.Equal(strategies, AIStrategy.Strategies.Count);
 		}
+
+		[Fact]
+		public void AModsStrategyAddFileKeepsWhatTheMainFileSetOnAStrategyWithABase()
+		{
+			TestGame.EnsureStarted();
+			Assert.True(DataManager.OnLoadCampaign());
+			string xml = Path.Combine(mod, "XML");
+			Directory.CreateDirectory(xml);
+			File.WriteAllText(Path.Combine(xml, "AIStrategy.xml"), "<Strategies xmlns='Armada2526'><Strategy Name='TcCautious' Base='Default' Core='false'>"
+				+ "<Lookahead Value='7'/></Strategy></Strategies>");
+			File.WriteAllText(Path.Combine(xml, "AIStrategy_Add.xml"), "<Strategies xmlns='Armada2526'><Strategy Name='TcCautious' Core='false'>"
+				+ "<ResearchRate Value='0.25'/></Strategy></Strategies>");
+			Armada.modFolders.Clear();
+			Armada.modFolders.Add(mod);
+			try
+			{
+				// the mod's main file, then its add file, read as a reload of the strategies reads them
+				AIStrategy.ReadDefinitionData(true);
+
+				AIStrategy cautious = AIStrategy.Strategies.Single(s => s.Name == "TcCautious");
+				Assert.Equal(7, cautious.Lookahead);
+				Assert.Equal(0.25f, cautious.ResearchRate);
+			}
+			finally
+			{
+				AIStrategy.Strategies.RemoveAll(s => s.Name == "TcCautious");
+			}
+		}
 	}
 }
