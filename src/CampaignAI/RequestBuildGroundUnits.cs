@@ -131,14 +131,13 @@ namespace Armada2526.CampaignAI {
 
 
         /// <summary>
-        /// Use this to decide whether this request's value is still as large as
-        /// it needs to be to have some chance of being fulfilled.
+        /// Use this to decide whether this request has been given all the value
+        /// it needs to be fulfilled.
         /// </summary>
-        /// <returns>True while some value is still needed.</returns>
+        /// <returns>True once no value is still needed.</returns>
         public override bool IsSatisfied()
         {
-            // True while value is still needed, so the result is the reverse of the name.
-            return valueStillNeeded > 0;
+            return valueStillNeeded <= 0;
         }
 
         /// <summary>

@@ -140,7 +140,7 @@ namespace Armada2526.Tests
 		}
 
 		[Fact]
-		public void ADefenceRequestIsSatisfiedOnlyOnceNoValueIsStillNeeded()
+		public void DefenceAndGroundRequestsAreSatisfiedOnlyOnceNoValueIsStillNeeded()
 		{
 			TestCampaign.Start();
 			RequestBuildDefence wanted = new RequestBuildDefence(Game.players[1].Capital, 1, 100);
@@ -151,6 +151,13 @@ namespace Armada2526.Tests
 
 			Assert.False(wanted.IsSatisfied());
 			Assert.True(done.IsSatisfied());
+
+			RequestBuildGroundUnits troopsWanted = new RequestBuildGroundUnits(Game.players[1].Capital.Pos, 1, 100);
+			RequestBuildGroundUnits troopsDone = new RequestBuildGroundUnits(Game.players[1].Capital.Pos, 1, 0);
+			troopsWanted.ReInitialize(true);
+			troopsDone.ReInitialize(true);
+			Assert.False(troopsWanted.IsSatisfied());
+			Assert.True(troopsDone.IsSatisfied());
 		}
 
 		[Fact]
