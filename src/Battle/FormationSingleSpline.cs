@@ -154,16 +154,16 @@ namespace Armada2526.Battle {
 			BShip b = sl.Ship;
 			b.ClearPath();
 
-			//  The path always starts at parametric 0
+			//  The path starts at startParam; ParamToPosAbs wraps values past NumSegments
 			for (int i = 0; i < NumSegments; i++) {
-				Vector3 v = ParamToPosAbs((float)i, sl.Line);
+				Vector3 v = ParamToPosAbs(startParam + i, sl.Line);
 				b.Path.AddSplinePoint(v);
 
 				TraceVerbose("Point " + i + ", " + v.X + ", " + v.Y + ", " + v.Z);
 			}
 
 			b.Path.SetLoopToStart();
-			sl.PathPosition = 0;
+			sl.PathPosition = startParam;
 		}
 
 		protected override void SetSizeData() {

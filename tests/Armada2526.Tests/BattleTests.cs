@@ -201,6 +201,28 @@ namespace Armada2526.Tests
 		}
 
 		[Fact]
+		public void FigureEightDeploysEachShipAtItsOwnSlotOnTheLoop()
+		{
+			Battle.Battle b = StartUnwatchedBattle(new[] { "Corvette", "Corvette", "Corvette" }, new[] { "Scout" });
+			Group g = b.CreateGroup(new List<BShip>(b.Teams[0].Ships), b.Teams[0]);
+			g.SetNewFormation(new FormationFigure8());
+			// Deploying puts the ships on the collision grid that a watched battle makes.
+			MilitaryObject.Colgrid = new CollisionGrid();
+			try
+			{
+				g.Formation.Deploy(new Vector3(2000, -3000, 0), new Vector3(0, 1, 0));
+			}
+			finally
+			{
+				MilitaryObject.Colgrid = null;
+			}
+
+			// Each ship's loop starts at its slot's offset, so the three start spread along the loop.
+			Assert.All(g.Ships, s => Assert.Equal(s.Slot.ParametricOffset, s.Slot.PathPosition));
+			Assert.Equal(3, g.Ships.Select(s => s.Path.PathStart).Distinct().Count());
+		}
+
+		[Fact]
 		public void MarinesAboardADropshipAtAColonyGoIntoTheBattleAndLetTheAttackerTakeIt()
 		{
 			Battle.Battle b = StartUnwatchedBattle(new[] { "Corvette", "Dropship" }, new string[0], nb =>
