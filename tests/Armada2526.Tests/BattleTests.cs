@@ -223,6 +223,26 @@ namespace Armada2526.Tests
 		}
 
 		[Fact]
+		public void GroupListSortByTypeCountsTwoEmptyGroupsEqualAndPutsThemFirst()
+		{
+			Battle.Battle b = StartUnwatchedBattle(new[] { "Corvette", "Corvette", "Corvette" }, new[] { "Scout" });
+			List<Group> groups = b.Teams[0].Ships.ToList().Select(s => b.CreateGroup(new List<BShip> { s }, b.Teams[0])).ToList();
+			groups[0].RemoveAll();
+			groups[1].RemoveAll();
+
+			// The rows of the battle's group list and the comparer its sort-by-type button sorts them with.
+			System.Type row = typeof(Battle.UI.GroupList).GetNestedType("GroupViewer", BindingFlags.NonPublic);
+			object[] rows = groups.Select(g => System.Activator.CreateInstance(row, g)).ToArray();
+			MethodInfo byType = typeof(Battle.UI.GroupList).GetMethod("CompareByType", BindingFlags.NonPublic | BindingFlags.Static);
+			System.Func<int, int, int> compare = (i, j) => (int)byType.Invoke(null, new[] { rows[i], rows[j] });
+
+			Assert.Equal(0, compare(0, 1));
+			Assert.Equal(0, compare(1, 0));
+			Assert.Equal(-1, compare(0, 2));
+			Assert.Equal(1, compare(2, 1));
+		}
+
+		[Fact]
 		public void MarinesAboardADropshipAtAColonyGoIntoTheBattleAndLetTheAttackerTakeIt()
 		{
 			Battle.Battle b = StartUnwatchedBattle(new[] { "Corvette", "Dropship" }, new string[0], nb =>

@@ -452,9 +452,8 @@ namespace Armada2526.Battle.UI
             List<Pair<MilitaryProductionItem, int>> ff = f.GetCompositionByType();
             List<Pair<MilitaryProductionItem, int>> ss = s.GetCompositionByType();
 
-            // An empty group sorts before the other. If both are empty this returns -1 both ways,
-            // which gives the sort an inconsistent result.
-            if (ff.Count == 0) return -1;
+            // An empty group sorts before the other; two empty groups compare equal.
+            if (ff.Count == 0) return ss.Count == 0 ? 0 : -1;
             if (ss.Count == 0) return 1;
 
             // GetCompositionByType sorts by count, so index 0 is the most numerous type, not the
@@ -742,11 +741,11 @@ namespace Armada2526.Battle.UI
                 PanelDescriptor bgPD = descriptor;
                 if (selected)
                 {
-                    bgPD = underMousePD;
+                    bgPD = selectedPD;
                 }
                 else if (UnderMouse)
                 {
-                    bgPD = selectedPD;
+                    bgPD = underMousePD;
                 }
                 else if (aiControl)
                 {
