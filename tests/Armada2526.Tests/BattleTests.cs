@@ -243,6 +243,30 @@ namespace Armada2526.Tests
 		}
 
 		[Fact]
+		public void EachBattleKeyRunsOneActionAndCtrlLLoosensTheSpacing()
+		{
+			NewBattle setup = null;
+			StartUnwatchedBattle(new[] { "Corvette" }, new[] { "Scout" }, nb => setup = nb);
+			// The battle screen, as a watched battle makes it on the graphics device.
+			CampaignScreen.EnsureDevice();
+			Battle.Battle b = new Battle.Battle(setup, null);
+			Battle.UI.MainBattlePanel mb = new Battle.UI.MainBattlePanel(b);
+			try
+			{
+				Assert.Empty(mb.KeyShortcuts.GroupBy(k => k.Shortcut).Where(k => k.Count() > 1).Select(k => k.Key));
+				Assert.Equal("Looser Spacing", Assert.Single(mb.KeyShortcuts, k => k.Shortcut == (Keys.L | Keys.Control)).Name);
+			}
+			finally
+			{
+				Armada.RegularEvents.Remove((Cydato.RegularCallback.Callback)System.Delegate.CreateDelegate(
+					typeof(Cydato.RegularCallback.Callback), mb, "RegularEventCallback"));
+				mb.Dispose();
+				b.Dispose();
+				MilitaryObject.Colgrid = null;
+			}
+		}
+
+		[Fact]
 		public void MarinesAboardADropshipAtAColonyGoIntoTheBattleAndLetTheAttackerTakeIt()
 		{
 			Battle.Battle b = StartUnwatchedBattle(new[] { "Corvette", "Dropship" }, new string[0], nb =>

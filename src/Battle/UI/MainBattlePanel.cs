@@ -3306,7 +3306,7 @@ namespace Armada2526.Battle.UI
             this.SC_Retreat = new KeyBinding(Keys.R | Keys.Control, this.Retreat, "Retreat From Battle", "", false);
             this.KeyShortcuts.Add(this.SC_Retreat);
 
-            this.SC_LaunchAction = new KeyBinding(Keys.L | Keys.Control, this.DoLaunchAction, "Launch Ground Units", "", false);
+            this.SC_LaunchAction = new KeyBinding(Keys.G | Keys.Control, this.DoLaunchAction, "Launch Ground Units", "", false);
             this.KeyShortcuts.Add(this.SC_LaunchAction);
 
             // Info
