@@ -134,6 +134,23 @@ namespace Armada2526.Tests
 		}
 
 		/// <summary>
+		/// With no host address the search is broadcast on the local network, where a listener on its port gets it.
+		/// </summary>
+		[Fact]
+		public void ASearchWithNoHostAddressIsBroadcastOnTheLocalNetwork()
+		{
+			using (UdpClient listener = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
+			{
+				listener.Client.ReceiveTimeout = 5000;
+				NetClient client = new NetClient(new NetPeerConfiguration("test"));
+				client.DiscoverLocalPeers(((IPEndPoint)listener.Client.LocalEndPoint).Port, null, "search");
+				IPEndPoint from = null;
+				Assert.Equal("search", System.Text.Encoding.ASCII.GetString(listener.Receive(ref from)));
+				client.Shutdown("");
+			}
+		}
+
+		/// <summary>
 		/// A player at the far end of a connection leaves: the connection's receive thread ends instead of spinning.
 		/// </summary>
 		[Fact]

@@ -89,6 +89,7 @@ internal class NetClient : Peer
             // A null host means broadcast to the whole local subnet on the given port.
             if (hostIP == null)
                 hostIP = IPAddress.Broadcast;
+            discoverySender.EnableBroadcast = true;
             discoverySender.Connect(new IPEndPoint(hostIP, port));
 
             discoverySender.Send(data);
