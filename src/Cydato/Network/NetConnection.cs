@@ -114,6 +114,7 @@ namespace Cydato.Network
 			// then waits until the receive handler or Shutdown sets it.
 			listenerGate = new EventWaitHandle(true, EventResetMode.AutoReset);
 			listeneryServiceThread = new Thread(RecieveLoop);
+			listeneryServiceThread.IsBackground = true; // In case Shutdown is never called.
 			listeneryServiceThread.Start();
 		}
 

@@ -170,6 +170,7 @@ internal class Peer
         discoveryGate = new EventWaitHandle(true, EventResetMode.AutoReset);
 
         discoveryServiceThread = new Thread(DiscoveryLoop);
+        discoveryServiceThread.IsBackground = true; // In case Shutdown is never called.
         discoveryServiceThread.Start();
     }
 
