@@ -40,8 +40,8 @@ namespace Armada2526.D3DGraphics
             // Fills the tangent and binormal channels from texture coordinate set 0 and the
             // normals.
             Mesh m2 = cm.ComputeTangentFrame((int)DeclarationUsage.TextureCoordinate, 0,
-                        (int)DeclarationUsage.Binormal, 0,
                         (int)DeclarationUsage.Tangent, 0,
+                        (int)DeclarationUsage.Binormal, 0,
                         (int)DeclarationUsage.Normal, 0,
                         TangentOptions.None, 1f, 1f, 1f);
             // The temporary clone is released whether or not the tangent computation succeeded;
