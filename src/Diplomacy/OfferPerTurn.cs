@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Armada2526.Campaign;
 using static Armada2526.Campaign.Trade;
 using Armada2526.CoreGame;
@@ -509,8 +510,9 @@ namespace Armada2526.Diplomacy
                                 // and has a trader nearby => final condition = link to receiver
                                 List<Facility> cfs = player.ForeignFacilities;
                                 // The colony must list the item as an export to the mission's
-                                // colony and be in trade range of it.
+                                // colony, one of the other player's, and be in trade range of it.
                                 if (cfs.Exists(x => x.FacilityType.Has(CapabilityType.TradeMission)
+                                    && x.Colony.ControllingPlayer == other
                                     && col.GetExportItems(x.Colony).Contains(ti)
                                     && Trade.InTradeRange(col, x.Colony)))
                                 {
@@ -555,9 +557,10 @@ namespace Armada2526.Diplomacy
 
         public override bool Enable(Negotiation neg, bool asDemand)
         {
-            // Only the demanded list is checked for duplicates, whichever side is being added to.
+            // Both lists are checked for duplicates, whichever side is being added to: the
+            // embargo binds both players alike.
             List<OfferItemInstance> items = neg.ItemsDemanded;
-            OfferItemInstance ii = items.Find(x =>
+            OfferItemInstance ii = items.Concat(neg.ItemsOffered).FirstOrDefault(x =>
                 x is InstanceEmbargo emb && emb.Target == Target);
             if (ii != null)
             {

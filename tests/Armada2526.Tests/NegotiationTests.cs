@@ -170,6 +170,18 @@ namespace Armada2526.Tests
 		}
 
 		[Fact]
+		public void AnEmbargoOfOneTargetStandsOnceInANegotiation()
+		{
+			Negotiation neg = new Negotiation(human, ai);
+			OfferEmbargo embargo = new OfferEmbargo(neg, false, ai);
+			Assert.True(embargo.Enable(neg, false));
+
+			neg.ItemsOffered.Add(embargo.GetItemInstance());
+			Assert.False(embargo.Enable(neg, false));
+			Assert.False(embargo.Enable(neg, true));
+		}
+
+		[Fact]
 		public void ShipsAreDemandedOnlyWhereTheDemanderIdentifiesEveryShipOfTheFleet()
 		{
 			CampaignScreen.StartSkirmish();
