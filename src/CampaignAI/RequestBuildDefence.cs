@@ -128,13 +128,12 @@ namespace Armada2526.CampaignAI {
             // over-represented types get less.
             v *= typeModifier[GetTypeForItem(d)];
 
-            // Interests are not put in PIList, so they are not re-scored when other allocations
-            // occur.
             if (v == 0)
                 return null;
 
-            // Return it.
+            // Return it, kept in PIList so that later allocations re-score it.
             ProductionInterest pi = new ProductionInterest(aip, this, num, v, Exclusive);
+            PIList.Add(pi);
             return pi;
         }
 
@@ -156,6 +155,12 @@ namespace Armada2526.CampaignAI {
                 // The running totals include planned allocations, so each new pick moves the mix
                 // toward its targets before the next bid.
                 SetModifiers();
+                foreach (ProductionInterest pi in PIList) {
+                    DefenceType d = pi.AIProductionItem.Item as DefenceType;
+                    value = PolicyManager.GetValueOfDefence(d);
+                    pi.Number = valueStillNeeded <= 0 ? 0 : Cydato.Utils.DivideRoundingUp((int)Math.Ceiling(valueStillNeeded), value);
+                    pi.Value = (Priority + value) * typeModifier[GetTypeForItem(d)];
+                }
             }
             return;
         }

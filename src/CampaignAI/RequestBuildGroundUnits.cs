@@ -96,7 +96,8 @@ namespace Armada2526.CampaignAI {
 
             // Return it.
             ProductionInterest pi = new ProductionInterest(aip, this, num, v, Exclusive);
-            // Not added to PIList, so there is no re-scoring after later allocations.
+            // Kept in PIList, so later allocations re-score it.
+            PIList.Add(pi);
             return pi;
         }
 
@@ -114,6 +115,11 @@ namespace Armada2526.CampaignAI {
                 valueStillNeeded -= value;
                 if (aip.InProduction)
                     valueInProduction += value;
+                // Each stored interest now asks only for what is still needed, and for nothing once
+                // the request is met.
+                foreach (ProductionInterest pi in PIList)
+                    pi.Number = valueStillNeeded <= 0 ? 0 : Utils.DivideRoundingUp((int)Math.Ceiling(valueStillNeeded),
+                        PolicyManager.GetValueOfGroundUnit(pi.AIProductionItem.Item as GroundUnitType));
             }
             return;
         }

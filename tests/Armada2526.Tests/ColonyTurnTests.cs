@@ -160,6 +160,36 @@ namespace Armada2526.Tests
 			Assert.True(troopsDone.IsSatisfied());
 		}
 
+		/// <summary>
+		/// A request for one unit's value that bids on two items: once one is allocated to it, its bid on the other
+		/// asks for nothing more, so the production round does not allocate that one as well.
+		/// </summary>
+		[Fact]
+		public void AnAllocationLeavesADefenceOrGroundRequestsOtherBidsAskingOnlyForWhatIsStillNeeded()
+		{
+			TestCampaign.Start();
+			Colony home = Game.players[1].Capital;
+			ColonyProductionRecord record = new ColonyProductionRecord(home);
+			GroundUnitType troop = GroundUnitType.Types.First(home.CanProduce);
+			DefenceType defence = DefenceType.Types.First(home.CanProduce);
+			IProductionRequest[] requests = {
+				new RequestBuildGroundUnits(home.Pos, 1, PolicyManager.GetValueOfGroundUnit(troop)),
+				new RequestBuildDefence(home, 1, PolicyManager.GetValueOfDefence(defence)) };
+			ProductionItem[] items = { troop, defence };
+
+			for (int i = 0; i < 2; i++)
+			{
+				requests[i].ReInitialize(true);
+				AIProductionItem first = new AIProductionItem(items[i], record), second = new AIProductionItem(items[i], record);
+				requests[i].IsInterested(first);
+				ProductionInterest otherBid = requests[i].IsInterested(second);
+				Assert.Equal(1, otherBid.Number);
+
+				requests[i].InformAllocated(first, true);
+				Assert.Equal(0, otherBid.Number);
+			}
+		}
+
 		[Fact]
 		public void GenerateIncomeForAllPaysTaxesByPopulationRateAndOrderAndMineIncome()
 		{
