@@ -1,7 +1,9 @@
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using Armada2526.CoreTypes;
 using Cydato;
+using Cydato.Forms;
 using Xunit;
 
 namespace Armada2526.Tests
@@ -25,6 +27,23 @@ namespace Armada2526.Tests
 				{
 					Assert.False(string.IsNullOrEmpty(StringDB.GetGlobal(ca.Ability.Name)), item.ID + ": " + ca.Ability.Name);
 				}
+			}
+		}
+
+		/// <summary>
+		/// A damaged facility's icon is drawn grey with a red tint (FacilityViewer.DrawIcon).
+		/// </summary>
+		[Fact]
+		public void ADamagedFacilitysIconIsTintedRed()
+		{
+			using (Bitmap icon = new Bitmap(4, 4), drawn = new Bitmap(4, 4))
+			{
+				using (Graphics g = Graphics.FromImage(icon))
+					g.Clear(Color.White);
+				using (Graphics g = Graphics.FromImage(drawn))
+					UIHelper.DrawImageRedscale(g, icon, Point.Empty);
+				Color c = drawn.GetPixel(2, 2);
+				Assert.True(c.R > c.G && c.G == c.B && c.B > 0, c.ToString());
 			}
 		}
 	}

@@ -243,11 +243,11 @@ namespace Cydato.Forms
         /// <param name="sz"></param>
         public static void DrawImageRedscale(Graphics g, Bitmap bm, Point pos, Size sz)
         {
-            // All three output columns share the weights 0.6R + 0.3G + 0.15B, with red weighted
-            // most heavily.
-            float[][] hsb = { new float[] {0.6f, 0.6f, 0.6f, 00, 0},
-							  new float[] {0.3f, 0.3f, 0.3f, 00, 0},
-							  new float[] {0.15f, 0.15f, 0.15f, 00, 0},
+            // The grey value 0.6R + 0.3G + 0.15B, with red weighted most heavily, goes to red in
+            // full and to green and blue at half, which gives the red tint.
+            float[][] hsb = { new float[] {0.6f, 0.3f, 0.3f, 00, 0},
+							  new float[] {0.3f, 0.15f, 0.15f, 00, 0},
+							  new float[] {0.15f, 0.075f, 0.075f, 00, 0},
 							  new float[] {00, 00, 0, 1, 0},
 							  new float[] {00, 0, 00, 0, 1}};
 
