@@ -229,6 +229,7 @@ namespace Armada2526.PBEM
 
 			if (toList != null) {
 				foreach (Player p in toList) {
+					if (p.ContactInfo == null) continue;
 					if (!String.IsNullOrEmpty (p.ContactInfo.NotifyAddrees)
 					    && p.ContactInfo.NotifyAddrees != p.ContactInfo.EmailAddress) {
 						notifyMessage.To.Add (new MailAddress (p.ContactInfo.NotifyAddrees));

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Mail;
 using System.Reflection;
 using Armada2526.Campaign;
+using Armada2526.CoreGame;
 using Armada2526.CoreTypes;
 using Armada2526.FrontEnd;
 using Armada2526.PBEM;
@@ -39,6 +41,31 @@ namespace Armada2526.Tests
 			MailBee.Mime.Attachment file = Assert.Single(received.Attachments);
 			Assert.EndsWith("2526sav", file.Filename);
 			Directory.Delete(folder, true);
+		}
+
+		/// <summary>
+		/// The game is mailed to a list that holds a computer player, which has no contact: the other player's
+		/// notification address still gets the notice.
+		/// </summary>
+		[Fact]
+		public void TheNoticeOfAGameMailedToAListWithAComputerPlayerGoesToTheOthersNotifyAddress()
+		{
+			TestCampaign.Start();
+			Player ai = Game.players[1];
+			Player human = Game.players[0];
+			RemotePlayer contact = human.ContactInfo;
+			human.ContactInfo = new RemotePlayer("Guest", "guest@example.com", "guest.notify@example.com");
+			try
+			{
+				MailMessage game = new MailMessage("host@example.com", "guest@example.com");
+				MailMessage notice = (MailMessage)typeof(EmailHelper).GetMethod("CreateNotification", BindingFlags.NonPublic | BindingFlags.Static)
+					.Invoke(null, new object[] { game, new List<Player> { ai, human } });
+				Assert.Equal("guest.notify@example.com", notice.To.Single().Address);
+			}
+			finally
+			{
+				human.ContactInfo = contact;
+			}
 		}
 
 		/// <summary>
