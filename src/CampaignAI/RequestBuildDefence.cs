@@ -155,11 +155,18 @@ namespace Armada2526.CampaignAI {
                 // The running totals include planned allocations, so each new pick moves the mix
                 // toward its targets before the next bid.
                 SetModifiers();
+                // Each stored interest is re-scored as IsInterested scores it; once the request is
+                // met it neither asks nor bids, so it cannot win an item another request needs.
                 foreach (ProductionInterest pi in PIList) {
-                    DefenceType d = pi.AIProductionItem.Item as DefenceType;
-                    value = PolicyManager.GetValueOfDefence(d);
-                    pi.Number = valueStillNeeded <= 0 ? 0 : Cydato.Utils.DivideRoundingUp((int)Math.Ceiling(valueStillNeeded), value);
-                    pi.Value = (Priority + value) * typeModifier[GetTypeForItem(d)];
+                    if (valueStillNeeded <= 0) {
+                        pi.Value = 0;
+                        pi.Number = 0;
+                    } else {
+                        DefenceType d = pi.AIProductionItem.Item as DefenceType;
+                        value = PolicyManager.GetValueOfDefence(d);
+                        pi.Number = Cydato.Utils.DivideRoundingUp((int)Math.Ceiling(valueStillNeeded), value);
+                        pi.Value = (Priority + value) * typeModifier[GetTypeForItem(d)];
+                    }
                 }
             }
             return;

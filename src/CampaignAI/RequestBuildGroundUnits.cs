@@ -115,11 +115,17 @@ namespace Armada2526.CampaignAI {
                 valueStillNeeded -= value;
                 if (aip.InProduction)
                     valueInProduction += value;
-                // Each stored interest now asks only for what is still needed, and for nothing once
-                // the request is met.
-                foreach (ProductionInterest pi in PIList)
-                    pi.Number = valueStillNeeded <= 0 ? 0 : Utils.DivideRoundingUp((int)Math.Ceiling(valueStillNeeded),
-                        PolicyManager.GetValueOfGroundUnit(pi.AIProductionItem.Item as GroundUnitType));
+                // Each stored interest now asks only for what is still needed; once the request is
+                // met it neither asks nor bids, so it cannot win an item another request needs.
+                foreach (ProductionInterest pi in PIList) {
+                    if (valueStillNeeded <= 0) {
+                        pi.Value = 0;
+                        pi.Number = 0;
+                    } else {
+                        pi.Number = Utils.DivideRoundingUp((int)Math.Ceiling(valueStillNeeded),
+                            PolicyManager.GetValueOfGroundUnit(pi.AIProductionItem.Item as GroundUnitType));
+                    }
+                }
             }
             return;
         }

@@ -162,7 +162,8 @@ namespace Armada2526.Tests
 
 		/// <summary>
 		/// A request for one unit's value that bids on two items: once one is allocated to it, its bid on the other
-		/// asks for nothing more, so the production round does not allocate that one as well.
+		/// asks and bids for nothing more, so the production round neither allocates that one as well nor gives it
+		/// to this request.
 		/// </summary>
 		[Fact]
 		public void AnAllocationLeavesADefenceOrGroundRequestsOtherBidsAskingOnlyForWhatIsStillNeeded()
@@ -187,6 +188,7 @@ namespace Armada2526.Tests
 
 				requests[i].InformAllocated(first, true);
 				Assert.Equal(0, otherBid.Number);
+				Assert.Equal(0, otherBid.Value);
 			}
 		}
 
